@@ -1,0 +1,349 @@
+namespace JallaBex.Device.Manager
+{
+	public static class Teratronik
+	{
+		/// <summary>
+		/// Magnetic card reader speaking ASCII frames over the client: card reads arrive as fields
+		/// split by byte 28, and command replies arrive as "status[,content]".
+		/// </summary>
+		public class UCardEasy : CardNumberDevice, IRelayDevice, IDevice, global::System.IEquatable<IDevice>
+		{
+			/// <summary>
+			/// Only one command is outstanding at a time; Process completes the handle of the most
+			/// recent request, so an older request whose reply is overwritten is never answered.
+			/// </summary>
+			private sealed class Request
+			{
+				public readonly string Command;
+
+				public readonly global::JallaBex.Support.ResultWaitHandle<Teratronik.UCardEasy.Response> Handle = new JallaBex.Support.ResultWaitHandle<Teratronik.UCardEasy.Response>();
+
+				public Request(string command)
+				{
+					this.Command = command;
+				}
+
+				public Teratronik.UCardEasy.Response WaitForResult()
+				{
+					return this.Handle.WaitForResult();
+				}
+
+				public Teratronik.UCardEasy.Response WaitForResult(int timeout)
+				{
+					return this.Handle.WaitForResult(timeout);
+				}
+
+				public Teratronik.UCardEasy.Response WaitForSuccess()
+				{
+					Teratronik.UCardEasy.Response response = this.WaitForResult();
+					// Status 0 means success and 1 means the command failed; any other value is
+					// reported as unhandled.
+					if (response.Status == 1)
+					{
+						throw new global::System.Exception("Command '" + this.Command + "' failed!");
+					}
+					if (response.Status != 0)
+					{
+						throw new global::System.Exception("Unhandled state: " + response.Status);
+					}
+					return response;
+				}
+
+				public Teratronik.UCardEasy.Response WaitForSuccess(int timeout)
+				{
+					Teratronik.UCardEasy.Response response = this.WaitForResult(timeout);
+					if (response.Status == 1)
+					{
+						throw new global::System.Exception("Command '" + this.Command + "' failed!");
+					}
+					if (response.Status != 0)
+					{
+						throw new global::System.Exception("Unhandled state: " + response.Status);
+					}
+					return response;
+				}
+			}
+
+			private sealed class Response
+			{
+				public readonly string Content;
+
+				public readonly byte Status;
+
+				public Response(string data)
+				{
+					string[] array = data.Split(',');
+					this.Status = byte.Parse(array[0]);
+					// Only the text before the second comma is kept; for "0,abc,def" Content is
+					// "abc".
+					this.Content = ((array.Length <= 1) ? null : array[1]);
+				}
+			}
+
+			private const byte FIELD_SEPARATOR = 28;
+
+			private const byte FRAME_START = 2;
+
+			private const string FRAME_END = "\r\n";
+
+			private const byte COMMAND_START = 22;
+
+			private const string COMMAND_END = "\r\n";
+
+			private const string COMMAND_OK = "ok";
+
+			private const string COMMAND_ERROR = "err";
+
+			private const string COMMAND_GET_VERSION = "ver";
+
+			private const int STATUS_MISSING_START = 20;
+
+			private const int STATUS_MISSING_STOP = 21;
+
+			private const int STATUS_CHECKSUM_ERROR = 23;
+
+			private const int STATUS_PARITY_ERROR = 24;
+
+			private const int STATUS_SUCCESS = 99;
+
+			private const int RESPONSE_SUCCESS = 0;
+
+			private const int RESPONSE_ERROR = 1;
+
+			private static readonly System.Text.Encoding encoding = System.Text.Encoding.ASCII;
+
+			/// <summary>
+			/// Indexed by trackNumber - 1, so trackNumber must be 1 to 3, and track 1 starts with
+			/// '%' while tracks 2 and 3 start with ';'.
+			/// </summary>
+			private readonly char[] START_SENTINELS = new char[3]
+			{
+				'%',
+				';',
+				';'
+			};
+
+			private readonly char END_SENTINEL = '?';
+
+			/// <summary>
+			/// Matches replies like "Reader v1.2#45", giving the name "Reader", version "1.2" and
+			/// build "45".
+			/// </summary>
+			private static readonly global::System.Text.RegularExpressions.Regex PATTERN_GET_VERSION = new global::System.Text.RegularExpressions.Regex("(.+) [vV](\\d+(?:\\.\\d+){0,2})(?:#(\\d+))?", global::System.Text.RegularExpressions.RegexOptions.Compiled);
+
+			private readonly byte trackNumber;
+
+			private readonly bool verifyChecksum;
+
+			private volatile Teratronik.UCardEasy.Request lastRequest;
+
+			public UCardEasy(global::JallaBex.Device.API.IDeviceManagerService deviceManagerService, global::JallaBex.Device.Manager.ISettingsService settingsService, global::JallaBex.Events.EventBroker eventBroker, global::JallaBex.Device.IO.BaseClient client, long id, string name, int requestTimeout, byte trackNumber, bool verifyChecksum) : base(deviceManagerService, settingsService, eventBroker, client, id, name, requestTimeout)
+			{
+				this.trackNumber = trackNumber;
+				this.verifyChecksum = verifyChecksum;
+			}
+
+			public void ActivateRelay(global::JallaBex.Device.SDK.ActivateRelayCommand command)
+			{
+				// Sending "ok" makes the reader accept, which serves as the relay activation.
+				this.Send("ok");
+			}
+
+			public void ReadRelayInfo(global::JallaBex.Device.SDK.ReadRelayInfoCommand command)
+			{
+				throw new global::System.NotSupportedException();
+			}
+
+			protected override void InitializeDeviceInformation()
+			{
+				Teratronik.UCardEasy.Response response = this.Send("ver").WaitForSuccess(base.mn.ReadTimeout);
+				global::System.Text.RegularExpressions.Match match = JallaBex.Device.Manager.Teratronik.UCardEasy.PATTERN_GET_VERSION.Match(response.Content);
+				if (match.Success)
+				{
+					string arg = match.Groups[1].Value;
+					string text = match.Groups[2].Value;
+					if (global::System.Linq.Enumerable.Contains(text, '.'))
+					{
+						// Version.Parse normalises dotted numbers, so "01.2" becomes "1.2"; a
+						// version without a dot is kept exactly as received.
+						text = global::System.Version.Parse(text).ToString();
+					}
+					if (!string.IsNullOrEmpty(match.Groups[3].Value))
+					{
+						text = text + " Build " + match.Groups[3].Value;
+					}
+					base.UpdateDeviceInformation(arg + " (Firmware " + text + ")");
+					return;
+				}
+				if (global::log4net.LogExtensions.IsVerboseEnabled(base.logger))
+				{
+					base.logger.Warn("Error parsing response!");
+				}
+				// If the reply does not match the pattern, the raw content is stored as the device
+				// information.
+				base.UpdateDeviceInformation(response.Content);
+			}
+
+			protected override void Process()
+			{
+				try
+				{
+					int num;
+					// Each pass consumes one frame ending in CRLF; the leading byte (frame start)
+					// is skipped by starting at index 1.
+					while ((num = global::JallaBex.Support.ByteExtensions.IndexOf(this.buffer, "\r\n", JallaBex.Device.Manager.Teratronik.UCardEasy.encoding)) != -1)
+					{
+						int num2 = 1;
+						int num3 = num - num2;
+						int num4 = num + "\r\n".Length;
+						if (global::log4net.LogExtensions.IsVerboseEnabled(base.logger))
+						{
+							global::log4net.LogExtensions.Verbose(base.logger, "<< " + global::JallaBex.Support.ByteExtensions.ToHexString(this.buffer.GetRange(0, num4), string.Empty, " "));
+						}
+						byte[] array;
+						try
+						{
+							// A frame holding nothing after the start byte is discarded; the
+							// finally block still removes it so the loop cannot spin on it.
+							if (num3 <= 0)
+							{
+								continue;
+							}
+							array = this.buffer.GetRange(num2, num3).ToArray();
+						}
+						finally
+						{
+							this.buffer.RemoveRange(0, num4);
+						}
+						// Frames containing field separators are card reads; all others are
+						// treated as replies to the pending command.
+						if (global::System.Linq.Enumerable.Contains(array, FIELD_SEPARATOR))
+						{
+							byte[][] array2 = global::System.Linq.Enumerable.ToArray(global::JallaBex.Support.ByteExtensions.Split(array, 28));
+							// A frame with fewer fields than trackNumber throws, and the exception
+							// is reported through HandleException.
+							this.ProcessTrack(array2[this.trackNumber - 1]);
+						}
+						else if (this.lastRequest != null)
+						{
+							try
+							{
+								byte[] array3 = new byte[array.Length];
+								global::System.Array.Copy(array, array3, array3.Length);
+								Teratronik.UCardEasy.Response result2 = new Teratronik.UCardEasy.Response(JallaBex.Device.Manager.Teratronik.UCardEasy.encoding.GetString(array3));
+								this.lastRequest.Handle.Set(result2);
+							}
+							finally
+							{
+								this.lastRequest = null;
+							}
+						}
+					}
+				}
+				catch (global::System.Exception exception)
+				{
+					this.HandleException("Error while processing response!", exception);
+				}
+			}
+
+			private void ProcessTrack(byte[] data)
+			{
+				// The first two characters are the read status; 99 means success, and codes such
+				// as 20, 21, 23 or 24 are answered with "err".
+				int num = int.Parse(JallaBex.Device.Manager.Teratronik.UCardEasy.encoding.GetString(data, 0, 2));
+				if (num == 99)
+				{
+					this.ProcessData(global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.Skip(data, 2)));
+				}
+				else
+				{
+					base.logger.WarnFormat("Error reading track (status={0})!", num);
+					this.Send("err");
+				}
+			}
+
+			private void ProcessData(byte[] data)
+			{
+				string text = JallaBex.Device.Manager.Teratronik.UCardEasy.encoding.GetString(data);
+				int num = text.IndexOf(this.START_SENTINELS[this.trackNumber - 1]);
+				// The end sentinel is searched only after the start sentinel, so a '?' earlier in
+				// the data is ignored.
+				int num2 = (num == -1) ? -1 : text.IndexOf(this.END_SENTINEL, num);
+				if (num == -1 || num2 == -1)
+				{
+					return;
+				}
+				int num3 = num2 + 1;
+				// XOR over the span from the start sentinel through the end sentinel; the byte
+				// after the end sentinel is the expected checksum, e.g. bytes 0x3B,0x31,0x3F give
+				// 0x35.
+				byte b = JallaBex.Device.Manager.Teratronik.UCardEasy.CalculateChecksum(data, num, num3 - num);
+				// If the data ends exactly at the end sentinel, this index is out of range and
+				// throws.
+				byte b2 = data[num3];
+				if (b != b2)
+				{
+					string text2 = "Checksum verification failed!";
+					// With checking disabled a mismatch is only logged and the card number is
+					// still used.
+					if (this.verifyChecksum)
+					{
+						throw new global::System.Exception(text2);
+					}
+					base.logger.Warn(text2);
+				}
+				// Skips the start sentinel so the card number excludes both sentinels.
+				num++;
+				string cardNumber = text.Substring(num, num2 - num);
+				if (base.OnCardNumberDetected(cardNumber))
+				{
+					this.Send("ok");
+				}
+				else
+				{
+					this.Send("err");
+				}
+			}
+
+			private Teratronik.UCardEasy.Request Send(string command)
+			{
+				Teratronik.UCardEasy.Request request = new Teratronik.UCardEasy.Request(command);
+				byte[] bytes = JallaBex.Device.Manager.Teratronik.UCardEasy.encoding.GetBytes(command + "\r\n");
+				byte[] array = new byte[bytes.Length + 1];
+				// Byte 22 marks the start of a command; the command text follows and CRLF ends it.
+				array[0] = 22;
+				if (bytes != null && bytes.Length != 0)
+				{
+					global::System.Array.Copy(bytes, 0, array, 1, bytes.Length);
+				}
+				try
+				{
+					// lastRequest is set before writing so that a reply arriving immediately finds
+					// its request; if the write fails it is cleared again.
+					this.lastRequest = request;
+					if (global::log4net.LogExtensions.IsVerboseEnabled(base.logger))
+					{
+						global::log4net.LogExtensions.Verbose(base.logger, ">> " + global::JallaBex.Support.ByteExtensions.ToHexString(array, string.Empty, " "));
+					}
+					base.mn.Write(array);
+					return request;
+				}
+				catch
+				{
+					this.lastRequest = null;
+					throw;
+				}
+			}
+
+			private static byte CalculateChecksum(byte[] buffer, int startIndex, int length)
+			{
+				byte b = 0;
+				for (int i = 0; i < length; i++)
+				{
+					b ^= buffer[startIndex + i];
+				}
+				return b;
+			}
+		}
+	}
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace LORRIVEX.Direct.Connect.Commands
+{
+    /// <summary>
+    /// Get Licences Request
+    /// </summary>
+    [Serializable]
+    public class GetLicencesRequest : RequestCommandBase
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+namespace LORRIVEX.Direct.Connect.Commands
+{
+    /// <summary>
+    /// Response to set adapter terminal configuration request
+    /// </summary>
+    [Serializable]
+    public class SetAdapterTerminalConfigurationResponse : ResponseCommandBase
+    {
+    }
+}
