@@ -18,7 +18,7 @@ namespace JallaBex.Resources
             return String.Concat(key.Split('.').Select(part => Char.ToUpper(part[0]) + part.Substring(1)));
         }
 
-        public static void LoadApplicationRessources(Uri[] ressources)
+        public static void LoadApplicationRessources(params Uri[] ressources)
         {
             // Dictionaries are merged only when this call creates the Application; if one already
             // exists, nothing is loaded.

@@ -1,5 +1,5 @@
 using log4net;
-using LightInject.Interception;
+using Castle.DynamicProxy;
 using JallaBex.Logging;
 using JallaBex.Support;
 using System;
@@ -79,7 +79,11 @@ namespace JallaBex.Channels {
 				this.migrationBehavior = migrationBehavior;
 			}
 
-			public object Invoke(IInvocationInfo invocationInfo) {
+			public void Intercept(IInvocation invocation) {
+				invocation.ReturnValue = Invoke(invocation);
+			}
+
+			public object Invoke(IInvocation invocationInfo) {
 				var method = invocationInfo.Method;
 				// The channel is created lazily on the first intercepted call, which is the Open
 				// issued by CreateClient.
@@ -192,6 +196,8 @@ namespace JallaBex.Channels {
 
 		protected readonly ILog logger;
 
+		private static readonly ProxyGenerator proxyGenerator = new ProxyGenerator();
+
 		private readonly List<ICommunicationObject> clientChannels = new List<ICommunicationObject>();
 		private readonly List<ServiceHost> serviceHosts = new List<ServiceHost>();
 
@@ -254,16 +260,7 @@ namespace JallaBex.Channels {
 		/// channel.
 		/// </summary>
 		private T CreateClient<T>(Func<IInterceptor> interceptorFactory) {
-			var builder = new ProxyBuilder();
-			var definition = new ProxyDefinition(typeof(T), () => null, typeof(ICommunicationObject), typeof(IChannel));
-			definition.Implement(
-				interceptorFactory,
-				(method) => CheckOperation<T>(method)
-				|| method.IsDeclaredBy(typeof(ICommunicationObject))
-				|| method.IsDeclaredBy(typeof(IChannel))
-			);
-			var proxyType = builder.GetProxyType(definition);
-			var proxy = (T)Activator.CreateInstance(proxyType);
+			var proxy = (T)proxyGenerator.CreateInterfaceProxyWithoutTarget(typeof(T), new[] { typeof(ICommunicationObject), typeof(IChannel) }, interceptorFactory());
 			// The proxy is opened and recorded here, so Dispose closes every client this provider
 			// has created.
 			Open((ICommunicationObject)proxy);
@@ -338,15 +335,5 @@ namespace JallaBex.Channels {
 
 		protected abstract Binding CreateBinding();
 		protected abstract NamespaceMigrationBehavior CreateMigrationBehavior();
-
-		/// <summary>
-		/// Only members of T or its base interfaces that carry OperationContract are intercepted;
-		/// object members are excluded.
-		/// </summary>
-		private static bool CheckOperation<T>(MethodInfo method) {
-			return method.DeclaringType.IsAssignableFrom(typeof(T))
-				&& method.GetCustomAttributes(typeof(OperationContractAttribute), true).Any()
-				&& !method.IsDeclaredBy(typeof(object));
-		}
 	}
 }

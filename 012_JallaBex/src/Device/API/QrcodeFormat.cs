@@ -17,6 +17,18 @@ namespace JallaBex.Device.API
 		///     JSON.
 		/// </summary>
 		[EnumMember(Value = "JSON")]
-		Json
+		Json,
+
+		/// <summary>
+		///     XML.
+		/// </summary>
+		[EnumMember(Value = "XML")]
+		Xml,
+
+		/// <summary>
+		///     CSV.
+		/// </summary>
+		[EnumMember(Value = "CSV")]
+		Csv
 	}
 }
