@@ -419,6 +419,12 @@ namespace JallaBex.Device.Manager.Resources {
             }
         }
         
+        public static string DeviceEventLogLockerActionFailedClose {
+            get {
+                return ResourceManager.GetString("DeviceEventLogLockerActionFailedClose", resourceCulture);
+            }
+        }
+        
         public static string DeviceEventLogLockerActionFailedCloseCard {
             get {
                 return ResourceManager.GetString("DeviceEventLogLockerActionFailedCloseCard", resourceCulture);
@@ -464,6 +470,12 @@ namespace JallaBex.Device.Manager.Resources {
         public static string DeviceEventLogLockerActionFailedMaintenanceStateEnable {
             get {
                 return ResourceManager.GetString("DeviceEventLogLockerActionFailedMaintenanceStateEnable", resourceCulture);
+            }
+        }
+        
+        public static string DeviceEventLogLockerActionFailedOpen {
+            get {
+                return ResourceManager.GetString("DeviceEventLogLockerActionFailedOpen", resourceCulture);
             }
         }
         
@@ -779,6 +791,12 @@ namespace JallaBex.Device.Manager.Resources {
             }
         }
         
+        public static string ErrormessageDeviceConcurrentUsage {
+            get {
+                return ResourceManager.GetString("ErrormessageDeviceConcurrentUsage", resourceCulture);
+            }
+        }
+        
         public static string ErrormessageDeviceErrorCode {
             get {
                 return ResourceManager.GetString("ErrormessageDeviceErrorCode", resourceCulture);
@@ -947,6 +965,12 @@ namespace JallaBex.Device.Manager.Resources {
             }
         }
         
+        public static string ErrormessageDeviceManagerLogsEmpty {
+            get {
+                return ResourceManager.GetString("ErrormessageDeviceManagerLogsEmpty", resourceCulture);
+            }
+        }
+        
         public static string ErrormessageDeviceManagerNotFound {
             get {
                 return ResourceManager.GetString("ErrormessageDeviceManagerNotFound", resourceCulture);
@@ -1070,6 +1094,24 @@ namespace JallaBex.Device.Manager.Resources {
         public static string ErrormessageValidationCausedErrors {
             get {
                 return ResourceManager.GetString("ErrormessageValidationCausedErrors", resourceCulture);
+            }
+        }
+        
+        public static string LoginTenantInactive {
+            get {
+                return ResourceManager.GetString("LoginTenantInactive", resourceCulture);
+            }
+        }
+        
+        public static string LoginTenantLocked {
+            get {
+                return ResourceManager.GetString("LoginTenantLocked", resourceCulture);
+            }
+        }
+        
+        public static string LoginTenantNotExists {
+            get {
+                return ResourceManager.GetString("LoginTenantNotExists", resourceCulture);
             }
         }
         
