@@ -552,10 +552,9 @@ namespace LORRIVEX.Comms.DeviceScanner
         private static String EncodeRestrictedParameter(String value, String[] known)
         {
             String retVal = null;
-            // The caller's array is replaced by the list parsed from the value itself, so the
-            // match is against the listed options. Without "(...)", known is null and the loop
-            // throws.
-            SplitRestrictedParameter(ref value, out known);
+            // Only the current value is taken from "Current(A|B|C)"; it is matched against the
+            // caller's full table, whose positions are the device's bits.
+            SplitRestrictedParameter(ref value, out String[] listed);
             for (Int32 i = 0; i < 8; i++)
             {
                 if (i >= known.Length)
@@ -564,7 +563,7 @@ namespace LORRIVEX.Comms.DeviceScanner
                 }
                 if (known[i].Equals(value))
                 {
-                    // Returns a decimal bit value. For example, the third listed option gives "4".
+                    // Returns a decimal bit value. For example, the third option of the table gives "4".
                     retVal = (1 << i).ToString();
                 }
             }

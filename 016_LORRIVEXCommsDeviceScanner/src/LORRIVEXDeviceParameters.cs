@@ -170,9 +170,9 @@ namespace LORRIVEX.Comms.DeviceScanner
 
 			foreach (string key in other._parameters.Keys)
 			{
-				// Only keys reported with NoError take the new value; a key with any other code
+				// Only keys reported with code 0 (no error) take the new value; a key with any other code
 				// keeps its old value and has its code copied into the returned set.
-				if (errors[key] == LORRIVEXDeviceErrors.LORRIVEXDeviceParameterErrors.NoError)
+				if (errors[key] == 0)
 				{
 					_parameters[key] = other._parameters[key];
 					// This writes the flag directly, so a false entry may be stored; IsReadOnly

@@ -526,23 +526,21 @@ namespace LORRIVEX.Comms.DeviceScanner
             DeviceConfiguration localDevice = new DeviceConfiguration();
             localDevice.IPAddress = address.ToString();
             localDevice.LastKnownAddress = new IPEndPoint(address, 8000);
-            // ScanDeviceProcessed is invoked directly here, so a subscriber must be attached
-            // before calling this method.
-            ScanDeviceProcessed(0, "Probing local subnet!");
+            OnScanDeviceProcessed(0, "Probing local subnet!");
             // The ARP lookup uses settings.IPAddress as the source. An empty result means no MAC
             // was resolved, which leads to the full-network scan.
             localDevice.MACAddress = ProbeIPAddress(localDevice.IPAddress, _settings);
             if (!String.IsNullOrEmpty(localDevice.MACAddress))
             {
-                ScanDeviceProcessed(100, "Finished!");
+                OnScanDeviceProcessed(100, "Finished!");
                 network.RefreshDevice(localDevice);
 
                 // The ARP lookup found a MAC, but the device did not answer GET; with that MAC, so
                 // the whole network is searched instead.
                 if (network._device == null)
                 {
-                    ScanDeviceProcessed(100, "Unable to connect to the device!");
-                    ScanDeviceProcessed(0, "Searching on different subnet!");
+                    OnScanDeviceProcessed(100, "Unable to connect to the device!");
+                    OnScanDeviceProcessed(0, "Searching on different subnet!");
                     localDevice = ScanEntireNetworkForSpecificDevice(address.ToString(), _settings);
                     // A scan match without a MAC counts as not found.
                     if (localDevice != null && String.IsNullOrEmpty(localDevice.MACAddress))
@@ -552,8 +550,8 @@ namespace LORRIVEX.Comms.DeviceScanner
             }
             else
             {
-                ScanDeviceProcessed(100, "Device does not exist on local subnet!");
-                ScanDeviceProcessed(0, "Searching on different subnet!");
+                OnScanDeviceProcessed(100, "Device does not exist on local subnet!");
+                OnScanDeviceProcessed(0, "Searching on different subnet!");
                 localDevice = ScanEntireNetworkForSpecificDevice(address.ToString(), _settings);
                 if (localDevice != null && String.IsNullOrEmpty(localDevice.MACAddress))
                     localDevice = null;
@@ -669,7 +667,7 @@ namespace LORRIVEX.Comms.DeviceScanner
                 settings.SubnetMask = "0.0.0.0";
                 localScanner.ScanAll(settings);
                 networkDevices = localScanner.FoundDevices;
-                ScanDeviceProcessed(100, "Found: " + networkDevices.Count + " devices!");
+                OnScanDeviceProcessed(100, "Found: " + networkDevices.Count + " devices!");
                 if (networkDevices != null && networkDevices.Count > 0)
                 {
                     int i = 1;
@@ -678,10 +676,10 @@ namespace LORRIVEX.Comms.DeviceScanner
                         // Progress is the share of devices processed so far. For example, device 3
                         // of 4 gives 75.
                         progress = Convert.ToInt32((double)(i / (double)networkDevices.Count) * 100);
-                        ScanDeviceProcessed(progress, string.Format("Processing found network devices {0} of {1}", i, networkDevices.Count));
+                        OnScanDeviceProcessed(progress, string.Format("Processing found network devices {0} of {1}", i, networkDevices.Count));
                         if (device.IPAddress == address || device.EffectiveIPAddress == address)
                         {
-                            ScanDeviceProcessed(100, "Device with folowwing MAC Address:" + device.MACAddress.ToString() + " found!");
+                            OnScanDeviceProcessed(100, "Device with folowwing MAC Address:" + device.MACAddress.ToString() + " found!");
                             localDevice = device;
                             
                         }

@@ -102,6 +102,7 @@ namespace LORRIVEX.Comms.DeviceScanner
             DeviceConfiguration device = null;
             Int32 progress = 0;
             Boolean success = false;
+            DateTime startTime;
 
             System.Net.NetworkInformation.UnicastIPAddressInformation[] addressArray = null;
             List<System.Net.NetworkInformation.UnicastIPAddressInformation> addresslist = null;
@@ -151,6 +152,7 @@ namespace LORRIVEX.Comms.DeviceScanner
                             success = network.UpdateDevice(device, 2);
                         }
                         _worker.ReportProgress(77777, device);
+                        startTime = _deviceTimes[device];
 
                         // A restarting device is queued again until 60 seconds have passed since
                         // its start time; after that it is taken out of the timing map.
@@ -185,11 +187,8 @@ namespace LORRIVEX.Comms.DeviceScanner
                         }
                         _worker.ReportProgress(66666, device);
 
-                        // The lookup happens after a possible Remove above, so a device that ran
-                        // past its window makes this throw and ends the loop through the outer
-                        // catch. .Seconds is only the seconds part of the TimeSpan, for example
-                        // 0-59, and it goes negative after the window.
-                        progress = (int)(_deviceTimes[device].AddSeconds(60) - DateTime.Now).Seconds;
+                        // Seconds left of the 60-second window; negative after the window.
+                        progress = (int)(startTime.AddSeconds(60) - DateTime.Now).TotalSeconds;
                         _worker.ReportProgress(progress, device);
                     }
                 }

@@ -222,6 +222,7 @@ namespace LORRIVEX.Framework.Communication.Tcp
                     if (!result.AsyncWaitHandle.WaitOne(OpenSocketTimeout, false))
                     {
                         _socket.Close();
+                        _socket = null;
                         throw new TimeoutException();
                     }
 
