@@ -49,10 +49,9 @@ namespace JallaBex.API
 
         protected override IRestClient CreateClient(String baseUrl)
         {
-            return new RestClient(baseUrl)
-            {
-                UserAgent = UserAgent
-            };
+            var client = base.CreateClient(baseUrl);
+            client.UserAgent = UserAgent;
+            return client;
         }
 
         protected override Boolean HasAuthentication { get { return hasAuthentication; } }

@@ -66,17 +66,17 @@ namespace JallaBex.Updater.Model
         }
 
         /// <summary>
-        /// Copies the file at path over destinationFile. Note that the backup and rollback apply to
-        /// path, not to the destination.
+        /// Copies sourceFile over the file at path (the destination), which the backup and rollback
+        /// cover.
         /// </summary>
         public class Updater : SingleFileOperation
         {
-            private readonly string destinationFile;
+            private readonly string sourceFile;
 
             public Updater(string sourceFile, string destinationFile)
-                : base(sourceFile)
+                : base(destinationFile)
             {
-                this.destinationFile = destinationFile;
+                this.sourceFile = sourceFile;
             }
 
             public override void Execute()
@@ -84,7 +84,7 @@ namespace JallaBex.Updater.Model
                 try
                 {
                     this.CreateBackup();
-                    this.Copy(this.path, this.destinationFile, true);
+                    this.Copy(this.sourceFile, this.path, true);
                 }
                 catch
                 {

@@ -8,7 +8,7 @@ namespace JallaBex.Updater.Model
     /// any present value, so 1.2 &lt; 1.2.0.
     /// </summary>
     [Serializable]
-    [DataContract(Namespace = "http://schemas.updates.example/updater")]
+    [DataContract(Namespace = "http://schemas.devicemanager.com/updater")]
     public class Version : IComparable, IComparable<Version>, IEquatable<Version>
     {
         [DataMember(Name = "Major", Order = 0, EmitDefaultValue = true)]

@@ -32,10 +32,10 @@ namespace JallaBex.Updater.Support
             }
 
             this.deferredTask = Task.Delay(this.executionTime - now);
-            // Close is raised whenever the delay ends, whatever the outcome. Execute runs only if
-            // the delay completed normally.
-            this.deferredTask.ContinueWith(t => this.Close?.Invoke(this, EventArgs.Empty));
-            this.deferredTask.ContinueWith(t => this.Execute(), TaskContinuationOptions.OnlyOnRanToCompletion);
+            // Execute runs only if the delay completed normally. Close is raised after it, whatever
+            // the outcome, because Close deletes the files the actions run.
+            this.deferredTask.ContinueWith(t => this.Execute(), TaskContinuationOptions.OnlyOnRanToCompletion)
+                .ContinueWith(t => this.Close?.Invoke(this, EventArgs.Empty));
         }
 
         public event EventHandler Close;

@@ -6,7 +6,6 @@ using JallaBex.Logging;
 using JallaBex.Notifications;
 using JallaBex.Service;
 using JallaBex.Support;
-using JallaBex.Updater.Channels;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;

@@ -1,9 +1,11 @@
 using JallaBex.Channels;
+using System.ComponentModel;
 using System.Configuration.Install;
 using System.ServiceProcess;
 
 namespace JallaBex.Updater.Service
 {
+    [RunInstaller(true)]
     public class UpdaterServiceInstaller : Installer
     {
         public UpdaterServiceInstaller()
