@@ -13,7 +13,6 @@ using RestSharp;
 using RestSharp.Extensions;
 using JallaBex.Device.API;
 using JallaBex.Device.IO.AccessUnit;
-using JallaBex.Device.Model;
 using JallaBex.Rest;
 using JallaBex.Support;
 using Newtonsoft.Json;
@@ -79,7 +78,7 @@ namespace JallaBex.Device.IO
 
         public async Task<PullResponse> PullAsync(Subscription subscription, CancellationToken cancellationToken)
         {
-            var request = CreateRequest("/log/pull");
+            var request = CreateRequest("/log/pull", Method.GET);
             request.AddQueryParameter("timeout", Convert.ToString((int)pullTimeout.TotalSeconds));
             request.AddQueryParameter("id", subscription.Id);
             request.Timeout = (int)pullTimeout.TotalMilliseconds + 5000;
@@ -177,7 +176,7 @@ namespace JallaBex.Device.IO
 
         public XDocument GetConfiguration()
         {
-            var request = CreateRequest("/config");
+            var request = CreateRequest("/config", Method.GET);
             request.RequestFormat = DataFormat.Xml;
 
             var response = base.Execute(request);
@@ -196,7 +195,7 @@ namespace JallaBex.Device.IO
 
         public SystemInformation GetSystemInformation()
         {
-            var request = CreateRequest("/system/info");
+            var request = CreateRequest("/system/info", Method.GET);
             return Execute<SystemInformation>(request);
         }
 

@@ -1,7 +1,6 @@
 using RestSharp;
 using JallaBex.API;
 using JallaBex.Device.API;
-using JallaBex.Device.API.Shared;
 using JallaBex.Device.IO;
 using JallaBex.Events;
 using System.Collections.Generic;
@@ -54,7 +53,7 @@ namespace JallaBex.Device.Manager
 
         protected bool OnCardNumberDetected(string number, Dictionary<long, LockerState?> lockerStates)
         {
-            return OnCardIdentification(number, CardType.CardNumber, lockerStates);
+            return OnCardIdentification(number, CardType.Number, lockerStates);
         }
 
         protected bool OnQrcodeDetected(string content)

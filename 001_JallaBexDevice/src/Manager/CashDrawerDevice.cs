@@ -1,6 +1,5 @@
 using JallaBex.API;
 using JallaBex.Device.API;
-using JallaBex.Device.API.Shared;
 using JallaBex.Events;
 using System;
 using System.Runtime.Serialization;
@@ -54,11 +53,13 @@ namespace JallaBex.Device.Manager
             Reset();
 
             CashDrawerOpened += CashDrawer_Opened;
+            CashDrawerClosed += CashDrawer_Closed;
         }
 
         protected override void Close(bool reconnect)
         {
             CashDrawerOpened -= CashDrawer_Opened;
+            CashDrawerClosed -= CashDrawer_Closed;
 
             base.Close(reconnect);
         }
@@ -84,9 +85,16 @@ namespace JallaBex.Device.Manager
 
             Reset();
 
-            // The opening event reports the state Closed. The reason and user come from the last
-            // OpenCashDrawer, or TimedOut and null if none was given.
-            await SendEventAsync(new CashDrawerStateRequestDto() { State = CashDrawerState.Closed, Reason = reason, UserId = user },
+            // The reason and user come from the last OpenCashDrawer, or TimedOut and null if none
+            // was given.
+            await SendEventAsync(new CashDrawerStateRequestDto() { State = CashDrawerState.Open, Reason = reason, UserId = user },
+                (errors) => errors.ForEach((error) => logger.Error(error.Message))
+            );
+        }
+
+        private async void CashDrawer_Closed(object sender, EventArgs e)
+        {
+            await SendEventAsync(new CashDrawerStateRequestDto() { State = CashDrawerState.Closed, Reason = openingReason, UserId = userId },
                 (errors) => errors.ForEach((error) => logger.Error(error.Message))
             );
         }

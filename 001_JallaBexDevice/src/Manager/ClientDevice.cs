@@ -18,6 +18,11 @@ namespace JallaBex.Device.Manager
         protected readonly List<byte> buffer;
         protected readonly BaseClient mn;
 
+        /// <summary>
+        /// The link under the name that most device classes use.
+        /// </summary>
+        protected BaseClient client => mn;
+
         private readonly Timer idleTimer;
         private Thread asyncProcessingThread;
         private CancellationTokenSource asyncProcessingTokenSource;

@@ -342,7 +342,7 @@ namespace JallaBex.Device.Manager
 
         private bool IsAuthorizedByEmergencyMode()
         {
-            return EmergencyMode == EmergencyMode.AUTHORIZE;
+            return EmergencyMode == EmergencyMode.Allow;
         }
 
         protected bool IsHandledByEmergencyMode(Exception exception)

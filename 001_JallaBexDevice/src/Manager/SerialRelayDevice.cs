@@ -1,6 +1,8 @@
 using JallaBex.Device.API;
 using JallaBex.Device.IO;
 using JallaBex.Events;
+using JallaBex.Support;
+using log4net;
 using System;
 using System.Threading;
 
@@ -49,7 +51,7 @@ namespace JallaBex.Device.Manager
 			// Log received buffer
 			if (logger.IsVerboseEnabled())
 			{
-				logger.Warn("<< " + buffer.ToHexString());
+				logger.Warn("<< " + buffer.ToHexString(string.Empty, " "));
 			}
 
 			// Clear received buffer

@@ -1,6 +1,5 @@
 using System;
 
-using JallaBex.Commons;
 
 namespace JallaBex.Device.Manager
 {

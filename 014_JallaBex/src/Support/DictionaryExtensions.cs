@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 
 namespace JallaBex.Support
 {
@@ -130,6 +133,67 @@ namespace JallaBex.Support
 			result = default(TKey);
 
 			return false;
+		}
+
+		// Typed reads of the back end's configuration and parameter maps. A value is converted to
+		// the asked type: JSON tokens through Json.NET, enums by name or number, strings through the
+		// type's converter, other values through Convert. A null value reads as default(T).
+
+		/// <summary>
+		/// Throws KeyNotFoundException when the key is missing.
+		/// </summary>
+		public static T GetValue<T>(this IDictionary<string, object> dictionary, string key)
+		{
+			return ConvertValue<T>(dictionary[key]);
+		}
+
+		public static T TryGetValue<T>(this IDictionary<string, object> dictionary, string key, T defaultValue = default(T))
+		{
+			T result;
+			return dictionary.TryGetValue(key, out result) ? result : defaultValue;
+		}
+
+		public static T TryGetValue<T>(this IDictionary<string, object> dictionary, string key, Func<T> defaultSupplier)
+		{
+			T result;
+			return dictionary.TryGetValue(key, out result) ? result : defaultSupplier();
+		}
+
+		public static bool TryGetValue<T>(this IDictionary<string, object> dictionary, string key, out T result)
+		{
+			object value;
+			if (dictionary == null || !dictionary.TryGetValue(key, out value))
+			{
+				result = default(T);
+				return false;
+			}
+
+			result = ConvertValue<T>(value);
+			return true;
+		}
+
+		private static T ConvertValue<T>(object value)
+		{
+			if (value == null || value is T)
+				return (T)value;
+
+			var token = value as JToken;
+			if (token != null)
+				return token.ToObject<T>();
+
+			var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+			var text = value as string;
+
+			if (type.IsEnum)
+				return (T)(text != null ? Enum.Parse(type, text, true) : Enum.ToObject(type, value));
+
+			if (text != null)
+				return (T)TypeDescriptor.GetConverter(type).ConvertFromInvariantString(text);
+
+			if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(type))
+				return (T)Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+
+			return JToken.FromObject(value).ToObject<T>();
 		}
 	}
 }

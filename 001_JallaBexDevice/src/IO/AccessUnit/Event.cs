@@ -40,12 +40,8 @@ namespace JallaBex.Device.IO.AccessUnit
         /// </summary>
         public class DeviceState : Event
         {
-            /// <summary>
-            /// This getter names its own enclosing class as the parameter type, so it reads "state"
-            /// as an Event.DeviceState rather than as a state enum.
-            /// </summary>
             [JsonIgnore]
-            public JallaBex.Device.IO.AccessUnit.Event.DeviceState State => GetParameter<JallaBex.Device.IO.AccessUnit.Event.DeviceState>("state");
+            public JallaBex.Device.IO.AccessUnit.DeviceState State => GetParameter<JallaBex.Device.IO.AccessUnit.DeviceState>("state");
         }
 
         /// <summary>

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using JallaBex.API;
 using JallaBex.Device.API;
-using JallaBex.Device.IO.Reader.API;
 using JallaBex.Support;
 using Object = JallaBex.Support.TLV.Object;
 using static JallaBex.Device.IO.Smartcard.Smartcard;
@@ -287,12 +286,12 @@ namespace JallaBex.Device.IO.Smartcard
 					switch(value)
 					{
 						case "M":
-							return Gender.MALE;
+							return Gender.Male;
 						case "F":
 						// F, V and W all mean female, covering the card's languages.
 						case "V":
 						case "W":
-							return Gender.FEMALE;
+							return Gender.Female;
 						default:
 							throw new InvalidOperationException("Value '" + value + "' not supported for 'Sex'!");
 					}
@@ -541,7 +540,7 @@ namespace JallaBex.Device.IO.Smartcard
 
 		}
 
-		public BelgiumEid(IReader reader) : base(reader)
+		public BelgiumEid(ISmartcardReader reader) : base(reader)
 		{
 
 		}
@@ -622,7 +621,7 @@ namespace JallaBex.Device.IO.Smartcard
 
 			// The last two response bytes are the status word; everything before them is card
 			// data.
-			if (BigEndianConverter.ToUInt16(data, data.Length - 2) != SW_NO_ERROR)
+			if (BigEndianConverter.ToUInt16(data, data.Length - 2) != SCARD_SUCCESS)
 			{
 				throw new Exception("Error reading card data!");
 			}
@@ -660,7 +659,7 @@ namespace JallaBex.Device.IO.Smartcard
 					ushort sw = BigEndianConverter.ToUInt16(buffer, buffer.Length - 2);
 
 					// No error
-					if (sw == SW_NO_ERROR)
+					if (sw == SCARD_SUCCESS)
 					{
 						stream.Write(buffer, 0, buffer.Length - 2);
 
@@ -700,7 +699,7 @@ namespace JallaBex.Device.IO.Smartcard
 		{
 			// Proprietary GET CARD DATA (CLA 0x80, INS 0xE4) asking for the 28 bytes
 			// CardInformation expects.
-			return new ApduCommand(cla: 0x80, ins: 0xE4, p1: 0x00, p2: 0x00, le: 28);
+			return new ApduCommand(CLA: 0x80, INS: 0xE4, P1: 0x00, P2: 0x00, Le: 28);
 		}
 
 	}

@@ -9,7 +9,7 @@ namespace JallaBex.Device.IO.Smartcard
 	public abstract class ISO14443 : Smartcard
 	{
 
-		public ISO14443(IReader reader) : base(reader) { }
+		public ISO14443(ISmartcardReader reader) : base(reader) { }
 
 	}
 }

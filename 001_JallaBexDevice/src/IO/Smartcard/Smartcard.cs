@@ -12,7 +12,7 @@ namespace JallaBex.Device.IO.Smartcard
     public class GetDataCommand : ApduCommand
     {
       public GetDataCommand()
-        : base(cla: 0xFF, ins: 0xCA, P1: 0x00, P2: 0x00, Le: 0x00)
+        : base(CLA: 0xFF, INS: 0xCA, P1: 0x00, P2: 0x00, Le: 0x00)
       {
       }
     }
@@ -289,7 +289,7 @@ namespace JallaBex.Device.IO.Smartcard
       if (P1 > 0x80)
         throw new ArgumentOutOfRangeException("offset");
 
-      return new ApduCommand(cla: 0x00, ins: 0xB0, P1: P1, P2: P2, Le: length);
+      return new ApduCommand(CLA: 0x00, INS: 0xB0, P1: P1, P2: P2, Le: length);
     }
 
     public abstract void OnCardDetected(HandledEventArgs e);

@@ -478,8 +478,8 @@ namespace JallaBex.Device.IO.USB
                 {
                     // Initialize: GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, OPEN_EXISTING,
                     // FILE_FLAG_OVERLAPPED | FILE_ATTRIBUTE_NORMAL
-                    this.handleDevice = CreateFile(this.DevicePath, 0xC0000000u,
-                        0x00000003, IntPtr.Zero, 3, 0x40000080, IntPtr.Zero);
+                    this.handleDevice = CreateFile(this.DevicePath, EFileAccess.GenericRead | EFileAccess.GenericWrite,
+                        EFileShare.Read | EFileShare.Write, IntPtr.Zero, ECreationDisposition.OpenExisting, EFileAttributes.Overlapped | EFileAttributes.Normal, IntPtr.Zero);
                     // CreateFile reports failure with an invalid handle, not an exception. The
                     // Win32 error has to be read right away, before any other native call replaces
                     // it.

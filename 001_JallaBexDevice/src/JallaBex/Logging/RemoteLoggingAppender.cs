@@ -53,9 +53,9 @@ namespace JallaBex.Logging
 
 			try
 			{
-				// The sending task is started and not awaited, so failures inside it never reach
-				// this catch; only errors while starting do.
-				service.SendAsync(logEvents).Start();
+				// The sending task is not awaited, so failures inside it never reach this catch;
+				// only errors while starting it do.
+				service.SendAsync(logEvents);
 			}
 			catch (Exception ex)
 			{

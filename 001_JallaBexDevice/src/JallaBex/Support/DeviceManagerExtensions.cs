@@ -1,6 +1,5 @@
 using System;
 using JallaBex.Device.API;
-using JallaBex.Commons;
 
 namespace JallaBex.Support
 {

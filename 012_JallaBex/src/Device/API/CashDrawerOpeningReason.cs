@@ -20,6 +20,11 @@ namespace JallaBex.Device.API
 		/// <summary>
 		/// Manual.
 		/// </summary>
-		Manual
+		Manual,
+
+		/// <summary>
+		/// Opened with no opening command before it.
+		/// </summary>
+		TimedOut
 	}
 }

@@ -9,7 +9,7 @@ namespace JallaBex.Device.IO.Pelnorex.DirectConnect {
     /// </summary>
     [JsonObject(MemberSerialization.OptIn)]
     public abstract class BaseLockerInfo : BaseSegment {
-        public const DeviceDataCarrierSegmentType Type = DeviceDataCarrierSegmentType.Storage;
+        public const DeviceDataCarrierSegmentType Type = DeviceDataCarrierSegmentType.LockerSegmentPelnorex;
         [JsonProperty(PropertyName = "ExpiryDate")] private DateTime expirationDate;
         [JsonProperty(PropertyName = "FirstUseDate")] private DateTime firstUseDate;
         [JsonProperty(PropertyName = "LastUseDate")] private DateTime lastUseDate;

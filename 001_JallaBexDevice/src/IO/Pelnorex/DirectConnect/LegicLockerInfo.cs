@@ -41,12 +41,12 @@ namespace JallaBex.Device.IO.Pelnorex.DirectConnect
             // Each locker word keeps the in-use flag in bit 15 and the locker number in the lower
             // 15 bits, so the number ranges from 0 to 32767.
             segmentInfo.LockerOneInUse = lockerSettings.IsBitSet(15);
-            segmentInfo.LockerOneNumber = lockerSettings.ClearBit(15);
+            segmentInfo.LockerOneNumber = BitExtensions.ClearBit(lockerSettings, 15);
 
             /* Locker 2 */
             lockerSettings = BigEndianConverter.ToUInt16(segmentData, 12);
             segmentInfo.LockerTwoInUse = lockerSettings.IsBitSet(15);
-            segmentInfo.LockerTwoNumber = lockerSettings.ClearBit(15);
+            segmentInfo.LockerTwoNumber = BitExtensions.ClearBit(lockerSettings, 15);
 
             segmentInfo.IsValid = true;
 

@@ -7,7 +7,7 @@ namespace JallaBex.Device.IO.Pelnorex.G7 {
     /// Locker data on a card, created for "LOCKER"; CardType is written as its numeric value.
     /// </summary>
     public class LockerSegment : BaseSegment {
-        public const DeviceDataCarrierSegmentType Type = DeviceDataCarrierSegmentType.Storage;
+        public const DeviceDataCarrierSegmentType Type = DeviceDataCarrierSegmentType.LockerSegmentPelnorex;
         [JsonProperty(PropertyName = "LockerSegmentNumber")]
         public uint SegmentId { get; set; }
 

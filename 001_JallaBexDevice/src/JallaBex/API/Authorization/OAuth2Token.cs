@@ -9,13 +9,13 @@ namespace JallaBex.API.Authorization
     public class OAuth2Token : IAuthorizationToken
     {
 
-        private class OAuth2Authenticator : OAuth2AuthorizationRequestHeaderAuthenticator
+        private class OAuth2Authenticator : OAuth2AuthorizationRequestHeaderAuthenticator, IAuthenticator
         {
             public OAuth2Authenticator(string accessToken, string tokenType) : base(accessToken, tokenType)
             {
             }
 
-            public override void Authenticate(IRestClient client, IRestRequest request)
+            void IAuthenticator.Authenticate(IRestClient client, IRestRequest request)
             {
                 request.Parameters.RemoveAll(p => p.Type == ParameterType.HttpHeader && p.Name.Equals("Authorization", StringComparison.OrdinalIgnoreCase));
                 base.Authenticate(client, request);

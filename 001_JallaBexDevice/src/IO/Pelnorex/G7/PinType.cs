@@ -1,0 +1,7 @@
+namespace JallaBex.Device.IO.Pelnorex.G7
+{
+    public enum PinType
+    {
+        Identification
+    }
+}
