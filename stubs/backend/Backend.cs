@@ -15,7 +15,7 @@ using Newtonsoft.Json.Linq;
 
 namespace JallaBex.StandIn
 {
-    public class Backend : IDisposable
+    public partial class Backend : IDisposable
     {
         public class Request
         {
@@ -28,9 +28,23 @@ namespace JallaBex.StandIn
             public override string ToString() => $"{Method} {Path}{Query} -> {Status} {Body}";
         }
 
+        /// <summary>
+        /// Answers of device families, each from its own file (Backend.*.cs), registered with
+        /// Register; the first that returns a status answers the request.
+        /// </summary>
+        private delegate int? Handler(Backend backend, Request request, string path, out string reply);
+
+        private static readonly List<Handler> handlers = new List<Handler>();
+
+        private static bool Register(Handler handler)
+        {
+            handlers.Add(handler);
+            return true;
+        }
+
         private readonly HttpListener listener = new HttpListener();
         private readonly HashSet<string> tokens = new HashSet<string>();
-        private readonly object sync = new object();
+        internal readonly object sync = new object();
         private long nextCommandId = 1000;
 
         public Backend(int port, JObject state = null)
@@ -110,7 +124,7 @@ namespace JallaBex.StandIn
             }
         }
 
-        private JArray Array(string name)
+        internal JArray Array(string name)
         {
             return (JArray)(State[name] ?? (State[name] = new JArray()));
         }
@@ -236,6 +250,13 @@ namespace JallaBex.StandIn
                     ((JObject)(State["statuses"] ?? (State["statuses"] = new JObject())))[match.Groups[1].Value] = status;
                 return 200;
             }
+            foreach (var handler in handlers)
+            {
+                var answer = handler(this, request, path, out reply);
+                if (answer.HasValue)
+                    return answer.Value;
+            }
+
             if (path.EndsWith("/identification"))
                 return Identification(request, out reply);
 
