@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows.Threading;
 using WixToolset.Mba.Core;
 using JallaBex.Device.Manager.Setup.UI.Model;
-using JallaBex.Device.Manager.Setup.UI.Interface;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using JallaBex.Support;
@@ -123,7 +122,7 @@ namespace JallaBex.Device.Manager.Setup.UI
             // Run GUI
             if (this.Command.Display == Display.Full)
             {
-                WindowSetup window = new WindowSetup(this);
+                WindowLanguage window = new WindowLanguage(this);
                 window.Show();
 
                 // Blocks until a window calls InvokeShutdown on close; only then is the result

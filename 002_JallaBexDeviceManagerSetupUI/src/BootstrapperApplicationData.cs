@@ -7,7 +7,6 @@ using System.Xml.XPath;
 using System.Xml;
 using System.Reflection;
 using JallaBex.Support;
-using JallaBex.Device.Manager.Setup.UI.Interface;
 
 namespace JallaBex.Device.Manager.Setup.UI
 {

@@ -64,14 +64,14 @@ namespace JallaBex.Device.Manager.Setup.UI
         {
             // Engine events arrive off the UI thread, so the close button change is marshalled to
             // the dispatcher.
-            this.Dispatcher.Invoke<CloseButtonStyle>(() => { return CloseButton = CloseButtonStyle.Visible; });
+            this.Dispatcher.Invoke<CloseButtonStyle>(() => { return CloseButton = CloseButtonStyle.Enabled; });
         }
 
         private void Bootstrapper_PlanComplete(Object sender, PlanCompleteEventArgs e)
         {
             if (this.Bootstrapper.Model.State == InstallationState.Failed)
             {
-                this.Dispatcher.Invoke<CloseButtonStyle>(() => { return CloseButton = CloseButtonStyle.Visible; });
+                this.Dispatcher.Invoke<CloseButtonStyle>(() => { return CloseButton = CloseButtonStyle.Enabled; });
             }
         }
 

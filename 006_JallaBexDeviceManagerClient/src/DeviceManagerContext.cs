@@ -389,7 +389,10 @@ namespace JallaBex.Device.Manager.Client
       {
         if (EnsureService(settingsService).Load().Domain == null)
         {
-          ShowCredentialsForm();
+          System.Windows.Application.Current.Dispatcher.Invoke(() =>
+          {
+            ShowCredentialsForm();
+          });
         }
         else
         {

@@ -24,6 +24,7 @@ namespace JallaBex.StandIn
             public string Query;
             public string Body;
             public string Authorization;
+            public string DeviceInformation;
             public int Status;
             public override string ToString() => $"{Method} {Path}{Query} -> {Status} {Body}";
         }
@@ -154,7 +155,8 @@ namespace JallaBex.StandIn
                 Path = context.Request.Url.AbsolutePath,
                 Query = context.Request.Url.Query,
                 Body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd(),
-                Authorization = context.Request.Headers["Authorization"]
+                Authorization = context.Request.Headers["Authorization"],
+                DeviceInformation = context.Request.Headers["Device-Information"]
             };
 
             int status;

@@ -3,6 +3,7 @@
 using JallaBex.Device.API;
 using JallaBex.Device.IO.Smartcard;
 using JallaBex.Events;
+using JallaBex.Support;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -13,7 +13,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using WMF.EProtokoll;
+using static JallaBex.Device.Manager.WMF.EProtokoll;
 using JallaBex.Device.IO;
 using JallaBex.Device.API;
 using JallaBex.Device.Manager;
@@ -52,7 +52,7 @@ namespace JallaBex.Device.Manager
         TimeSpan? vendingIdleTimeout,
         TimeSpan? productDrawTimeout)
         : base(deviceManagerService, settingsService, eventBroker, client, id, name, task, requestTimeout, 1000, Protocol.Internal,
-          protocolVersion: new byte?(), modeMask: new Mode?(), hasMaster: false, productId: productId, userId: userId, vendingIdleTimeout: vendingIdleTimeout, productDrawTimeout: productDrawTimeout)
+          address: new byte?(), mode: new Mode?(), verifyChecksum: false, productId: productId, userId: userId, vendingIdleTimeout: vendingIdleTimeout, productDrawTimeout: productDrawTimeout)
       {
         this.displayTextRenderer = new JallaBex.Device.API.DeviceDisplayTextRenderer(displayTexts);
         this.expiryTime = this.Now;
@@ -84,13 +84,13 @@ namespace JallaBex.Device.Manager
                     {
                         this.cardNumber = cardNumber;
                         bool isAuthorized = false;
-                        if (this.deviceTask == DeviceTask.VIEW_AMOUNT)
+                        if (this.deviceTask == DeviceTask.CheckEntrance)
                         {
                             this.logger.DebugFormat("Requested balance for card '{0}'", (object)cardNumber);
                             this.SendEventAsync<AUG.AMI.CardIdentificationResponseDto>((DeviceEventDto)new AUG.AMI.CardIdentificationRequestDto()
                             {
                                 CardInformation = cardNumber,
-                                CardType = CardType.Undefined
+                                CardType = CardType.Number
                             }, (Action<AUG.AMI.CardIdentificationResponseDto>)(response =>
                             {
                     // The callback sets isAuthorized, and the code reads it only after Wait(). An
@@ -98,9 +98,9 @@ namespace JallaBex.Device.Manager
                     isAuthorized = response.IsAuthorized;
                     TemplateModel model = response.ToModel(this.language, this.region);
                                 if (isAuthorized)
-                                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.ServiceMessageIfNoCreditAvailable, Resources.Strings.AmiVendingCredit, model), this.vendingIdleTimeout);
+                                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingCredit, Resources.Strings.AmiVendingCredit, model), this.vendingIdleTimeout);
                                 else
-                                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.EntranceDisallowed, Resources.Strings.AmiVendingNotAllowed, model), TimeSpan.FromMilliseconds(8000.0));
+                                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingNotAllowed, Resources.Strings.AmiVendingNotAllowed, model), TimeSpan.FromMilliseconds(8000.0));
                             }), (BaseRestClient<List<ErrorResponse>>.ErrorCallback)(errors =>
                             {
                                 IEnumerable<string> messages = errors.Select<ErrorResponse, string>((Func<ErrorResponse, string>)(err => err.Message));
@@ -118,18 +118,18 @@ namespace JallaBex.Device.Manager
                             this.SendEventAsync<AUG.AMI.ProductSelectionResponseDto>((DeviceEventDto)new AUG.AMI.ProductSelectionRequestDto()
                             {
                                 CardInformation = cardNumber,
-                                CardType = CardType.Undefined,
+                                CardType = CardType.Number,
                                 ProductId = this.selectedProduct
                             }, (Action<AUG.AMI.ProductSelectionResponseDto>)(response =>
                             {
                     isAuthorized = response.IsAuthorized;
                     TemplateModel model = response.ToModel(this.language, this.region);
                                 if (!isAuthorized)
-                                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.EntranceDisallowed, Resources.Strings.AmiVendingNotAllowed, model), TimeSpan.FromMilliseconds(8000.0));
+                                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingNotAllowed, Resources.Strings.AmiVendingNotAllowed, model), TimeSpan.FromMilliseconds(8000.0));
                                 else if (response.Price.HasValue && response.Price.Value > 0.0M)
-                                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.ServiceMessageIfProductUsageConfirmationRequired, Resources.Strings.AmiVendingConfirmation, model), this.vendingIdleTimeout, NullableExtensions.HasValue<SaleConfirmationType>(this.saleConfirmationType, SaleConfirmationType.Display));
+                                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingConfirmation, Resources.Strings.AmiVendingConfirmation, model), this.vendingIdleTimeout, NullableExtensions.HasValue<SaleConfirmationType>(this.saleConfirmationType, SaleConfirmationType.DeviceButton));
                                 else
-                                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.ServiceMessageIfUsageOfServicesSucceeded, Resources.Strings.AmiVendingSuccess, model), this.productDrawTimeout);
+                                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingSuccess, Resources.Strings.AmiVendingSuccess, model), this.productDrawTimeout);
                             }), (BaseRestClient<List<ErrorResponse>>.ErrorCallback)(errors =>
                             {
                                 IEnumerable<string> messages = errors.Select<ErrorResponse, string>((Func<ErrorResponse, string>)(err => err.Message));
@@ -144,7 +144,7 @@ namespace JallaBex.Device.Manager
                     }
                     catch
                     {
-                        this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.UnkownError, Resources.Strings.AmiErrorUnknown), TimeSpan.FromMilliseconds(8000.0));
+                        this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.ErrorUnknown, Resources.Strings.AmiErrorUnknown), TimeSpan.FromMilliseconds(8000.0));
                         this.Logout();
                         throw;
                     }
@@ -168,7 +168,7 @@ namespace JallaBex.Device.Manager
           // The offline text is best effort. Failures are swallowed so base.Close always runs.
           try
           {
-            this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.OtherDeviceProblem, Resources.Strings.AmiVendingOffline));
+            this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingOffline, Resources.Strings.AmiVendingOffline));
           }
           catch
           {
@@ -186,7 +186,7 @@ namespace JallaBex.Device.Manager
         if (this.Now >= this.expiryTime)
         {
           this.expiryTime = DateTime.MaxValue;
-          this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.ServiceMessageStandBy, Resources.Strings.AmiIdle));
+          this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.Idle, Resources.Strings.AmiIdle));
           if (!string.IsNullOrEmpty(this.cardNumber))
             this.Logout();
         }
@@ -223,7 +223,7 @@ namespace JallaBex.Device.Manager
                     throw new InvalidOperationException("Only count of 1 is supported!");
                 bool isAuthorized = false;
                 string displayText = (string)null;
-                if (this.deviceTask == DeviceTask.VIEW_AMOUNT)
+                if (this.deviceTask == DeviceTask.CheckEntrance)
                 {
                     // Leading zeros are stripped so the id matches the backend's form; "007"
                     // becomes "7". CreateCreditResponse pads it back to three digits.
@@ -232,18 +232,18 @@ namespace JallaBex.Device.Manager
                     this.SendEventAsync<AUG.AMI.ProductSelectionResponseDto>((DeviceEventDto)new AUG.AMI.ProductSelectionRequestDto()
                     {
                         CardInformation = this.cardNumber,
-                        CardType = CardType.Undefined,
+                        CardType = CardType.Number,
                         ProductId = this.selectedProduct
                     }, (Action<AUG.AMI.ProductSelectionResponseDto>)(response =>
                     {
                         isAuthorized = response.IsAuthorized;
                         TemplateModel model = response.ToModel(this.language, this.region);
                         if (!isAuthorized)
-                            displayText = this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.EntranceDisallowed, Resources.Strings.AmiVendingNotAllowed, model);
+                            displayText = this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingNotAllowed, Resources.Strings.AmiVendingNotAllowed, model);
                         else if (this.saleConfirmationType.HasValue)
-                            displayText = this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.ServiceMessageIfProductUsageConfirmationRequired, Resources.Strings.AmiVendingConfirmation, model);
+                            displayText = this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingConfirmation, Resources.Strings.AmiVendingConfirmation, model);
                         else
-                            displayText = this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.ServiceMessageIfUsageOfServicesSucceeded, Resources.Strings.AmiVendingSuccess, model);
+                            displayText = this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingSuccess, Resources.Strings.AmiVendingSuccess, model);
                     }), (BaseRestClient<List<ErrorResponse>>.ErrorCallback)(errors =>
                     {
                         IEnumerable<string> messages = errors.Select<ErrorResponse, string>((Func<ErrorResponse, string>)(err => err.Message));
@@ -265,7 +265,7 @@ namespace JallaBex.Device.Manager
                     this.Send(this.CreateCredit(this.selectedProduct)).WaitForSuccess(this.mn.ReadTimeout);
                     if (this.userId != (byte)0)
                         this.Send(this.CreateLogin(this.userId)).WaitForSuccess(this.mn.ReadTimeout);
-                    this.ShowText(displayText, this.vendingIdleTimeout, NullableExtensions.HasValue<SaleConfirmationType>(this.saleConfirmationType, SaleConfirmationType.Display));
+                    this.ShowText(displayText, this.vendingIdleTimeout, NullableExtensions.HasValue<SaleConfirmationType>(this.saleConfirmationType, SaleConfirmationType.DeviceButton));
                 }
                 else
                     this.ShowText(displayText, TimeSpan.FromMilliseconds(8000.0));
@@ -280,7 +280,7 @@ namespace JallaBex.Device.Manager
                 if (userId == (byte)9)
                 {
                     this.logger.DebugFormat("Vending ended for card '{0}' and product '{1}' with status: 'Error'", (object)this.cardNumber, (object)productId);
-                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.ServiceMessageIfUsageOfServicesFailed, Resources.Strings.AmiVendingFailed), TimeSpan.FromMilliseconds(8000.0));
+                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingFailed, Resources.Strings.AmiVendingFailed), TimeSpan.FromMilliseconds(8000.0));
                     this.Logout();
                 }
                 else
@@ -295,15 +295,15 @@ namespace JallaBex.Device.Manager
                     this.SendEventAsync((DeviceEventDto)new AUG.AMI.ProductUsageRequestDto()
                     {
                         CardInformation = this.cardNumber,
-                        CardType = CardType.Undefined,
+                        CardType = CardType.Number,
                         ProductId = productId
                     }, (Action<IRestResponse>)(response =>
                     {
-                        // Success text is shown only in VIEW_AMOUNT mode. In other modes the
+                        // Success text is shown only in CheckEntrance mode. In other modes the
                         // display keeps what it had until the logout below.
-                        if (this.deviceTask != DeviceTask.VIEW_AMOUNT)
+                        if (this.deviceTask != DeviceTask.CheckEntrance)
                             return;
-                        this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.ServiceMessageIfUsageOfServicesSucceeded, Resources.Strings.AmiVendingSuccess), TimeSpan.FromMilliseconds(8000.0));
+                        this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingSuccess, Resources.Strings.AmiVendingSuccess), TimeSpan.FromMilliseconds(8000.0));
                     }), (BaseRestClient<List<ErrorResponse>>.ErrorCallback)(errors =>
                     {
                         IEnumerable<string> messages = errors.Select<ErrorResponse, string>((Func<ErrorResponse, string>)(err => err.Message));
@@ -327,7 +327,7 @@ namespace JallaBex.Device.Manager
         catch (Exception ex)
         {
           this.logger.Error((object) "Error processing message!", ex);
-          this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.UnkownError, Resources.Strings.AmiErrorUnknown), TimeSpan.FromMilliseconds(8000.0));
+          this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.ErrorUnknown, Resources.Strings.AmiErrorUnknown), TimeSpan.FromMilliseconds(8000.0));
           this.Logout();
         }
       }
@@ -344,7 +344,7 @@ namespace JallaBex.Device.Manager
 
       public string FormatError(string text)
       {
-        return this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.UnkownError, Resources.Strings.AmiErrorUnknown);
+        return this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.ErrorUnknown, Resources.Strings.AmiErrorUnknown);
       }
 
       private static string GetProductId(Match match)

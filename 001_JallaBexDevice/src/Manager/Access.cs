@@ -4,7 +4,7 @@ using JallaBex.Device.API;
 using JallaBex.Device.IO;
 using JallaBex.Device.IO.Pelnorex.DirectConnect;
 using JallaBex.Device.IO.Pelnorex.Json;
-using JallaBex.Device.IO.PelnorexJsonClient;
+using static JallaBex.Device.IO.PelnorexJsonClient;
 using JallaBex.Device.Manager.Resources;
 using JallaBex.Rest;
 using JallaBex.Support;
@@ -35,7 +35,7 @@ namespace JallaBex.Device.Manager
 
                     // Check if any segment should validate the locker number.
                     List<DeviceDataCarrierSegmentDto> lockerConfigs = transponderConfiguration?.Segments?
-                        .Where(config => config.Type == DeviceDataCarrierSegmentType.Locker).ToList();
+                        .Where(config => config.Type == DeviceDataCarrierSegmentType.LockerSegmentPelnorex).ToList();
                     if (lockerConfigs != null)
                     {
                         if (lockerConfigs.Any(config => config.PreventCheckoutWhenLocked))
@@ -63,7 +63,7 @@ namespace JallaBex.Device.Manager
                                         // always fails because the locker is already regarded as claimed.
                                         // Unclaiming the locker is problematic in case the flow is interrupted after the Access
                                         // decision has been made. In this case the locker would be left in the claimed state.
-                                        lockerStates.Add(config.Id, card.LockerOneInUse || card.LockerTwoInUse ? LockerState.ClaimedByAnotherOwner : LockerState.Free);
+                                        lockerStates.Add(config.Id, card.LockerOneInUse || card.LockerTwoInUse ? LockerState.Closed : LockerState.Open);
                                     }
                                 }
                             }
@@ -136,7 +136,7 @@ namespace JallaBex.Device.Manager
                             {
                                 Name = config.Name,
                                 LockerNumber = card.LockerOneNumber,
-                                LockerState = LockerState.ClaimedByOwner,
+                                LockerState = LockerState.Closed,
                                 LockerValidity = config.LockerValidity,
                                 ExpirationDate = card.ExpirationDate,
                             });
@@ -147,7 +147,7 @@ namespace JallaBex.Device.Manager
                             {
                                 Name = config.Name,
                                 LockerNumber = card.LockerTwoNumber,
-                                LockerState = LockerState.ClaimedByOwner,
+                                LockerState = LockerState.Closed,
                                 LockerValidity = config.LockerValidity,
                                 ExpirationDate = card.ExpirationDate,
                             });
@@ -405,7 +405,7 @@ namespace JallaBex.Device.Manager
                     }
                 }
 
-                private void LogErrors(List<ErrorResponse> errors)
+                private void LogErrors(List<JallaBex.API.ErrorResponse> errors)
                 {
                     errors.ForEach(e => logger.Error(e.Message));
                 }

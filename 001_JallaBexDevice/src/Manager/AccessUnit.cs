@@ -13,7 +13,6 @@ using JallaBex.Device.IO.AccessUnit;
 using JallaBex.Events;
 using JallaBex.Rest;
 using JallaBex.Support;
-using JallaBex.SystemTime;
 
 namespace JallaBex.Device.Manager
 {
@@ -128,7 +127,7 @@ namespace JallaBex.Device.Manager
                 CardIdentificationRequestDto requestDto = new CardIdentificationRequestDto()
                 {
                     CardInformation = ConvertCardNumber(request.CardNumber),
-                    CardType = CardType.Rfid
+                    CardType = CardType.Number
                 };
 
                 // In Sync mode the unit itself judges the card against the synced users, so cards
@@ -150,7 +149,7 @@ namespace JallaBex.Device.Manager
                 {
                     isAuthorized = true;
                     return;
-                }, (List<ErrorResponse> errors) =>
+                }, (List<JallaBex.API.ErrorResponse> errors) =>
                 {
                     errors.ForEach(e =>
                     {
@@ -236,7 +235,7 @@ namespace JallaBex.Device.Manager
             {
                 // The card number is reversed and converted to a decimal string, the form the
                 // server expects.
-                return LittleEndianConverter.ToDecimalString(cardNumber, reverse: true);
+                return LittleEndianConverter.ToDecimalString(cardNumber);
             }
 
             private Task StartPolling()

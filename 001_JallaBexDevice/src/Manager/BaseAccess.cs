@@ -1,3 +1,4 @@
+using log4net;
 using JallaBex.API;
 using JallaBex.Device.API;
 using JallaBex.Device.IO;
@@ -224,7 +225,7 @@ namespace JallaBex.Device.Manager
                         {
                             foreach (var config in segmentConfigurations)
                             {
-                                if (config.Type == DeviceDataCarrierSegmentType.LockerSegment)
+                                if (config.Type == DeviceDataCarrierSegmentType.LockerSegmentPelnorex)
                                 {
                                     var segmentId = config.GetValue<uint>("SegmentId");
                                     // SingleOrDefault throws if two cached segments share the id.
@@ -240,19 +241,19 @@ namespace JallaBex.Device.Manager
                                     // and ends in the generic abort.
                                     switch (config.LockerValidity.Value)
                                     {
-                                        case LockerValidity.FromNow:
+                                        case LockerValidity.OffsetCheckin:
                                             segment.ValidFrom = Now;
                                             // Example: with a 3-hour offset, a check-in at 14:00
                                             // is valid until 17:00.
                                             segment.ValidTo = Now.Add(config.LockerValidityCheckinOffset.Value);
                                             break;
 
-                                        case LockerValidity.Today:
+                                        case LockerValidity.DayOfCheckin:
                                             segment.ValidFrom = StartOfDay;
                                             segment.ValidTo = EndOfDay;
                                             break;
 
-                                        case LockerValidity.A_Very_Long_Time:
+                                        case LockerValidity.Infinite:
                                             // MinValue to MaxValue makes the assignment
                                             // effectively unlimited.
                                             segment.ValidFrom = DateTime.MinValue;
@@ -306,7 +307,7 @@ namespace JallaBex.Device.Manager
                         {
                             foreach (var config in segmentConfigurations)
                             {
-                                if (config.Type == DeviceDataCarrierSegmentType.LockerSegment)
+                                if (config.Type == DeviceDataCarrierSegmentType.LockerSegmentPelnorex)
                                 {
                                     var segmentId = config.GetValue<uint>("SegmentId");
                                     var segment = lockerSegments.SingleOrDefault(segment => segment.SegmentId == segmentId);
@@ -317,7 +318,7 @@ namespace JallaBex.Device.Manager
 
                                     // Unlimited assignments keep MaxValue. Every other validity is
                                     // closed by ending it now.
-                                    if (config.LockerValidity.Value == LockerValidity.A_Very_Long_Time)
+                                    if (config.LockerValidity.Value == LockerValidity.Infinite)
                                     {
                                         segment.ValidTo = DateTime.MaxValue;
                                     }
@@ -386,7 +387,7 @@ namespace JallaBex.Device.Manager
                         {
                             try
                             {
-                                if (config.Type == DeviceDataCarrierSegmentType.LockerSegment)
+                                if (config.Type == DeviceDataCarrierSegmentType.LockerSegmentPelnorex)
                                 {
                                     var segmentId = config.GetValue<uint>("SegmentId");
                                     var segment = lockers.SingleOrDefault(segment => segment.SegmentId == segmentId);
@@ -398,7 +399,7 @@ namespace JallaBex.Device.Manager
                                     // Add throws on a duplicate configuration id, and that
                                     // exception escapes the per-segment catch because the catch's
                                     // own Add fails again.
-                                    result.Add(config.Id, segment.IsLocked ? LockerState.LockerInUse : LockerState.LockerEmpty);
+                                    result.Add(config.Id, segment.IsLocked ? LockerState.Closed : LockerState.Open);
                                     // Removing the match means two configurations with the same
                                     // segment id cannot both claim one segment. The second one
                                     // gets a null state.
@@ -447,7 +448,7 @@ namespace JallaBex.Device.Manager
                         var segments = new List<LockerInfoSegmentDto>();
                         foreach (var config in segmentConfigurations)
                         {
-                            if (config.Type == DeviceDataCarrierSegmentType.LockerSegment)
+                            if (config.Type == DeviceDataCarrierSegmentType.LockerSegmentPelnorex)
                             {
                                 var segmentId = config.GetValue<uint>("SegmentId");
                                 var segment = lockerSegments.SingleOrDefault(segment => segment.SegmentId == segmentId);
@@ -466,7 +467,7 @@ namespace JallaBex.Device.Manager
                                         {
                                             Name = config.Name,
                                             LockerNumber = (ushort)segment.LockerNumber,
-                                            LockerState = LockerState.LockerInUse,
+                                            LockerState = LockerState.Closed,
                                             LockerValidity = config.LockerValidity,
                                             ExpirationDate = segment.ValidTo
                                         }
@@ -529,13 +530,13 @@ namespace JallaBex.Device.Manager
                         // Single throws unless exactly one barcode segment is present. The same
                         // holds below for one identification PIN segment.
                         identification.CardInformation = notification.Segments.OfType<BarcodeSegment>().Single().Data;
-                        identification.CardType = identification.CardInformation.IsQrcode(QrcodeFormat) ? CardType.Qrcode : CardType.Barcode;
+                        identification.CardType = identification.CardInformation.IsQrcode(QrcodeFormat) ? CardType.Qrcode : CardType.Number;
                         process = false;
                     }
                     else if (identification.MediaType == MEDIA_TYPE_PIN)
                     {
                         identification.CardInformation = notification.Segments.OfType<PinSegment>().Single(segment => segment.PinType == PinType.Identification).Data;
-                        identification.CardType = CardType.Pincode;
+                        identification.CardType = CardType.Pin;
                         process = false;
                     }
                     else
@@ -552,7 +553,7 @@ namespace JallaBex.Device.Manager
                         }
 
                         identification.CardInformation = ConvertCardNumber(notification.CardNumber);
-                        identification.CardType = CardType.Mifare;
+                        identification.CardType = CardType.Number;
                     }
 
                     if (writeLockerInfo && process)

@@ -40,7 +40,7 @@ namespace JallaBex.Device.Manager
                 string name;
                 switch (transponderType)
                 {
-                    case DeviceDataCarrierType.HITAG_S:
+                    case DeviceDataCarrierType.Hitag1S:
                         numPages = 4;
                         pageSize = 4;
 
@@ -92,7 +92,7 @@ namespace JallaBex.Device.Manager
         /// </summary>
         public class LockerSegment : BaseSegment
         {
-            public const DeviceDataCarrierSegmentType Type = DeviceDataCarrierSegmentType.DormakabaLocker;
+            public const DeviceDataCarrierSegmentType Type = DeviceDataCarrierSegmentType.LockerSegmentBurg;
             
             private readonly DeviceDataCarrierType transponderType;
             private readonly Version modelVersion;
@@ -167,7 +167,7 @@ namespace JallaBex.Device.Manager
                 {
                     switch (transponderType)
                     {
-                        case DeviceDataCarrierType.HITAG_S:
+                        case DeviceDataCarrierType.Hitag1S:
                             if (modelVersion.Equals(new Version("1.1")))
                                 return Range.Byte(0, 6).Any(level => GetBatteryWarning(level));
 
@@ -196,7 +196,7 @@ namespace JallaBex.Device.Manager
             {
                 switch (transponderType)
                 {
-                    case DeviceDataCarrierType.HITAG_S:
+                    case DeviceDataCarrierType.Hitag1S:
                         if (level > 5)
                             throw new ArgumentOutOfRangeException(nameof(level));
 
@@ -234,7 +234,7 @@ namespace JallaBex.Device.Manager
                 {
                     switch (transponderType)
                     {
-                        case DeviceDataCarrierType.HITAG_S:
+                        case DeviceDataCarrierType.Hitag1S:
                             if (modelVersion.Equals(new Version("1.1")))
                                 return (this[31] & 63) != 0;
 
@@ -260,7 +260,7 @@ namespace JallaBex.Device.Manager
             {
                 switch (transponderType)
                 {
-                    case DeviceDataCarrierType.HITAG_S:
+                    case DeviceDataCarrierType.Hitag1S:
                         if (level > 5)
                             throw new ArgumentOutOfRangeException(nameof(level));
 
@@ -311,7 +311,7 @@ namespace JallaBex.Device.Manager
             /// </summary>
             public ushort GetLockerNumber(byte level)
             {
-                if (transponderType == DeviceDataCarrierType.HITAG_S)
+                if (transponderType == DeviceDataCarrierType.Hitag1S)
                 {
                     if (modelVersion.Equals(new Version("1.1")))
                     {
@@ -403,7 +403,7 @@ namespace JallaBex.Device.Manager
                 {
                     switch (transponderType)
                     {
-                        case DeviceDataCarrierType.HITAG_S:
+                        case DeviceDataCarrierType.Hitag1S:
                             if (modelVersion.Equals(new Version("1.1")))
                                 return GetValidTo(42, 41, 40, 37, 36, 43);
 
@@ -427,7 +427,7 @@ namespace JallaBex.Device.Manager
                 {
                     switch (transponderType)
                     {
-                        case DeviceDataCarrierType.HITAG_S:
+                        case DeviceDataCarrierType.Hitag1S:
                             if (modelVersion.Equals(new Version("1.1")))
                             {
                                 SetValidTo(value, 42, 41, 40, 37, 36, 43);

@@ -242,12 +242,12 @@ namespace JallaBex.Device.Manager
                 /// </summary>
                 protected WriteLockerInfoISOResponse WriteLockerInfo(ISOLockerInfo lockerInfo)
                 {
-                    return client.Send<WriteLockerInfoISOResponse>(new WriteLockerInfoISORequest { UniqueDeviceId = UniqueDeviceId, LockerInfo = lockerInfo.With(info => info.ValidFrom = Now) }).WaitForSuccess();
+                    return client.Send<WriteLockerInfoISOResponse>(new WriteLockerInfoISORequest { UniqueDeviceId = UniqueDeviceId, LockerInfo = lockerInfo.With(info => { info.ValidFrom = Now; }) }).WaitForSuccess();
                 }
 
                 protected WriteLockerInfoMifareResponse WriteLockerInfo(MifareLockerInfo lockerInfo)
                 {
-                    return client.Send<WriteLockerInfoMifareResponse>(new WriteLockerInfoMifareRequest { UniqueDeviceId = UniqueDeviceId, LockerInfo = lockerInfo.With(info => info.ValidFrom = Now) }).WaitForSuccess();
+                    return client.Send<WriteLockerInfoMifareResponse>(new WriteLockerInfoMifareRequest { UniqueDeviceId = UniqueDeviceId, LockerInfo = lockerInfo.With(info => { info.ValidFrom = Now; }) }).WaitForSuccess();
                 }
 
                 #endregion

@@ -1,8 +1,7 @@
 using JallaBex.Device.API;
 using JallaBex.Device.IO.Pelnorex.DirectConnect;
 using JallaBex.Device.IO.Pelnorex.Json;
-using JallaBex.Device.IO.PelnorexJsonClient;
-using JallaBex.Device.IO.JsonRpc;
+using static JallaBex.Device.IO.PelnorexJsonClient;
 using JallaBex.Events;
 
 namespace JallaBex.Device.Manager

@@ -161,7 +161,7 @@ namespace JallaBex.Device.Manager
                 else if (Regex.IsMatch(content, "^h?[0-9A-Fa-f]+$"))
                 {
                     eventDto.CardInformation = ConvertCardNumber(content);
-                    eventDto.CardType = CardType.CardNumber;
+                    eventDto.CardType = CardType.Number;
 
                     return true;
                 }

@@ -5,7 +5,6 @@ using log4net;
 using JallaBex.Support;
 using JallaBex.Device.IO;
 using JallaBex.Events;
-using DeviceInformation = JallaBex.Device.API.DeviceInformation;
 using JallaBex.Device.API;
 
 namespace JallaBex.Device.Manager
@@ -33,7 +32,7 @@ namespace JallaBex.Device.Manager
                 try
                 {
                     int index;
-                    while ((index = buffer.IndexOf(FRAME_END, encoding, ref data, false)) != -1)
+                    while ((index = buffer.IndexOf(FRAME_END, encoding, out data, false)) != -1)
                     {
                         var raw = index + FRAME_END.Length;
                         var bytes = buffer.GetRange(0, raw).ToArray();

@@ -8,12 +8,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using log4net;
 using JallaBex.API;
-using JallaBex.Commons;
-using JallaBex.Commons.Base;
 using JallaBex.Events;
 using JallaBex.Device.API;
 using JallaBex.Device.IO;
-using JallaBex.Device.Manager.Resource;
+using JallaBex.Device.Manager.Resources;
 using JallaBex.Rest;
 using JallaBex.Support;
 
@@ -272,19 +270,19 @@ namespace JallaBex.Device.Manager
                             // Blocks until the back office answers. Any error denies the product,
                             // so the machine is always sent a reply.
                             SendEventAsync<ProductSelectionResponseDto>(
-                                eventDto: new ProductSelectionRequestDto
+                                deviceEvent: new ProductSelectionRequestDto
                                 {
                                     CardInformation = cardNumber,
-                                    CardType = JallaBex.Device.API.CardType.RfidChip,
+                                    CardType = JallaBex.Device.API.CardType.Number,
 
                                     ProductId = productId,
                                     Count = count,
                                 },
-                                success: response =>
+                                successCallback: response =>
                                 {
                                     isAuthorized = response.IsAuthorized;
                                 },
-                                error: errors =>
+                                errorCallback: errors =>
                                 {
                                     // ReSharper disable AccessToModifiedClosure
 
@@ -417,15 +415,15 @@ namespace JallaBex.Device.Manager
                         }
 
                         SendEventAsync(
-                            eventDto: new ProductUsageRequestDto
+                            deviceEvent: new ProductUsageRequestDto
                             {
                                 CardInformation = cardNumber,
-                                CardType = JallaBex.Device.API.CardType.RfidChip,
+                                CardType = JallaBex.Device.API.CardType.Number,
 
                                 ProductId = productId,
                                 Count = count,
                             },
-                            error: errors => errors.ForEach(error => logger.Error(error.Message))
+                            errorCallback: errors => errors.ForEach(error => logger.Error(error.Message))
                         ).Wait();
 
                     }

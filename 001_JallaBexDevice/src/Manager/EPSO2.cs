@@ -4,6 +4,7 @@ using JallaBex.Device.API;
 using JallaBex.Device.IO;
 using JallaBex.Events;
 using JallaBex.Support;
+using log4net;
 using System;
 using System.Collections.Generic;
 using System.Linq;

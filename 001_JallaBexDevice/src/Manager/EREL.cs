@@ -114,8 +114,10 @@ namespace JallaBex.Device.Manager
             buffer.RemoveRange(0, bytes.Length);
             if (handleResult != null)
             {
-                handleResult.Set(bytes);
+                // Cleared before it is set: the woken sender may register its next handle at once.
+                var handle = handleResult;
                 handleResult = null;
+                handle.Set(bytes);
             }
         }
 

@@ -2670,7 +2670,7 @@ namespace JallaBex.Device.Manager
                             // LockerValidity must be set for segments with WriteLockerValidity;
                             // Value throws otherwise.
                             var lockerValidity = configuration.LockerValidity.Value;
-                            if (configuration.Type == DeviceDataCarrierSegmentType.LK || configuration.Type == DeviceDataCarrierSegmentType.SK)
+                            if (configuration.Type == DeviceDataCarrierSegmentType.LockerSegmentFeigMegalockL || configuration.Type == DeviceDataCarrierSegmentType.LockerSegmentFeigMegalockS)
                             {
                                 // LK and SK segments need two addresses here: the key address and
                                 // the date address; dates can only be written with a date address.
@@ -2678,11 +2678,11 @@ namespace JallaBex.Device.Manager
                                 var address2 = configuration.Addresses[1];
 
                                 Megalock.LockerSegment locker;
-                                if (configuration.Type == DeviceDataCarrierSegmentType.LK)
+                                if (configuration.Type == DeviceDataCarrierSegmentType.LockerSegmentFeigMegalockL)
                                 {
                                     locker = new Megalock.LK(this, address1, address2, configuration.TryGetValue("VerifyChecksum", true));
                                 }
-                                else if (configuration.Type == DeviceDataCarrierSegmentType.SK)
+                                else if (configuration.Type == DeviceDataCarrierSegmentType.LockerSegmentFeigMegalockS)
                                 {
                                     locker = new Megalock.SK(this, address1, address2);
                                 }
@@ -2693,12 +2693,12 @@ namespace JallaBex.Device.Manager
                                 // Weekday availability is cleared so the lock only applies the
                                 // validity times.
                                 locker.Availabilities = null;
-                                if (lockerValidity == LockerValidity.Out)
+                                if (lockerValidity == LockerValidity.OffsetCheckin)
                                 {
                                     locker.ValidFrom = Now;
                                     locker.ValidTo = Now.Add(configuration.LockerValidityCheckinOffset.Value);
                                 }
-                                else if (lockerValidity == LockerValidity.Day)
+                                else if (lockerValidity == LockerValidity.DayOfCheckin)
                                 {
                                     locker.ValidFrom = Now.StartOfDay();
                                     locker.ValidTo = Now.EndOfDay();
@@ -2748,17 +2748,17 @@ namespace JallaBex.Device.Manager
                         foreach (var configuration in configurations)
                         {
                             var lockerValidity = configuration.LockerValidity.Value;
-                            if (configuration.Type == DeviceDataCarrierSegmentType.LK || configuration.Type == DeviceDataCarrierSegmentType.SK)
+                            if (configuration.Type == DeviceDataCarrierSegmentType.LockerSegmentFeigMegalockL || configuration.Type == DeviceDataCarrierSegmentType.LockerSegmentFeigMegalockS)
                             {
                                 var address1 = configuration.Addresses[0];
                                 var address2 = configuration.Addresses[1];
  
                                 Megalock.LockerSegment locker;
-                                if (configuration.Type == DeviceDataCarrierSegmentType.LK)
+                                if (configuration.Type == DeviceDataCarrierSegmentType.LockerSegmentFeigMegalockL)
                                 {
                                     locker = new Megalock.LK(this, address1, address2, configuration.TryGetValue("VerifyChecksum", true));
                                 }
-                                else if (configuration.Type == DeviceDataCarrierSegmentType.SK)
+                                else if (configuration.Type == DeviceDataCarrierSegmentType.LockerSegmentFeigMegalockS)
                                 {
                                     locker = new Megalock.SK(this, address1, address2);
                                 }
@@ -2809,14 +2809,14 @@ namespace JallaBex.Device.Manager
                     {
                         try
                         {
-                            if (configuration.Type == DeviceDataCarrierSegmentType.LK)
+                            if (configuration.Type == DeviceDataCarrierSegmentType.LockerSegmentFeigMegalockL)
                             {
                                 var address = configuration.Addresses[0];
                                 var verifyChecksum = configuration.TryGetValue("VerifyChecksum", true);
                                 // Only the key block is read here, without a date address, since
                                 // the locked flag lives in the key data.
                                 var locker = new Megalock.LK(this, address, null, verifyChecksum);
-                                states.Add(configuration.Id, locker.IsLocked ? LockerState.Locked : LockerState.Free);
+                                states.Add(configuration.Id, locker.IsLocked ? LockerState.Closed : LockerState.Open);
                             }
                             else
                             {
@@ -2857,7 +2857,7 @@ namespace JallaBex.Device.Manager
                     var segments = new List<LockerInfoSegmentDto>();
                     foreach (var configuration in segmentConfigurations)
                     {
-                        if (configuration.Type == DeviceDataCarrierSegmentType.LK)
+                        if (configuration.Type == DeviceDataCarrierSegmentType.LockerSegmentFeigMegalockL)
                         {
                             var address1 = configuration.Addresses[0];
                             // The date address is optional; without it ExpirationDate is null.
@@ -2873,12 +2873,12 @@ namespace JallaBex.Device.Manager
                             {
                                 Name = configuration.Name,
                                 LockerNumber = locker.LockerNumber,
-                                LockerState = locker.IsLocked ? LockerState.Locked : LockerState.Free,
+                                LockerState = locker.IsLocked ? LockerState.Closed : LockerState.Open,
                                 LockerValidity = configuration.LockerValidity,
                                 ExpirationDate = locker.ValidTo
                             });
                         }
-                        else if (configuration.Type == DeviceDataCarrierSegmentType.SK)
+                        else if (configuration.Type == DeviceDataCarrierSegmentType.LockerSegmentFeigMegalockS)
                         {
                             throw new NotSupportedException();
                         }
@@ -3601,7 +3601,7 @@ namespace JallaBex.Device.Manager
 
                 private void SetDateEnabled(int index, bool value)
                 {
-                    this.DT[0] = this.DT[0].SetBit(index, value);
+                    this.DT[0] = BitExtensions.SetBit(this.DT[0], index, value);
                 }
 
                 private IEnumerable<DeviceAvailabilityDto> ReadAvailabilities()
@@ -3646,7 +3646,7 @@ namespace JallaBex.Device.Manager
                     {
                         throw new ArgumentException("All weekdays need to have the same end time!");
                     }
-                    availabilities.ForEach(a => weekDays = weekDays.SetBit((int)a.DayOfWeek + 1, true));
+                    availabilities.ForEach(a => weekDays = BitExtensions.SetBit(weekDays, (int)a.DayOfWeek + 1, true));
 
                     this.DT[7] = weekDays;
                     // Start and end times are stored as 16-bit minute counts since midnight.
@@ -3721,7 +3721,7 @@ namespace JallaBex.Device.Manager
 
             public class LK : LockerSegment
             {
-                public const DeviceDataCarrierSegmentType Type = DeviceDataCarrierSegmentType.LK;
+                public const DeviceDataCarrierSegmentType Type = DeviceDataCarrierSegmentType.LockerSegmentFeigMegalockL;
 
                 private readonly Boolean verifyChecksum;
 
@@ -3844,7 +3844,7 @@ namespace JallaBex.Device.Manager
             
             public class SK : LockerSegment
             {
-                public const DeviceDataCarrierSegmentType Type = DeviceDataCarrierSegmentType.SK;
+                public const DeviceDataCarrierSegmentType Type = DeviceDataCarrierSegmentType.LockerSegmentFeigMegalockS;
 
                 private const byte KEY_TYPE_MEGA_KEY = 240;
 

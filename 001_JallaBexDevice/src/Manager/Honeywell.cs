@@ -199,7 +199,7 @@ namespace JallaBex.Device.Manager
                             }
                             else
                             {
-                                if ((index = buffer.IndexOf(FRAME_END, encoding, ref decoded)) == -1)
+                                if ((index = buffer.IndexOf(FRAME_END, encoding, out decoded)) == -1)
                                 {
                                     break;
                                 }

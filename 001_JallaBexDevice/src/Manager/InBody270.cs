@@ -267,7 +267,7 @@ namespace JallaBex.Device.Manager
             var numberFormat = new NumberFormatInfo { NumberDecimalSeparator = decimalSeparator };
 
             // Any gender other than F is sent as male.
-            var g = measureResponse.Gender == Gender.F ? gender_female : gender_male;
+            var g = measureResponse.Gender == Gender.Female ? gender_female : gender_male;
             var h = string.Format(numberFormat, "{0:0.0#}", measureResponse.Height);
             var a = string.Format(numberFormat, "{0:0.0#}", measureResponse.Age);
 
@@ -387,7 +387,7 @@ namespace JallaBex.Device.Manager
           logger.Verbose(">> " + request.ToHexString(string.Empty, " "));
         }
 
-        lp.Write(request);
+        mn.Write(request);
       }
 
       private static Packet CreateStateRequest()

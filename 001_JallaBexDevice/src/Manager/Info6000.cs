@@ -2,6 +2,7 @@ using log4net;
 using JallaBex.API;
 using JallaBex.Device.API;
 using JallaBex.Device.IO;
+using JallaBex.Device.IO.Segment;
 using JallaBex.Events;
 using JallaBex.Rest;
 using JallaBex.Support;
@@ -235,7 +236,7 @@ namespace JallaBex.Device.Manager
                     // Frames end with "\n". The reader may follow the end marker with a zero byte,
                     // which is consumed together with the frame so the next frame does not start
                     // with it.
-                    while ((index = buffer.IndexOf(IDTronic.Info6000.FRAME_END, IDTronic.Info6000.encoding, ref currentMessage, false)) != -1)
+                    while ((index = buffer.IndexOf(IDTronic.Info6000.FRAME_END, IDTronic.Info6000.encoding, out currentMessage, false)) != -1)
                     {
                         var count = index + IDTronic.Info6000.FRAME_END.Length;
                         if (count < buffer.Count && buffer[count] == 0)
@@ -361,7 +362,7 @@ namespace JallaBex.Device.Manager
                     {
                         ApplianceId = applianceId,
                         CardInformation = cardNumber,
-                        CardType = CardType.RFID
+                        CardType = CardType.Number
                     },
                     (CardIdentificationResponseDto response) =>
                     {
@@ -402,7 +403,7 @@ namespace JallaBex.Device.Manager
                     {
                         ApplianceId = applianceId,
                         CardInformation = cardNumber,
-                        CardType = CardType.RFID,
+                        CardType = CardType.Number,
                         Duration = duration
                     },
                     (SelectionResponseDto response) =>
@@ -625,7 +626,7 @@ namespace JallaBex.Device.Manager
                                 var lockerValidity = segmentConfiguration.LockerValidity.Value;
                                 switch (segmentConfiguration.Type)
                                 {
-                                    case DeviceDataCarrierSegmentType.Locker:
+                                    case DeviceDataCarrierSegmentType.LockerSegmentBurg:
                                         var burgVersion = default(string);
                                         if (!segmentConfiguration.TryGetValue("ModelVersion", out burgVersion))
                                         {
@@ -638,13 +639,13 @@ namespace JallaBex.Device.Manager
                                         // validity values leave ValidTo as Parse returned it.
                                         switch (lockerValidity)
                                         {
-                                            case LockerValidity.Offset:
+                                            case LockerValidity.OffsetCheckin:
                                                 lockerSegment.ValidTo = Now.Add(segmentConfiguration.LockerValidityCheckinOffset.Value);
                                                 break;
-                                            case LockerValidity.Day:
+                                            case LockerValidity.DayOfCheckin:
                                                 lockerSegment.ValidTo = EndOfDay;
                                                 break;
-                                            case LockerValidity.Unlimited:
+                                            case LockerValidity.Infinite:
                                                 lockerSegment.ValidTo = null;
                                                 break;
                                         }
@@ -692,7 +693,7 @@ namespace JallaBex.Device.Manager
                                 var lockerValidity = segmentConfiguration.LockerValidity.Value;
                                 switch (segmentConfiguration.Type)
                                 {
-                                    case DeviceDataCarrierSegmentType.Locker:
+                                    case DeviceDataCarrierSegmentType.LockerSegmentBurg:
                                         var burgVersion = default(string);
                                         if (!segmentConfiguration.TryGetValue("ModelVersion", out burgVersion))
                                         {
@@ -703,7 +704,7 @@ namespace JallaBex.Device.Manager
                                         // unlimited validity, where it clears the expiry.
                                         switch (lockerValidity)
                                         {
-                                            case LockerValidity.Unlimited:
+                                            case LockerValidity.Infinite:
                                                 lockerSegment.ValidTo = null;
                                                 break;
                                             default:
@@ -744,12 +745,12 @@ namespace JallaBex.Device.Manager
                         {
                             switch (segmentConfiguration.Type)
                             {
-                                case DeviceDataCarrierSegmentType.Locker:
+                                case DeviceDataCarrierSegmentType.LockerSegmentBurg:
                                     Burg.LockerSegment lockerSegment;
                                     if (mn is ISocketClient)
                                     {
                                         lockerSegment = new Burg.LockerSegment(
-                                            DeviceDataCarrierType.Berlin,
+                                            DeviceDataCarrierType.Hitag1S,
                                             new Version("1.1"),
                                             lastIdentification.LockerSegment);
                                     }
@@ -768,7 +769,7 @@ namespace JallaBex.Device.Manager
                                     }
                                     result.Add(
                                         segmentConfiguration.Id, 
-                                        lockerSegment.IsLocked ? LockerState.Locked : LockerState.Unlocked);
+                                        lockerSegment.IsLocked ? LockerState.Closed : LockerState.Open);
                                     break;
                                 default:
                                     throw new InvalidOperationException("Unsupported segment type!");
@@ -808,7 +809,7 @@ namespace JallaBex.Device.Manager
                     {
                         switch (segmentConfiguration.Type)
                         {
-                            case DeviceDataCarrierSegmentType.Locker:
+                            case DeviceDataCarrierSegmentType.LockerSegmentBurg:
                                 Burg.LockerSegment lockerSegment;
                                 // A socket reader delivers the segment bytes with the card
                                 // message, so they are read from the last identification and not
@@ -817,7 +818,7 @@ namespace JallaBex.Device.Manager
                                 if (mn is ISocketClient)
                                 {
                                     lockerSegment = new Burg.LockerSegment(
-                                        DeviceDataCarrierType.Berlin,
+                                        DeviceDataCarrierType.Hitag1S,
                                         new Version("1.1"),
                                         lastIdentification.LockerSegment);
                                 }
@@ -849,7 +850,7 @@ namespace JallaBex.Device.Manager
                                             {
                                                 Name = segmentConfiguration.Name,
                                                 LockerNumber = number,
-                                                LockerState = LockerState.Locked,
+                                                LockerState = LockerState.Closed,
                                                 LockerValidity = segmentConfiguration.LockerValidity,
                                                 ExpirationDate = lockerSegment.ValidTo
                                             });
@@ -957,7 +958,7 @@ namespace JallaBex.Device.Manager
                     {
                         try
                         { 
-                            index = buffer.IndexOf(FRAME_END, encoding, ref currentMessage, false);
+                            index = buffer.IndexOf(FRAME_END, encoding, out currentMessage, false);
                             if (index == -1)
                             {
                                 currentMessage = encoding.GetString(buffer.ToArray());
@@ -996,7 +997,7 @@ namespace JallaBex.Device.Manager
                     }
                     else
                     {
-                        while ((index = buffer.IndexOf(FRAME_END, encoding, ref currentMessage, false)) != -1)
+                        while ((index = buffer.IndexOf(FRAME_END, encoding, out currentMessage, false)) != -1)
                         {
                             var count = index + FRAME_END.Length;
                             var requestData = buffer.GetRange(0, count).ToArray();
@@ -1202,7 +1203,7 @@ namespace JallaBex.Device.Manager
             {
                 if (mn is ISocketClient)
                 {
-                    var transpConf = Burg.Model.Parse(DeviceDataCarrierType.Berlin, version: new Version("1.1"));
+                    var transpConf = Burg.Model.Parse(DeviceDataCarrierType.Hitag1S, version: new Version("1.1"));
                     var result = cardData.Split('|').SelectMany(block => HexConverter.ToByteArray(block)).ToArray();
                     // The joined blocks must fill the Berlin v1.1 model exactly. For example, a
                     // short or truncated frame throws here and does not yield a partial segment.

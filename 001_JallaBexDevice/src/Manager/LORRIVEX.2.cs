@@ -2,6 +2,7 @@ using log4net;
 using Newtonsoft.Json;
 using JallaBex.Device.IO;
 using JallaBex.Device.IO.Pelnorex.DirectConnect;
+using JallaBex.Device.IO.Pelnorex.Json;
 using JallaBex.Support;
 using System;
 using System.Linq;
@@ -675,8 +676,8 @@ namespace JallaBex.Device.Manager
                     };
 
                     // When there is no transponder configuration, null is passed on instead of an
-                    // empty list. Only segments of type LORRIVEXLockerInfo are used.
-                    PrepareReadLockerInfoEventDto(dto, this.transponderConfiguration?.Segments.Where(config => config.Type == API.DeviceDataCarrierSegmentType.LORRIVEXLockerInfo).ToList());
+                    // empty list. Only Pelnorex locker segments are used.
+                    PrepareReadLockerInfoEventDto(dto, this.transponderConfiguration?.Segments.Where(config => config.Type == API.DeviceDataCarrierSegmentType.LockerSegmentPelnorex).ToList());
 
                     // This blocks until the event has been sent. Errors reported by the server are
                     // only logged and never thrown to the caller.

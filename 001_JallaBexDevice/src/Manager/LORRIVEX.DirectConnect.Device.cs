@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 using JallaBex.Device.IO;
 using JallaBex.Device.IO.Pelnorex.DirectConnect;
 using JallaBex.Device.IO.Pelnorex.Json;
-using JallaBex.Device.IO.PelnorexJsonClient;
+using static JallaBex.Device.IO.PelnorexJsonClient;
 using JallaBex.Support;
 using System;
 using JallaBex.Device.API;

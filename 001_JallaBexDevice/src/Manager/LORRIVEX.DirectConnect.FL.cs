@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using JallaBex.API;
-using JallaBex.Defaults;
 using JallaBex.Device.API;
 using JallaBex.Device.IO;
 using JallaBex.Device.IO.Pelnorex;
@@ -8,9 +7,6 @@ using JallaBex.Device.IO.Pelnorex.DirectConnect;
 using JallaBex.Device.IO.Pelnorex.Json;
 using JallaBex.Events;
 using JallaBex.Support;
-using JallaBex.Support.TaskCapsule.Abstract;
-using JallaBex.Support.TaskCapsule.TaskMutex;
-using JallaBex.Support.Traits;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -103,12 +99,12 @@ namespace JallaBex.Device.Manager {
 
                 private void FL_ConnectionLost(ConnectionLostNotification e) {
                     logger.Debug("Device disconnected!");
-                    UpdateStatus(ConnectionStatus.Disconnected);
+                    UpdateStatus(ConnectionStatus.Offline);
                 }
 
                 private void FL_ConnectionRecovered(ConnectionRecoveredNotification e) {
                     logger.Debug("Device connected!");
-                    UpdateStatus(ConnectionStatus.Connected);
+                    UpdateStatus(ConnectionStatus.Online);
                 }
 
 
@@ -120,7 +116,7 @@ namespace JallaBex.Device.Manager {
                     // configured QR format.
                     if (cardType == LORRIVEXCardType.Barcode) {
                         card.CardInformation = Encoding.ASCII.GetString(request.ExtraInformation);
-                        card.CardType = CardTypeExtensions.IsQrcode(card.CardInformation, QrcodeFormat) ? CardType.Qrcode : CardType.Barcode;
+                        card.CardType = CardTypeExtensions.IsQrcode(card.CardInformation, QrcodeFormat) ? CardType.Qrcode : CardType.Number;
                     } else {
                         // Other transponder types are still passed on using the card number, with
                         // only a warning logged.
@@ -128,7 +124,7 @@ namespace JallaBex.Device.Manager {
                             this.logger.WarnFormat("Unsupported card type '{0}'", cardType);
                         }
                         card.CardInformation = request.CardNumber;
-                        card.CardType = CardType.Transponder;
+                        card.CardType = CardType.Number;
                     }                   
                     return card;
                 }
@@ -138,7 +134,7 @@ namespace JallaBex.Device.Manager {
                     T card = new T();
                     if (cardType == LORRIVEXCardType.Barcode) {
                         card.CardInformation = Encoding.ASCII.GetString(notification.ExtraInformation);
-                        card.CardType = CardTypeExtensions.IsQrcode(card.CardInformation, QrcodeFormat) ? CardType.Qrcode : CardType.Barcode;
+                        card.CardType = CardTypeExtensions.IsQrcode(card.CardInformation, QrcodeFormat) ? CardType.Qrcode : CardType.Number;
                     } else {
                         string cardNumber = notification.CardNumber;
                         // A 20-character ISO card number is turned into its decimal string form;
@@ -150,7 +146,7 @@ namespace JallaBex.Device.Manager {
                             this.logger.WarnFormat("Unsupported card type '{0}'", cardType);
                         }
                         card.CardInformation = cardNumber;
-                        card.CardType = CardType.Transponder;
+                        card.CardType = CardType.Number;
                     }
                     return card;
                 }

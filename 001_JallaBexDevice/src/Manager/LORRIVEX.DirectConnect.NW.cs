@@ -9,10 +9,8 @@ using Newtonsoft.Json;
 using JallaBex.API;
 using JallaBex.Device.API;
 using JallaBex.Device.IO.Pelnorex.DirectConnect;
-using JallaBex.Device.IO.PelnorexJsonClient;
+using static JallaBex.Device.IO.PelnorexJsonClient;
 using JallaBex.Support;
-using JallaBex.Support.Enumerables;
-using JallaBex.Support.Strings;
 using JallaBex.Exceptions;
 
 using static JallaBex.Device.Manager.LORRIVEX.DirectConnect.DC;
@@ -55,7 +53,7 @@ namespace JallaBex.Device.Manager {
 				/// configured.
 				/// </summary>
 				public bool Initialize(Command command) {
-					List<DeviceDataCarrierSegmentDto> autoReadSegments = transponderConfiguration?.Segments?.Where(segment => segment.Type == DeviceDataCarrierSegmentType.LOCKER).ToList();
+					List<DeviceDataCarrierSegmentDto> autoReadSegments = transponderConfiguration?.Segments?.Where(segment => segment.Type == DeviceDataCarrierSegmentType.LockerSegmentPelnorex).ToList();
 					if ( autoReadSegments == null || !autoReadSegments.Any() ) {
 						if ( logger.IsVerboseEnabled() ) {
 							logger.Warn("No locker segments found!");
@@ -129,11 +127,11 @@ namespace JallaBex.Device.Manager {
 								// A null LockerValidity makes Value throw, which ends in
 								// SignalFailure.
 								LockerValidity validity = segmentConfiguration.LockerValidity.Value;
-								if ( validity == LockerValidity.DUE_AFTER_CHECKIN_TIME ) {
+								if ( validity == LockerValidity.OffsetCheckin ) {
 									lockerInfo.SetValidity(Now, Now.Add(segmentConfiguration.LockerValidityCheckinOffset.Value));
-								} else if ( validity == LockerValidity.DUE_AT_NIGHT ) {
+								} else if ( validity == LockerValidity.DayOfCheckin ) {
 									lockerInfo.SetValidity(StartOfDay, EndOfDay);
-								} else if ( validity == LockerValidity.ALWAYS ) {
+								} else if ( validity == LockerValidity.Infinite ) {
 									lockerInfo.SetValidity(DateTime.MinValue, DateTime.MaxValue);
 								}
 							}
@@ -173,7 +171,7 @@ namespace JallaBex.Device.Manager {
 								LockerValidity? validity = segmentConfiguration.LockerValidity;
 								// Same rule as the single-segment reader: ALWAYS is reset to
 								// MaxValue, anything else expires now.
-								if ( validity.Value == LockerValidity.ALWAYS ) {
+								if ( validity.Value == LockerValidity.Infinite ) {
 									lockerInfo.ValidTo = DateTime.MaxValue;
 								} else {
 									lockerInfo.ValidTo = Now;

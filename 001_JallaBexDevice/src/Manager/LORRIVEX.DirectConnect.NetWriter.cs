@@ -46,7 +46,7 @@ namespace JallaBex.Device.Manager
                             {
                                 // Only locker segments can be evaluated. Any other type is logged
                                 // and reported as an unknown (null) state.
-                                if (segment.Type != DeviceDataCarrierSegmentType.Locker)
+                                if (segment.Type != DeviceDataCarrierSegmentType.LockerSegmentPelnorex)
                                 {
                                     throw new InvalidOperationException("Unsupported segment type!");
                                 }
@@ -62,7 +62,7 @@ namespace JallaBex.Device.Manager
                                     throw new Exception($"Locker segment not found! (id={segmentId})");
                                 }
 
-                                lockerStates.Add(segment.Id, lockerSegment.IsLocked ? LockerState.Locked : LockerState.Unlocked);
+                                lockerStates.Add(segment.Id, lockerSegment.IsLocked ? LockerState.Closed : LockerState.Open);
 
                                 // Removing the matched entry means two configured segments with
                                 // the same SegmentId cannot both claim one card segment. The
@@ -131,7 +131,7 @@ namespace JallaBex.Device.Manager
                         {
                             Name = $"{segment.SegmentId}",
                             LockerNumber = (ushort)segment.LockerNumber,
-                            LockerState = segment.IsLocked ? LockerState.Locked : LockerState.Unlocked,
+                            LockerState = segment.IsLocked ? LockerState.Closed : LockerState.Open,
                             ExpirationDate = segment.ValidTo
                         });
                     }
@@ -344,7 +344,7 @@ namespace JallaBex.Device.Manager
                     SendEventAsync(new CardIdentificationRequestDto
                     {
                         CardInformation = card,
-                        CardType = CardType.DataCarrier,
+                        CardType = CardType.Number,
                         LockerStates = lockerStates
                     }, (response) =>
                     {

@@ -7,15 +7,12 @@ using JallaBex.Device.API;
 using JallaBex.Device.IO;
 using JallaBex.Device.IO.Pelnorex.DirectConnect;
 using JallaBex.Device.IO.Pelnorex.Json;
-using JallaBex.Device.IO.PelnorexJsonClient;
-using JallaBex.Device.Manager.API.v100;
+using static JallaBex.Device.IO.PelnorexJsonClient;
 using JallaBex.Events;
 using JallaBex.Rest;
 using JallaBex.Support;
-using static JallaBex.Device.IO.Pelnorex.DirectConnect.LORRIVEXConstants;
 using static JallaBex.Device.Manager.LORRIVEX.DirectConnect.FL;
 using static JallaBex.Device.Manager.LORRIVEX.DirectConnect.Vending6100;
-using static JallaBex.Device.IO.Pelnorex.Constants;
 
 namespace JallaBex.Device.Manager {
   public static partial class LORRIVEX {

@@ -1,4 +1,3 @@
-using JallaBex.Device.Manager.API.v100;
 using JallaBex.Events;
 using static JallaBex.Device.Manager.LORRIVEX.DirectConnect.FL;
 using JallaBex.Device.API;

@@ -1,21 +1,16 @@
 using System;
 using System.Drawing.Imaging;
-using com.secureandtrusted.ckk.io;
 using Newtonsoft.Json;
 using JallaBex.API;
 using JallaBex.Device.API;
-using JallaBex.Device.Backport.v300;
 using JallaBex.Device.IO;
 using JallaBex.Device.IO.Pelnorex.DirectConnect;
 using JallaBex.Device.IO.Pelnorex.Json;
-using JallaBex.Device.IO.PelnorexJsonClient;
-using JallaBex.Device.Manager.API.v100;
+using static JallaBex.Device.IO.PelnorexJsonClient;
 using JallaBex.Events;
 using JallaBex.Exceptions;
 using JallaBex.Rest;
 using JallaBex.Support;
-using static com.secureandtrusted.ckk.io.K4NFCard;
-using static JallaBex.Device.IO.Pelnorex.DirectConnect.LORRIVEXConstants;
 
 namespace JallaBex.Device.Manager {
   public static partial class LORRIVEX {

@@ -9,11 +9,8 @@ using Newtonsoft.Json;
 
 using JallaBex.Device.API;
 using JallaBex.Device.IO.Pelnorex.DirectConnect;
-using JallaBex.Device.IO.PelnorexJsonClient;
+using static JallaBex.Device.IO.PelnorexJsonClient;
 using JallaBex.Support;
-using JallaBex.Commons.Rest;
-using JallaBex.Support.Enumerables;
-using JallaBex.Support.Strings;
 using JallaBex.Resources;
 
 using static JallaBex.Device.Manager.LORRIVEX.DirectConnect.DC;
@@ -45,14 +42,14 @@ namespace JallaBex.Device.Manager {
 							// If LockerValidity is null, reading Value throws. The catch below
 							// then turns that into a failure signal.
 							LockerValidity validity = lockerSegmentConfiguration.LockerValidity.Value;
-							if ( validity == LockerValidity.DUE_AFTER_CHECKIN_TIME ) {
+							if ( validity == LockerValidity.OffsetCheckin ) {
 								// The validity runs from now to now plus the offset. For example,
 								// check-in at 14:00 with a 3-hour offset gives validity until
 								// 17:00.
 								lockerInfo.SetValidity(Now, Now.Add(lockerSegmentConfiguration.LockerValidityCheckinOffset.Value));
-							} else if ( validity == LockerValidity.DUE_AT_NIGHT ) {
+							} else if ( validity == LockerValidity.DayOfCheckin ) {
 								lockerInfo.SetValidity(StartOfDay, EndOfDay);
-							} else if ( validity == LockerValidity.ALWAYS ) {
+							} else if ( validity == LockerValidity.Infinite ) {
 								// The widest possible range, so the locker never expires.
 								lockerInfo.SetValidity(DateTime.MinValue, DateTime.MaxValue);
 							}
@@ -85,7 +82,7 @@ namespace JallaBex.Device.Manager {
 
 						BaseLockerInfo lockerInfo = GetLockerInfo();
 						if ( lockerSegmentConfiguration != null ) {
-							if ( lockerSegmentConfiguration.LockerValidity.Value == LockerValidity.ALWAYS ) {
+							if ( lockerSegmentConfiguration.LockerValidity.Value == LockerValidity.Infinite ) {
 								lockerInfo.ExpirationDate = DateTime.MaxValue;
 							} else {
 								lockerInfo.ExpirationDate = Now;
@@ -117,13 +114,13 @@ namespace JallaBex.Device.Manager {
 								throw new Exception("Locker segment not found!");
 							}
 
-							if ( segment.Type == DeviceDataCarrierSegmentType.LOCKER ) {
+							if ( segment.Type == DeviceDataCarrierSegmentType.LockerSegmentPelnorex ) {
 								BaseLockerInfo segmentInfo;
-								if ( dataCarrierType == DeviceDataCarrierType.LEGIC ) {
+								if ( dataCarrierType == DeviceDataCarrierType.Legic ) {
 									segmentInfo = LegicLockerInfo.FromByteArray(lockerSegment);
-								} else if ( dataCarrierType == DeviceDataCarrierType.ISO ) {
+								} else if ( dataCarrierType == DeviceDataCarrierType.ISO15693 ) {
 									segmentInfo = ISOLockerInfo.FromByteArray(lockerSegment, cardNumber);
-								} else if ( dataCarrierType == DeviceDataCarrierType.MIFARE ) {
+								} else if ( dataCarrierType == DeviceDataCarrierType.MifareClassic ) {
 									segmentInfo = MifareLockerInfo.FromByteArray(lockerSegment, cardNumber);
 								} else {
 									throw new InvalidOperationException("Unsupported data carrier type!");
@@ -139,7 +136,7 @@ namespace JallaBex.Device.Manager {
 
 								// The segment counts as in use if either of its two lockers is in
 								// use.
-								result.Add(segment.Id, segmentInfo.LockerOneInUse || segmentInfo.LockerTwoInUse ? LockerState.IN_USE : LockerState.NOT_USED);
+								result.Add(segment.Id, segmentInfo.LockerOneInUse || segmentInfo.LockerTwoInUse ? LockerState.Closed : LockerState.Open);
 							} else {
 								throw new InvalidOperationException("Unsupported segment type!");
 							}
@@ -182,7 +179,7 @@ namespace JallaBex.Device.Manager {
 						segments.Add(new LockerInfoSegmentDto {
 							Name = lockerSegmentConfiguration?.Name ?? "1",
 							LockerNumber = lockerInfo.LockerOneNumber,
-							LockerState = LockerState.IN_USE,
+							LockerState = LockerState.Closed,
 							LockerValidity = lockerSegmentConfiguration?.LockerValidity,
 							ExpirationDate = lockerInfo.ExpirationDate
 						});
@@ -191,7 +188,7 @@ namespace JallaBex.Device.Manager {
 						segments.Add(new LockerInfoSegmentDto {
 							Name = lockerSegmentConfiguration?.Name ?? "2",
 							LockerNumber = lockerInfo.LockerTwoNumber,
-							LockerState = LockerState.IN_USE,
+							LockerState = LockerState.Closed,
 							LockerValidity = lockerSegmentConfiguration?.LockerValidity,
 							ExpirationDate = lockerInfo.ExpirationDate
 						});
@@ -305,7 +302,7 @@ namespace JallaBex.Device.Manager {
 					var isAuthorized = false;
 					SendEventAsync(new CardIdentificationRequestDto {
 						CardInformation = number,
-						CardType = CardType.UNKNOWN,
+						CardType = CardType.Number,
 						LockerStates = lockerStates
 					}, response => {
 						isAuthorized = true;

@@ -368,7 +368,7 @@ namespace JallaBex.Device.Manager
                     {
                         Name = locker.LockerGroupName,
                         LockerNumber = lockerNumber,
-                        LockerState = locker.IsLocked ? LockerState.Closed : LockerState.Open
+                        LockerState = locker.IsLocked ? API.LockerState.Closed : API.LockerState.Open
                     });
                 }
 
@@ -398,8 +398,8 @@ namespace JallaBex.Device.Manager
                 logger.WarnFormat("Connection status changed from '{1}' to '{2}' for control channel '{0}'", notification.ChannelId, notification.PreviousState, notification.CurrentState);
                 await SendEventAsync(new DeviceEventLogDto
                 {
-                    Level = DeviceEventLogLevel.Warning,
-                    Source = DeviceEventLogSource.RelaxxDeviceManager,
+                    Level = DeviceEventLogLevel.Warn,
+                    Source = DeviceEventLogSource.DeviceManager,
                     MessageCode = "device.event.log.locker.control.channel.connection.changed",
                     MessageArgs = new object[] { notification.ChannelId.ToString(), notification.PreviousState.ToString(), notification.CurrentState.ToString() }
                 }, ex => ex.ForEach(e => logger.Error(e.Message)));
@@ -415,8 +415,8 @@ namespace JallaBex.Device.Manager
                 {
                     await SendEventAsync(new DeviceEventLogDto
                     {
-                        Level = DeviceEventLogLevel.Information,
-                        Source = DeviceEventLogSource.RelaxxDeviceManager,
+                        Level = DeviceEventLogLevel.Info,
+                        Source = DeviceEventLogSource.DeviceManager,
                         MessageCode = notification.Type == LockerEventType.Opened ? "device.event.log.locker.opened" : "device.event.log.locker.closed",
                         MessageArgs = new object[] { notification.Locker.Number, notification.CardNumber, notification.Locker.LockerGroupName },
                         CardNumber = notification.CardNumber
@@ -441,8 +441,8 @@ namespace JallaBex.Device.Manager
 
                 var result = new DeviceEventLogDto
                 {
-                    Level = DeviceEventLogLevel.Critical,
-                    Source = DeviceEventLogSource.RelaxxDeviceManager,
+                    Level = DeviceEventLogLevel.Fatal,
+                    Source = DeviceEventLogSource.DeviceManager,
                     CardNumber = notification.CardNumber
                 };
 
@@ -463,9 +463,9 @@ namespace JallaBex.Device.Manager
 
                 await SendEventAsync(new DeviceEventLogDto
                 {
-                    Level = DeviceEventLogLevel.Warning,
-                    Source = DeviceEventLogSource.RelaxxDeviceManager,
-                    MessageCode = notification.Type == LockerEventType.Opened ? "device.event.log.locker.rejected.open" : "device.event.log.locker.rejected.close",
+                    Level = DeviceEventLogLevel.Warn,
+                    Source = DeviceEventLogSource.DeviceManager,
+                    MessageCode = notification.Type == LockerRequestType.Open ? "device.event.log.locker.rejected.open" : "device.event.log.locker.rejected.close",
                     MessageArgs = new object[] { notification.Locker.Number, notification.CardNumber, notification.AdditionalInformation, notification.Locker.LockerGroupName },
                     CardNumber = notification.CardNumber
                 }, ex => ex.ForEach(e => logger.Error(e.Message)));
@@ -473,7 +473,7 @@ namespace JallaBex.Device.Manager
             private List<AuthorizationDto> GetLockerCards()
             {
                 // The device Id selects which locker cards the server returns.
-                var request = CreateRequest("/rest-api/device/lorrivex/relaxx/lockercards");
+                var request = CreateRequest("/rest-api/device/lorrivex/relaxx/lockercards", RestSharp.Method.GET);
                 request.AddQueryParameter("deviceId", Id.ToString());
                 return Execute<List<AuthorizationDto>>(request);
             }

@@ -3,17 +3,11 @@ using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using NodaTime;
 using NodaTime.Text;
+using NodaTime.Extensions;
 using JallaBex.Device.API;
 using JallaBex.Device.IO;
 using JallaBex.Device.IO.Pelnorex.G7;
-using JallaBex.Device.Manager.API.Benefit;
-using JallaBex.Device.Manager.API.Benefit.Event;
-using JallaBex.Device.Manager.API.Beverage.Event;
-using JallaBex.Device.Manager.API.Fingerprint.Event;
-using JallaBex.IO.Fingerprint;
 using JallaBex.API;
-using JallaBex.Device.Manager.API.System.Event;
-using JallaBex.Device.Manager.Beverage;
 using JallaBex.Events;
 using JallaBex.Rest;
 using JallaBex.Support;
@@ -304,7 +298,7 @@ namespace JallaBex.Device.Manager
 						// If transponderConfiguration is null, this yields null and
 						// ConfigureCheckin returns true without writing anything. A non-null
 						// configuration with null Segments would throw here instead.
-						var segmentConfigurations = transponderConfiguration?.Segments.Where(config => config.Type == DeviceDataCarrierSegmentType.Locker).ToList();
+						var segmentConfigurations = transponderConfiguration?.Segments.Where(config => config.Type == DeviceDataCarrierSegmentType.LockerSegmentPelnorex).ToList();
 
 						return compatibility.Execute(client =>
 						{
@@ -353,21 +347,21 @@ namespace JallaBex.Device.Manager
 							// throws InvalidOperationException when it is null. A value other than
 							// the three handled below leaves ValidityFlag unset.
 							var checkinType = input.LockerValidity.Value;
-							if (checkinType == LockerValidity.TimeSpan)
+							if (checkinType == LockerValidity.OffsetCheckin)
 							{
 								output.ValidityFlag = ValidityFlag.OffsetCheckin;
 								// LockerValidityCheckinOffset must also be set for TimeSpan
 								// validity, or .Value throws.
 								output.ValidUntilOffset = input.LockerValidityCheckinOffset.Value;
 							}
-							else if (checkinType == LockerValidity.EndOfDay)
+							else if (checkinType == LockerValidity.DayOfCheckin)
 							{
 								output.ValidityFlag = ValidityFlag.OffsetMidnight;
 								// The offset is counted from midnight, so 24 hours means the end
 								// of the check-in day. OffsetPattern formats it as "24:00".
 								output.ValidUntilOffset = TimeSpan.FromHours(24);
 							}
-							else if (checkinType == LockerValidity.Unlimited)
+							else if (checkinType == LockerValidity.Infinite)
 							{
 								output.ValidityFlag = ValidityFlag.Forever;
 							}
@@ -464,34 +458,6 @@ namespace JallaBex.Device.Manager
 
 			public partial class Time : G7, IBenefitDevice, IInitializingDevice
 			{
-				[DataContract]
-				private class CardIdentificationRequestDto : CardIdentificationEventDto
-				{
-					[DataMember(Name = "mediaType")]
-					public string MediaType { get; set; }
-
-					public override string Url
-					{
-						get { return "/rest-api/device/lorrivex/time/identification"; }
-					}
-				}
-
-				[DataContract]
-				private class CardIdentificationResponseDto
-				{
-					[DataMember(Name = "priceCategory")]
-					public int PriceCategory { get; set; }
-
-					[DataMember(Name = "duration")]
-					public double Duration { get; set; }
-
-					[DataMember(Name = "bookedProduct")]
-					public string BookedProduct { get; set; }
-
-					[DataMember(Name = "errors")]
-					public List<string> Error { get; set; }
-				}
-
 				private CardIdentificationRequestDto identification;
 				/// <summary>
 				/// Null means no duration has been chosen.

@@ -119,13 +119,13 @@ namespace JallaBex.Device.Manager
                 private void NW_ConnectionLost(ConnectionLostNotification e)
                 {
                     logger.Debug("Device disconnected!");
-                    UpdateStatus(ConnectionStatus.Disconnected);
+                    UpdateStatus(ConnectionStatus.Offline);
                 }
 
                 private void NW_ConnectionRecovered(ConnectionRecoveredNotification e)
                 {
                     logger.Debug("Device connected!");
-                    UpdateStatus(ConnectionStatus.Connected);
+                    UpdateStatus(ConnectionStatus.Online);
                 }
 
                 /// <summary>

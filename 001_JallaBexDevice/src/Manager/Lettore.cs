@@ -41,7 +41,7 @@ namespace JallaBex.Device.Manager
                     // Handles every complete frame in the buffer. Each frame is removed before it
                     // is dispatched, so a frame that throws is not seen again. The first error
                     // stops the loop for this call.
-                    while ((index = buffer.IndexOf(FRAME_END, encoding, ref content, false)) != -1)
+                    while ((index = buffer.IndexOf(FRAME_END, encoding, out content, false)) != -1)
                     {
                         int length = index + FRAME_END.Length;
                         if (logger.IsVerboseEnabled())

@@ -33,7 +33,7 @@ namespace JallaBex.Device.Manager
                     string decoded = null;
                     // Loops so that several frames arriving in one read are all handled. An
                     // incomplete tail stays buffered for the next read.
-                    while ((result = buffer.IndexOf(FRAME_END, encoding, ref decoded)) > -1)
+                    while ((result = buffer.IndexOf(FRAME_END, encoding, out decoded)) > -1)
                     {
                         int index = result + FRAME_END.Length;
                         byte[] content = buffer.GetRange(0, index).ToArray();

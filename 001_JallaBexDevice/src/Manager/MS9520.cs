@@ -32,7 +32,7 @@ namespace JallaBex.Device.Manager
                     int result;
                     string decoded = null;
                     // Loops until no full CR LF frame remains. Partial data stays buffered.
-                    while ((result = buffer.IndexOf(FRAME_END, encoding, ref decoded)) > -1)
+                    while ((result = buffer.IndexOf(FRAME_END, encoding, out decoded)) > -1)
                     {
                         int index = result + FRAME_END.Length;
                         byte[] content = buffer.GetRange(0, index).ToArray();

@@ -453,7 +453,7 @@ namespace JallaBex.Device.Manager
                             // it is also returned through decoded, so no second decode is needed.
                             // With no carriage return yet, the partial frame is kept for the next
                             // call.
-                            if ((index = buffer.IndexOf(FRAME_END, encoding, ref decoded)) == -1)
+                            if ((index = buffer.IndexOf(FRAME_END, encoding, out decoded)) == -1)
                             {
                                 break;
                             }

@@ -7,6 +7,7 @@ using JallaBex.Device.IO;
 using JallaBex.Events;
 using JallaBex.Rest;
 using JallaBex.Support;
+using log4net;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

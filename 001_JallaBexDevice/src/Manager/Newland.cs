@@ -5,6 +5,7 @@ using JallaBex.Device.IO.Barcodes;
 using JallaBex.Device.IO.HHP;
 using JallaBex.Events;
 using JallaBex.Support;
+using log4net;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1083,10 +1083,10 @@ namespace JallaBex.Device.Manager {
                     // A reader that supports ISO 7816 first lets a card-specific handler process
                     // the card, and that handler may mark the event handled. Failures here are
                     // ignored, and the card number path below is used instead.
-                    if (this is ISO7816.IReader) {
+                    if (this is ISmartcardReader) {
                         try {
                             var attribute = client.GetAttribute(Attributes.SCARD_ATTR_ATR_STRING);
-                            var smartcard = ISO7816.CreateInstance<ISmartcard>(attribute, this as ISO7816.IReader);
+                            var smartcard = ISO7816.CreateInstance<ISmartcard>(attribute, this as ISmartcardReader);
                             smartcard.OnCardDetected(e);
                         }
                         catch (Exception) { }
@@ -1122,7 +1122,7 @@ namespace JallaBex.Device.Manager {
                 var isAuthorized = false;
                 var cardIdentificationRequest = new CardIdentificationRequestDto() {
                     CardInformation = cardNumber,
-                    CardType = CardType.UNKNOWN
+                    CardType = CardType.Number
                 };
                 // The request blocks the detection thread until the server answers. Any success
                 // response authorizes the card. On errors, the result comes from emergency mode if

@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 using JallaBex.Device.API;
 using JallaBex.Device.IO;
 using JallaBex.Device.IO.CDI;
-using JallaBex.Device.IO.CdiClient;
+using static JallaBex.Device.IO.CdiClient;
 using JallaBex.API;
 using JallaBex.Device.Manager.Resources;
 using JallaBex.Events;

@@ -1,12 +1,10 @@
 using log4net.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using JallaBex.Commons.Configuration;
 using JallaBex.Device.API;
 using JallaBex.Device.IO;
 using JallaBex.Device.IO.Pelnorex.G7;
 using JallaBex.Events;
-using JallaBex.Events.Extensions;
 using JallaBex.Support;
 using System;
 using System.Collections.Concurrent;
@@ -294,7 +292,7 @@ namespace JallaBex.Device.Manager
 
                     try
                     {
-                        Type type = baseType.GetNestedOfTypeWithAttributeRecursive<BaseMessage, JsonContractAttribute>(a => a.Name == command);
+                        Type type = baseType.GetNestedOfTypeWithAttributeRecursive<BaseMessage, JsonContractAttribute>(a => a.Name == command, true);
 
                         return (BaseMessage)JsonConvert.DeserializeObject(json, type, deserializeSettings);
                     }

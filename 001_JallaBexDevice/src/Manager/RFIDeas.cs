@@ -88,7 +88,7 @@ namespace JallaBex.Device.Manager {
 					Int32 index = -1;
 					// Frames end with CR, and an LF directly after the CR is consumed with the
 					// frame. Bytes after the last CR stay in the buffer until more data arrives.
-					while ((index = buffer.IndexOf(FRAME_END, encoding, ref cardNumber, false)) != -1) {
+					while ((index = buffer.IndexOf(FRAME_END, encoding, out cardNumber, false)) != -1) {
 						Int32 count = index + FRAME_END.Length;
 						if ((count < buffer.Count) && (buffer[count] == 0x0A)) {
 							count++;

@@ -4,7 +4,7 @@ using JallaBex.Device.API;
 using JallaBex.Device.IO;
 using JallaBex.Device.IO.Pelnorex.DirectConnect;
 using JallaBex.Device.IO.Pelnorex.Json;
-using JallaBex.Device.IO.PelnorexJsonClient;
+using static JallaBex.Device.IO.PelnorexJsonClient;
 using JallaBex.Device.Manager.Resources;
 using JallaBex.Events;
 using JallaBex.Support;

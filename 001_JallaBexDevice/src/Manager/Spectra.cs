@@ -329,7 +329,7 @@ namespace JallaBex.Device.Manager
                         SendEventAsync<CardIdentificationResponseDto>(new CardIdentificationRequestDto
                         {
                             CardInformation = cardNumber,
-                            CardType = CardType.TYP_PLAIN
+                            CardType = CardType.Number
                         },
                         response =>
                         {
@@ -350,7 +350,7 @@ namespace JallaBex.Device.Manager
                         SendEventAsync<ProductSelectionResponseDto>(new ProductSelectionRequestDto
                         {
                             CardInformation = cardNumber,
-                            CardType = CardType.TYP_PLAIN,
+                            CardType = CardType.Number,
                             ProductId = productId
                         },
                         response =>
@@ -450,7 +450,7 @@ namespace JallaBex.Device.Manager
                             SendEventAsync<ProductSelectionResponseDto>(new ProductSelectionRequestDto
                             {
                                 CardInformation = cardNumber,
-                                CardType = CardType.TYP_PLAIN,
+                                CardType = CardType.Number,
                                 ProductId = productId
                             },
                             response =>
@@ -469,7 +469,7 @@ namespace JallaBex.Device.Manager
                             SendEventAsync(new ProductUsageRequestDto
                             {
                                 CardInformation = cardNumber,
-                                CardType = CardType.TYP_PLAIN,
+                                CardType = CardType.Number,
                                 ProductId = productId
                             },
                             response =>

@@ -7,6 +7,7 @@ namespace JallaBex.Device.Manager
     using JallaBex.Exceptions;
     using JallaBex.Rest;
     using JallaBex.Support;
+    using log4net;
     using RestSharp;
     using System;
     using System.Collections.Generic;
@@ -263,7 +264,7 @@ namespace JallaBex.Device.Manager
 
                         if (logger.IsVerboseEnabled())
                         {
-                            logger.Verbose("<< " + buffer.GetRange(0, numProcessed).ToHexString(separator: " "));
+                            logger.Verbose("<< " + buffer.GetRange(0, numProcessed).ToHexString(string.Empty, " "));
                         }
 
                         try
@@ -476,7 +477,7 @@ namespace JallaBex.Device.Manager
                         {
                             // Body type is always standard here; the athletic value is never used.
                             int bodyType = BODY_TYPE_STANDARD;
-                            int gender = (response.Gender == Gender.FEMALE) ? GENDER_FEMALE : GENDER_MALE;
+                            int gender = (response.Gender == Gender.Female) ? GENDER_FEMALE : GENDER_MALE;
 
                             if (logger.IsVerboseEnabled())
                             {
@@ -625,10 +626,10 @@ namespace JallaBex.Device.Manager
 
                 if (logger.IsVerboseEnabled())
                 {
-                    logger.Verbose(">> " + osCommand.ToHexString(separator: " "));
+                    logger.Verbose(">> " + osCommand.ToHexString(string.Empty, " "));
                 }
 
-                lp.Write(osCommand);
+                mn.Write(osCommand);
             }
 
             private static String GetStateName(String state)

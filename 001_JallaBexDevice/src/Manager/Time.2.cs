@@ -4,10 +4,8 @@ using JallaBex.API;
 using JallaBex.Device.API;
 using JallaBex.Device.IO.Pelnorex.DirectConnect;
 using JallaBex.Device.IO.Pelnorex.Json;
-using JallaBex.Device.IO.PelnorexJsonClient;
-using JallaBex.Device.IO.JsonRpc;
+using static JallaBex.Device.IO.PelnorexJsonClient;
 using JallaBex.Events;
-using JallaBex.Tickets.Contract;
 using System;
 
 namespace JallaBex.Device.Manager
@@ -79,7 +77,7 @@ namespace JallaBex.Device.Manager
                         return benefit;
                     }
 
-                    var request = CreateRequest("/rest-api/device/lorrivex/time/price");
+                    var request = CreateRequest("/rest-api/device/lorrivex/time/price", Method.GET);
                     request.AddQueryParameter("deviceId", Id.ToString());
                     benefit = Execute<BenefitResponseDto>(request);
                     // The caller's timestamp is stored in place of any server value, so the next

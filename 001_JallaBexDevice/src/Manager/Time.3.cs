@@ -4,11 +4,9 @@ using NodaTime;
 using NodaTime.Extensions;
 using RestSharp;
 using JallaBex.API;
-using JallaBex.Commons.API.Rest.Credentials;
 using JallaBex.Device.API;
 using JallaBex.Device.IO;
 using JallaBex.Device.IO.Pelnorex.DirectConnect;
-using JallaBex.Device.IO.JSON;
 using JallaBex.Device.Manager.Resources;
 using JallaBex.Events;
 using JallaBex.Rest;
@@ -28,8 +26,6 @@ namespace JallaBex.Device.Manager {
 		public static partial class DirectConnect {
 
 			public abstract partial class Time : FL, IBenefitDevice, IInitializingDevice {
-
-				protected readonly bool useOnlinePrice;
 
 				/// <summary>
 				/// Handles a card presented at the device: asks the back office whether the card

@@ -3,12 +3,11 @@ using NodaTime.Text;
 using Newtonsoft.Json;
 using RestSharp;
 using LogExtensions = log4net.LogExtensions;
+using ErrorResponse = JallaBex.API.ErrorResponse;
 using JallaBex.API;
-using JallaBex.Commons.Rest;
 using JallaBex.Device.API;
 using JallaBex.Device.IO;
 using JallaBex.Device.IO.Pelnorex.G7;
-using JallaBex.Device.Manager.Events;
 using JallaBex.Device.Manager.Resources;
 using JallaBex.Events;
 using JallaBex.Support;
@@ -146,7 +145,7 @@ namespace JallaBex.Device.Manager
                         var barcode = notification.Segments.OfType<BarcodeSegment>().Single();
 
                         request.CardInformation = barcode.Data;
-                        request.CardType = barcode.Data.IsQrcode(QrcodeFormat) ? CardType.Qrcode : CardType.Card;
+                        request.CardType = barcode.Data.IsQrcode(QrcodeFormat) ? CardType.Qrcode : CardType.Number;
 
                         verify = false;
                     }
@@ -167,7 +166,7 @@ namespace JallaBex.Device.Manager
                             verify = false;
 
                         request.CardInformation = ConvertCardNumber(notification.CardNumber);
-                        request.CardType = CardType.Card;
+                        request.CardType = CardType.Number;
                     }
 
                     // When verification is required, the request is stored first, because the

@@ -2,11 +2,9 @@ using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization.Json;
 using System.Xml.Serialization;
 using RestSharp;
-using JallaBex.Commons.API.Rest.Credentials;
 using JallaBex.Device.API;
 using JallaBex.Device.IO;
 using JallaBex.Device.IO.Pelnorex.DirectConnect;
-using JallaBex.Device.IO.JSON;
 using JallaBex.Events;
 using JallaBex.Rest;
 

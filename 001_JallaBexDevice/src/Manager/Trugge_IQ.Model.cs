@@ -46,7 +46,7 @@ namespace JallaBex.Device.Manager {
 
                     var identificationRequest = new CardIdentificationRequestDto {
                         CardInformation = cardNumber,
-                        CardType = CardType.None
+                        CardType = CardType.Number
                     };
 
                     SendEventAsync<CardIdentificationResponseDto>(identificationRequest,
@@ -254,7 +254,7 @@ namespace JallaBex.Device.Manager {
 
                 await SendEventAsync<ProductSelectionResponseDto>(new ProductSelectionRequestDto {
                     CardInformation = card,
-                    CardType = CardType.None,
+                    CardType = CardType.Number,
                     ProductId = request.ProductId,
                     VariantId = request.QuantityId
                 }, response => {
@@ -348,7 +348,7 @@ namespace JallaBex.Device.Manager {
 
                 await SendEventAsync(new ProductUsageRequestDto {
                         CardInformation = card,
-                        CardType = CardType.None,
+                        CardType = CardType.Number,
                         ProductId = request.ProductId,
                         VariantId = request.QuantityId
                     },

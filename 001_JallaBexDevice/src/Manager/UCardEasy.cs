@@ -143,13 +143,13 @@ namespace JallaBex.Device.Manager
 				this.verifyChecksum = verifyChecksum;
 			}
 
-			public void ActivateRelay(global::JallaBex.Device.SDK.ActivateRelayCommand command)
+			public void ActivateRelay(global::JallaBex.Device.Manager.ActivateRelayCommand command)
 			{
 				// Sending "ok" makes the reader accept, which serves as the relay activation.
 				this.Send("ok");
 			}
 
-			public void ReadRelayInfo(global::JallaBex.Device.SDK.ReadRelayInfoCommand command)
+			public void ReadRelayInfo(global::JallaBex.Device.Manager.ReadRelayInfoCommand command)
 			{
 				throw new global::System.NotSupportedException();
 			}

@@ -9,7 +9,7 @@ using JallaBex.Device.IO.Pelnorex.Json;
 using JallaBex.Events;
 using JallaBex.Exceptions;
 using JallaBex.Support;
-using JallaBex.Support.RetryPolicy;
+using static JallaBex.Support.RetryPolicy;
 using JsonIgnoreAttribute = Newtonsoft.Json.JsonIgnoreAttribute;
 using JsonPropertyAttribute = Newtonsoft.Json.JsonPropertyAttribute;
 using System.Text.RegularExpressions;
@@ -232,7 +232,7 @@ namespace JallaBex.Device.Manager
                     var result = new EndOfVendResponse { RequestId = request.Id, StatusCode = (byte)request.Status };
                     // The backend is told about a sale only for a successful vend; other statuses
                     // are echoed back to the terminal unchanged.
-                    if(request.Status == LORRIVEXVendingStatus.VendOk)
+                    if(request.Status == VendingStatus.Successfull)
                     {
                         endOfVendRequest.ProductId = request.ProductId.ToString();
                         await SendEventAsync(endOfVendRequest, errors =>
@@ -326,7 +326,7 @@ namespace JallaBex.Device.Manager
                     {
                         logger.TraceFormat("Sending revalue attempt {0} failed! Waiting {1}ms...", retry.Attempt, retry.Delay.TotalMilliseconds);
                     })
-                    .RetryAsync(() => SendEventAsync(new RevalueRequestDto { CardInformation = cardNumber, CardType = CardType.PELNOREX_GVC3, TransactionId = transactionId, Amount = amount }, errors =>
+                    .RetryAsync(() => SendEventAsync(new RevalueRequestDto { CardInformation = cardNumber, CardType = CardType.Number, TransactionId = transactionId, Amount = amount }, errors =>
                     {
                         errors.ForEach(e => logger.Error(e.Message));
                         // Throwing turns the backend errors into an exception so the retry policy

@@ -15,6 +15,7 @@ namespace JallaBex.Device.Manager.Setup.UI.Model
 
         DetectedAbsent,
         DetectedPresent,
+        DetectedUpdate,
         DetectedConflict,
 
         Applying,

@@ -1,6 +1,7 @@
 using System.ServiceModel;
 using System.Threading.Tasks;
 using JallaBex.Channels;
+using JallaBex.Support;
 
 namespace JallaBex.API
 {
@@ -45,5 +46,19 @@ namespace JallaBex.API
 		[AsyncOperation]
 		[OperationContract]
 		Task<bool> VerifyToken(string domain, string accessToken);
+
+		/// <summary>
+		///     Not an operation: logs in with the stored credentials under the retry policy.
+		/// </summary>
+		/// <param name="retryPolicy">
+		///     The policy the attempts run under.
+		/// </param>
+		/// <param name="request">
+		///     The device that logs in.
+		/// </param>
+		/// <param name="defer">
+		///     Whether the attempts run in the background instead of blocking.
+		/// </param>
+		bool Login(RetryPolicy retryPolicy, Authentication.Request request, bool defer);
 	}
 }

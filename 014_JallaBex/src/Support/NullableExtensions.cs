@@ -34,5 +34,10 @@ namespace JallaBex.Support
 		{
 			return value;
 		}
+
+		public static bool HasValue<T>(this T? value, T expected) where T : struct
+		{
+			return value.HasValue && value.Value.Equals(expected);
+		}
 	}
 }

@@ -3,6 +3,7 @@ using JallaBex.API.Authorization;
 using JallaBex.Device.Manager;
 using JallaBex.Events;
 using JallaBex.Support;
+using System;
 using System.Threading.Tasks;
 
 namespace JallaBex.API
@@ -64,6 +65,44 @@ namespace JallaBex.API
             var client = CreateClient(domain);
             // Tokens given here are always treated as Bearer tokens.
             return await VerifyToken(client, -1, new OAuth2Token() {AccessToken = accessToken, TokenType = "Bearer"});
+        }
+
+        /// <summary>
+        /// Logs in with the stored label and password, else with the stored token, trying again
+        /// as the policy says. Each refused attempt raises BAD_CREDENTIALS. Returns whether the
+        /// login succeeded; deferred, the attempts run in the background and this returns false.
+        /// </summary>
+        public bool Login(RetryPolicy retryPolicy, Authentication.Request request, bool defer)
+        {
+            if (defer)
+            {
+                Task.Run(() => Login(retryPolicy, request, false));
+                return false;
+            }
+
+            logger.InfoFormat("Logging in as '{0}'...", request.Device?.Name);
+            try
+            {
+                retryPolicy.Retry(() =>
+                {
+                    try
+                    {
+                        if (!IsAuthenticated())
+                            throw new AuthorizationException("No credentials stored!");
+                    }
+                    catch (AuthorizationException)
+                    {
+                        HandleUnauthorized(null);
+                        throw;
+                    }
+                });
+                return true;
+            }
+            catch (Exception e)
+            {
+                logger.Error("Login failed!", e);
+                return false;
+            }
         }
 
         private async Task<bool> VerifyToken(IRestClient client, long id, OAuth2Token accessToken)

@@ -1,6 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Security;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace JallaBex.Support
 {
@@ -39,6 +41,25 @@ namespace JallaBex.Support
             {
                 Marshal.ZeroFreeGlobalAllocUnicode(pointer);
             }
+        }
+
+        /// <summary>
+        /// The value protected for the current user (DPAPI), as Base64; null gives null.
+        /// </summary>
+        public static string Encrypt(this SecureString value)
+        {
+            if (value == null)
+                return null;
+
+            return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value.Unwrap()), null, DataProtectionScope.CurrentUser));
+        }
+
+        /// <summary>
+        /// Reverses Encrypt; throws when the text was not protected for the current user.
+        /// </summary>
+        public static SecureString Decrypt(this string value)
+        {
+            return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser)).ToSecureString();
         }
     }
 }

@@ -14,7 +14,7 @@ namespace JallaBex.Support
         /// <summary>
         /// The same text always gives the same Guid (the MD5 hash of its UTF-8 bytes).
         /// </summary>
-        public static Guid ToGuid(string value)
+        public static Guid ToGuid(this string value)
         {
             using (var md5 = MD5.Create())
             {

@@ -126,6 +126,11 @@ namespace JallaBex.Device.API
 		ThirdPartySoftware = 17,
 
 		/// <summary>
+		///     A vending terminal that checks the card and lets the product be chosen at the machine.
+		/// </summary>
+		CheckEntrance = 27,
+
+		/// <summary>
 		///     The unknown state of the device model field. If the client
 		///     sends his own version of the device manager (with later versions
 		///     maybe new identifiers).

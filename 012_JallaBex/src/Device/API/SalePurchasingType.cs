@@ -8,5 +8,8 @@ namespace JallaBex.Device.API
 		DirectDebit = 0,
 		Later = 1,
 		ConsumptionCredit = 2,
+		Selection = 3,
+		Shopping = 4,
+		ShoppingAndSelection = 5,
 	}
 }

@@ -142,7 +142,7 @@ namespace JallaBex.UI.Controls
 
     static MagicWindow()
     {
-      CloseButtonProperty = DependencyProperty.Register("CloseButtonStyle", typeof(CloseButtonStyle), typeof(MagicWindow), new PropertyMetadata(CloseButtonStyle.Enabled));
+      CloseButtonProperty = DependencyProperty.Register("CloseButton", typeof(CloseButtonStyle), typeof(MagicWindow), new PropertyMetadata(CloseButtonStyle.Enabled));
       StatusContentProperty = DependencyProperty.Register("StatusContent", typeof(object), typeof(MagicWindow), new PropertyMetadata(null));
 
       DefaultStyleKeyProperty.OverrideMetadata(typeof(MagicWindow), new FrameworkPropertyMetadata(typeof(MagicWindow)));

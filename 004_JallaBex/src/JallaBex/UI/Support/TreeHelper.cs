@@ -10,7 +10,7 @@ namespace JallaBex.UI.Support
         /// Returns the nearest ancestor of type T, never child itself, or null once the tree runs
         /// out.
         /// </summary>
-        public static T FindParent<T>(DependencyObject child) where T : class
+        public static T FindParent<T>(this DependencyObject child) where T : class
         {
             //get parent item
             DependencyObject parentObject = GetParentObject(child);

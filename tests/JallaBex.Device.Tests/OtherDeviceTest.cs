@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using JallaBex.API;
+using JallaBex.Device.API;
+using JallaBex.Device.Manager;
+using JallaBex.Events;
+using JallaBex.StandIn;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using TcpClient = JallaBex.Device.IO.TcpClient;
+
+namespace JallaBex.Tests
+{
+    /// <summary>
+    /// The cash drawer and the relay board, each built as DeviceManager builds it and joined to a
+    /// loopback peer that speaks the device's side (the serial-only drawer gets a TcpClient).
+    /// </summary>
+    public class OtherDeviceTest
+    {
+        private static readonly Encoding latin1 = Encoding.GetEncoding(28591);
+
+        /// <summary>
+        /// Accepts the device's connection and answers each command the device writes.
+        /// </summary>
+        private sealed class Peer : IDisposable
+        {
+            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            private Socket socket;
+            public readonly BlockingCollection<string> Received = new BlockingCollection<string>();
+
+            public Peer(Func<string, string> answer)
+            {
+                listener.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        socket = listener.AcceptSocket();
+                        var buffer = new byte[256];
+                        int count;
+                        while ((count = socket.Receive(buffer)) > 0)
+                        {
+                            // Recorded once answered, so the device has its reply when a test sees it.
+                            var text = latin1.GetString(buffer, 0, count);
+                            socket.Send(latin1.GetBytes(answer(text)));
+                            Received.Add(text);
+                        }
+                    }
+                    catch (SocketException) { }
+                    catch (ObjectDisposedException) { }
+                }) { IsBackground = true }.Start();
+            }
+
+            public TcpClient Client => new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+
+            public void Send(string text) => socket.Send(latin1.GetBytes(text));
+
+            public string Next() => Received.TryTake(out var text, 5000) ? text : null;
+
+            public void Dispose()
+            {
+                socket?.Close();
+                listener.Stop();
+            }
+        }
+
+        private static (MemorySettings, EventBroker, DeviceManagerService) Login(string url)
+        {
+            var settings = new MemorySettings();
+            var eventBroker = TestSupport.CreateEventBroker();
+#pragma warning disable 618
+            Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", url).Result);
+#pragma warning restore 618
+            return (settings, eventBroker, new DeviceManagerService(settings, eventBroker));
+        }
+
+        private static JObject[] States(Backend backend, int count)
+        {
+            var end = DateTime.UtcNow.AddSeconds(5);
+            while (backend.Received("^/rest-api/device/cashdrawer/state$").Count < count && DateTime.UtcNow < end)
+                Thread.Sleep(50);
+            return backend.Received("^/rest-api/device/cashdrawer/state$").Select(r => JObject.Parse(r.Body)).ToArray();
+        }
+
+        [Fact]
+        public void CashDrawerOpensOnCommandAndReportsOpenedAndClosed()
+        {
+            // DT105: "DG 2\r" asks for the firmware (answered up to CR), 07 opens and is answered
+            // with the state 10 0F (opened); 14 0F comes unasked when the drawer is shut.
+            using (var backend = TestSupport.StartBackend())
+            using (var peer = new Peer(command => command == "DG 2\r" ? "GT 0 1 DT105 V 1.0\r" : command == "\x07" ? "\x10\x0F" : ""))
+            {
+                var (settings, eventBroker, service) = Login(backend.Url);
+                var drawer = new Gigatek.DT105(service, settings, eventBroker, peer.Client, 9, "drawer", 3000);
+                drawer.Open();
+                try
+                {
+                    Assert.Equal("DG 2\r", peer.Next());
+                    Assert.True(new OpenCashDrawerCommand(drawer, 1, 0, 42, CashDrawerOpeningReason.Sale).Execute());
+                    Assert.Equal("\x07", peer.Next());
+                    var opened = Assert.Single(States(backend, 1));
+
+                    peer.Send("\x14\x0F");
+                    var closed = States(backend, 2).Last();
+
+                    Assert.Equal(CashDrawerState.Open, opened["state"].ToObject<CashDrawerState>());
+                    Assert.Equal(CashDrawerOpeningReason.Sale, opened["reason"].ToObject<CashDrawerOpeningReason>());
+                    Assert.Equal(42, (long)opened["userId"]);
+                    Assert.Equal(CashDrawerState.Closed, closed["state"].ToObject<CashDrawerState>());
+                }
+                finally
+                {
+                    drawer.Close();
+                }
+            }
+        }
+
+        [Fact]
+        public void RelayBoardSwitchesBetweenItsRelaysFromTheOpenUsageCount()
+        {
+            // EREL112: "V" answers 8 bytes of firmware, "R" the relay bit mask, "D<n>"/"O<n>"
+            // switch relay mask n on/off. The board starts with relay 2 on.
+            var relays = 0b10;
+            using (var backend = TestSupport.StartBackend(JObject.Parse("{\"benefitUsages\":[{\"deviceId\":4}]}")))
+            using (var peer = new Peer(command =>
+            {
+                if (command == "V") return "1.02\0\0\0\0";
+                if (command == "R") return ((char)relays).ToString();
+                var mask = int.Parse(command.Substring(1));
+                relays = command[0] == 'D' ? relays | mask : relays & ~mask;
+                return "\x06";
+            }))
+            {
+                var (settings, eventBroker, service) = Login(backend.Url);
+                var board = new EREL(service, settings, eventBroker, peer.Client, 4, "relays", 3000);
+                board.Open();
+                try
+                {
+                    // Opening starts the poll: one open usage switches from relay 2 to relay 1.
+                    Assert.Equal(new[] { "V", "R", "O2", "D1" }, Enumerable.Range(0, 4).Select(_ => peer.Next()));
+                    Assert.Equal(0b01, relays);
+
+                    backend.State["benefitUsages"][0]["closed"] = true;
+                    Assert.True(new UpdateBenefitUsagesCommand(board, 2, 0).Execute());
+
+                    Assert.Equal(new[] { "R", "O1", "D2" }, Enumerable.Range(0, 3).Select(_ => peer.Next()));
+                    Assert.Equal(0b10, relays);
+                    Assert.Equal(2, backend.Received("^/rest-api/device/erel/count$").Count(r => r.Query == "?deviceId=4"));
+                }
+                finally
+                {
+                    board.Close();
+                }
+            }
+        }
+    }
+}

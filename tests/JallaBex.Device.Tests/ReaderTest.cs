@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using JallaBex.API;
+using JallaBex.Device.API;
+using JallaBex.Device.Manager;
+using JallaBex.Events;
+using JallaBex.StandIn;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using TcpClient = JallaBex.Device.IO.TcpClient;
+
+namespace JallaBex.Tests
+{
+    /// <summary>
+    /// One read per reader protocol group, each device built as DeviceManager builds it and joined
+    /// to a loopback peer that speaks the reader's side (a serial-only class gets a TcpClient).
+    /// </summary>
+    public class ReaderTest
+    {
+        private static readonly Encoding latin1 = Encoding.GetEncoding(28591);
+
+        /// <summary>
+        /// Accepts the device's connection and answers each chunk the device writes.
+        /// </summary>
+        private sealed class Peer : IDisposable
+        {
+            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            private readonly ManualResetEvent accepted = new ManualResetEvent(false);
+            private Socket socket;
+            public readonly BlockingCollection<string> Received = new BlockingCollection<string>();
+
+            public Peer(Func<string, string> answer)
+            {
+                listener.Start();
+                new Thread(() =>
+                {
+                    socket = listener.AcceptSocket();
+                    accepted.Set();
+                    var buffer = new byte[1024];
+                    int count;
+                    try
+                    {
+                        while ((count = socket.Receive(buffer)) > 0)
+                        {
+                            var text = latin1.GetString(buffer, 0, count);
+                            Received.Add(text);
+                            var reply = answer(text);
+                            if (reply != null)
+                                socket.Send(latin1.GetBytes(reply));
+                        }
+                    }
+                    catch (SocketException) { }
+                    catch (ObjectDisposedException) { }
+                }) { IsBackground = true }.Start();
+            }
+
+            public TcpClient Client => new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+
+            public void Send(string text)
+            {
+                Assert.True(accepted.WaitOne(5000));
+                socket.Send(latin1.GetBytes(text));
+            }
+
+            public bool Got(string text) => Received.GetConsumingEnumerable(new CancellationTokenSource(5000).Token).Any(chunk => chunk.Contains(text));
+
+            public void Dispose()
+            {
+                socket?.Close();
+                listener.Stop();
+            }
+        }
+
+        private static (MemorySettings, EventBroker, DeviceManagerService) Login(string url)
+        {
+            var settings = new MemorySettings();
+            var eventBroker = TestSupport.CreateEventBroker();
+#pragma warning disable 618
+            Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", url).Result);
+#pragma warning restore 618
+            return (settings, eventBroker, new DeviceManagerService(settings, eventBroker));
+        }
+
+        private static JObject[] Identifications(Backend backend, int count)
+        {
+            var end = DateTime.UtcNow.AddSeconds(5);
+            System.Collections.Generic.List<Backend.Request> requests;
+            while ((requests = backend.Received("/identification$")).Count < count && DateTime.UtcNow < end)
+                Thread.Sleep(50);
+            return requests.Select(r => JObject.Parse(r.Body)).ToArray();
+        }
+
+        private static Backend StartBackend() => TestSupport.StartBackend(JObject.Parse("{\"acceptedCards\":[\"12345678\",\"P0012345\"]}"));
+
+        [Fact]
+        public void TextLineScannerReportsDigitsAsCardNumberAndOtherTextAsQrCode()
+        {
+            using (var backend = StartBackend())
+            using (var peer = new Peer(_ => null))
+            {
+                var (settings, eventBroker, service) = Login(backend.Url);
+                var scanner = new Honeywell.MS7120(service, settings, eventBroker, peer.Client, 5, "scanner", 5000, false);
+                scanner.Open();
+                try
+                {
+                    peer.Send("00012345678\rP0012345\r");
+
+                    var requests = Identifications(backend, 2);
+                    Assert.Equal(2, requests.Length);
+                    Assert.Equal("12345678", (string)requests[0]["cardInformation"]);
+                    Assert.Equal("P0012345", (string)requests[1]["cardInformation"]);
+                    Assert.NotEqual((string)requests[0]["cardType"], (string)requests[1]["cardType"]);
+                }
+                finally
+                {
+                    scanner.Close();
+                }
+            }
+        }
+
+        [Fact]
+        public void PolledReaderTurnsTheTagUidIntoADecimalCardNumberAndBlinksGreen()
+        {
+            var polls = 0;
+            using (var backend = StartBackend())
+            using (var peer = new Peer(line =>
+                line.StartsWith("0500") ? (Interlocked.Increment(ref polls) == 1 ? "000101000400BC614E\r" : "0000\r")
+                : line.StartsWith("0004") ? "000454574E33\r"
+                : "00\r"))
+            {
+                var (settings, eventBroker, service) = Login(backend.Url);
+                var reader = new Elatec.Simple(service, settings, eventBroker, peer.Client, 6, "twn3", 5000, Elatec.Simple.Format.ASCII, false, false, false);
+                reader.Open();
+                try
+                {
+                    Assert.Equal("12345678", (string)Identifications(backend, 1).Single()["cardInformation"]);
+                    // Green LED blinks 250 ms on, 250 ms off, the times little-endian.
+                    Assert.True(peer.Got("041402FA00FA00\r"));
+                }
+                finally
+                {
+                    reader.Close();
+                }
+            }
+        }
+
+        [Fact]
+        public void CommandScannerAnswersTheRevisionQueryAndStillReadsBarcodes()
+        {
+            using (var backend = StartBackend())
+            using (var peer = new Peer(chunk => chunk == "\x16M\rREVINF." ? "REVINFProduct Name: MS7580\r\nSoftware Revision: 1.2\r\nSerial Number: 42\r\n\x06." : null))
+            {
+                var (settings, eventBroker, service) = Login(backend.Url);
+                var scanner = new Honeywell.MS7580(service, settings, eventBroker, peer.Client, 7, "scanner", 5000, false);
+                scanner.Open();
+                try
+                {
+                    var status = backend.WaitFor("^/rest-api/device/7/status$", TimeSpan.FromSeconds(5));
+                    Assert.Equal("Honeywell MS7580 (Firmware 1.2; Serial No. 42)", status.DeviceInformation);
+
+                    peer.Send("12345678\r");
+                    Assert.Equal("12345678", (string)Identifications(backend, 1).Single()["cardInformation"]);
+                }
+                finally
+                {
+                    scanner.Close();
+                }
+            }
+        }
+
+        [Fact]
+        public void MagstripeReaderTakesTheConfiguredTrackAndAcceptsWithOk()
+        {
+            using (var backend = StartBackend())
+            using (var peer = new Peer(chunk => chunk == "\x16ver\r\n" ? "\x02" + "0,UCE v1.2#45\r\n" : null))
+            {
+                var (settings, eventBroker, service) = Login(backend.Url);
+                var reader = new Teratronik.UCardEasy(service, settings, eventBroker, peer.Client, 8, "magstripe", 5000, 2, true);
+                reader.Open();
+                try
+                {
+                    // Track 1 failed (status 20), track 2 read: status 99, data, then the XOR over the data.
+                    var track = ";12345678?";
+                    var lrc = (char)track.Aggregate(0, (x, c) => x ^ c);
+                    peer.Send("\x02" + "20\x1c" + "99" + track + lrc + "\r\n");
+
+                    Assert.Equal("12345678", (string)Identifications(backend, 1).Single()["cardInformation"]);
+                    Assert.True(peer.Got("\x16ok\r\n"));
+                }
+                finally
+                {
+                    reader.Close();
+                }
+            }
+        }
+    }
+}
