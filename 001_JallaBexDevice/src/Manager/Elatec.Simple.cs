@@ -408,11 +408,12 @@ namespace JallaBex.Device.Manager
                         }
                     }
 
-                    // forward what we did receive
-                    lastCommand?.Handle.Set(content);
-                    // Cleared so a late or unrequested packet is not handed to a request that has
-                    // already been answered.
+                    // forward what we did receive; cleared first, so a late or unrequested packet
+                    // is not handed to a request that has already been answered, and the woken
+                    // sender's next command is not cleared
+                    var command = lastCommand;
                     lastCommand = null;
+                    command?.Handle.Set(content);
                 }
                 catch (Exception ex)
                 {

@@ -169,7 +169,7 @@ namespace JallaBex.Device.Manager {
 								}
 
 								LockerValidity? validity = segmentConfiguration.LockerValidity;
-								// Same rule as the single-segment reader: ALWAYS is reset to
+								// Same rule as the single-segment reader: Infinite is reset to
 								// MaxValue, anything else expires now.
 								if ( validity.Value == LockerValidity.Infinite ) {
 									lockerInfo.ValidTo = DateTime.MaxValue;

@@ -67,7 +67,7 @@ namespace JallaBex.Device.Manager {
 
 				/// <summary>
 				/// Clearing sets the expiration to now, so the locker expires at once. The
-				/// exception is ALWAYS validity, which is set back to DateTime.MaxValue.
+				/// exception is Infinite validity, which is set back to DateTime.MaxValue.
 				/// </summary>
 				public void ResetLockerInfo(LockerInfoCommand command) {
 					if ( lockerSegmentConfiguration != null && !lockerSegmentConfiguration.WriteLockerValidity ) {
