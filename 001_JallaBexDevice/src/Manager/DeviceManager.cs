@@ -358,7 +358,7 @@ namespace JallaBex.Device.Manager {
                     //
                     // Checkin
                     //
-                    case DeviceManagerCommandType.CheckinEvent: {
+                    case DeviceManagerCommandType.EventCheckin: {
                         var device = GetDeviceById<ICheckinEventReceiverDevice>(command.DeviceId.Value);
                         var cardNumber = command.GetValue<string>("cardNumber");
                         ExecuteCommand(new CheckinEventCommand(device, command.Id, command.Optlock, cardNumber));
@@ -367,7 +367,7 @@ namespace JallaBex.Device.Manager {
                     //
                     // Checkout
                     //
-                    case DeviceManagerCommandType.CheckoutEvent: {
+                    case DeviceManagerCommandType.EventCheckout: {
                         var device = GetDeviceById<ICheckoutEventReceiverDevice>(command.DeviceId.Value);
                         var cardNumber = command.GetValue<string>("cardNumber");
                         ExecuteCommand(new CheckoutEventCommand(device, command.Id, command.Optlock, cardNumber));
@@ -427,17 +427,17 @@ namespace JallaBex.Device.Manager {
                     //
                     // TMax
                     //
-                    case DeviceManagerCommandType.TMaxReadStatus: {
+                    case DeviceManagerCommandType.TMaxManagerReadStatus: {
                         var device = GetDeviceById<TMax.Manager>(command.DeviceId.Value);
                         ExecuteCommand(new TMax.Manager.ReadStatusCommand(device, command.Id, command.Optlock));
                         break;
                     }
-                    case DeviceManagerCommandType.TMaxStartSession: {
+                    case DeviceManagerCommandType.TMaxManagerStartSession: {
                         var device = GetDeviceById<TMax.Manager>(command.DeviceId.Value);
                         ExecuteCommand(new TMax.Manager.StartSessionCommand(device, command.Id, command.Optlock, command.Parameters));
                         break;
                     }
-                    case DeviceManagerCommandType.TMaxResetDirty: {
+                    case DeviceManagerCommandType.TMaxManagerResetDirty: {
                         var device = GetDeviceById<TMax.Manager>(command.DeviceId.Value);
                         ExecuteCommand(new TMax.Manager.ResetDirtyCommand(device, command.Id, command.Optlock, command.Parameters));
                         break;
@@ -766,7 +766,7 @@ namespace JallaBex.Device.Manager {
         }
 
         private void RemoveDevices(IEnumerable<IDevice> devices) {
-            lock (devices) {
+            lock (this.devices) {
                 // ToArray takes a snapshot, because RemoveDevice removes from the list and the
                 // argument may be that same list or a query over it.
                 foreach (var device in devices.ToArray()) {
@@ -799,8 +799,12 @@ namespace JallaBex.Device.Manager {
             var requestTimeout = config.TryGetValue("RequestTimeout", 5000);
             var leadingZeros = config.TryGetValue("LeadingZeros", false);
             switch (config.Model) {
+#if HOPT_SCHULER
+                // Hopt.Schuler.DDM882 and its client exist nowhere in the tree, so this model stays
+                // unsupported (README).
                 case DeviceModel.DDM882:
                     return CreateDDM882(config, requestTimeout, leadingZeros);
+#endif
                 case DeviceModel.EREL:
                     return CreateEREL(config, requestTimeout);
                 case DeviceModel.LORRIVEXRelaxx:
@@ -809,11 +813,11 @@ namespace JallaBex.Device.Manager {
                     return CreateLORRIVEXMaxxVend(config, requestTimeout);
                 case DeviceModel.LORRIVEXAccess6100:
                     return CreateLORRIVEXAccess(config, requestTimeout);
-                case DeviceModel.LORRIVEXVending6100_Trugge:
+                case DeviceModel.LORRIVEXVending6100Trugge:
                     return CreateLORRIVEXVending6100Trugge(config, requestTimeout);
                 case DeviceModel.LORRIVEXVending6150:
                     return CreateLORRIVEXVending6150(config, requestTimeout);
-                case DeviceModel.G7_Time:
+                case DeviceModel.G7Time:
                     return CreateG7Time(config, requestTimeout, leadingZeros);
                 case DeviceModel.LORRIVEXTime6100:
                     return CreateLORRIVEXTime6100(config, requestTimeout);
@@ -876,10 +880,10 @@ namespace JallaBex.Device.Manager {
                     yield return CreateGraposGrapiVit(config, requestTimeout);
                     break;
                 }
-                case DeviceModel.WMF_VMS_150:
-                case DeviceModel.WMF_VMS_4000:
-                case DeviceModel.WMF_VMS_5000:
-                case DeviceModel.WMF_VMS_6000: {
+                case DeviceModel.WMF_PRESTO:
+                case DeviceModel.WMF_1100:
+                case DeviceModel.WMF_1200:
+                case DeviceModel.WMF_1500: {
                     if (config.RelatedReaderDevice != null) {
                         yield return CreateReaderDevice(config.RelatedReaderDevice);
                     }
@@ -920,9 +924,9 @@ namespace JallaBex.Device.Manager {
             var requestTimeout = config.TryGetValue("RequestTimeout", 5000);
             var leadingZeros = config.TryGetValue("LeadingZeros", false);
             switch (config.Model) {
-                case DeviceModel.ACR122U_NFC_READER:
+                case DeviceModel.ACR122U:
                     return CreateACR122U(config, requestTimeout);
-                case DeviceModel.ACR1252U_NFC_READER:
+                case DeviceModel.ACR1252U:
                     return CreateACR1252U(config, requestTimeout);
                 case DeviceModel.CherryST1044U:
                     return CreateCherryST1044U(config, requestTimeout);
@@ -930,28 +934,28 @@ namespace JallaBex.Device.Manager {
                     return CreateCherryTC1200(config, requestTimeout);
                 case DeviceModel.CodeBlueDP8210BGD:
                     return CreateCodeBlueDP8210BGD(config, requestTimeout, leadingZeros);
-                case DeviceModel.Datalogic1500:
+                case DeviceModel.DatalogicMagellan1500:
                     return CreateDatalogicMagellan1500(config, requestTimeout, leadingZeros);
-                case DeviceModel.DOOR_SECURE_BAR_CODE_READER_MI:
+                case DeviceModel.DoorsecureBarMi:
                     return CreateDoorsecureBarMi(config, requestTimeout);
-                case DeviceModel.Elatec_TWN3:
+                case DeviceModel.Elatec:
                     return CreateElatec(config, requestTimeout, leadingZeros);
-                case DeviceModel.FRW:
+                case DeviceModel.FeigRW:
                     return CreateFeigRW(config, requestTimeout, leadingZeros);
-                case DeviceModel.Feig_RWA:
+                case DeviceModel.FeigRWA:
                     return CreateFeigRWA(config, requestTimeout, leadingZeros);
-                case DeviceModel.Feig_CPR:
+                case DeviceModel.FeigCPR:
                     return CreateFeigCPR(config, requestTimeout, leadingZeros);
-                case DeviceModel.Feig_MAX:
+                case DeviceModel.FeigMAX:
                     return CreateFeigMAX(config, requestTimeout, leadingZeros);
-                case DeviceModel.G7_Access:
+                case DeviceModel.G7Access:
                     return CreateG7Access(config, requestTimeout, leadingZeros);
-                case DeviceModel.G7_AdvancedAccess:
+                case DeviceModel.G7AdvancedAccess:
                     return CreateG7AdvancedAccess(config, requestTimeout, leadingZeros);
                 case DeviceModel.LORRIVEXAccess:
                     return CreateLORRIVEXAccess(config, requestTimeout);
                 case DeviceModel.LORRIVEXWriter:
-                case DeviceModel.LORRIVEXWriter5350:
+                case DeviceModel.LORRIVEXWriter5350F:
                     // LORRIVEXWriter and LORRIVEXWriter5350 share the model string "LORRIVEXWriter5350". The
                     // others below pass their own enum name.
                     return CreateLORRIVEXWriter(config, "LORRIVEXWriter5350", requestTimeout);
@@ -962,23 +966,23 @@ namespace JallaBex.Device.Manager {
                 case DeviceModel.Digitus500:
                 case DeviceModel.DT_Writer:
                     return CreateLORRIVEXWriter(config, config.Model.ToString(), requestTimeout);
-                case DeviceModel.NetWriter:
+                case DeviceModel.LORRIVEXNetWriter:
                     return CreateLORRIVEXNetWriter(config, requestTimeout, leadingZeros);
                 case DeviceModel.Glancetron1290:
                     return CreateGlancetron1290(config, requestTimeout);
-                case DeviceModel.HID_Omnikey_5427:
+                case DeviceModel.HIDOmnikey5427:
                     return CreateHIDOmnikey5427(config, requestTimeout);
-                case DeviceModel.Honeywell_Voyager1250:
+                case DeviceModel.HoneywellVoyager1250:
                     return CreateHoneywellVoyager1250(config, requestTimeout, leadingZeros);
-                case DeviceModel.Honeywell_MS9520:
+                case DeviceModel.HoneywellMS9520:
                     return CreateHoneywellMS9520(config, requestTimeout, leadingZeros);
-                case DeviceModel.Honeywell_MS7580:
+                case DeviceModel.HoneywellMS7580:
                     return CreateHoneywellMS7580(config, requestTimeout, leadingZeros);
-                case DeviceModel.Honeywell_MS7680:
+                case DeviceModel.HoneywellMS7680:
                     return CreateHoneywellMS7680(config, requestTimeout, leadingZeros);
-                case DeviceModel.Honeywell_MS7120:
+                case DeviceModel.HoneywellMS7120:
                     return CreateHoneywellMS7120(config, requestTimeout, leadingZeros);
-                case DeviceModel.Honeywell_MS9540:
+                case DeviceModel.HoneywellMS9540:
                     return CreateHoneywellMS9540(config, requestTimeout, leadingZeros);
                 case DeviceModel.HPEngageCEM60D:
                     return CreateHPEngageCEM60D(config, requestTimeout, leadingZeros);
@@ -1002,19 +1006,19 @@ namespace JallaBex.Device.Manager {
                     return CreatePromagPCR300(config, requestTimeout, leadingZeros);
                 case DeviceModel.PSTecReader:
                     return CreatePSTecReader(config, requestTimeout, leadingZeros);
-                case DeviceModel.pcProx:
+                case DeviceModel.RFIDeasPcProx:
                     return CreateRFIDeasPcProx(config, requestTimeout);
-                case DeviceModel.EM_31:
-                case DeviceModel.EM_32:
-                case DeviceModel.EM_40:
+                case DeviceModel.RogerPRT64EM:
+                case DeviceModel.RogerPRT64MF:
+                case DeviceModel.RogerPR80:
                     return CreateRogerEPSO2(config, requestTimeout, leadingZeros);
-                case DeviceModel.UCardEasy:
+                case DeviceModel.TeratronikUCardEasy:
                     return CreateTeratronikUCardEasy(config, requestTimeout);
-                case DeviceModel.EP8280:
+                case DeviceModel.YokoEP8280:
                     return CreateYokoEP8280(config, requestTimeout, leadingZeros);
-                case DeviceModel.DS2208:
+                case DeviceModel.ZebraDS2208:
                     return CreateZebraDS2208(config, requestTimeout, leadingZeros);
-                case DeviceModel.SE4720:
+                case DeviceModel.ZebraSE4720:
                     return CreateZebraSE4720(config, requestTimeout, leadingZeros);
                 default: {
                     logger.WarnFormat("Unsupported device model '{0}'", config.Model);
@@ -1030,7 +1034,7 @@ namespace JallaBex.Device.Manager {
         private Device CreateACR122U(DeviceConfigDto config, int requestTimeout) {
             PCSC.Client pcsc;
 
-            if (config.Interface == DeviceInterface.ExplicitUSB) {
+            if (config.Interface == DeviceInterface.USB) {
                 const ushort VID = 0x072F;
                 const ushort PID = 0x2200;
 
@@ -1063,7 +1067,7 @@ namespace JallaBex.Device.Manager {
         /// read from the device list, so it is checked by talking to each candidate.
         /// </summary>
         private Device CreateACR1252U(DeviceConfigDto config, int requestTimeout) {
-            if (config.Interface == DeviceInterface.ExplicitUSB) {
+            if (config.Interface == DeviceInterface.USB) {
                 const ushort VID = 0x072F;
                 const ushort PID = 0x223B;
 
@@ -1111,8 +1115,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateDatalogicMagellan1500(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 // Both Serial and USB go through CreateSerialClient. The lambda fixes the line
                 // settings after the port has been located.
                 client = CreateSerialClient(config, serialClient => {
@@ -1130,7 +1134,7 @@ namespace JallaBex.Device.Manager {
         private Device CreateCherryST1044U(DeviceConfigDto config, int requestTimeout) {
             PCSC.Client pcsc;
 
-            if (config.Interface == DeviceInterface.ExplicitUSB) {
+            if (config.Interface == DeviceInterface.USB) {
                 const ushort VID = 0x046A;
                 const ushort PID = 0x002D;
 
@@ -1157,7 +1161,7 @@ namespace JallaBex.Device.Manager {
         private Device CreateCherryTC1200(DeviceConfigDto config, int requestTimeout) {
             PCSC.Client pcsc;
 
-            if (config.Interface == DeviceInterface.ExplicitUSB) {
+            if (config.Interface == DeviceInterface.USB) {
                 const ushort VID = 0x046A;
                 const ushort PID = 0x0091;
 
@@ -1183,8 +1187,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateCodeBlueDP8210BGD(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -1197,13 +1201,14 @@ namespace JallaBex.Device.Manager {
             return new CodeBlue.DP8210BGD(deviceManagerService, settingsService, eventBroker, client, config.Id, config.Name, requestTimeout, leadingZeros);
         }
 
+#if HOPT_SCHULER
         /// <summary>
         /// Supports TCP and explicit USB HID. Address, RelaisTime and ShouldBeep apply to both and
         /// default to 1, 2000 and true.
         /// </summary>
         private Device CreateDDM882(DeviceDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.TryGetValue("Port", 5000);
                 // With only "Port" set, the receive ports chain from it. For example, Port 5000
@@ -1212,7 +1217,7 @@ namespace JallaBex.Device.Manager {
                 var rxEventPort = config.TryGetValue("RX-Event-Port", rxPort + 1);
                 var rxPingPort = config.TryGetValue("RX-Ping-Port", rxPort + 2);
                 client = new Hopt.Schuler.Client(ip, port, rxPort, rxEventPort, rxPingPort);
-            } else if (config.Interface == DeviceInterface.ExplicitUSB) {
+            } else if (config.Interface == DeviceInterface.USB) {
                 const ushort VID = 0x1F36;
                 const ushort PID = 0x0882;
 
@@ -1254,11 +1259,12 @@ namespace JallaBex.Device.Manager {
                 config.VendingIdleTimeout
             );
         }
+#endif
 
         private Device CreateDoorsecureBarMi(DeviceConfigDto config, int requestTimeout) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 // This passes the COM-port interface class instead of the default USB device class
                 // for the lookup by port name or VID/PID.
                 client = CreateSerialClient(config, DeviceUtils.GUID_DEVINTERFACE_COMPORT, serialClient => {
@@ -1279,14 +1285,14 @@ namespace JallaBex.Device.Manager {
             // not keep retrying.
             var protocol = config.TryGetValue("Protocol", Elatec.Protocol.Standard);
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 // Over TCP the port has no default and must be present. Parity is not set for
                 // serial, so the client's default applies.
                 var port = config.GetValue<uint>("Port");
                 client = new TcpClient(ip, (int) port);
-            } else if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            } else if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -1314,7 +1320,7 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateEREL(DeviceDto config, int requestTimeout) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.TryGetValue("Port", (uint) 5000);
                 client = new TcpClient(ip, (int) port);
@@ -1332,12 +1338,12 @@ namespace JallaBex.Device.Manager {
             if (relaisTime > 327675) {
                 throw new UnrecoverableDeviceException(string.Format("Value for 'RelaisTime' out of range for device (id={0})", config.Id));
             }
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.GetValue<uint>("Port");
                 client = new TcpClient(ip, (int) port);
-            } else if (config.Interface == DeviceInterface.Serial
-                    || config.Interface == DeviceInterface.USB) {
+            } else if (config.Interface == DeviceInterface.COM
+                    || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -1365,12 +1371,12 @@ namespace JallaBex.Device.Manager {
             if (relaisTime > 6553500) {
                 throw new UnrecoverableDeviceException(string.Format("Value for 'RelaisTime' out of range for device (id={0})", config.Id));
             }
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.GetValue<uint>("Port");
                 client = new TcpClient(ip, (int) port);
-            } else if (config.Interface == DeviceInterface.Serial
-                    || config.Interface == DeviceInterface.USB) {
+            } else if (config.Interface == DeviceInterface.COM
+                    || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -1395,21 +1401,21 @@ namespace JallaBex.Device.Manager {
             if (relaisTime > 6553500) {
                 throw new UnrecoverableDeviceException(string.Format("Value for 'RelaisTime' out of range for device (id={0})", config.Id));
             }
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 // The default port 10001 is used only for TCP. Serial uses 38400 baud here, unlike
                 // the 9600 of the other FEIG readers.
                 var port = config.TryGetValue("Port", 10001u);
                 client = new TcpClient(ip, (int) port);
-            } else if (config.Interface == DeviceInterface.Serial
-                    || config.Interface == DeviceInterface.USB) {
+            } else if (config.Interface == DeviceInterface.COM
+                    || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 38400;
                     serialClient.DataBits = 8;
                     serialClient.Parity = Parity.Even;
                     serialClient.StopBits = StopBits.One;
                 });
-            } else if (config.Interface == DeviceInterface.ExplicitUSB) {
+            } else if (config.Interface == DeviceInterface.USB) {
                 // Lookup is by this fixed device class alone. SingleOrDefault throws if more than
                 // one such device is attached.
                 var classGuid = new Guid("b45f78e1-9ed7-11d4-b7ae-00001c5339d0");
@@ -1417,7 +1423,7 @@ namespace JallaBex.Device.Manager {
                 if (deviceInformation == null) {
                     throw new Exception(string.Format("Unable to find device (guid={0})", classGuid));
                 }
-                client = new IO.USB.USBIO.Client(nativeBroker, deviceInformation);
+                client = new IO.USB.WinUSB.Client(nativeBroker, deviceInformation);
             } else {
                 throw new UnsupportedInterfaceException(config);
             }
@@ -1440,7 +1446,7 @@ namespace JallaBex.Device.Manager {
             if (relaisTime > 6553500) {
                 throw new UnrecoverableDeviceException(string.Format("Value for 'RelaisTime' out of range for device (id={0})", config.Id));
             }
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.TryGetValue("Port", 10001u);
                 client = new TcpClient(ip, (int) port);
@@ -1454,13 +1460,13 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreateG7Access(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var transponderConfiguration = config.TransponderConfigurations?.SingleOrDefault();
                 // When a transponder configuration exists, the flag is true if any locker segment
                 // asks to write validity. Only when there is none does the "SetLockerInfo" setting
                 // apply, defaulting to true.
                 var setLockerConfiguration = transponderConfiguration?.Segments
-                                                                    .Where(segment => segment.Type == DeviceDataCarrierSegmentType.Locker)
+                                                                    .Where(segment => segment.Type == DeviceDataCarrierSegmentType.LockerSegmentPelnorex)
                                                                     .Any(segment => segment.WriteLockerValidity)
                                              ?? config.TryGetValue("SetLockerInfo", true);
                 var ip = config.GetValue<string>("IP");
@@ -1480,10 +1486,10 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreateG7AdvancedAccess(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var transponderConfiguration = config.TransponderConfigurations?.SingleOrDefault();
                 var setLockerConfiguration = transponderConfiguration?.Segments
-                                                                    .Where(segment => segment.Type == DeviceDataCarrierSegmentType.Locker)
+                                                                    .Where(segment => segment.Type == DeviceDataCarrierSegmentType.LockerSegmentPelnorex)
                                                                     .Any(segment => segment.WriteLockerValidity)
                                              ?? config.TryGetValue("SetLockerInfo", true);
                 var ip = config.GetValue<string>("IP");
@@ -1496,7 +1502,7 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreateLORRIVEXAccess(DeviceConfigDto config, int requestTimeout) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.TryGetValue("Port", 8000u);
                 // SingleOrDefault throws if more than one transponder configuration is assigned,
@@ -1509,7 +1515,7 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreateLORRIVEXRelaxx(DeviceDto config, int requestTimeout) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.TryGetValue("Port", 8237);
                 var groupName = config.TryGetValue<string>("GroupName");
@@ -1522,14 +1528,14 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreateLORRIVEXMaxxVend(DeviceDto config, int requestTimeout) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.TryGetValue("Port", 8000u);
                 var creditLimit = config.TryGetValue<decimal?>("CreditLimit");
                 var isRevalueAllowed = config.IsRevalueAllowed ?? false;
                 // Credit is used only when a purchasing type is present and equals Credit. A
                 // missing type means no credit.
-                var useCredit = config.SalePurchasingType.Map(type => type == SalePurchasingType.Credit).OrElse(false);
+                var useCredit = config.SalePurchasingType.Map(type => type == SalePurchasingType.ConsumptionCredit).OrElse(false);
                 return new LORRIVEX.GV6(deviceManagerService, settingsService, eventBroker, config.Id, config.Name, config.Language, config.Region, requestTimeout,
                                    ip, port, useCredit, creditLimit, isRevalueAllowed);
             }
@@ -1537,7 +1543,7 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreateLORRIVEXVending6100Trugge(DeviceDto config, int requestTimeout) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.TryGetValue("Port", 8000u);
                 return new LORRIVEX.DirectConnect.Vending6100Trugge(deviceManagerService, settingsService, eventBroker, config.Id, config.Name, requestTimeout, 
@@ -1547,7 +1553,7 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreateLORRIVEXVending6150(DeviceDto config, int requestTimeout) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.TryGetValue("Port", 8000u);
                 // "Modus" = 1 enables hopper mode. Any other value, including a missing one,
@@ -1557,7 +1563,7 @@ namespace JallaBex.Device.Manager {
                 var isRevalueAllowed = config.IsRevalueAllowed ?? false;
                 // With no configured idle timeout, the vending session falls back to 15 seconds.
                 var idleTimeout = config.VendingIdleTimeout.OrElseGet(() => TimeSpan.FromSeconds(15));
-                var useCredit = config.SalePurchasingType.Map(type => type == SalePurchasingType.Credit).OrElse(false);
+                var useCredit = config.SalePurchasingType.Map(type => type == SalePurchasingType.ConsumptionCredit).OrElse(false);
                 return new LORRIVEX.DirectConnect.Vending6100(deviceManagerService, settingsService, eventBroker, config.Id, config.Name, config.Language, config.Region, requestTimeout, 
                                                          ip, port, useCredit, creditLimit, hopperMode, isRevalueAllowed, idleTimeout);
             }
@@ -1565,7 +1571,7 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreateG7Time(DeviceDto config, int requestTimeout, bool leadingZeros) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var password = config.GetValue<string>("Password");
                 // "Modus" = 1 sets the unit flag, and every other value clears it. The same rule
@@ -1588,7 +1594,7 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreateLORRIVEXTime6100(DeviceDto config, int requestTimeout) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.TryGetValue("Port", 8000u);
                 var displayPrice = config.TryGetValue("DisplayPrice", false);
@@ -1601,7 +1607,7 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreateLORRIVEXTime6800(DeviceDto config, int requestTimeout) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.TryGetValue("Port", 8000u);
                 var unit = config.TryGetValue("Modus", 0) == 1;
@@ -1614,7 +1620,7 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreateLORRIVEXTime6802(DeviceDto config, int requestTimeout) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port1 = config.TryGetValue("Port1", 8000u);
                 var port2 = config.TryGetValue("Port2", 8001u);
@@ -1628,7 +1634,7 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreateLORRIVEXTimeAxx(DeviceDto config, int requestTimeout) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.TryGetValue("Port", 8000u);
                 return new LORRIVEX.DirectConnect.TimeAxx(deviceManagerService, settingsService, eventBroker, config.Id, config.Name, requestTimeout, 
@@ -1644,11 +1650,11 @@ namespace JallaBex.Device.Manager {
         private Device CreateLORRIVEXWriter(DeviceConfigDto config, string model, int requestTimeout) {
             string portName = null;
             string serialNumber = null;
-            if (config.Interface == DeviceInterface.Serial) {
+            if (config.Interface == DeviceInterface.COM) {
                 portName = config.GetValue<string>("COM-Port");
-            } else if (config.Interface == DeviceInterface.USB) {
+            } else if (config.Interface == DeviceInterface.VCP) {
                 portName = config.TryGetValue<string>("COM-Port");
-            } else if (config.Interface == DeviceInterface.ExplicitUSB) {
+            } else if (config.Interface == DeviceInterface.USB) {
                 serialNumber = config.GetValue<string>("SerialNumber");
             } else {
                 throw new UnsupportedInterfaceException(config);
@@ -1656,7 +1662,7 @@ namespace JallaBex.Device.Manager {
             var transponderConfiguration = config.TransponderConfigurations?.SingleOrDefault();
             // Uses the single locker segment. SingleOrDefault throws if the transponder
             // configuration has more than one.
-            var segmentConfig = transponderConfiguration?.Segments.SingleOrDefault(segment => segment.Type == DeviceDataCarrierSegmentType.Locker);
+            var segmentConfig = transponderConfiguration?.Segments.SingleOrDefault(segment => segment.Type == DeviceDataCarrierSegmentType.LockerSegmentPelnorex);
             // The segment's "MasterKey" wins. The device-level "MasterKey" setting is read only
             // when the segment has none or it is not a string.
             string masterKey = segmentConfig?.Configurations["MasterKey"] as string;
@@ -1666,16 +1672,17 @@ namespace JallaBex.Device.Manager {
             // Without a locker segment, locker info writing defaults to off here, whereas the G7
             // access models default it to on.
             var setLockerConfiguration = segmentConfig?.WriteLockerValidity ?? config.TryGetValue("SetLockerInfo", false);
-            var initializeUltralightCrypto = true;
+            var shouldBeep = config.TryGetValue<bool>("ShouldBeep", true);
 
-            return new LORRIVEX.DirectConnect.Writer(deviceManagerService, settingsService, eventBroker, config.Id, config.Name, requestTimeout, model, portName, serialNumber, masterKey, initializeUltralightCrypto, setLockerConfiguration,
-                                                segmentConfig, transponderConfiguration?.Type);
+            // The writer detects cards by polling for them.
+            return new LORRIVEX.DirectConnect.Writer(deviceManagerService, settingsService, eventBroker, config.Id, config.Name, requestTimeout, model, portName, serialNumber, masterKey, true, shouldBeep,
+                                                segmentConfig, transponderConfiguration?.Type, setLockerConfiguration);
         }
 
         private Device CreateLORRIVEXNetWriter(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var transponderConfiguration = config.TransponderConfigurations?.SingleOrDefault();
-                var segmentConfig = transponderConfiguration?.Segments.Where(segment => segment.Type == DeviceDataCarrierSegmentType.Locker).ToList();
+                var segmentConfig = transponderConfiguration?.Segments.Where(segment => segment.Type == DeviceDataCarrierSegmentType.LockerSegmentPelnorex).ToList();
                 // Distinct lets several locker segments agree on one key. If they name different
                 // keys, SingleOrDefault throws and creation fails.
                 var masterKeys = segmentConfig?.Select(segment => segment.Configurations["MasterKey"] as string).Distinct();
@@ -1688,8 +1695,8 @@ namespace JallaBex.Device.Manager {
                 var setLockerConfiguration = segmentConfig?.Any(segment => segment.WriteLockerValidity) ?? config.TryGetValue("SetLockerInfo", false);
                 var ip = config.GetValue<string>("IP");
                 var port = config.TryGetValue("Port", 8000u);
-                var initializeUltralightCrypto = true;
-                return new LORRIVEX.DirectConnect.NetWriter(deviceManagerService, settingsService, eventBroker, config.Id, config.Name, requestTimeout, ip, port, masterKey, initializeUltralightCrypto, 
+                var shouldBeep = config.TryGetValue<bool>("ShouldBeep", true);
+                return new LORRIVEX.DirectConnect.NetWriter(deviceManagerService, settingsService, eventBroker, config.Id, config.Name, requestTimeout, ip, port, masterKey, shouldBeep, 
                                                        transponderConfiguration, setLockerConfiguration, leadingZeros);
             }
             throw new UnsupportedInterfaceException(config);
@@ -1706,8 +1713,8 @@ namespace JallaBex.Device.Manager {
             var type = config.GetValue<string>("Type");
             var inverse = config.TryGetValue("Inverse", false);
 
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     // The chosen line is set to its off level as part of building the client, so
                     // the relay starts released. inverse flips which level counts as off.
@@ -1735,8 +1742,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateGigatekDT105(DeviceDto config, int requestTimeout) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -1751,8 +1758,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateGlancetron1290(DeviceConfigDto config, int requestTimeout) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -1769,7 +1776,7 @@ namespace JallaBex.Device.Manager {
         private Device CreateHIDOmnikey5427(DeviceConfigDto config, int requestTimeout) {
             PCSC.Client pcsc;
 
-            if (config.Interface == DeviceInterface.ExplicitUSB) {
+            if (config.Interface == DeviceInterface.USB) {
                 const ushort VID = 0x076B;
                 const ushort PID = 0x5427;
 
@@ -1795,8 +1802,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateHoneywellMS9520(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 // These readers use 7 data bits, space parity and two stop bits, unlike the 8N1
                 // settings used elsewhere.
                 client = CreateSerialClient(config, DeviceUtils.GUID_DEVINTERFACE_COMPORT, serialClient => {
@@ -1813,8 +1820,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateHoneywellVoyager1250(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, DeviceUtils.GUID_DEVINTERFACE_COMPORT, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -1829,8 +1836,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateHoneywellMS7580(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, DeviceUtils.GUID_DEVINTERFACE_COMPORT, serialClient => {
                     serialClient.BaudRate = 115200;
                     serialClient.DataBits = 8;
@@ -1845,8 +1852,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateHoneywellMS7680(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, DeviceUtils.GUID_DEVINTERFACE_COMPORT, serialClient => {
                     serialClient.BaudRate = 115200;
                     serialClient.DataBits = 8;
@@ -1861,8 +1868,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateHoneywellMS7120(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, DeviceUtils.GUID_DEVINTERFACE_COMPORT, serialClient => {
                     serialClient.BaudRate = 115200;
                     serialClient.DataBits = 8;
@@ -1877,8 +1884,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateHoneywellMS9540(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, DeviceUtils.GUID_DEVINTERFACE_COMPORT, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 7;
@@ -1893,8 +1900,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateHPEngageCEM60D(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -1910,8 +1917,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateHPEngageHSNNL03(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -1928,7 +1935,7 @@ namespace JallaBex.Device.Manager {
         private Device CreateIDTronicLF(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client;
             var shouldBeep = false;
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.TryGetValue("Port", 10001);
                 // Beeping can only be enabled over TCP. Serial and USB always pass false.
@@ -1937,8 +1944,8 @@ namespace JallaBex.Device.Manager {
                 // the reader's resolved IPv4 address. The reader connects to this manager, not the
                 // other way round.
                 client = TcpServer.GetInstance(port).CreateClient(ip.Resolve(System.Net.Sockets.AddressFamily.InterNetwork));
-            } else if (config.Interface == DeviceInterface.Serial
-                    || config.Interface == DeviceInterface.USB) {
+            } else if (config.Interface == DeviceInterface.COM
+                    || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -1953,13 +1960,13 @@ namespace JallaBex.Device.Manager {
             }
             // Only an RFID transponder configuration is taken. SingleOrDefault throws if more than
             // one RFID configuration exists.
-            var transponderConfiguration = config.TransponderConfigurations?.SingleOrDefault(c => c.Type == DeviceDataCarrierType.Rfid);
+            var transponderConfiguration = config.TransponderConfigurations?.SingleOrDefault(c => c.Type == DeviceDataCarrierType.Hitag1S);
             return new IDTronic.LF(deviceManagerService, settingsService, eventBroker, client, config.Id, config.Name, relaisTime, requestTimeout, shouldBeep,
                                    leadingZeros, transponderConfiguration);
         }
 
         private Device CreateIDTronicInfo6000(DeviceDto config, int requestTimeout, bool leadingZeros) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 // All four settings are required. The active times are whole seconds, so, for
                 // example, 5 becomes a 5 s TimeSpan.
                 var serverPort = config.GetValue<int>("ServerPort");
@@ -1974,7 +1981,7 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateIvreaLettore(DeviceDto config, int requestTimeout) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.TryGetValue("Port", (uint) 2001);
                 client = new TcpClient(ip, (int) port);
@@ -1986,8 +1993,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateNewlandFR40(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -2002,8 +2009,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateNewlandHR52(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -2017,7 +2024,7 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreatePromagER750(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 // IP is optional here. The device gets both the command port (default 2167) and a
                 // shared local server on the event port (default 2168).
                 var ip = config.TryGetValue<string>("IP");
@@ -2033,12 +2040,12 @@ namespace JallaBex.Device.Manager {
 
         private Device CreatePromagFL20(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.GetValue<uint>("Port");
                 client = new TcpClient(ip, (int) port);
-            } else if (config.Interface == DeviceInterface.Serial
-                    || config.Interface == DeviceInterface.USB) {
+            } else if (config.Interface == DeviceInterface.COM
+                    || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -2053,12 +2060,12 @@ namespace JallaBex.Device.Manager {
 
         private Device CreatePromagGP20(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.GetValue<uint>("Port");
                 client = new TcpClient(ip, (int) port);
-            } else if (config.Interface == DeviceInterface.Serial
-                    || config.Interface == DeviceInterface.USB) {
+            } else if (config.Interface == DeviceInterface.COM
+                    || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -2073,12 +2080,12 @@ namespace JallaBex.Device.Manager {
 
         private Device CreatePromagMF7(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.GetValue<uint>("Port");
                 client = new TcpClient(ip, (int) port);
-            } else if (config.Interface == DeviceInterface.Serial
-                    || config.Interface == DeviceInterface.USB) {
+            } else if (config.Interface == DeviceInterface.COM
+                    || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -2093,12 +2100,12 @@ namespace JallaBex.Device.Manager {
 
         private Device CreatePromagPCR300(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.GetValue<uint>("Port");
                 client = new TcpClient(ip, (int) port);
-            } else if (config.Interface == DeviceInterface.Serial
-                    || config.Interface == DeviceInterface.USB) {
+            } else if (config.Interface == DeviceInterface.COM
+                    || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -2112,7 +2119,7 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreatePSTecControl(DeviceDto config, int requestTimeout, bool leadingZeros) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.GetValue<uint>("Port");
                 var relaisTime = config.TryGetValue("RelaisTime", (ushort) 3000);
@@ -2122,7 +2129,7 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreatePSTecReader(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.GetValue<uint>("Port");
                 var relaisTime = config.TryGetValue("RelaisTime", (ushort) 3000);
@@ -2133,12 +2140,12 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateRFIDeasPcProx(DeviceConfigDto config, int requestTimeout) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.TryGetValue("Port", 10001u);
                 client = new TcpClient(ip, (int) port);
-            } else if (config.Interface == DeviceInterface.Serial
-                    || config.Interface == DeviceInterface.USB) {
+            } else if (config.Interface == DeviceInterface.COM
+                    || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -2154,12 +2161,12 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateRogerEPSO2(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.GetValue<uint>("Port");
                 client = new TcpClient(ip, (int) port);
-            } else if (config.Interface == DeviceInterface.Serial
-                    || config.Interface == DeviceInterface.USB) {
+            } else if (config.Interface == DeviceInterface.COM
+                    || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -2174,10 +2181,10 @@ namespace JallaBex.Device.Manager {
             var address = config.TryGetValue("Address", (byte) 0);
             var shouldBeep = config.TryGetValue("ShouldBeep", false);
             var relaisTime = config.TryGetValue("RelaisTime", (ushort) 2000);
-            if (config.Model == DeviceModel.EM_32) {
+            if (config.Model == DeviceModel.RogerPRT64MF) {
                 return new Roger.MF(deviceManagerService, settingsService, eventBroker, client, config.Id, config.Name, requestTimeout, address, relaisTime, shouldBeep, leadingZeros);
             }
-            if (config.Model == DeviceModel.EM_40) {
+            if (config.Model == DeviceModel.RogerPR80) {
                 client = Roger.EPSO2.Bus.GetInstance(client).CreateClient(address);
             }
             return new Roger.EM(deviceManagerService, settingsService, eventBroker, client, config.Id, config.Name, requestTimeout, address, relaisTime, shouldBeep, leadingZeros);
@@ -2199,12 +2206,12 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateTeratronikUCardEasy(DeviceConfigDto config, int requestTimeout) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.GetValue<uint>("Port");
                 client = new TcpClient(ip, (int) port);
-            } else if (config.Interface == DeviceInterface.Serial
-                    || config.Interface == DeviceInterface.USB) {
+            } else if (config.Interface == DeviceInterface.COM
+                    || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 19200;
                     serialClient.DataBits = 8;
@@ -2221,8 +2228,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateTMaxManager(DeviceDto config, int requestTimeout) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -2236,7 +2243,7 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreateTruggeIQ(DeviceDto config, int requestTimeout) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var rxPort = config.GetValue<int>("RX-Port");
                 var txPort = config.GetValue<int>("TX-Port");
@@ -2248,7 +2255,7 @@ namespace JallaBex.Device.Manager {
         }
 
         private Device CreateOnfitAccessUnit(DeviceDto config, int requestTimeout) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var username = config.GetValue<string>("Username");
                 var password = config.GetValue<string>("Password");
@@ -2264,12 +2271,12 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateFrankeSpectra(DeviceDto config, int requestTimeout) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var ip = config.GetValue<string>("IP");
                 var port = config.GetValue<uint>("Port");
                 client = new TcpClient(ip, (int) port);
-            } else if (config.Interface == DeviceInterface.Serial
-                    || config.Interface == DeviceInterface.USB) {
+            } else if (config.Interface == DeviceInterface.COM
+                    || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -2279,12 +2286,12 @@ namespace JallaBex.Device.Manager {
             } else {
                 throw new UnsupportedInterfaceException(config);
             }
-            var useCredit = config.SalePurchasingType.Map(type => type == SalePurchasingType.Credit).OrElse(false);
+            var useCredit = config.SalePurchasingType.Map(type => type == SalePurchasingType.ConsumptionCredit).OrElse(false);
             return new Franke.Spectra(deviceManagerService, settingsService, eventBroker, client, config.Id, config.Name, requestTimeout, useCredit, config.VendingIdleTimeout);
         }
 
         private Device CreateAMI(DeviceDto config, int requestTimeout) {
-            if (config.Interface == DeviceInterface.TCP) {
+            if (config.Interface == DeviceInterface.LAN) {
                 var waiterNumber = config.TryGetValue("WaiterNumber", (byte) 0);
                 // Waiter numbers above 99 are rejected as unrecoverable, so the connect thread
                 // does not retry them.
@@ -2313,8 +2320,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateGraposGrapiVit(DeviceDto config, int requestTimeout) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 2400;
                     serialClient.DataBits = 8;
@@ -2356,8 +2363,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateWMF(DeviceDto config, int requestTimeout) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -2394,8 +2401,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateYokoEP8280(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -2410,8 +2417,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateZebraDS2208(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -2426,8 +2433,8 @@ namespace JallaBex.Device.Manager {
 
         private Device CreateZebraSE4720(DeviceConfigDto config, int requestTimeout, bool leadingZeros) {
             BaseClient client = null;
-            if (config.Interface == DeviceInterface.Serial
-                || config.Interface == DeviceInterface.USB) {
+            if (config.Interface == DeviceInterface.COM
+                || config.Interface == DeviceInterface.VCP) {
                 client = CreateSerialClient(config, serialClient => {
                     serialClient.BaudRate = 9600;
                     serialClient.DataBits = 8;
@@ -2450,9 +2457,9 @@ namespace JallaBex.Device.Manager {
 
         private SerialClient CreateSerialClient(DeviceConfigDto config, Guid classGuid, Action<SerialClient> configure) {
             SerialClient client;
-            if (config.Interface == DeviceInterface.Serial) {
+            if (config.Interface == DeviceInterface.COM) {
                 client = new SerialClient(config.GetValue<string>("COM-Port"));
-            } else if (config.Interface == DeviceInterface.USB) {
+            } else if (config.Interface == DeviceInterface.VCP) {
                 string portName;
                 ushort vid, pid;
                 // For USB, "COM-Port" takes precedence. VID and PID are used only when no port
@@ -2537,8 +2544,8 @@ namespace JallaBex.Device.Manager {
         /// </summary>
         private void VerifyDeviceStatus(IDevice device, DeviceStatusDto deviceInfo) {
             if (device == null) {
-                if (deviceInfo.Status != ConnectionStatus.Closed) {
-                    deviceManagerService.UpdateDeviceStatus(deviceInfo.DeviceId, ConnectionStatus.Closed);
+                if (deviceInfo.Status != ConnectionStatus.Offline) {
+                    deviceManagerService.UpdateDeviceStatus(deviceInfo.DeviceId, ConnectionStatus.Offline);
                 }
             } else {
                 if (!deviceInfo.IsEnabled) {
@@ -2546,7 +2553,7 @@ namespace JallaBex.Device.Manager {
                     // only if the configuration's LastModified no longer matches.
                     RemoveDevice(device);
                 } else {
-                    var connectionStatus = device.IsOpen ? ConnectionStatus.Open : ConnectionStatus.Closed;
+                    var connectionStatus = device.IsOpen ? ConnectionStatus.Online : ConnectionStatus.Offline;
                     if (deviceInfo.Status != connectionStatus) {
                         device.UpdateStatus();
                     }

@@ -119,27 +119,29 @@ public class UpdateLoggingConfigurationCommand : LoggingConfigurationCommand {
     private static void AddLogger(XDocument document, DeviceDto config, string level) {
 
         switch (config.Model) {
-            case DeviceModel.DDM_882: AddLogger<Hopt.Schuler.DDM882>(document, config.Id, level); break;
+#if HOPT_SCHULER
+            case DeviceModel.DDM882: AddLogger<Hopt.Schuler.DDM882>(document, config.Id, level); break;
+#endif
             case DeviceModel.EREL: AddLogger<EREL>(document, config.Id, level); break;
-            case DeviceModel.LORRIVEX_Relaxx: AddLogger<LORRIVEX.Relaxx>(document, config.Id, level); break;
-            case DeviceModel.LORRIVEX_GV6: AddLogger<LORRIVEX.GV6>(document, config.Id, level); break;
-            case DeviceModel.LORRIVEX_Access: AddLogger<LORRIVEX.DirectConnect.Access>(document, config.Id, level); break;
-            case DeviceModel.LORRIVEX_V6100Vendor: AddLogger<LORRIVEX.DirectConnect.Vending6100Trugge>(document, config.Id, level); break;
-            case DeviceModel.LORRIVEX_V6100: AddLogger<LORRIVEX.DirectConnect.Vending6100>(document, config.Id, level); break;
-            case DeviceModel.LORRIVEX_G7_Time: AddG7Time(document, config, level); break;
-            case DeviceModel.LORRIVEX_T6100: AddLogger<LORRIVEX.DirectConnect.Time6100>(document, config.Id, level); break;
-            case DeviceModel.LORRIVEX_T6800: AddLogger<LORRIVEX.DirectConnect.Time6800>(document, config.Id, level); break;
-            case DeviceModel.LORRIVEX_T6802: AddLogger<LORRIVEX.DirectConnect.Time6802>(document, config.Id, level); break;
-            case DeviceModel.LORRIVEX_TAx: AddLogger<LORRIVEX.DirectConnect.TimeAxx>(document, config.Id, level); break;
-            case DeviceModel.GIGATEK_DT105: AddLogger<Gigatek.DT105>(document, config.Id, level); break;
-            case DeviceModel.IDTRONIC_INFO6000:
-            case DeviceModel.IDTRONIC_INFO9: AddLogger<IDTronic.Info6000>(document, config.Id, level); break;
-            case DeviceModel.IVREA_LETTORE: AddLogger<Ivrea.Lettore>(document, config.Id, level); break;
-            case DeviceModel.PSTEC_5003: AddLogger<PSTec.Control>(document, config.Id, level); break;
-            case DeviceModel.TMAX_MX630: AddLogger<TMax.Manager>(document, config.Id, level); break;
-            case DeviceModel.TRUGGE_IQ: AddLogger<Trugge.IQ>(document, config.Id, level); break;
-            case DeviceModel.ONFIT_ACCESS: AddLogger<Onfit.AccessUnit>(document, config.Id, level); break;
-            case DeviceModel.SIMONS_VOSS_XCHANCE: AddLogger<SimonsVoss.SmartXChange>(document, config.Id, level); break;
+            case DeviceModel.LORRIVEXRelaxx: AddLogger<LORRIVEX.Relaxx>(document, config.Id, level); break;
+            case DeviceModel.LORRIVEXMaxxVend: AddLogger<LORRIVEX.GV6>(document, config.Id, level); break;
+            case DeviceModel.LORRIVEXAccess6100: AddLogger<LORRIVEX.DirectConnect.Access>(document, config.Id, level); break;
+            case DeviceModel.LORRIVEXVending6100Trugge: AddLogger<LORRIVEX.DirectConnect.Vending6100Trugge>(document, config.Id, level); break;
+            case DeviceModel.LORRIVEXVending6150: AddLogger<LORRIVEX.DirectConnect.Vending6100>(document, config.Id, level); break;
+            case DeviceModel.G7Time: AddG7Time(document, config, level); break;
+            case DeviceModel.LORRIVEXTime6100: AddLogger<LORRIVEX.DirectConnect.Time6100>(document, config.Id, level); break;
+            case DeviceModel.LORRIVEXTime6800: AddLogger<LORRIVEX.DirectConnect.Time6800>(document, config.Id, level); break;
+            case DeviceModel.LORRIVEXTime6802: AddLogger<LORRIVEX.DirectConnect.Time6802>(document, config.Id, level); break;
+            case DeviceModel.LORRIVEXTimeAxx: AddLogger<LORRIVEX.DirectConnect.TimeAxx>(document, config.Id, level); break;
+            case DeviceModel.GigatekDT105: AddLogger<Gigatek.DT105>(document, config.Id, level); break;
+            case DeviceModel.IDTronicInfo6000:
+            case DeviceModel.IDTronicInfo6000_V2: AddLogger<IDTronic.Info6000>(document, config.Id, level); break;
+            case DeviceModel.IvreaLettore: AddLogger<Ivrea.Lettore>(document, config.Id, level); break;
+            case DeviceModel.PSTecControl: AddLogger<PSTec.Control>(document, config.Id, level); break;
+            case DeviceModel.TMaxManager: AddLogger<TMax.Manager>(document, config.Id, level); break;
+            case DeviceModel.TruggeIQ: AddLogger<Trugge.IQ>(document, config.Id, level); break;
+            case DeviceModel.OnfitAccessUnit: AddLogger<Onfit.AccessUnit>(document, config.Id, level); break;
+            case DeviceModel.SmartXChange: AddLogger<SimonsVoss.SmartXChange>(document, config.Id, level); break;
 
             // Any model not listed here is treated as a reader. A model that is neither a device
             // nor a reader ends in the "Unsupported device model" exception.
@@ -154,7 +156,7 @@ public class UpdateLoggingConfigurationCommand : LoggingConfigurationCommand {
     private static void AddLoggerWithRelated(XDocument document, DeviceDto config, string level) {
 
         switch (config.Model) {
-            case DeviceModel.FRANKE_SPECTRA: {
+            case DeviceModel.FrankeSpectra: {
                 if (config.RelatedReaderDevice != null) {
                     // The reader is added before the device. If the reader's model is unsupported,
                     // the exception skips the device's own entry too.
@@ -164,7 +166,7 @@ public class UpdateLoggingConfigurationCommand : LoggingConfigurationCommand {
                 break;
             }
 
-            case DeviceModel.AUG_AMI: {
+            case DeviceModel.AMI: {
                 if (config.RelatedReaderDevice != null) {
                     AddReaderLogger(document, config.RelatedReaderDevice, level);
                 }
@@ -172,7 +174,7 @@ public class UpdateLoggingConfigurationCommand : LoggingConfigurationCommand {
                 break;
             }
 
-            case DeviceModel.WMF_E_PROTOKOLL_EXTENDED: {
+            case DeviceModel.GraposGrapiVit: {
                 if (config.RelatedReaderDevice != null) {
                     AddReaderLogger(document, config.RelatedReaderDevice, level);
                 }
@@ -180,10 +182,10 @@ public class UpdateLoggingConfigurationCommand : LoggingConfigurationCommand {
                 break;
             }
 
-            case DeviceModel.WMF_E_PROTOKOLL:
-            case DeviceModel.WMF_E_PROTOKOLL_COMPATIBLEFORMAT:
-            case DeviceModel.WMF_E_PROTOKOLL_COMPATIBLEFORMAT_FATALERROR:
-            case DeviceModel.WMF_E_PROTOKOLL_COMPATIBLEFORMAT_AUTOIDERROR: {
+            case DeviceModel.WMF_PRESTO:
+            case DeviceModel.WMF_1100:
+            case DeviceModel.WMF_1200:
+            case DeviceModel.WMF_1500: {
                 if (config.RelatedReaderDevice != null) {
                     AddReaderLogger(document, config.RelatedReaderDevice, level);
                 }
@@ -191,7 +193,7 @@ public class UpdateLoggingConfigurationCommand : LoggingConfigurationCommand {
                 break;
             }
 
-            case DeviceModel.HTTP_RELAY: {
+            case DeviceModel.GenericHttpRelay: {
                 if (config.RelatedReaderDevice != null) {
                     AddReaderLogger(document, config.RelatedReaderDevice, level);
                 }
@@ -199,7 +201,7 @@ public class UpdateLoggingConfigurationCommand : LoggingConfigurationCommand {
                 break;
             }
 
-            case DeviceModel.GENERIC_SERIAL_RELAY: {
+            case DeviceModel.GenericSerialRelay: {
                 if (config.RelatedReaderDevice != null) {
                     AddReaderLogger(document, config.RelatedReaderDevice, level);
                 }
@@ -214,57 +216,57 @@ public class UpdateLoggingConfigurationCommand : LoggingConfigurationCommand {
     private static void AddReaderLogger(XDocument document, DeviceConfigDto config, string level) {
 
         switch (config.Model) {
-            case DeviceModel.ACS_ACR122U: AddLogger<ACS.ACR122U>(document, config.Id, level); break;
-            case DeviceModel.ACS_ACR1252U: AddLogger<ACS.ACR1252U>(document, config.Id, level); break;
-            case DeviceModel.CHERRY_ST_1044U: AddLogger<Cherry.ST1044U>(document, config.Id, level); break;
-            case DeviceModel.CHERRY_TC1200: AddLogger<Cherry.TC1200>(document, config.Id, level); break;
-            case DeviceModel.CODEBLUE_DP8210BGD: AddLogger<CodeBlue.DP8210BGD>(document, config.Id, level); break;
-            case DeviceModel.DATALOGIC_MAGELLAN_1500: AddLogger<Datalogic.Magellan1500>(document, config.Id, level); break;
-            case DeviceModel.DOORSECURE_BARMI: AddLogger<Doorsecure.BarMi>(document, config.Id, level); break;
-            case DeviceModel.ELATEC_TWN4: AddElatec(document, config, level); break;
-            case DeviceModel.FEIG_LRU1000: AddLogger<FEIG.RW>(document, config.Id, level); break;
-            case DeviceModel.FEIG_ID_ISC_RWA2xx: AddLogger<FEIG.RWA>(document, config.Id, level); break;
-            case DeviceModel.FEIG_ID_ISC_CPR40:
-            case DeviceModel.FEIG_ID_ISC_CPR44: AddLogger<FEIG.CPR>(document, config.Id, level); break;
-            case DeviceModel.LORRIVEX_G7_Access: AddG7Access(document, config, level); break;
-            case DeviceModel.LORRIVEX_G7_Time_Access: AddLogger<LORRIVEX.G7.AdvancedAccess>(document, config.Id, level); break;
-            case DeviceModel.LORRIVEX_A600: AddLogger<LORRIVEX.DirectConnect.Access>(document, config.Id, level); break;
-            case DeviceModel.LORRIVEX_S1100:
-            case DeviceModel.LORRIVEX_SX100mini: AddLogger<LORRIVEX.DirectConnect.Writer>(document, config.Id, level); break;
-            case DeviceModel.LORRIVEX_S6000mini:
-            case DeviceModel.LORRIVEX_S6000micro:
-            case DeviceModel.LORRIVEX_S4000mini:
-            case DeviceModel.LORRIVEX_S4000micro:
-            case DeviceModel.LORRIVEX_S3500micro:
-            case DeviceModel.LORRIVEX_S1000micro: AddLogger<LORRIVEX.DirectConnect.Writer>(document, config.Id, level); break;
-            case DeviceModel.LORRIVEX_SX300: AddLogger<LORRIVEX.DirectConnect.NetWriter>(document, config.Id, level); break;
-            case DeviceModel.GLANCETRON_JC1290: AddLogger<Glancetron.JC1290>(document, config.Id, level); break;
-            case DeviceModel.HID_OMNIKEY_5427CK: AddLogger<HIDGlobal.Omnikey5427>(document, config.Id, level); break;
-            case DeviceModel.HONEYWELL_MS9520_VOYAGER: AddLogger<Honeywell.MS9520>(document, config.Id, level); break;
-            case DeviceModel.HONEYWELL_MS7580_FUSION: AddLogger<Honeywell.MS7580>(document, config.Id, level); break;
-            case DeviceModel.HONEYWELL_MS7680_FUSION: AddLogger<Honeywell.MS7680>(document, config.Id, level); break;
-            case DeviceModel.HONEYWELL_MS7120_FUSION: AddLogger<Honeywell.MS7120>(document, config.Id, level); break;
-            case DeviceModel.HONEYWELL_MS9540_VOYAGER: AddLogger<Honeywell.MS9540>(document, config.Id, level); break;
-            case DeviceModel.HONEYWELL_1250g_2D_Imager: AddLogger<Honeywell.Voyager1250>(document, config.Id, level); break;
-            case DeviceModel.NEWLAND_CM60: AddLogger<Newland.CM60>(document, config.Id, level); break;
-            case DeviceModel.NEWLAND_HR52: AddLogger<Newland.HR52>(document, config.Id, level); break;
-            case DeviceModel.IDTRONIC_LF: AddLogger<IDTronic.LF>(document, config.Id, level); break;
-            case DeviceModel.NEWLAND_HR52_X6: AddLogger<Newland.HR52>(document, config.Id, level); break;
-            case DeviceModel.NEWLAND_FR40: AddLogger<Newland.FR40>(document, config.Id, level); break;
-            case DeviceModel.PROMAG_PCR300_R30WA: AddLogger<Promag.ER750>(document, config.Id, level); break;
-            case DeviceModel.PROMAG_PCR300_R30W_RFO2: AddLogger<Promag.FL20>(document, config.Id, level); break;
-            case DeviceModel.PROMAG_PCR300_R30SA: AddLogger<Promag.GP20>(document, config.Id, level); break;
-            case DeviceModel.PROMAG_PCR300_R30WMF: AddLogger<Promag.MF7>(document, config.Id, level); break;
-            case DeviceModel.PROMAG_PCR300_R30SA_RFO2: AddLogger<Promag.PCR300>(document, config.Id, level); break;
-            case DeviceModel.PSTEC_5061: AddLogger<PSTec.Reader>(document, config.Id, level); break;
-            case DeviceModel.RFIDEAS_pcProx: AddLogger<RFIDeas.pcProx>(document, config.Id, level); break;
-            case DeviceModel.ROGER_RC_E3B_MF: AddLogger<Roger.MF>(document, config.Id, level); break;
-            case DeviceModel.ROGER_RCT_E2B_EM:
-            case DeviceModel.ROGER_RC_E3S_EM: AddLogger<Roger.EM>(document, config.Id, level); break;
-            case DeviceModel.TERATRONIK_UCARD_EASY: AddLogger<Teratronik.UCardEasy>(document, config.Id, level); break;
-            case DeviceModel.YOKO_EP8280: AddLogger<Yoko.EP8280>(document, config.Id, level); break;
-            case DeviceModel.ZEBRA_DS2208: AddLogger<Zebra.DS2208>(document, config.Id, level); break;
-            case DeviceModel.ZEBRA_SE4720: AddLogger<Zebra.SE4720>(document, config.Id, level); break;
+            case DeviceModel.ACR122U: AddLogger<ACS.ACR122U>(document, config.Id, level); break;
+            case DeviceModel.ACR1252U: AddLogger<ACS.ACR1252U>(document, config.Id, level); break;
+            case DeviceModel.CherryST1044U: AddLogger<Cherry.ST1044U>(document, config.Id, level); break;
+            case DeviceModel.CherryTC1200: AddLogger<Cherry.TC1200>(document, config.Id, level); break;
+            case DeviceModel.CodeBlueDP8210BGD: AddLogger<CodeBlue.DP8210BGD>(document, config.Id, level); break;
+            case DeviceModel.DatalogicMagellan1500: AddLogger<Datalogic.Magellan1500>(document, config.Id, level); break;
+            case DeviceModel.DoorsecureBarMi: AddLogger<Doorsecure.BarMi>(document, config.Id, level); break;
+            case DeviceModel.Elatec: AddElatec(document, config, level); break;
+            case DeviceModel.FeigRW: AddLogger<FEIG.RW>(document, config.Id, level); break;
+            case DeviceModel.FeigRWA: AddLogger<FEIG.RWA>(document, config.Id, level); break;
+            case DeviceModel.FeigCPR:
+            case DeviceModel.FeigMAX: AddLogger<FEIG.CPR>(document, config.Id, level); break;
+            case DeviceModel.G7Access: AddG7Access(document, config, level); break;
+            case DeviceModel.G7AdvancedAccess: AddLogger<LORRIVEX.G7.AdvancedAccess>(document, config.Id, level); break;
+            case DeviceModel.LORRIVEXAccess: AddLogger<LORRIVEX.DirectConnect.Access>(document, config.Id, level); break;
+            case DeviceModel.LORRIVEXWriter:
+            case DeviceModel.LORRIVEXWriter5350F: AddLogger<LORRIVEX.DirectConnect.Writer>(document, config.Id, level); break;
+            case DeviceModel.LORRIVEXWriter5300:
+            case DeviceModel.LORRIVEXWriter5305:
+            case DeviceModel.LORRIVEXWriter5360:
+            case DeviceModel.LORRIVEXWriter5361:
+            case DeviceModel.Digitus500:
+            case DeviceModel.DT_Writer: AddLogger<LORRIVEX.DirectConnect.Writer>(document, config.Id, level); break;
+            case DeviceModel.LORRIVEXNetWriter: AddLogger<LORRIVEX.DirectConnect.NetWriter>(document, config.Id, level); break;
+            case DeviceModel.Glancetron1290: AddLogger<Glancetron.JC1290>(document, config.Id, level); break;
+            case DeviceModel.HIDOmnikey5427: AddLogger<HIDGlobal.Omnikey5427>(document, config.Id, level); break;
+            case DeviceModel.HoneywellMS9520: AddLogger<Honeywell.MS9520>(document, config.Id, level); break;
+            case DeviceModel.HoneywellMS7580: AddLogger<Honeywell.MS7580>(document, config.Id, level); break;
+            case DeviceModel.HoneywellMS7680: AddLogger<Honeywell.MS7680>(document, config.Id, level); break;
+            case DeviceModel.HoneywellMS7120: AddLogger<Honeywell.MS7120>(document, config.Id, level); break;
+            case DeviceModel.HoneywellMS9540: AddLogger<Honeywell.MS9540>(document, config.Id, level); break;
+            case DeviceModel.HoneywellVoyager1250: AddLogger<Honeywell.Voyager1250>(document, config.Id, level); break;
+            case DeviceModel.HPEngageCEM60D: AddLogger<Newland.CM60>(document, config.Id, level); break;
+            case DeviceModel.HPEngageHSNNL03: AddLogger<Newland.HR52>(document, config.Id, level); break;
+            case DeviceModel.IDTronicLF: AddLogger<IDTronic.LF>(document, config.Id, level); break;
+            case DeviceModel.NewlandHR52: AddLogger<Newland.HR52>(document, config.Id, level); break;
+            case DeviceModel.NewlandFR40: AddLogger<Newland.FR40>(document, config.Id, level); break;
+            case DeviceModel.PromagER750: AddLogger<Promag.ER750>(document, config.Id, level); break;
+            case DeviceModel.PromagFL20: AddLogger<Promag.FL20>(document, config.Id, level); break;
+            case DeviceModel.PromagGP20: AddLogger<Promag.GP20>(document, config.Id, level); break;
+            case DeviceModel.PromagMF7: AddLogger<Promag.MF7>(document, config.Id, level); break;
+            case DeviceModel.PromagPCR300: AddLogger<Promag.PCR300>(document, config.Id, level); break;
+            case DeviceModel.PSTecReader: AddLogger<PSTec.Reader>(document, config.Id, level); break;
+            case DeviceModel.RFIDeasPcProx: AddLogger<RFIDeas.pcProx>(document, config.Id, level); break;
+            case DeviceModel.RogerPRT64MF: AddLogger<Roger.MF>(document, config.Id, level); break;
+            case DeviceModel.RogerPRT64EM:
+            case DeviceModel.RogerPR80: AddLogger<Roger.EM>(document, config.Id, level); break;
+            case DeviceModel.TeratronikUCardEasy: AddLogger<Teratronik.UCardEasy>(document, config.Id, level); break;
+            case DeviceModel.YokoEP8280: AddLogger<Yoko.EP8280>(document, config.Id, level); break;
+            case DeviceModel.ZebraDS2208: AddLogger<Zebra.DS2208>(document, config.Id, level); break;
+            case DeviceModel.ZebraSE4720: AddLogger<Zebra.SE4720>(document, config.Id, level); break;
             // This exception is caught per device in UpdateConfiguration, so it is reported as
             // that device's error.
             default: throw new Exception($"Unsupported device model '{config.Model}'");

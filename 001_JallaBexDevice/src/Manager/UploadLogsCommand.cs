@@ -9,11 +9,9 @@ using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Text;
 
-using JallaBex.Commons;
 using JallaBex.Device.API;
 using JallaBex.Support;
 using JallaBex.Updater;
-using JallaBex.Updater.Commons;
 
 namespace JallaBex.Device.Manager
 {

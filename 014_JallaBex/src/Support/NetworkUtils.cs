@@ -39,7 +39,7 @@ namespace JallaBex.Support
             }
         }
 
-        public static IPAddress Resolve(string hostNameOrAddress, AddressFamily addressFamily = AddressFamily.InterNetwork)
+        public static IPAddress Resolve(this string hostNameOrAddress, AddressFamily addressFamily = AddressFamily.InterNetwork)
         {
             // The parameter name passed to the exception is the input string itself.
             if(string.IsNullOrWhiteSpace(hostNameOrAddress)) throw new ArgumentNullException(hostNameOrAddress);

@@ -19,5 +19,13 @@ namespace JallaBex.Support
         {
             return value.StartsWith(prefix, StringComparison.Ordinal) ? value.Substring(prefix.Length) : value;
         }
+
+        /// <summary>
+        /// A null value matches anything; otherwise the two must be equal.
+        /// </summary>
+        public static bool IsNullOrEquals(this string value, string other, StringComparison comparisonType)
+        {
+            return value == null || string.Equals(value, other, comparisonType);
+        }
     }
 }

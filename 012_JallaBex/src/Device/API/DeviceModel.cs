@@ -409,5 +409,45 @@ namespace JallaBex.Device.API
 		/// NewlandFR40
 		/// </summary>
 		NewlandFR40 = 94,
+
+		/// <summary>
+		/// LORRIVEX Access 6100
+		/// </summary>
+		LORRIVEXAccess6100 = 97,
+
+		/// <summary>
+		/// IDTronic Info6000, second version
+		/// </summary>
+		IDTronicInfo6000_V2 = 98,
+
+		/// <summary>
+		/// LORRIVEX Writer
+		/// </summary>
+		LORRIVEXWriter = 99,
+
+		/// <summary>
+		/// LORRIVEX Writer 5305
+		/// </summary>
+		LORRIVEXWriter5305 = 100,
+
+		/// <summary>
+		/// LORRIVEX Writer 5360
+		/// </summary>
+		LORRIVEXWriter5360 = 101,
+
+		/// <summary>
+		/// LORRIVEX Writer 5361
+		/// </summary>
+		LORRIVEXWriter5361 = 102,
+
+		/// <summary>
+		/// Digitus 500 writer
+		/// </summary>
+		Digitus500 = 103,
+
+		/// <summary>
+		/// DT writer
+		/// </summary>
+		DT_Writer = 104,
 	}
 }

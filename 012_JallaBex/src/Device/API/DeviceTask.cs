@@ -131,6 +131,11 @@ namespace JallaBex.Device.API
 		CheckEntrance = 27,
 
 		/// <summary>
+		///     Hands out a benefit as a ticket.
+		/// </summary>
+		Ticketing = 28,
+
+		/// <summary>
 		///     The unknown state of the device model field. If the client
 		///     sends his own version of the device manager (with later versions
 		///     maybe new identifiers).

@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using JallaBex.API;
+using JallaBex.Device.API;
+using JallaBex.Device.Manager;
+using JallaBex.Support;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace JallaBex.Tests
+{
+    public class DeviceManagerTest
+    {
+        private static JObject DeviceDto(long id, string model, string connection, string configurations)
+        {
+            return JObject.Parse($"{{\"databaseId\":{id},\"name\":\"{model}\",\"model\":\"{model}\",\"connectionType\":\"{connection}\",\"modifiedDate\":\"2026-12-01T10:00:00Z\",\"configurations\":{configurations}}}");
+        }
+
+        /// <summary>
+        /// The device manager as the service builds it, logged in to the back-end stand-in.
+        /// </summary>
+        private static DeviceManager CreateDeviceManager(string url)
+        {
+            var settings = new MemorySettings();
+            var eventBroker = TestSupport.CreateEventBroker();
+#pragma warning disable 618
+            Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", url).Result);
+#pragma warning restore 618
+            var deviceManager = new DeviceManager(settings, new DeviceManagerService(settings, eventBroker), eventBroker, new NativeMessageBroker());
+            Assert.True(deviceManager.UpdateIdentifier());
+            return deviceManager;
+        }
+
+        private static void WaitUntil(Func<bool> condition)
+        {
+            var end = DateTime.UtcNow.AddSeconds(10);
+            while (!condition() && DateTime.UtcNow < end)
+                Thread.Sleep(50);
+        }
+
+        [Fact]
+        public void FactoryBuildsTheClassOfEachModel()
+        {
+            var rows = new[]
+            {
+                (DeviceDto(1, "HoneywellMS7120", "COM", "{\"COM-Port\":\"/dev/ttyNONE1\"}"), typeof(Honeywell.MS7120)),
+                (DeviceDto(2, "Elatec", "LAN", "{\"IP\":\"127.0.0.1\",\"Port\":10001,\"Protocol\":\"Simple\"}"), typeof(Elatec.Simple)),
+                (DeviceDto(3, "Elatec", "LAN", "{\"IP\":\"127.0.0.1\",\"Port\":10001}"), typeof(Elatec.Standard)),
+                (DeviceDto(4, "GenericHttpRelay", "LAN", "{}"), typeof(HttpRelayDevice)),
+                (DeviceDto(5, "GenericSerialRelay", "COM", "{\"COM-Port\":\"/dev/ttyNONE2\",\"Type\":\"RTS\"}"), typeof(SerialRelayDevice.RTS)),
+                (DeviceDto(6, "RogerPRT64MF", "LAN", "{\"IP\":\"127.0.0.1\",\"Port\":10002}"), typeof(Roger.MF)),
+                (DeviceDto(7, "RogerPRT64EM", "LAN", "{\"IP\":\"127.0.0.1\",\"Port\":10002}"), typeof(Roger.EM)),
+                (DeviceDto(8, "LORRIVEXAccess", "LAN", "{\"IP\":\"127.0.0.1\"}"), typeof(LORRIVEX.DirectConnect.Access)),
+                (DeviceDto(9, "LORRIVEXWriter5300", "COM", "{\"COM-Port\":\"COM9\"}"), typeof(LORRIVEX.DirectConnect.Writer)),
+                (DeviceDto(10, "GigatekDT105", "COM", "{\"COM-Port\":\"/dev/ttyNONE3\"}"), typeof(Gigatek.DT105)),
+                (DeviceDto(11, "LORRIVEXRelaxx", "LAN", "{\"IP\":\"127.0.0.1\"}"), typeof(LORRIVEX.Relaxx)),
+                (DeviceDto(12, "DDM882", "LAN", "{\"IP\":\"127.0.0.1\"}"), (Type)null)
+            };
+            var state = new JObject { ["devices"] = new JArray(rows.Select(r => r.Item1)) };
+
+            using (var backend = TestSupport.StartBackend(state))
+            {
+                var deviceManager = CreateDeviceManager(backend.Url);
+
+                Assert.True(deviceManager.UpdateConfiguration());
+                WaitUntil(() => deviceManager.Devices.Count == rows.Count(r => r.Item2 != null));
+
+                lock (deviceManager.Devices)
+                {
+                    foreach (var (dto, type) in rows)
+                    {
+                        var device = deviceManager.Devices.SingleOrDefault(d => d.Id == (long)dto["databaseId"]);
+                        Assert.Equal(type, device?.GetType());
+                    }
+                }
+                deviceManager.Stop();
+            }
+        }
+
+        [Fact]
+        public void CommandsReachTheirDevicesAndAreDeleted()
+        {
+            var state = new JObject { ["devices"] = new JArray(DeviceDto(3, "GenericHttpRelay", "LAN", "{}")) };
+
+            using (var backend = TestSupport.StartBackend(state))
+            {
+                var deviceManager = CreateDeviceManager(backend.Url);
+                deviceManager.Start();
+                WaitUntil(() => deviceManager.Devices.Any(d => d.IsOpen));
+
+                backend.Enqueue(JObject.Parse($"{{\"databaseId\":21,\"type\":{(int)DeviceManagerCommandType.ActivateRelay},\"fkDevice\":3,\"parameters\":{{\"url\":\"{backend.Url}relay/3\"}}}}"));
+                backend.Enqueue(JObject.Parse($"{{\"databaseId\":22,\"type\":{(int)DeviceManagerCommandType.ActivateRelay},\"fkDevice\":98,\"parameters\":{{\"url\":\"{backend.Url}relay/98\"}}}}"));
+                backend.Enqueue(JObject.Parse($"{{\"databaseId\":23,\"type\":{(int)DeviceManagerCommandType.ReadLockerInfo},\"fkDevice\":99,\"parameters\":{{\"cardNumber\":\"1\"}}}}"));
+                backend.Enqueue(JObject.Parse($"{{\"databaseId\":24,\"type\":{(int)DeviceManagerCommandType.ReloadConfiguration},\"parameters\":{{}}}}"));
+
+                Assert.NotNull(backend.WaitFor("^/rest-api/devicemanager/command/24$", TimeSpan.FromSeconds(10)));
+                Assert.NotNull(backend.WaitFor("^/rest-api/devicemanager/command/22$", TimeSpan.FromSeconds(10)));
+                deviceManager.Stop();
+
+                // The relay was switched; a relay command for a missing device is dropped, any other
+                // command for a missing device stays queued for a later poll.
+                Assert.Single(backend.Received("^/relay/3$"));
+                Assert.Single(backend.Received("^/rest-api/devicemanager/command/21$"));
+                Assert.Empty(backend.Received("^/relay/98$"));
+                Assert.Empty(backend.Received("^/rest-api/devicemanager/command/23$"));
+                Assert.True(backend.Received("^/rest-api/device$").Count >= 2);
+            }
+        }
+    }
+}
