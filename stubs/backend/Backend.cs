@@ -177,7 +177,8 @@ namespace JallaBex.StandIn
                 Requests.Add(request);
                 Monitor.PulseAll(sync);
             }
-            Log?.WriteLine("{0:HH:mm:ss.fff} {1} {2}{3} {4} -> {5} {6}", DateTime.Now, request.Method, request.Path, request.Query, Shorten(request.Body), status, Shorten(reply));
+            Log?.WriteLine("{0:HH:mm:ss.fff} {1} {2}{3} {4}{5} -> {6} {7}", DateTime.Now, request.Method, request.Path, request.Query,
+                request.Path.StartsWith("/rest-api/") || request.Authorization == null ? "" : "(Authorization: " + request.Authorization + ") ", Shorten(request.Body), status, Shorten(reply));
 
             try
             {

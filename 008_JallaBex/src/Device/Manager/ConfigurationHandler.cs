@@ -22,8 +22,14 @@ namespace JallaBex.Device.Manager
         private const string KEY_TOKEN_TYPE = "TokenType";
         private const string SECTION_NAME = "Settings";
 
+        /// <summary>
+        /// The configuration the section was loaded from, which Save writes back; it is the
+        /// section's CurrentConfiguration, which Mono's System.Configuration does not implement.
+        /// </summary>
+        private System.Configuration.Configuration configuration;
 
-        private ConfigurationHandler()
+
+        public ConfigurationHandler()
         {
             // Schema default for Id is -1, but the getter falls back to 0 only when reading fails
             // or yields null.
@@ -81,10 +87,10 @@ namespace JallaBex.Device.Manager
             set { SetValue(KEY_CULTURE, value); }
         }
 
-        public Device.API.QrcodeFormat QrcodeFormat
+        public JallaBex.Device.API.QrcodeFormat QrcodeFormat
         {
             // Missing or unparsable stored text yields Csv.
-            get { return GetValue(KEY_QRCODE_FORMAT, Device.API.QrcodeFormat.Csv); }
+            get { return GetValue(KEY_QRCODE_FORMAT, JallaBex.Device.API.QrcodeFormat.Csv); }
             set { SetValue(KEY_QRCODE_FORMAT, value); }
         }
 
@@ -132,11 +138,11 @@ namespace JallaBex.Device.Manager
 
                 // Save new configuration-section
                 configuration.Sections.Add(SECTION_NAME, section);
-                // Saved at once so the new section has a CurrentConfiguration for later Save
-                // calls.
+                // Saved at once so the file holds the new section for later Save calls.
                 configuration.Save();
             }
 
+            section.configuration = configuration;
 
             return section;
         }
@@ -152,7 +158,7 @@ namespace JallaBex.Device.Manager
 
         public void Save()
         {
-            CurrentConfiguration.Save();
+            configuration.Save();
         }
 
         private SecureString GetStringDectypted(string key)

@@ -55,7 +55,7 @@ namespace JallaBex.Device.Manager
         {
             // Throws for an unknown culture name before anything is persisted, so the stored
             // culture stays unchanged.
-            Strings.CurrentCulture = CultureInfo.GetCultureInfo(name);
+            ResourceManager.CurrentCulture = CultureInfo.GetCultureInfo(name);
             handler.Culture = name;
             handler.Save();
         }

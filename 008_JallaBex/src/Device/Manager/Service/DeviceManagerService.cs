@@ -537,10 +537,12 @@ namespace JallaBex.Device.Manager.Service
             GC.Collect();
             GC.WaitForPendingFinalizers();
             // Login runs on a pool thread so OnStart can return while authentication may be
-            // retrying indefinitely.
+            // retrying indefinitely. The devices run once it succeeds.
             Task.Run(() =>
-            authenticationService.Login(retryPolicy, new JallaBex.API.Authentication.Request { Device = new AuthenticatorDevice { Name = Environment.MachineName } }, defer: false)
-            );
+            {
+                if (authenticationService.Login(retryPolicy, new JallaBex.API.Authentication.Request { Device = new AuthenticatorDevice { Name = Environment.MachineName } }, defer: false))
+                    deviceManager.Start();
+            });
         }
 
         /// <summary>
