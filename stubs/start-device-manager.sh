@@ -4,7 +4,8 @@
 # common application data under /usr/share).
 #   stubs/start-device-manager.sh [STATE]      STATE: the stand-in's state (stubs/backend/state.json)
 # Environment: PORT (8090), RUN (/tmp/jallabex-dm), PASSWORD (seeded password; the state's by default).
-# The service runs in the foreground (Ctrl-C stops it and the stand-in). Logs: the service on the
+# The service runs in the foreground (Ctrl-C stops it, then the stand-in; stop the service before
+# the stand-in when they run apart). Logs: the service on the
 # console and in /usr/share/JallaBex/JallaBex.Device.Manager/1.0.0.0/, the stand-in's requests in
 # $RUN/backend.log, DTR/RTS changes of serial ports in $RUN/serial.log.
 set -euo pipefail
@@ -43,6 +44,7 @@ BACKEND=$!
 trap 'kill $BACKEND 2>/dev/null' EXIT
 echo "Back-end stand-in on http://127.0.0.1:$PORT/ (requests in $RUN/backend.log)"
 
-rm -f "$RUN/service.lock"
+# Stale pipe sockets of an earlier run would stall the service's pipe hosts.
+rm -f "$RUN/service.lock" /tmp/CoreFxPipe_JallaBex*
 LD_LIBRARY_PATH="$RUN/lib" LD_PRELOAD="$RUN/lib/libserialshim.so" SERIAL_SHIM_LOG="$RUN/serial.log" \
   mono-service --no-daemon -l:"$RUN/service.lock" -d:"$PWD/008_JallaBex/bin/Debug/net48" JallaBex.Device.Manager.exe

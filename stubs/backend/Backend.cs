@@ -26,6 +26,10 @@ namespace JallaBex.StandIn
             public string Authorization;
             public string DeviceInformation;
             public int Status;
+            /// <summary>
+            /// A handler that answers other than JSON sets this and gives its reply in base64.
+            /// </summary>
+            public string ReplyType = "application/json";
             public override string ToString() => $"{Method} {Path}{Query} -> {Status} {Body}";
         }
 
@@ -182,9 +186,9 @@ namespace JallaBex.StandIn
 
             try
             {
-                var bytes = Encoding.UTF8.GetBytes(reply ?? "");
+                var bytes = request.ReplyType == "application/json" ? Encoding.UTF8.GetBytes(reply ?? "") : Convert.FromBase64String(reply);
                 context.Response.StatusCode = status;
-                context.Response.ContentType = "application/json";
+                context.Response.ContentType = request.ReplyType;
                 context.Response.ContentLength64 = bytes.Length;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
@@ -337,11 +341,18 @@ namespace JallaBex.StandIn
         /// <summary>
         /// The run's own controls: POST /stand-in/commands queues a command, PUT /stand-in/devices
         /// replaces the device list, PUT /stand-in/state/{name} sets any other part of the state,
-        /// GET /stand-in/requests lists what was received.
+        /// DELETE /stand-in/tokens revokes the issued tokens, GET /stand-in/requests lists what was
+        /// received.
         /// </summary>
         private int Control(Request request, string path, out string reply)
         {
             reply = "";
+            if (path == "/stand-in/tokens" && request.Method == "DELETE")
+            {
+                lock (sync)
+                    tokens.Clear();
+                return 200;
+            }
             if (path == "/stand-in/commands" && request.Method == "POST")
             {
                 reply = Enqueue(JObject.Parse(request.Body)).ToString(Formatting.None);

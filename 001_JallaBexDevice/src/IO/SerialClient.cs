@@ -109,6 +109,11 @@ namespace JallaBex.Device.IO
         public override void Disconnect()
         {
             port.Close();
+
+            // The read thread ends within its read timeout; a port opened again before that would
+            // otherwise have two threads reading it, each taking part of the data.
+            if (readThread != null && readThread != Thread.CurrentThread)
+                readThread.Join(Math.Max(ReadTimeout, 0) + 1000);
         }
 
         protected override void Write(byte[] buffer, int offset, int count)

@@ -480,7 +480,8 @@ namespace JallaBex.Device.Manager
 
                 /// <summary>
                 /// Takes everything buffered as one reply and hands it to the packet waiting for
-                /// it. With no waiting packet the bytes are discarded.
+                /// it. With no waiting packet the bytes are discarded. The packet is cleared before
+                /// its sender is woken, so the sender's next packet is not cleared.
                 /// </summary>
                 protected sealed override void Process()
                 {
@@ -493,10 +494,11 @@ namespace JallaBex.Device.Manager
 
                     buffer.RemoveRange(0, response.Length);
 
-                    if (lastPacket != null)
+                    var packet = lastPacket;
+                    if (packet != null)
                     {
-                        lastPacket.Handle.Set(response);
                         lastPacket = null;
+                        packet.Handle.Set(response);
                     }
                 }
 
@@ -580,7 +582,7 @@ namespace JallaBex.Device.Manager
                         throw;
                     }
 
-                    return lastPacket;
+                    return packet;
                 }
 
                 /// <summary>

@@ -660,11 +660,12 @@ namespace JallaBex.Device.Manager {
 
         private bool UpdateDevices() {
             List<DeviceDto> listConfigs;
+            // Pending and retrying device creations from an earlier update are stopped and
+            // awaited first. Otherwise a late retry could add a device to the list while it is
+            // being compared against the new configuration. This waits outside the lock, which a
+            // creation takes to add its device.
+            deviceRetryManager.StopAndWaitAll();
             lock (devices) {
-                // Pending and retrying device creations from an earlier update are stopped and
-                // awaited first. Otherwise a late retry could add a device to the list while it is
-                // being compared against the new configuration.
-                deviceRetryManager.StopAndWaitAll();
                 // A null result means no configuration was received. The method then returns false
                 // without touching existing devices.
                 listConfigs = deviceManagerService.GetDevices(true);
@@ -720,7 +721,7 @@ namespace JallaBex.Device.Manager {
                                     newDevice.ConnectionLost += Device_ConnectionLost;
                                     newDevice.Arrival += Device_Arrival;
                                     newDevice.Removal += Device_Removal;
-                                    devices.Add(newDevice);
+                                    lock (devices) devices.Add(newDevice);
                                     // Opening happens on the connect thread, not here. This call
                                     // only queues the device and wakes that thread.
                                     Connect(newDevice);

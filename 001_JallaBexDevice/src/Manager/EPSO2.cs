@@ -172,9 +172,11 @@ namespace JallaBex.Device.Manager
 						// store response
 						{
 							// A reply always completes the single outstanding request; if none is
-							// pending it is silently dropped.
-							lastPacket?.Handle.Set(bytes);
+							// pending it is silently dropped. Cleared before the handle is set, so
+							// the woken sender's next request is not cleared.
+							var packet = lastPacket;
 							lastPacket = null;
+							packet?.Handle.Set(bytes);
 						}
 					}
 				}

@@ -503,7 +503,7 @@ namespace JallaBex.Device.Manager
                 // (EAN8), so a frame starting with "FF" resolves to EAN13 and leaves one "F" in
                 // the data. "A" resolves to Code32 before UPCA, and "P" to EAN128 before PDF417,
                 // which changes whether the Code2D branch is taken.
-                var labelType = LabelTypes.FirstOrDefault(t => decoded.StartsWith(t.Id));
+                var labelType = LabelTypes.FirstOrDefault(t => decoded.StartsWith(t.Id, StringComparison.Ordinal));
                 if (labelType == null)
                 {
                     throw new Exception("Invalid label type!");

@@ -990,37 +990,34 @@ namespace JallaBex.Device.Manager
                             // response never stays in the buffer to be read again.
                             buffer.RemoveRange(0, responseLength);
 
-                            try
+                            // Cleared in every case before its sender is woken, so the next Send
+                            // starts a fresh exchange, stray bytes are not matched to a finished
+                            // request and the sender's next request is not cleared.
+                            var request = lastRequest;
+                            lastRequest = null;
+
+                            if (request is Command)
+                                request.Handle.Set(new Response(response));
+                            else if (request is DataRequest)
                             {
-                                if (lastRequest is Command)
-                                    lastRequest.Handle.Set(new Response(response));
-                                else if (lastRequest is DataRequest)
-                                {
-                                    // Data replies echo the six request bytes first; only the
-                                    // payload after that echo reaches the waiting caller, so
-                                    // ReadByte index 0 is the first byte after the echo.
-                                    if (response.StartsWith(lastRequest.Data))
-                                        lastRequest.Handle.Set(new Response(response.Skip(lastRequest.Data.Length).ToArray()));
-                                    else
-                                    {
-                                        // On a mismatched echo the whole buffer is discarded,
-                                        // because the rest can no longer be aligned with the
-                                        // request.
-                                        buffer.Clear();
-                                        if (!logger.IsVerboseEnabled())
-                                            logger.Warn("<< " + response.ToHexString(string.Empty, " "));
-                                        throw new Exception("Invalid message!");
-                                    }
-                                }
+                                // Data replies echo the six request bytes first; only the
+                                // payload after that echo reaches the waiting caller, so
+                                // ReadByte index 0 is the first byte after the echo.
+                                if (response.StartsWith(request.Data))
+                                    request.Handle.Set(new Response(response.Skip(request.Data.Length).ToArray()));
                                 else
-                                    throw new InvalidOperationException("Invalid request!");
+                                {
+                                    // On a mismatched echo the whole buffer is discarded,
+                                    // because the rest can no longer be aligned with the
+                                    // request.
+                                    buffer.Clear();
+                                    if (!logger.IsVerboseEnabled())
+                                        logger.Warn("<< " + response.ToHexString(string.Empty, " "));
+                                    throw new Exception("Invalid message!");
+                                }
                             }
-                            finally
-                            {
-                                // Cleared in every case so the next Send starts a fresh exchange
-                                // and stray bytes are not matched to a finished request.
-                                lastRequest = null;
-                            }
+                            else
+                                throw new InvalidOperationException("Invalid request!");
                         }
                     }
                 }

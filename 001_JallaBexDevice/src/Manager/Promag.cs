@@ -391,11 +391,11 @@ namespace JallaBex.Device.Manager
                             logger.Verbose("<< " + message.ToHexString());
                         }
 
-                        if (WaitHandle != null)
-                        {
-                            WaitHandle.Set(message);
-                            WaitHandle = null;
-                        }
+                        // Cleared before it is set, so the woken sender's next wait handle is
+                        // not cleared.
+                        var waitHandle = WaitHandle;
+                        WaitHandle = null;
+                        waitHandle?.Set(message);
                     }
                     catch (Exception ex)
                     {

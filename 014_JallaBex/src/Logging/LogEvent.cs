@@ -10,6 +10,7 @@ namespace JallaBex.Logging {
 	/// Every property of this class represents a column that can be searched for in the logging database.
 	/// </summary>
 	[DataContract]
+	[KnownType(typeof(LogEventWithStacktrace))]
 	public class LogEvent {
 
 		/// <summary>

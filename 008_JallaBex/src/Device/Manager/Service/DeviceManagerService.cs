@@ -301,6 +301,9 @@ namespace JallaBex.Device.Manager.Service
         {
             logger.Debug("Credentials changed!");
 
+            // Warnings and errors go to the back end once there are credentials to send them with.
+            RemoteLoggingAppender.Configure(settingsService, eventBroker);
+
             // Interactive runs never register with the updater.
             if (Environment.UserInteractive)
             {

@@ -1,0 +1,275 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using JallaBex.API;
+using JallaBex.Device.API;
+using JallaBex.Device.Manager;
+using JallaBex.Events;
+using JallaBex.StandIn;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using TcpClient = JallaBex.Device.IO.TcpClient;
+
+namespace JallaBex.Tests
+{
+    /// <summary>
+    /// The card reader protocols that ReaderTest does not cover (Roger's framing and check, Promag's
+    /// hex UID, FEIG's CRC, the pcProx handshake), each device built with the arguments
+    /// DeviceManager's factory passes and joined to a loopback peer that answers as the reader.
+    /// </summary>
+    public class CardReaderTest
+    {
+        private static readonly Encoding latin1 = Encoding.GetEncoding(28591);
+
+        /// <summary>
+        /// Accepts the device's connection, answers each chunk the device writes and keeps all it
+        /// wrote.
+        /// </summary>
+        private sealed class Peer : IDisposable
+        {
+            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            private readonly ManualResetEvent accepted = new ManualResetEvent(false);
+            private Socket socket;
+            private readonly List<byte> received = new List<byte>();
+
+            public Peer(Func<byte[], byte[]> answer)
+            {
+                listener.Start();
+                new Thread(() =>
+                {
+                    socket = listener.AcceptSocket();
+                    accepted.Set();
+                    var buffer = new byte[1024];
+                    int count;
+                    try
+                    {
+                        while ((count = socket.Receive(buffer)) > 0)
+                        {
+                            var request = buffer.Take(count).ToArray();
+                            lock (received)
+                                received.AddRange(request);
+                            var reply = answer(request);
+                            if (reply != null)
+                                socket.Send(reply);
+                        }
+                    }
+                    catch (SocketException) { }
+                    catch (ObjectDisposedException) { }
+                }) { IsBackground = true }.Start();
+            }
+
+            public TcpClient Client => new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+
+            public void Send(string text)
+            {
+                Assert.True(accepted.WaitOne(5000));
+                socket.Send(latin1.GetBytes(text));
+            }
+
+            /// <summary>
+            /// Whether the device wrote these bytes (within 5 s).
+            /// </summary>
+            public bool Got(params byte[] bytes)
+            {
+                for (var end = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < end; Thread.Sleep(50))
+                    lock (received)
+                        if (Enumerable.Range(0, received.Count - bytes.Length + 1).Any(i => received.Skip(i).Take(bytes.Length).SequenceEqual(bytes)))
+                            return true;
+                return false;
+            }
+
+            public bool Got(string text) => Got(latin1.GetBytes(text));
+
+            public void Dispose()
+            {
+                socket?.Close();
+                listener.Stop();
+            }
+        }
+
+        private static (MemorySettings, EventBroker, DeviceManagerService) Login(Backend backend)
+        {
+            var settings = new MemorySettings();
+            var eventBroker = TestSupport.CreateEventBroker();
+#pragma warning disable 618
+            Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", backend.Url).Result);
+#pragma warning restore 618
+            return (settings, eventBroker, new DeviceManagerService(settings, eventBroker));
+        }
+
+        /// <summary>
+        /// The card numbers identified, once at least count have arrived (or after 5 s).
+        /// </summary>
+        private static string[] Cards(Backend backend, int count)
+        {
+            var end = DateTime.UtcNow.AddSeconds(5);
+            while (backend.Received("/identification$").Count < count && DateTime.UtcNow < end)
+                Thread.Sleep(50);
+            return backend.Received("/identification$").Select(r => (string)JObject.Parse(r.Body)["cardInformation"]).ToArray();
+        }
+
+        private static Backend StartBackend() => TestSupport.StartBackend(JObject.Parse("{\"acceptedCards\":[\"12345678\"]}"));
+
+        private static byte Xor(IEnumerable<byte> bytes) => bytes.Aggregate((byte)0, (x, b) => (byte)(x ^ b));
+
+        /// <summary>
+        /// CRC-16 0x8408 with preset 0xFFFF, low byte first, as FEIG frames carry it.
+        /// </summary>
+        private static byte[] Crc(IEnumerable<byte> bytes)
+        {
+            ushort crc = 0xFFFF;
+            foreach (var b in bytes)
+            {
+                crc ^= b;
+                for (var i = 0; i < 8; i++)
+                    crc = (ushort)((crc & 1) != 0 ? (crc >> 1) ^ 0x8408 : crc >> 1);
+            }
+            return new[] { (byte)crc, (byte)(crc >> 8) };
+        }
+
+        [Fact]
+        public void RogerTerminalFramesCarryAnXorCheckAndAReadWithAWrongCheckIsDropped()
+        {
+            // A3 (read card or PIN) gives a refused card under a wrong check first, then the granted one.
+            var reads = new Queue<string>(new[] { "!R0000000005397FB1", "R0000000000BC614E" });
+            using (var backend = StartBackend())
+            using (var peer = new Peer(request =>
+            {
+                if ((Xor(request.Take(request.Length - 1)) | 0x20) != request.Last())
+                    return null;
+                var command = latin1.GetString(request, 4, 2);
+                var data = command == "E1" ? "PRT64MF fv1.08" : command == "A3" && reads.Count > 0 ? reads.Dequeue() : "";
+                var frame = latin1.GetBytes("\x01s" + latin1.GetString(request, 2, 4) + "\x02" + data.TrimStart('!') + "\x03");
+                return frame.Concat(new[] { (byte)((Xor(frame) | 0x20) ^ (data.StartsWith("!") ? 1 : 0)) }).ToArray();
+            }))
+            {
+                var (settings, eventBroker, service) = Login(backend);
+                var reader = new Roger.MF(service, settings, eventBroker, peer.Client, 9, "roger", 5000, 1, 2000, false, false);
+                reader.Open();
+                try
+                {
+                    Assert.Equal(new[] { "12345678" }, Cards(backend, 1));
+                    // Output 1 for the granted card, 2000 ms as 16 steps of 125 ms, addressed to terminal 01.
+                    Assert.True(peer.Got("\x01S01C1\x02" + "16\x03"));
+                }
+                finally
+                {
+                    reader.Close();
+                }
+            }
+        }
+
+        [Fact]
+        public void PromagReaderTakesTheHexUidLittleEndianAndDropsAFrameWithoutStx()
+        {
+            using (var backend = StartBackend())
+            using (var peer = new Peer(_ => null))
+            {
+                var (settings, eventBroker, service) = Login(backend);
+                var reader = new Promag.MF7(service, settings, eventBroker, peer.Client, 10, "mf7", 5000, false);
+                reader.Open();
+                try
+                {
+                    peer.Send("B17F3905\r\n\x03");
+                    Thread.Sleep(300);
+                    peer.Send("\x02" + "4E61BC00\r\n\x03");
+
+                    Assert.Equal(new[] { "12345678" }, Cards(backend, 1));
+                }
+                finally
+                {
+                    reader.Close();
+                }
+            }
+        }
+
+        [Fact]
+        public void FeigReaderPollsWithCrcFramesAndSwitchesTheRelayForAGrantedCard()
+        {
+            // Inventory answers: a refused card under a wrong CRC, then the granted card, then none.
+            var inventories = new Queue<byte[]>(new[] { new byte[] { 1, 4, 0, 0, 0, 0, 0xB1, 0x7F, 0x39, 0x05 }, new byte[] { 1, 4, 0, 0, 0, 0, 0x4E, 0x61, 0xBC, 0x00 } });
+            using (var backend = StartBackend())
+            using (var peer = new Peer(request =>
+            {
+                if (!Crc(request.Take(request.Length - 2)).SequenceEqual(request.Skip(request.Length - 2)))
+                    return null;
+                byte command = request[2], status = 0;
+                var content = new byte[0];
+                var spoil = false;
+                if (command == 0x65)
+                    content = new byte[] { 3, 4, 1, 0x5A, 80, 0, 0x18 };
+                else if (command == 0x80)
+                    content = new byte[14];
+                else if (command == 0xB0 && inventories.Count > 0)
+                {
+                    spoil = inventories.Count == 2;
+                    content = inventories.Dequeue();
+                }
+                else if (command == 0xB0)
+                    status = 1;
+                var frame = new byte[] { (byte)(6 + content.Length), request[1], command, status }.Concat(content).ToList();
+                var crc = Crc(frame);
+                crc[0] ^= (byte)(spoil ? 0xFF : 0);
+                return frame.Concat(crc).ToArray();
+            }))
+            {
+                var (settings, eventBroker, service) = Login(backend);
+                var reader = new FEIG.CPR(service, settings, eventBroker, peer.Client, 11, "cpr", 5000, 0xFF, 2000u, 5500u, false);
+                reader.Open();
+                try
+                {
+                    Assert.Equal(new[] { "12345678" }, Cards(backend, 1));
+                    // Set outputs 1: red off and green on (00 09), no flashing, 10 for the LEDs, relay 2000 ms / 100.
+                    Assert.True(peer.Got(0x0D, 0xFF, 0x71, 0, 9, 0, 0, 0, 10, 0, 20));
+                }
+                finally
+                {
+                    reader.Close();
+                }
+            }
+        }
+
+        [Fact]
+        public void PcProxReaderTurnsEchoAndPromptOffBeforeItTakesCardNumbers()
+        {
+            var echo = true;
+            var prompt = true;
+            using (var backend = StartBackend())
+            using (var peer = new Peer(request => latin1.GetBytes(string.Concat(latin1.GetString(request).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Select(command =>
+            {
+                var reply = echo ? command + "\r\n" : "";
+                if (command.EndsWith("?"))
+                    reply += "{" + (command.Contains("echo") ? echo : prompt) + "}\r\n";
+                else if (command.StartsWith("rfid:dev."))
+                    reply += "4.12\r\n";
+                else if (command.StartsWith("rfid:cmd.echo="))
+                    reply = (echo = bool.Parse(command.Split('=')[1])) ? reply : "";
+                else if (command.StartsWith("rfid:cmd.prompt="))
+                    prompt = bool.Parse(command.Split('=')[1]);
+                return reply + (prompt ? "RF IDeas>\r\n" : "");
+            })))))
+            {
+                var (settings, eventBroker, service) = Login(backend);
+                var reader = new RFIDeas.pcProx(service, settings, eventBroker, peer.Client, 12, "pcprox", 5000, true);
+                reader.Open();
+                try
+                {
+                    Assert.False(echo || prompt);
+                    peer.Send("12345678\r\n");
+
+                    Assert.Equal(new[] { "12345678" }, Cards(backend, 1));
+                    // Green LED and a short double beep for the granted card.
+                    Assert.True(peer.Got("rfid:out.led=2\r\nrfid:beep.now=2\r\n"));
+                }
+                finally
+                {
+                    reader.Close();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,208 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using JallaBex.API;
+using JallaBex.Device.API;
+using JallaBex.Device.Manager;
+using JallaBex.Events;
+using JallaBex.Exceptions;
+using JallaBex.Logging;
+using JallaBex.StandIn;
+using JallaBex.Support;
+using log4net;
+using log4net.Repository.Hierarchy;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace JallaBex.Tests
+{
+    /// <summary>
+    /// The device manager's own commands, crash reports, remote log and bad credentials, each
+    /// through the classes as the service joins them, against the back-end stand-in.
+    /// </summary>
+    public class ManagerCommandsTest
+    {
+        private static JObject Relay(long id) => JObject.Parse($"{{\"databaseId\":{id},\"name\":\"relay\",\"model\":\"GenericHttpRelay\",\"connectionType\":\"LAN\",\"modifiedDate\":\"2026-12-01T10:00:00Z\",\"configurations\":{{}}}}");
+
+        /// <summary>
+        /// Logged in with label and password, or (storedCredentials false) with the token alone.
+        /// </summary>
+        private static (MemorySettings, EventBroker) Login(Backend backend, bool storedCredentials = true)
+        {
+            var settings = new MemorySettings();
+            var eventBroker = TestSupport.CreateEventBroker();
+#pragma warning disable 618
+            var authentication = new AuthenticationService(settings, eventBroker);
+            Assert.True(authentication.Login("dm-1", "secret", backend.Url).Result);
+            if (!storedCredentials)
+                Assert.True(authentication.VerifyToken(backend.Url, settings.Current.AccessToken).Result);
+#pragma warning restore 618
+            return (settings, eventBroker);
+        }
+
+        private static (DeviceManager, MemorySettings) Start(Backend backend, bool storedCredentials = true)
+        {
+            var (settings, eventBroker) = Login(backend, storedCredentials);
+            var deviceManager = new DeviceManager(settings, new DeviceManagerService(settings, eventBroker), eventBroker, new NativeMessageBroker());
+            deviceManager.Start();
+            return (deviceManager, settings);
+        }
+
+        private static void Enqueue(Backend backend, long id, DeviceManagerCommandType type, string rest = "\"parameters\":{}")
+        {
+            backend.Enqueue(JObject.Parse($"{{\"databaseId\":{id},\"type\":{(int)type},{rest}}}"));
+        }
+
+        private static bool WaitUntil(Func<bool> condition)
+        {
+            var end = DateTime.UtcNow.AddSeconds(15);
+            while (!condition() && DateTime.UtcNow < end)
+                Thread.Sleep(50);
+            return condition();
+        }
+
+        [Fact]
+        public void UpdateDeviceStatusSendsTheStatusOfEachDevice()
+        {
+            using (var backend = TestSupport.StartBackend(new JObject { ["devices"] = new JArray(Relay(2), Relay(3)) }))
+            {
+                var (deviceManager, _) = Start(backend);
+                Assert.True(WaitUntil(() => backend.Received("^/rest-api/device/[23]/status$").Count == 2));
+                // Two polls later the manager has compared the reported statuses with its devices.
+                var polls = backend.Received("/poll$").Count;
+                Assert.True(WaitUntil(() => backend.Received("/poll$").Count >= polls + 2));
+
+                Enqueue(backend, 31, DeviceManagerCommandType.UpdateDeviceStatus);
+                Assert.NotNull(backend.WaitFor("^/rest-api/devicemanager/command/31$", TimeSpan.FromSeconds(15)));
+                deviceManager.Stop();
+
+                // Opened, updated, stopped: "Online" twice, then "Offline".
+                foreach (var id in new[] { 2, 3 })
+                    Assert.Equal(new[] { "0", "0", "1" }, backend.Received($"^/rest-api/device/{id}/status$").Select(r => (string)JObject.Parse(r.Body)["connectionStatus"]));
+            }
+        }
+
+        [Fact]
+        public void ReconnectDeviceClosesTheConnectionAndOpensANewOne()
+        {
+            var peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            var reader = JObject.Parse($"{{\"databaseId\":4,\"name\":\"reader\",\"model\":\"PromagGP20\",\"connectionType\":\"LAN\",\"modifiedDate\":\"2026-12-01T10:00:00Z\",\"configurations\":{{\"IP\":\"127.0.0.1\",\"Port\":{((IPEndPoint)peer.LocalEndpoint).Port}}}}}");
+            using (var backend = TestSupport.StartBackend(new JObject { ["devices"] = new JArray(reader) }))
+            {
+                var (deviceManager, _) = Start(backend);
+                var first = peer.AcceptSocket();
+                first.ReceiveTimeout = 15000;
+
+                Enqueue(backend, 32, DeviceManagerCommandType.ReconnectDevice, "\"fkDevice\":4,\"parameters\":{}");
+                while (first.Receive(new byte[64]) > 0) { }
+                Assert.True(peer.Server.Poll(15000000, SelectMode.SelectRead));
+                peer.AcceptSocket().Close();
+                Assert.NotNull(backend.WaitFor("^/rest-api/devicemanager/command/32$", TimeSpan.FromSeconds(15)));
+                deviceManager.Stop();
+                peer.Stop();
+            }
+        }
+
+        [Fact]
+        public void UploadLogsReportsTheErrorWhereTheServiceLogsCannotBeFound()
+        {
+            using (var backend = TestSupport.StartBackend())
+            {
+                var (deviceManager, settings) = Start(backend);
+
+                // The device manager's own service logs are found through the service control
+                // manager, which Mono does not implement: the error event is sent instead.
+                Enqueue(backend, 33, DeviceManagerCommandType.UploadLogs, "\"parameters\":{\"from\":\"2026-12-01T00:00:00.000Z\",\"to\":\"2026-12-02T00:00:00.000Z\"}");
+                var upload = backend.WaitFor("^/rest-api/devicemanager/7/logs$", TimeSpan.FromSeconds(15));
+                Assert.NotNull(backend.WaitFor("^/rest-api/devicemanager/command/33$", TimeSpan.FromSeconds(15)));
+                deviceManager.Stop();
+                var body = JObject.Parse(upload.Body);
+                Assert.Equal(33, (long)body["commandId"]);
+                Assert.False((bool)body["success"]);
+                Assert.NotNull(body["errors"]["errormessage.unknown.error"]);
+
+                // An archive goes as a file with the command id; an empty one as an error event.
+                var service = new DeviceManagerService(settings, TestSupport.CreateEventBroker());
+                service.UploadLogs(new UploadLogsEventDto { CommandId = 34 }, new byte[] { 0x50, 0x4B, 5, 6 });
+                service.UploadLogs(new UploadLogsEventDto { CommandId = 35 }, new byte[0]);
+                var uploads = backend.Received("^/rest-api/devicemanager/7/logs$");
+                Assert.Equal("?commandId=34", uploads[1].Query);
+                Assert.Contains("filename=\"Logs.zip\"", uploads[1].Body);
+                Assert.NotNull(JObject.Parse(uploads[2].Body)["errors"]["errormessage.device.manager.logs.empty"]);
+            }
+        }
+
+        [Fact]
+        public void CrashReportIsSentAndRemoved()
+        {
+            using (var backend = TestSupport.StartBackend())
+            {
+                var (settings, eventBroker) = Login(backend);
+                try
+                {
+                    throw new InvalidOperationException("reader thread died");
+                }
+                catch (Exception e)
+                {
+                    e.WriteCrashReport();
+                }
+                Assert.NotEmpty(Directory.GetFiles(CrashReport.Location));
+
+                new CrashReportingService(settings, eventBroker).SendReportsAsync(CrashReport.Location).Wait();
+
+                var report = JObject.Parse(backend.Received("^/rest-api/log/devicemanager$").Single().Body);
+                Assert.Equal("reader thread died", (string)report["message"]);
+                Assert.Contains("CrashReportIsSentAndRemoved", (string)report["stack"]);
+                Assert.Empty(Directory.GetFiles(CrashReport.Location));
+            }
+        }
+
+        [Fact]
+        public void ErrorWithAnExceptionReachesTheRemoteLog()
+        {
+            using (var backend = TestSupport.StartBackend())
+            {
+                var (settings, eventBroker) = Login(backend);
+                ((Hierarchy)LogManager.GetRepository()).Configured = true;
+                RemoteLoggingAppender.Configure(settings, eventBroker);
+
+                LogManager.GetLogger(typeof(ManagerCommandsTest)).Error("Error reading from serial port!", new IOException("port gone"));
+
+                var request = backend.WaitFor("^/rest-api/log/devicemanager$", TimeSpan.FromSeconds(5));
+                Assert.Contains("Error reading from serial port!", request?.Body);
+                Assert.Contains("port gone", request.Body);
+            }
+        }
+
+        [Fact]
+        public void BadCredentialsDropTheDevicesOrStopTheManager()
+        {
+            using (var backend = TestSupport.StartBackend(new JObject { ["devices"] = new JArray(Relay(2)) }))
+            using (var revoke = new WebClient { BaseAddress = backend.Url })
+            {
+                // Stored label and password: the devices are dropped and loaded again once the
+                // password is accepted again.
+                var (deviceManager, _) = Start(backend);
+                Assert.True(WaitUntil(() => deviceManager.Devices.Any(d => d.IsOpen)));
+                backend.State["password"] = "changed";
+                revoke.UploadString("stand-in/tokens", "DELETE", "");
+                Assert.True(WaitUntil(() => !deviceManager.Devices.Any()));
+                backend.State["password"] = "secret";
+                Assert.True(WaitUntil(() => deviceManager.Devices.Any(d => d.IsOpen)));
+                deviceManager.Stop();
+
+                // A token alone: the manager stops and logs off.
+                (deviceManager, _) = Start(backend, false);
+                Assert.True(WaitUntil(() => deviceManager.Devices.Any(d => d.IsOpen)));
+                var logoffs = backend.Received("/disconnect$").Count;
+                revoke.UploadString("stand-in/tokens", "DELETE", "");
+                Assert.True(WaitUntil(() => backend.Received("/disconnect$").Count > logoffs));
+                Assert.Empty(deviceManager.Devices);
+            }
+        }
+    }
+}

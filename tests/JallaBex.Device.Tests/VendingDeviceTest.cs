@@ -1,0 +1,270 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using JallaBex.API;
+using JallaBex.Device.API;
+using JallaBex.Device.Manager;
+using JallaBex.Events;
+using JallaBex.StandIn;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using TcpClient = JallaBex.Device.IO.TcpClient;
+using UdpClient = JallaBex.Device.IO.UdpClient;
+
+namespace JallaBex.Tests
+{
+    /// <summary>
+    /// A sale on each vending machine family, each device built as DeviceManager builds it and
+    /// joined to a loopback peer that speaks the machine's side (serial-only classes get a
+    /// TcpClient). The back-end stand-in knows card 12345678 with a credit of 4.00 and product 12
+    /// at 2.50.
+    /// </summary>
+    public class VendingDeviceTest
+    {
+        private static readonly Encoding latin1 = Encoding.GetEncoding(28591);
+
+        /// <summary>
+        /// Accepts the device's connection; answers what the device writes, or keeps it for Next.
+        /// </summary>
+        private sealed class Peer : IDisposable
+        {
+            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            private readonly ManualResetEvent accepted = new ManualResetEvent(false);
+            private readonly BlockingCollection<string> received = new BlockingCollection<string>();
+            private Socket socket;
+
+            public Peer(Func<string, string> answer)
+            {
+                listener.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        socket = listener.AcceptSocket();
+                        accepted.Set();
+                        var buffer = new byte[512];
+                        int count;
+                        while ((count = socket.Receive(buffer)) > 0)
+                        {
+                            var text = latin1.GetString(buffer, 0, count);
+                            var reply = answer(text);
+                            if (reply != null)
+                                socket.Send(latin1.GetBytes(reply));
+                            received.Add(text);
+                        }
+                    }
+                    catch (SocketException) { }
+                    catch (ObjectDisposedException) { }
+                }) { IsBackground = true }.Start();
+            }
+
+            public TcpClient Client => new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+
+            public void Send(string text)
+            {
+                Assert.True(accepted.WaitOne(5000));
+                socket.Send(latin1.GetBytes(text));
+            }
+
+            /// <summary>
+            /// What the device wrote, up to and including the given end.
+            /// </summary>
+            public string Next(string end)
+            {
+                var text = "";
+                while (!text.EndsWith(end) && received.TryTake(out var chunk, 5000))
+                    text += chunk;
+                return text;
+            }
+
+            /// <summary>
+            /// Whether the device writes this packet (among others) within five seconds.
+            /// </summary>
+            public bool Saw(string packet) => received.GetConsumingEnumerable(new CancellationTokenSource(5000).Token).Any(chunk => chunk == packet);
+
+            public void Dispose()
+            {
+                socket?.Close();
+                listener.Stop();
+            }
+        }
+
+        internal static (MemorySettings, EventBroker, DeviceManagerService) Login(string url)
+        {
+            var settings = new MemorySettings();
+            var eventBroker = TestSupport.CreateEventBroker();
+#pragma warning disable 618
+            Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", url).Result);
+#pragma warning restore 618
+            return (settings, eventBroker, new DeviceManagerService(settings, eventBroker));
+        }
+
+        private static Backend StartBackend() => TestSupport.StartBackend(JObject.Parse(
+            "{\"acceptedCards\":[\"12345678\"],\"credits\":{\"12345678\":4.0},\"products\":{\"12\":{\"name\":\"Cappuccino\",\"price\":2.5}}}"));
+
+        internal static void WaitUntil(Func<bool> condition)
+        {
+            var end = DateTime.UtcNow.AddSeconds(10);
+            while (!condition() && DateTime.UtcNow < end)
+                Thread.Sleep(50);
+        }
+
+        /// <summary>
+        /// STX command data ETX, the XOR of command..ETX as two hex digits, ETB.
+        /// </summary>
+        private static string Frame(string commandAndData)
+        {
+            var body = commandAndData + "\x03";
+            return "\x02" + body + body.Aggregate(0, (x, c) => x ^ c).ToString("X2") + "\x17";
+        }
+
+        [Fact]
+        public void CoffeeMachineAsksForTheCardsProductAndDebitsItOnce()
+        {
+            using (var backend = StartBackend())
+            using (var peer = new Peer(_ => null))
+            {
+                var (settings, eventBroker, service) = Login(backend.Url);
+                var machine = new Franke.Spectra(service, settings, eventBroker, peer.Client, 32, "coffee", 3000, false, null);
+                machine.Open();
+                try
+                {
+                    // Identification: ACK, then interface 1 (CSI), system 99, version 000, features 0, level 1.
+                    peer.Send(Frame("X"));
+                    Assert.Equal("\x06" + Frame("X19900001"), peer.Next("\x17"));
+
+                    // Without a card the inquiry is answered "no action" and nothing is asked.
+                    peer.Send(Frame("I0120"));
+                    Assert.Equal("\x06" + Frame("I0"), peer.Next("\x17"));
+
+                    Assert.True(new StartVendingCommand(machine, 1, 0, "12345678").Execute());
+                    peer.Send(Frame("S"));
+                    Assert.StartsWith("\x06\x02S1", peer.Next("\x17"));
+                    peer.Send(Frame("I0120"));
+                    Assert.Equal("\x06" + Frame("I1"), peer.Next("\x17"));
+                    peer.Send(Frame("S"));
+                    peer.Next("\x17");
+                    peer.Send(Frame("I0121"));
+                    Assert.Equal("\x06" + Frame("I1"), peer.Next("\x17"));
+
+                    // A frame with a wrong checksum is refused.
+                    peer.Send(Frame("S").Replace("50", "51"));
+                    Assert.Equal("\x15", peer.Next("\x15"));
+
+                    Assert.Equal("012", (string)JObject.Parse(backend.Received("^/rest-api/device/franke/selection$").Single().Body)["productId"]);
+                    Assert.Single(backend.Received("^/rest-api/device/franke/usage$"));
+                    Assert.Equal(1.5m, (decimal)backend.State["credits"]["12345678"]);
+                }
+                finally
+                {
+                    machine.Close();
+                }
+            }
+        }
+
+        [Fact]
+        public void PaymentTerminalGrantsTheProductShowsTextsAndReportsTheSale()
+        {
+            var rxPort = TestSupport.FreePort();
+            var display = new ConcurrentQueue<string>();
+            using (var backend = StartBackend())
+            using (var terminal = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                var txPort = ((IPEndPoint)terminal.Client.LocalEndPoint).Port;
+                string record = null;
+                new Thread(() =>
+                {
+                    // The AMI's side: polls get the current record, everything else "R"; a granted
+                    // credit is dispensed and reported with a debit record, acknowledged with "R".
+                    try
+                    {
+                        while (true)
+                        {
+                            var remote = new IPEndPoint(IPAddress.Any, 0);
+                            var packet = latin1.GetString(terminal.Receive(ref remote));
+                            if (packet == "R")
+                            {
+                                record = null;
+                                continue;
+                            }
+                            if (packet.StartsWith("X"))
+                                display.Enqueue(packet);
+                            if (packet.StartsWith("K"))
+                                record = "00" + packet.Substring(1) + "001";
+                            var reply = latin1.GetBytes(packet == "E" ? record ?? "00000000" : "R");
+                            terminal.Send(reply, reply.Length, new IPEndPoint(IPAddress.Loopback, rxPort));
+                        }
+                    }
+                    catch (ObjectDisposedException) { }
+                    catch (SocketException) { }
+                }) { IsBackground = true }.Start();
+
+                var (settings, eventBroker, service) = Login(backend.Url);
+                var client = new UdpClient("127.0.0.1", txPort);
+                client.AddReceiver(rxPort);
+                var ami = new AUG.AMI(service, settings, eventBroker, client, 33, "ami", DeviceTask.Vending, new CultureInfo("de"), new RegionInfo("AT"),
+                                      new List<DeviceDisplayTextDto>(), 3000, 0, "12", null, null, null);
+                ami.Open();
+                try
+                {
+                    WaitUntil(() => display.Any(line => line.StartsWith("X1")));
+                    Assert.True(new StartVendingCommand(ami, 1, 0, "12345678").Execute());
+                    WaitUntil(() => backend.Received("^/rest-api/device/ami/usage$").Any());
+
+                    Assert.Equal("12", (string)JObject.Parse(backend.Received("^/rest-api/device/ami/selection$").Single().Body)["productId"]);
+                    Assert.Equal("12", (string)JObject.Parse(backend.Received("^/rest-api/device/ami/usage$").Single().Body)["productId"]);
+                    Assert.Equal(1.5m, (decimal)backend.State["credits"]["12345678"]);
+
+                    // A text from the back end clears the screen and writes its lines.
+                    while (display.TryDequeue(out _)) { }
+                    Assert.True(new DisplayTextCommand(ami, 2, 0, "Closed today").Execute());
+                    Assert.Equal("X0", display.First());
+                    Assert.Contains(display, line => line.StartsWith("X1") && line.EndsWith("\x03"));
+                }
+                finally
+                {
+                    ami.Close();
+                }
+            }
+        }
+
+        [Fact]
+        public void DebitMachineLogsTheWaiterInAndReportsTheDispensedProduct()
+        {
+            string record = null;
+            using (var backend = StartBackend())
+            using (var peer = new Peer(packet => packet == "E" ? record ?? "00000000" : packet == "R" ? null : "R"))
+            {
+                var (settings, eventBroker, service) = Login(backend.Url);
+                var machine = new WMF.EProtokoll.Device(service, settings, eventBroker, peer.Client, 34, "wmf", DeviceTask.Vending, 3000,
+                                                        WMF.EProtokoll.Protocol.Internal, null, WMF.EProtokoll.Mode.Debit, false, "12", 5, null, null);
+                machine.Open();
+                try
+                {
+                    Assert.True(new StartVendingCommand(machine, 1, 0, "12345678").Execute());
+                    Assert.True(peer.Saw("A005"));
+
+                    // Waiter 05 drew the machine's product 011, which is product 12 on the back end.
+                    record = "05011001";
+                    WaitUntil(() => backend.Received("^/rest-api/device/wmf/usage$").Any());
+                    record = null;
+
+                    var usage = JObject.Parse(backend.Received("^/rest-api/device/wmf/usage$").Single().Body);
+                    Assert.Equal("12", (string)usage["productId"]);
+                    Assert.Equal(1, (int)usage["count"]);
+                    Assert.True(peer.Saw("B005"));
+                }
+                finally
+                {
+                    machine.Close();
+                }
+            }
+        }
+    }
+}
