@@ -41,6 +41,43 @@ namespace JallaBex.Tests
             listener.Stop();
         }
 
+        /// <summary>
+        /// Keeps the receive it posts, to hand it back after a reconnect as the runtime may.
+        /// </summary>
+        private sealed class ReconnectingClient : JallaBex.Device.IO.TcpClient
+        {
+            public ReconnectingClient(int port) : base("127.0.0.1", port) { }
+            public IAsyncResult Posted { get; private set; }
+            protected override IAsyncResult BeginReceive() => Posted = base.BeginReceive();
+            public void Complete(IAsyncResult result) => Socket_DataReceived(result);
+        }
+
+        [Fact]
+        public void ReceiveOfTheClosedSocketDoesNotEndTheReconnectedOne()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var client = new ReconnectingClient(((IPEndPoint)listener.LocalEndpoint).Port);
+            var received = new BlockingCollection<byte[]>();
+            client.DataReceived += (s, e) => received.Add(e.Data);
+
+            client.Connect();
+            listener.AcceptSocket().Close();
+            var stale = client.Posted;
+            client.Disconnect();
+            client.Connect();
+            using (var peer = listener.AcceptSocket())
+            {
+                client.Complete(stale);
+                Assert.True(client.IsConnected);
+                peer.Send(new byte[] { 7 });
+                Assert.True(received.TryTake(out var data, 5000));
+                Assert.Equal(new byte[] { 7 }, data);
+            }
+            client.Disconnect();
+            listener.Stop();
+        }
+
         private class TestClient : PelnorexJsonClient
         {
             [JsonContract("Test_PingRequest")]

@@ -112,6 +112,11 @@ namespace JallaBex.Device.IO {
         /// connection, ends the loop without raising ConnectionLost.
         /// </summary>
         protected void Socket_DataReceived(IAsyncResult result) {
+            // A receive posted on a socket that a reconnect has since closed and replaced ends
+            // here: ending it on the new socket would drop the new connection.
+            if(result.AsyncState is Socket owner && owner != socket)
+                return;
+
             int dataSize = 0;
 
             try {
