@@ -42,12 +42,7 @@ namespace JallaBex.Tests
         {
             using (var backend = TestSupport.StartBackend())
             {
-                var settings = new MemorySettings();
-                var eventBroker = TestSupport.CreateEventBroker();
-#pragma warning disable 618
-                Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", backend.Url).Result);
-#pragma warning restore 618
-                var service = new DeviceManagerService(settings, eventBroker);
+                var (settings, _, service) = TestSupport.Login(backend.Url);
                 settings.Current.Id = service.GetAuthenticatedDeviceManager().Id;
                 backend.Enqueue(JObject.Parse("{\"databaseId\":5,\"type\":" + (int)DeviceManagerCommandType.ReloadConfiguration + ",\"parameters\":{}}"));
 
@@ -69,11 +64,7 @@ namespace JallaBex.Tests
         {
             using (var backend = TestSupport.StartBackend())
             {
-                var settings = new MemorySettings();
-                var eventBroker = TestSupport.CreateEventBroker();
-#pragma warning disable 618
-                Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", backend.Url).Result);
-#pragma warning restore 618
+                var (settings, eventBroker, _) = TestSupport.Login(backend.Url);
                 ((Hierarchy)LogManager.GetRepository()).Configured = true;
                 RemoteLoggingAppender.Configure(settings, eventBroker);
                 var logger = LogManager.GetLogger(typeof(BackendServicesTest));

@@ -23,84 +23,6 @@ namespace JallaBex.Tests
     /// </summary>
     public class CardReaderTest
     {
-        private static readonly Encoding latin1 = Encoding.GetEncoding(28591);
-
-        /// <summary>
-        /// Accepts the device's connection, answers each chunk the device writes and keeps all it
-        /// wrote.
-        /// </summary>
-        private sealed class Peer : IDisposable
-        {
-            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            private readonly ManualResetEvent accepted = new ManualResetEvent(false);
-            private Socket socket;
-            private readonly List<byte> received = new List<byte>();
-
-            public Peer(Func<byte[], byte[]> answer)
-            {
-                listener.Start();
-                new Thread(() =>
-                {
-                    socket = listener.AcceptSocket();
-                    accepted.Set();
-                    var buffer = new byte[1024];
-                    int count;
-                    try
-                    {
-                        while ((count = socket.Receive(buffer)) > 0)
-                        {
-                            var request = buffer.Take(count).ToArray();
-                            lock (received)
-                                received.AddRange(request);
-                            var reply = answer(request);
-                            if (reply != null)
-                                socket.Send(reply);
-                        }
-                    }
-                    catch (SocketException) { }
-                    catch (ObjectDisposedException) { }
-                }) { IsBackground = true }.Start();
-            }
-
-            public TcpClient Client => new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-
-            public void Send(string text)
-            {
-                Assert.True(accepted.WaitOne(5000));
-                socket.Send(latin1.GetBytes(text));
-            }
-
-            /// <summary>
-            /// Whether the device wrote these bytes (within 5 s).
-            /// </summary>
-            public bool Got(params byte[] bytes)
-            {
-                for (var end = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < end; Thread.Sleep(50))
-                    lock (received)
-                        if (Enumerable.Range(0, received.Count - bytes.Length + 1).Any(i => received.Skip(i).Take(bytes.Length).SequenceEqual(bytes)))
-                            return true;
-                return false;
-            }
-
-            public bool Got(string text) => Got(latin1.GetBytes(text));
-
-            public void Dispose()
-            {
-                socket?.Close();
-                listener.Stop();
-            }
-        }
-
-        private static (MemorySettings, EventBroker, DeviceManagerService) Login(Backend backend)
-        {
-            var settings = new MemorySettings();
-            var eventBroker = TestSupport.CreateEventBroker();
-#pragma warning disable 618
-            Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", backend.Url).Result);
-#pragma warning restore 618
-            return (settings, eventBroker, new DeviceManagerService(settings, eventBroker));
-        }
-
         /// <summary>
         /// The card numbers identified, once at least count have arrived (or after 5 s).
         /// </summary>
@@ -137,17 +59,17 @@ namespace JallaBex.Tests
             // A3 (read card or PIN) gives a refused card under a wrong check first, then the granted one.
             var reads = new Queue<string>(new[] { "!R0000000005397FB1", "R0000000000BC614E" });
             using (var backend = StartBackend())
-            using (var peer = new Peer(request =>
+            using (var peer = Peer.OfBytes(request =>
             {
                 if ((Xor(request.Take(request.Length - 1)) | 0x20) != request.Last())
                     return null;
-                var command = latin1.GetString(request, 4, 2);
+                var command = Peer.Latin1.GetString(request, 4, 2);
                 var data = command == "E1" ? "PRT64MF fv1.08" : command == "A3" && reads.Count > 0 ? reads.Dequeue() : "";
-                var frame = latin1.GetBytes("\x01s" + latin1.GetString(request, 2, 4) + "\x02" + data.TrimStart('!') + "\x03");
+                var frame = Peer.Latin1.GetBytes("\x01s" + Peer.Latin1.GetString(request, 2, 4) + "\x02" + data.TrimStart('!') + "\x03");
                 return frame.Concat(new[] { (byte)((Xor(frame) | 0x20) ^ (data.StartsWith("!") ? 1 : 0)) }).ToArray();
             }))
             {
-                var (settings, eventBroker, service) = Login(backend);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var reader = new Roger.MF(service, settings, eventBroker, peer.Client, 9, "roger", 5000, 1, 2000, false, false);
                 reader.Open();
                 try
@@ -169,7 +91,7 @@ namespace JallaBex.Tests
             using (var backend = StartBackend())
             using (var peer = new Peer(_ => null))
             {
-                var (settings, eventBroker, service) = Login(backend);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var reader = new Promag.MF7(service, settings, eventBroker, peer.Client, 10, "mf7", 5000, false);
                 reader.Open();
                 try
@@ -193,7 +115,7 @@ namespace JallaBex.Tests
             // Inventory answers: a refused card under a wrong CRC, then the granted card, then none.
             var inventories = new Queue<byte[]>(new[] { new byte[] { 1, 4, 0, 0, 0, 0, 0xB1, 0x7F, 0x39, 0x05 }, new byte[] { 1, 4, 0, 0, 0, 0, 0x4E, 0x61, 0xBC, 0x00 } });
             using (var backend = StartBackend())
-            using (var peer = new Peer(request =>
+            using (var peer = Peer.OfBytes(request =>
             {
                 if (!Crc(request.Take(request.Length - 2)).SequenceEqual(request.Skip(request.Length - 2)))
                     return null;
@@ -217,7 +139,7 @@ namespace JallaBex.Tests
                 return frame.Concat(crc).ToArray();
             }))
             {
-                var (settings, eventBroker, service) = Login(backend);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var reader = new FEIG.CPR(service, settings, eventBroker, peer.Client, 11, "cpr", 5000, 0xFF, 2000u, 5500u, false);
                 reader.Open();
                 try
@@ -239,7 +161,7 @@ namespace JallaBex.Tests
             var echo = true;
             var prompt = true;
             using (var backend = StartBackend())
-            using (var peer = new Peer(request => latin1.GetBytes(string.Concat(latin1.GetString(request).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Select(command =>
+            using (var peer = Peer.OfBytes(request => Peer.Latin1.GetBytes(string.Concat(Peer.Latin1.GetString(request).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Select(command =>
             {
                 var reply = echo ? command + "\r\n" : "";
                 if (command.EndsWith("?"))
@@ -253,7 +175,7 @@ namespace JallaBex.Tests
                 return reply + (prompt ? "RF IDeas>\r\n" : "");
             })))))
             {
-                var (settings, eventBroker, service) = Login(backend);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var reader = new RFIDeas.pcProx(service, settings, eventBroker, peer.Client, 12, "pcprox", 5000, true);
                 reader.Open();
                 try

@@ -35,13 +35,7 @@ namespace JallaBex.Tests
 
         private static DeviceManager Start(Backend backend)
         {
-            var settings = new MemorySettings();
-            var eventBroker = TestSupport.CreateEventBroker();
-#pragma warning disable 618
-            Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", backend.Url).Result);
-#pragma warning restore 618
-            var deviceManager = new DeviceManager(settings, new DeviceManagerService(settings, eventBroker), eventBroker, new NativeMessageBroker());
-            Assert.True(deviceManager.UpdateIdentifier());
+            var deviceManager = TestSupport.CreateDeviceManager(backend.Url);
             deviceManager.Start();
             var end = DateTime.UtcNow.AddSeconds(10);
             while (!deviceManager.Devices.ToArray().Any(d => d.IsOpen) && DateTime.UtcNow < end)

@@ -25,22 +25,12 @@ namespace JallaBex.Tests
             protected override void Process() { }
         }
 
-        private static (MemorySettings, EventBroker, DeviceManagerService) Login(string url)
-        {
-            var settings = new MemorySettings();
-            var eventBroker = TestSupport.CreateEventBroker();
-#pragma warning disable 618
-            Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", url).Result);
-#pragma warning restore 618
-            return (settings, eventBroker, new DeviceManagerService(settings, eventBroker));
-        }
-
         [Fact]
         public void CardNumberGoesToTheIdentificationUrlAndTheDecisionComesBack()
         {
             using (var backend = TestSupport.StartBackend(JObject.Parse("{\"acceptedCards\":[\"12345678\"]}")))
             {
-                var (settings, eventBroker, service) = Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var reader = new Reader(service, settings, eventBroker);
 
                 Assert.True(reader.Read("12345678"));
@@ -81,7 +71,7 @@ namespace JallaBex.Tests
         {
             using (var backend = TestSupport.StartBackend())
             {
-                var (settings, eventBroker, service) = Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var relay = new HttpRelayDevice(service, settings, eventBroker, 3, "door", 3000);
                 var parameters = new Dictionary<string, object> { ["url"] = $"http://admin:s%40fe@127.0.0.1:{backend.Port}/relay/1?on=1" };
 

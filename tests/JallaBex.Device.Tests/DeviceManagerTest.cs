@@ -18,21 +18,6 @@ namespace JallaBex.Tests
             return JObject.Parse($"{{\"databaseId\":{id},\"name\":\"{model}\",\"model\":\"{model}\",\"connectionType\":\"{connection}\",\"modifiedDate\":\"2026-12-01T10:00:00Z\",\"configurations\":{configurations}}}");
         }
 
-        /// <summary>
-        /// The device manager as the service builds it, logged in to the back-end stand-in.
-        /// </summary>
-        private static DeviceManager CreateDeviceManager(string url)
-        {
-            var settings = new MemorySettings();
-            var eventBroker = TestSupport.CreateEventBroker();
-#pragma warning disable 618
-            Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", url).Result);
-#pragma warning restore 618
-            var deviceManager = new DeviceManager(settings, new DeviceManagerService(settings, eventBroker), eventBroker, new NativeMessageBroker());
-            Assert.True(deviceManager.UpdateIdentifier());
-            return deviceManager;
-        }
-
         private static void WaitUntil(Func<bool> condition)
         {
             var end = DateTime.UtcNow.AddSeconds(10);
@@ -62,7 +47,7 @@ namespace JallaBex.Tests
 
             using (var backend = TestSupport.StartBackend(state))
             {
-                var deviceManager = CreateDeviceManager(backend.Url);
+                var deviceManager = TestSupport.CreateDeviceManager(backend.Url);
 
                 Assert.True(deviceManager.UpdateConfiguration());
                 WaitUntil(() => deviceManager.Devices.Count == rows.Count(r => r.Item2 != null));
@@ -86,7 +71,7 @@ namespace JallaBex.Tests
 
             using (var backend = TestSupport.StartBackend(state))
             {
-                var deviceManager = CreateDeviceManager(backend.Url);
+                var deviceManager = TestSupport.CreateDeviceManager(backend.Url);
                 deviceManager.Start();
                 WaitUntil(() => deviceManager.Devices.Any(d => d.IsOpen));
 

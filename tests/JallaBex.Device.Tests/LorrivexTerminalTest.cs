@@ -58,13 +58,7 @@ namespace JallaBex.Tests
             using (adapter = adapter ?? new DirectConnectAdapter())
             {
                 adapter.Start();
-                var settings = new MemorySettings();
-                var eventBroker = TestSupport.CreateEventBroker();
-#pragma warning disable 618
-                Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", backend.Url).Result);
-#pragma warning restore 618
-                var deviceManager = new DeviceManager(settings, new DeviceManagerService(settings, eventBroker), eventBroker, new NativeMessageBroker());
-                Assert.True(deviceManager.UpdateIdentifier());
+                var deviceManager = TestSupport.CreateDeviceManager(backend.Url);
                 typeof(LORRIVEX.DirectConnect.Client).GetField("serviceMonitor", BindingFlags.NonPublic | BindingFlags.Instance)
                     .SetValue(LORRIVEX.DirectConnect.Client.Instance, FormatterServices.GetUninitializedObject(typeof(JallaBex.Service.ServiceMonitor)));
                 deviceManager.Start();

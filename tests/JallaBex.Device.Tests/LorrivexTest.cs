@@ -19,16 +19,6 @@ namespace JallaBex.Tests
     /// </summary>
     public class LorrivexTest
     {
-        private static (MemorySettings, EventBroker, DeviceManagerService) Login(string url)
-        {
-            var settings = new MemorySettings();
-            var eventBroker = TestSupport.CreateEventBroker();
-#pragma warning disable 618
-            Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", url).Result);
-#pragma warning restore 618
-            return (settings, eventBroker, new DeviceManagerService(settings, eventBroker));
-        }
-
         /// <summary>
         /// Mono does not implement ServiceController, so the monitor of the adapter's Windows service
         /// cannot be created (its constructor reads the service status); the shared client gets an
@@ -50,7 +40,7 @@ namespace JallaBex.Tests
             using (var adapter = new DirectConnectAdapter())
             {
                 adapter.Start();
-                var (settings, eventBroker, service) = Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var access = new LORRIVEX.DirectConnect.Access(service, settings, eventBroker, 5, "door", 3000, "127.0.0.1", 8000u, null);
                 GiveClientInertServiceMonitor();
                 access.Open();
@@ -87,7 +77,7 @@ namespace JallaBex.Tests
             using (var server = new RelaxxServer(TestSupport.FreePort(), "LORRIVEX", "Staff", "Members"))
             {
                 server.Start();
-                var (settings, eventBroker, service) = Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var relaxx = new LORRIVEX.Relaxx(service, settings, eventBroker, 6, "lockers", 3000, "127.0.0.1", server.Port, "LORRIVEX", "members");
                 relaxx.Open();
                 try

@@ -32,13 +32,10 @@ namespace JallaBex.Tests
         /// </summary>
         private static (MemorySettings, EventBroker) Login(Backend backend, bool storedCredentials = true)
         {
-            var settings = new MemorySettings();
-            var eventBroker = TestSupport.CreateEventBroker();
+            var (settings, eventBroker, _) = TestSupport.Login(backend.Url);
 #pragma warning disable 618
-            var authentication = new AuthenticationService(settings, eventBroker);
-            Assert.True(authentication.Login("dm-1", "secret", backend.Url).Result);
             if (!storedCredentials)
-                Assert.True(authentication.VerifyToken(backend.Url, settings.Current.AccessToken).Result);
+                Assert.True(new AuthenticationService(settings, eventBroker).VerifyToken(backend.Url, settings.Current.AccessToken).Result);
 #pragma warning restore 618
             return (settings, eventBroker);
         }

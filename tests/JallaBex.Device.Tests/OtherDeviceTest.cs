@@ -22,63 +22,6 @@ namespace JallaBex.Tests
     /// </summary>
     public class OtherDeviceTest
     {
-        private static readonly Encoding latin1 = Encoding.GetEncoding(28591);
-
-        /// <summary>
-        /// Accepts the device's connection and answers each command the device writes.
-        /// </summary>
-        private sealed class Peer : IDisposable
-        {
-            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            private Socket socket;
-            public readonly BlockingCollection<string> Received = new BlockingCollection<string>();
-
-            public Peer(Func<string, string> answer)
-            {
-                listener.Start();
-                new Thread(() =>
-                {
-                    try
-                    {
-                        socket = listener.AcceptSocket();
-                        var buffer = new byte[256];
-                        int count;
-                        while ((count = socket.Receive(buffer)) > 0)
-                        {
-                            // Recorded once answered, so the device has its reply when a test sees it.
-                            var text = latin1.GetString(buffer, 0, count);
-                            socket.Send(latin1.GetBytes(answer(text)));
-                            Received.Add(text);
-                        }
-                    }
-                    catch (SocketException) { }
-                    catch (ObjectDisposedException) { }
-                }) { IsBackground = true }.Start();
-            }
-
-            public TcpClient Client => new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-
-            public void Send(string text) => socket.Send(latin1.GetBytes(text));
-
-            public string Next() => Received.TryTake(out var text, 5000) ? text : null;
-
-            public void Dispose()
-            {
-                socket?.Close();
-                listener.Stop();
-            }
-        }
-
-        private static (MemorySettings, EventBroker, DeviceManagerService) Login(string url)
-        {
-            var settings = new MemorySettings();
-            var eventBroker = TestSupport.CreateEventBroker();
-#pragma warning disable 618
-            Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", url).Result);
-#pragma warning restore 618
-            return (settings, eventBroker, new DeviceManagerService(settings, eventBroker));
-        }
-
         private static JObject[] States(Backend backend, int count)
         {
             var end = DateTime.UtcNow.AddSeconds(5);
@@ -95,7 +38,7 @@ namespace JallaBex.Tests
             using (var backend = TestSupport.StartBackend())
             using (var peer = new Peer(command => command == "DG 2\r" ? "GT 0 1 DT105 V 1.0\r" : command == "\x07" ? "\x10\x0F" : ""))
             {
-                var (settings, eventBroker, service) = Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var drawer = new Gigatek.DT105(service, settings, eventBroker, peer.Client, 9, "drawer", 3000);
                 drawer.Open();
                 try
@@ -136,7 +79,7 @@ namespace JallaBex.Tests
                 return "\x06";
             }))
             {
-                var (settings, eventBroker, service) = Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var board = new EREL(service, settings, eventBroker, peer.Client, 4, "relays", 3000);
                 board.Open();
                 try

@@ -22,70 +22,6 @@ namespace JallaBex.Tests
     /// </summary>
     public class ReaderTest
     {
-        private static readonly Encoding latin1 = Encoding.GetEncoding(28591);
-
-        /// <summary>
-        /// Accepts the device's connection and answers each chunk the device writes.
-        /// </summary>
-        private sealed class Peer : IDisposable
-        {
-            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            private readonly ManualResetEvent accepted = new ManualResetEvent(false);
-            private Socket socket;
-            public readonly BlockingCollection<string> Received = new BlockingCollection<string>();
-
-            public Peer(Func<string, string> answer)
-            {
-                listener.Start();
-                new Thread(() =>
-                {
-                    socket = listener.AcceptSocket();
-                    accepted.Set();
-                    var buffer = new byte[1024];
-                    int count;
-                    try
-                    {
-                        while ((count = socket.Receive(buffer)) > 0)
-                        {
-                            var text = latin1.GetString(buffer, 0, count);
-                            Received.Add(text);
-                            var reply = answer(text);
-                            if (reply != null)
-                                socket.Send(latin1.GetBytes(reply));
-                        }
-                    }
-                    catch (SocketException) { }
-                    catch (ObjectDisposedException) { }
-                }) { IsBackground = true }.Start();
-            }
-
-            public TcpClient Client => new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-
-            public void Send(string text)
-            {
-                Assert.True(accepted.WaitOne(5000));
-                socket.Send(latin1.GetBytes(text));
-            }
-
-            public bool Got(string text) => Received.GetConsumingEnumerable(new CancellationTokenSource(5000).Token).Any(chunk => chunk.Contains(text));
-
-            public void Dispose()
-            {
-                socket?.Close();
-                listener.Stop();
-            }
-        }
-
-        private static (MemorySettings, EventBroker, DeviceManagerService) Login(string url)
-        {
-            var settings = new MemorySettings();
-            var eventBroker = TestSupport.CreateEventBroker();
-#pragma warning disable 618
-            Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", url).Result);
-#pragma warning restore 618
-            return (settings, eventBroker, new DeviceManagerService(settings, eventBroker));
-        }
-
         private static JObject[] Identifications(Backend backend, int count)
         {
             var end = DateTime.UtcNow.AddSeconds(5);
@@ -103,7 +39,7 @@ namespace JallaBex.Tests
             using (var backend = StartBackend())
             using (var peer = new Peer(_ => null))
             {
-                var (settings, eventBroker, service) = Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var scanner = new Honeywell.MS7120(service, settings, eventBroker, peer.Client, 5, "scanner", 5000, false);
                 scanner.Open();
                 try
@@ -133,7 +69,7 @@ namespace JallaBex.Tests
                 : line.StartsWith("0004") ? "000454574E33\r"
                 : "00\r"))
             {
-                var (settings, eventBroker, service) = Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var reader = new Elatec.Simple(service, settings, eventBroker, peer.Client, 6, "twn3", 5000, Elatec.Simple.Format.ASCII, false, false, false);
                 reader.Open();
                 try
@@ -155,7 +91,7 @@ namespace JallaBex.Tests
             using (var backend = StartBackend())
             using (var peer = new Peer(chunk => chunk == "\x16M\rREVINF." ? "REVINFProduct Name: MS7580\r\nSoftware Revision: 1.2\r\nSerial Number: 42\r\n\x06." : null))
             {
-                var (settings, eventBroker, service) = Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var scanner = new Honeywell.MS7580(service, settings, eventBroker, peer.Client, 7, "scanner", 5000, false);
                 scanner.Open();
                 try
@@ -179,7 +115,7 @@ namespace JallaBex.Tests
             using (var backend = StartBackend())
             using (var peer = new Peer(chunk => chunk == "\x16ver\r\n" ? "\x02" + "0,UCE v1.2#45\r\n" : null))
             {
-                var (settings, eventBroker, service) = Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var reader = new Teratronik.UCardEasy(service, settings, eventBroker, peer.Client, 8, "magstripe", 5000, 2, true);
                 reader.Open();
                 try

@@ -22,53 +22,24 @@ namespace JallaBex.Tests
     /// </summary>
     public class ScannerTest
     {
-        private static readonly Encoding latin1 = Encoding.GetEncoding(28591);
-
         /// <summary>
         /// Opens the scanner against a peer that answers its queries, sends the labels one write
         /// each and returns the device information it reported and the identifications.
         /// </summary>
         private static JObject[] Scan(Func<DeviceManagerService, MemorySettings, EventBroker, TcpClient, Device.Manager.Device> create, Func<string, string> answer, string[] labels, out string information)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Socket socket = null;
-            var accepted = new ManualResetEvent(false);
-            new Thread(() =>
-            {
-                socket = listener.AcceptSocket();
-                accepted.Set();
-                var buffer = new byte[1024];
-                int count;
-                try
-                {
-                    while ((count = socket.Receive(buffer)) > 0)
-                    {
-                        var reply = answer(latin1.GetString(buffer, 0, count));
-                        if (reply != null)
-                            socket.Send(latin1.GetBytes(reply));
-                    }
-                }
-                catch (SocketException) { }
-                catch (ObjectDisposedException) { }
-            }) { IsBackground = true }.Start();
-
+            using (var peer = new Peer(answer))
             using (var backend = TestSupport.StartBackend(JObject.Parse("{\"acceptedCards\":[\"12345678\",\"P0012345\"]}")))
             {
-                var settings = new MemorySettings();
-                var eventBroker = TestSupport.CreateEventBroker();
-#pragma warning disable 618
-                Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", backend.Url).Result);
-#pragma warning restore 618
-                var scanner = create(new DeviceManagerService(settings, eventBroker), settings, eventBroker, new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
+                var scanner = create(service, settings, eventBroker, peer.Client);
                 scanner.Open();
                 try
                 {
                     information = backend.WaitFor("/status$", TimeSpan.FromSeconds(5)).DeviceInformation;
-                    Assert.True(accepted.WaitOne(5000));
                     foreach (var label in labels)
                     {
-                        socket.Send(latin1.GetBytes(label));
+                        peer.Send(label);
                         Thread.Sleep(300);
                     }
                     Thread.Sleep(500);
@@ -77,8 +48,6 @@ namespace JallaBex.Tests
                 finally
                 {
                     scanner.Close();
-                    socket?.Close();
-                    listener.Stop();
                 }
             }
         }

@@ -22,8 +22,6 @@ namespace JallaBex.Tests
     /// </summary>
     public class SyncDeviceTest
     {
-        private static readonly Encoding latin1 = Encoding.GetEncoding(28591);
-
         /// <summary>
         /// The access unit is reached at https://{IP}/api only; this sends its requests to the
         /// test's plain HTTP peer instead.
@@ -80,7 +78,7 @@ namespace JallaBex.Tests
                     catch (ObjectDisposedException) { }
                 }) { IsBackground = true }.Start();
 
-                var (settings, eventBroker, service) = VendingDeviceTest.Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
 #pragma warning disable 618
                 var device = new Onfit.AccessUnit(service, settings, eventBroker, 31, "unit", 5000, "127.0.0.1", "admin", "pw", Onfit.AccessUnit.Mode.Sync, null, 1000);
 #pragma warning restore 618
@@ -125,7 +123,7 @@ namespace JallaBex.Tests
 
             using (var backend = TestSupport.StartBackend(JObject.Parse("{\"acceptedCards\":[\"3283263748\"]}")))
             {
-                var (settings, eventBroker, service) = VendingDeviceTest.Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var device = new SimonsVoss.SmartXChange(service, settings, eventBroker, 36, "sxc", 5000,
                                                          File("persons.csv"), File("permissions.csv"), File("log.csv"), File("granted.csv"), File("denied.csv"));
                 device.Open();
@@ -165,7 +163,7 @@ namespace JallaBex.Tests
                     var request = new byte[8];
                     while (socket.Receive(request) == 8)
                     {
-                        var text = latin1.GetString(request);
+                        var text = Peer.Latin1.GetString(request);
                         if (request[0] == 0xC8)
                         {
                             socket.Send(new byte[] { 0x06, 0x00, 0x06 });
@@ -182,7 +180,7 @@ namespace JallaBex.Tests
 
             using (var backend = TestSupport.StartBackend(JObject.Parse("{\"customers\":{\"501\":{\"minutes\":20}}}")))
             {
-                var (settings, eventBroker, service) = VendingDeviceTest.Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var beds = new List<DeviceBenefitAssignmentDto> { new DeviceBenefitAssignmentDto { BenefitId = 8, Parameters = new Dictionary<string, object> { ["Address"] = 1L } } };
                 var manager = new TMax.Manager(service, settings, eventBroker, new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port), 37, "tmax", 5000, beds);
                 manager.Open();

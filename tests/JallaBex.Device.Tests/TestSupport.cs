@@ -1,10 +1,20 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using JallaBex.API;
+using JallaBex.Device.API;
 using JallaBex.StandIn;
+using JallaBex.Support;
 using JallaBex.Device.Manager;
 using JallaBex.Events;
 using JallaBex.Messaging;
 using Newtonsoft.Json.Linq;
+using Xunit;
+using TcpClient = JallaBex.Device.IO.TcpClient;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -50,6 +60,32 @@ namespace JallaBex.Tests
         }
 
         /// <summary>
+        /// Logs in to the back-end stand-in as "dm-1" and gives the settings, the event broker and
+        /// the back-end service as the service joins them.
+        /// </summary>
+        public static (MemorySettings, EventBroker, DeviceManagerService) Login(string url)
+        {
+            var settings = new MemorySettings();
+            var eventBroker = CreateEventBroker();
+#pragma warning disable 618
+            Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", url).Result);
+#pragma warning restore 618
+            return (settings, eventBroker, new DeviceManagerService(settings, eventBroker));
+        }
+
+        /// <summary>
+        /// The device manager as the service builds it, logged in to the back-end stand-in and with
+        /// its identity loaded.
+        /// </summary>
+        public static DeviceManager CreateDeviceManager(string url)
+        {
+            var (settings, eventBroker, service) = Login(url);
+            var deviceManager = new DeviceManager(settings, service, eventBroker, new NativeMessageBroker());
+            Assert.True(deviceManager.UpdateIdentifier());
+            return deviceManager;
+        }
+
+        /// <summary>
         /// A started back-end stand-in that accepts the label "dm-1" with password "secret".
         /// </summary>
         public static Backend StartBackend(JObject state = null)
@@ -61,6 +97,102 @@ namespace JallaBex.Tests
             var backend = new Backend(FreePort(), state) { PollWait = System.TimeSpan.FromMilliseconds(200) };
             backend.Start();
             return backend;
+        }
+    }
+    /// <summary>
+    /// A device's loopback peer: accepts the device's connection, answers each chunk the device
+    /// writes (null: no answer) and then keeps the chunk, so the device has its reply when a test
+    /// sees it.
+    /// </summary>
+    public sealed class Peer : IDisposable
+    {
+        public static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly ManualResetEvent accepted = new ManualResetEvent(false);
+        private readonly BlockingCollection<string> received = new BlockingCollection<string>();
+        private readonly StringBuilder written = new StringBuilder();
+        private Socket socket;
+
+        public Peer(Func<string, string> answer)
+        {
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    socket = listener.AcceptSocket();
+                    accepted.Set();
+                    var buffer = new byte[1024];
+                    int count;
+                    while ((count = socket.Receive(buffer)) > 0)
+                    {
+                        var text = Latin1.GetString(buffer, 0, count);
+                        var reply = answer(text);
+                        if (reply != null)
+                            socket.Send(Latin1.GetBytes(reply));
+                        lock (written)
+                            written.Append(text);
+                        received.Add(text);
+                    }
+                }
+                catch (SocketException) { }
+                catch (ObjectDisposedException) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        public static Peer OfBytes(Func<byte[], byte[]> answer) => new Peer(text =>
+        {
+            var reply = answer(Latin1.GetBytes(text));
+            return reply == null ? null : Latin1.GetString(reply);
+        });
+
+        public TcpClient Client => new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+
+        public void Send(string text)
+        {
+            Assert.True(accepted.WaitOne(5000));
+            socket.Send(Latin1.GetBytes(text));
+        }
+
+        /// <summary>
+        /// The next chunk the device wrote, or null after five seconds.
+        /// </summary>
+        public string Next() => received.TryTake(out var text, 5000) ? text : null;
+
+        /// <summary>
+        /// What the device wrote next, up to and including the given end.
+        /// </summary>
+        public string Next(string end)
+        {
+            var text = "";
+            while (!text.EndsWith(end) && received.TryTake(out var chunk, 5000))
+                text += chunk;
+            return text;
+        }
+
+        /// <summary>
+        /// Whether the device writes this chunk (among others) within five seconds.
+        /// </summary>
+        public bool Saw(string chunk) => received.GetConsumingEnumerable(new CancellationTokenSource(5000).Token).Any(c => c == chunk);
+
+        /// <summary>
+        /// Whether all that the device wrote holds this text within five seconds.
+        /// </summary>
+        public bool Got(string text)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < end; Thread.Sleep(50))
+                lock (written)
+                    if (written.ToString().Contains(text))
+                        return true;
+            return false;
+        }
+
+        public bool Got(params byte[] bytes) => Got(Latin1.GetString(bytes));
+
+        public void Dispose()
+        {
+            socket?.Close();
+            listener.Stop();
         }
     }
 }

@@ -27,84 +27,6 @@ namespace JallaBex.Tests
     /// </summary>
     public class VendingDeviceTest
     {
-        private static readonly Encoding latin1 = Encoding.GetEncoding(28591);
-
-        /// <summary>
-        /// Accepts the device's connection; answers what the device writes, or keeps it for Next.
-        /// </summary>
-        private sealed class Peer : IDisposable
-        {
-            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            private readonly ManualResetEvent accepted = new ManualResetEvent(false);
-            private readonly BlockingCollection<string> received = new BlockingCollection<string>();
-            private Socket socket;
-
-            public Peer(Func<string, string> answer)
-            {
-                listener.Start();
-                new Thread(() =>
-                {
-                    try
-                    {
-                        socket = listener.AcceptSocket();
-                        accepted.Set();
-                        var buffer = new byte[512];
-                        int count;
-                        while ((count = socket.Receive(buffer)) > 0)
-                        {
-                            var text = latin1.GetString(buffer, 0, count);
-                            var reply = answer(text);
-                            if (reply != null)
-                                socket.Send(latin1.GetBytes(reply));
-                            received.Add(text);
-                        }
-                    }
-                    catch (SocketException) { }
-                    catch (ObjectDisposedException) { }
-                }) { IsBackground = true }.Start();
-            }
-
-            public TcpClient Client => new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-
-            public void Send(string text)
-            {
-                Assert.True(accepted.WaitOne(5000));
-                socket.Send(latin1.GetBytes(text));
-            }
-
-            /// <summary>
-            /// What the device wrote, up to and including the given end.
-            /// </summary>
-            public string Next(string end)
-            {
-                var text = "";
-                while (!text.EndsWith(end) && received.TryTake(out var chunk, 5000))
-                    text += chunk;
-                return text;
-            }
-
-            /// <summary>
-            /// Whether the device writes this packet (among others) within five seconds.
-            /// </summary>
-            public bool Saw(string packet) => received.GetConsumingEnumerable(new CancellationTokenSource(5000).Token).Any(chunk => chunk == packet);
-
-            public void Dispose()
-            {
-                socket?.Close();
-                listener.Stop();
-            }
-        }
-
-        internal static (MemorySettings, EventBroker, DeviceManagerService) Login(string url)
-        {
-            var settings = new MemorySettings();
-            var eventBroker = TestSupport.CreateEventBroker();
-#pragma warning disable 618
-            Assert.True(new AuthenticationService(settings, eventBroker).Login("dm-1", "secret", url).Result);
-#pragma warning restore 618
-            return (settings, eventBroker, new DeviceManagerService(settings, eventBroker));
-        }
-
         private static Backend StartBackend() => TestSupport.StartBackend(JObject.Parse(
             "{\"acceptedCards\":[\"12345678\"],\"credits\":{\"12345678\":4.0},\"products\":{\"12\":{\"name\":\"Cappuccino\",\"price\":2.5}}}"));
 
@@ -130,7 +52,7 @@ namespace JallaBex.Tests
             using (var backend = StartBackend())
             using (var peer = new Peer(_ => null))
             {
-                var (settings, eventBroker, service) = Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var machine = new Franke.Spectra(service, settings, eventBroker, peer.Client, 32, "coffee", 3000, false, null);
                 machine.Open();
                 try
@@ -187,7 +109,7 @@ namespace JallaBex.Tests
                         while (true)
                         {
                             var remote = new IPEndPoint(IPAddress.Any, 0);
-                            var packet = latin1.GetString(terminal.Receive(ref remote));
+                            var packet = Peer.Latin1.GetString(terminal.Receive(ref remote));
                             if (packet == "R")
                             {
                                 record = null;
@@ -197,7 +119,7 @@ namespace JallaBex.Tests
                                 display.Enqueue(packet);
                             if (packet.StartsWith("K"))
                                 record = "00" + packet.Substring(1) + "001";
-                            var reply = latin1.GetBytes(packet == "E" ? record ?? "00000000" : "R");
+                            var reply = Peer.Latin1.GetBytes(packet == "E" ? record ?? "00000000" : "R");
                             terminal.Send(reply, reply.Length, new IPEndPoint(IPAddress.Loopback, rxPort));
                         }
                     }
@@ -205,7 +127,7 @@ namespace JallaBex.Tests
                     catch (SocketException) { }
                 }) { IsBackground = true }.Start();
 
-                var (settings, eventBroker, service) = Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var client = new UdpClient("127.0.0.1", txPort);
                 client.AddReceiver(rxPort);
                 var ami = new AUG.AMI(service, settings, eventBroker, client, 33, "ami", DeviceTask.Vending, new CultureInfo("de"), new RegionInfo("AT"),
@@ -241,7 +163,7 @@ namespace JallaBex.Tests
             using (var backend = StartBackend())
             using (var peer = new Peer(packet => packet == "E" ? record ?? "00000000" : packet == "R" ? null : "R"))
             {
-                var (settings, eventBroker, service) = Login(backend.Url);
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var machine = new WMF.EProtokoll.Device(service, settings, eventBroker, peer.Client, 34, "wmf", DeviceTask.Vending, 3000,
                                                         WMF.EProtokoll.Protocol.Internal, null, WMF.EProtokoll.Mode.Debit, false, "12", 5, null, null);
                 machine.Open();
