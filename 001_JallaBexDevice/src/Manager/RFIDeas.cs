@@ -124,10 +124,12 @@ namespace JallaBex.Device.Manager {
 					}
 
 					// The pending command is completed after every pass. If only its echo arrived,
-					// its handle gets null.
-					if (lastCommand != null) {
-						lastCommand.Handle.Set(responseForLastCommand);
+					// its handle gets null. It is cleared before it is set, so the woken sender's
+					// next command is not cleared.
+					Packet command = lastCommand;
+					if (command != null) {
 						lastCommand = null;
+						command.Handle.Set(responseForLastCommand);
 					}
 				} catch (Exception ex) {
 					HandleException("Error processing message!", ex);
