@@ -26,13 +26,7 @@ namespace JallaBex.Tests
         /// <summary>
         /// The card numbers identified, once at least count have arrived (or after 5 s).
         /// </summary>
-        private static string[] Cards(Backend backend, int count)
-        {
-            var end = DateTime.UtcNow.AddSeconds(5);
-            while (backend.Received("/identification$").Count < count && DateTime.UtcNow < end)
-                Thread.Sleep(50);
-            return backend.Received("/identification$").Select(r => (string)JObject.Parse(r.Body)["cardInformation"]).ToArray();
-        }
+        private static string[] Cards(Backend backend, int count) => TestSupport.Bodies(backend, "/identification$", count).Select(body => (string)body["cardInformation"]).ToArray();
 
         private static Backend StartBackend() => TestSupport.StartBackend(JObject.Parse("{\"acceptedCards\":[\"12345678\"]}"));
 

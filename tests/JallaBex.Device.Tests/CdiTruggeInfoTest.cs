@@ -37,9 +37,7 @@ namespace JallaBex.Tests
         {
             var deviceManager = TestSupport.CreateDeviceManager(backend.Url);
             deviceManager.Start();
-            var end = DateTime.UtcNow.AddSeconds(10);
-            while (!deviceManager.Devices.ToArray().Any(d => d.IsOpen) && DateTime.UtcNow < end)
-                Thread.Sleep(50);
+            TestSupport.WaitUntil(() => deviceManager.Devices.ToArray().Any(d => d.IsOpen));
             return deviceManager;
         }
 

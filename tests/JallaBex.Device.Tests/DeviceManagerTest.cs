@@ -18,13 +18,6 @@ namespace JallaBex.Tests
             return JObject.Parse($"{{\"databaseId\":{id},\"name\":\"{model}\",\"model\":\"{model}\",\"connectionType\":\"{connection}\",\"modifiedDate\":\"2026-12-01T10:00:00Z\",\"configurations\":{configurations}}}");
         }
 
-        private static void WaitUntil(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(10);
-            while (!condition() && DateTime.UtcNow < end)
-                Thread.Sleep(50);
-        }
-
         [Fact]
         public void FactoryBuildsTheClassOfEachModel()
         {
@@ -50,7 +43,7 @@ namespace JallaBex.Tests
                 var deviceManager = TestSupport.CreateDeviceManager(backend.Url);
 
                 Assert.True(deviceManager.UpdateConfiguration());
-                WaitUntil(() => deviceManager.Devices.Count == rows.Count(r => r.Item2 != null));
+                TestSupport.WaitUntil(() => deviceManager.Devices.Count == rows.Count(r => r.Item2 != null));
 
                 lock (deviceManager.Devices)
                 {
@@ -73,7 +66,7 @@ namespace JallaBex.Tests
             {
                 var deviceManager = TestSupport.CreateDeviceManager(backend.Url);
                 deviceManager.Start();
-                WaitUntil(() => deviceManager.Devices.Any(d => d.IsOpen));
+                TestSupport.WaitUntil(() => deviceManager.Devices.Any(d => d.IsOpen));
 
                 backend.Enqueue(JObject.Parse($"{{\"databaseId\":21,\"type\":{(int)DeviceManagerCommandType.ActivateRelay},\"fkDevice\":3,\"parameters\":{{\"url\":\"{backend.Url}relay/3\"}}}}"));
                 backend.Enqueue(JObject.Parse($"{{\"databaseId\":22,\"type\":{(int)DeviceManagerCommandType.ActivateRelay},\"fkDevice\":98,\"parameters\":{{\"url\":\"{backend.Url}relay/98\"}}}}"));

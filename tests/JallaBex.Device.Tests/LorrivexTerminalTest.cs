@@ -38,13 +38,6 @@ namespace JallaBex.Tests
             return state;
         }
 
-        private static void WaitUntil(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(10);
-            while (!condition() && DateTime.UtcNow < end)
-                Thread.Sleep(50);
-        }
-
         /// <summary>
         /// Runs a job against the device manager as the service starts it, logged in to the back-end
         /// stand-in with the given state, once all its devices are open. Mono does not implement
@@ -65,7 +58,7 @@ namespace JallaBex.Tests
                 try
                 {
                     var count = ((JArray)state["devices"]).Count;
-                    WaitUntil(() => { lock (deviceManager.Devices) return deviceManager.Devices.Count == count && deviceManager.Devices.All(d => d.IsOpen); });
+                    TestSupport.WaitUntil(() => { lock (deviceManager.Devices) return deviceManager.Devices.Count == count && deviceManager.Devices.All(d => d.IsOpen); });
                     job(backend, adapter);
                 }
                 finally

@@ -53,24 +53,16 @@ namespace JallaBex.Tests
             backend.Enqueue(JObject.Parse($"{{\"databaseId\":{id},\"type\":{(int)type},{rest}}}"));
         }
 
-        private static bool WaitUntil(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(15);
-            while (!condition() && DateTime.UtcNow < end)
-                Thread.Sleep(50);
-            return condition();
-        }
-
         [Fact]
         public void UpdateDeviceStatusSendsTheStatusOfEachDevice()
         {
             using (var backend = TestSupport.StartBackend(new JObject { ["devices"] = new JArray(Relay(2), Relay(3)) }))
             {
                 var (deviceManager, _) = Start(backend);
-                Assert.True(WaitUntil(() => backend.Received("^/rest-api/device/[23]/status$").Count == 2));
+                Assert.True(TestSupport.WaitUntil(() => backend.Received("^/rest-api/device/[23]/status$").Count == 2, 15));
                 // Two polls later the manager has compared the reported statuses with its devices.
                 var polls = backend.Received("/poll$").Count;
-                Assert.True(WaitUntil(() => backend.Received("/poll$").Count >= polls + 2));
+                Assert.True(TestSupport.WaitUntil(() => backend.Received("/poll$").Count >= polls + 2, 15));
 
                 Enqueue(backend, 31, DeviceManagerCommandType.UpdateDeviceStatus);
                 Assert.NotNull(backend.WaitFor("^/rest-api/devicemanager/command/31$", TimeSpan.FromSeconds(15)));
@@ -184,20 +176,20 @@ namespace JallaBex.Tests
                 // Stored label and password: the devices are dropped and loaded again once the
                 // password is accepted again.
                 var (deviceManager, _) = Start(backend);
-                Assert.True(WaitUntil(() => deviceManager.Devices.Any(d => d.IsOpen)));
+                Assert.True(TestSupport.WaitUntil(() => deviceManager.Devices.Any(d => d.IsOpen), 15));
                 backend.State["password"] = "changed";
                 revoke.UploadString("stand-in/tokens", "DELETE", "");
-                Assert.True(WaitUntil(() => !deviceManager.Devices.Any()));
+                Assert.True(TestSupport.WaitUntil(() => !deviceManager.Devices.Any(), 15));
                 backend.State["password"] = "secret";
-                Assert.True(WaitUntil(() => deviceManager.Devices.Any(d => d.IsOpen)));
+                Assert.True(TestSupport.WaitUntil(() => deviceManager.Devices.Any(d => d.IsOpen), 15));
                 deviceManager.Stop();
 
                 // A token alone: the manager stops and logs off.
                 (deviceManager, _) = Start(backend, false);
-                Assert.True(WaitUntil(() => deviceManager.Devices.Any(d => d.IsOpen)));
+                Assert.True(TestSupport.WaitUntil(() => deviceManager.Devices.Any(d => d.IsOpen), 15));
                 var logoffs = backend.Received("/disconnect$").Count;
                 revoke.UploadString("stand-in/tokens", "DELETE", "");
-                Assert.True(WaitUntil(() => backend.Received("/disconnect$").Count > logoffs));
+                Assert.True(TestSupport.WaitUntil(() => backend.Received("/disconnect$").Count > logoffs, 15));
                 Assert.Empty(deviceManager.Devices);
             }
         }

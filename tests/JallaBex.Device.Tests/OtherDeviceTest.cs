@@ -22,13 +22,7 @@ namespace JallaBex.Tests
     /// </summary>
     public class OtherDeviceTest
     {
-        private static JObject[] States(Backend backend, int count)
-        {
-            var end = DateTime.UtcNow.AddSeconds(5);
-            while (backend.Received("^/rest-api/device/cashdrawer/state$").Count < count && DateTime.UtcNow < end)
-                Thread.Sleep(50);
-            return backend.Received("^/rest-api/device/cashdrawer/state$").Select(r => JObject.Parse(r.Body)).ToArray();
-        }
+        private static JObject[] States(Backend backend, int count) => TestSupport.Bodies(backend, "^/rest-api/device/cashdrawer/state$", count);
 
         [Fact]
         public void CashDrawerOpensOnCommandAndReportsOpenedAndClosed()

@@ -22,14 +22,7 @@ namespace JallaBex.Tests
     /// </summary>
     public class ReaderTest
     {
-        private static JObject[] Identifications(Backend backend, int count)
-        {
-            var end = DateTime.UtcNow.AddSeconds(5);
-            System.Collections.Generic.List<Backend.Request> requests;
-            while ((requests = backend.Received("/identification$")).Count < count && DateTime.UtcNow < end)
-                Thread.Sleep(50);
-            return requests.Select(r => JObject.Parse(r.Body)).ToArray();
-        }
+        private static JObject[] Identifications(Backend backend, int count) => TestSupport.Bodies(backend, "/identification$", count);
 
         private static Backend StartBackend() => TestSupport.StartBackend(JObject.Parse("{\"acceptedCards\":[\"12345678\",\"P0012345\"]}"));
 

@@ -98,7 +98,7 @@ namespace JallaBex.Tests
                     // A card the unit refused is only logged; a valid one is reported as decimal.
                     events.Add("11223344");
                     events.Add("04A1B2C3");
-                    VendingDeviceTest.WaitUntil(() => backend.Received("^/rest-api/device/onfit/identification$").Any());
+                    TestSupport.WaitUntil(() => backend.Received("^/rest-api/device/onfit/identification$").Any());
                     Thread.Sleep(300);
                     Assert.Equal("3283263748", (string)JObject.Parse(backend.Received("^/rest-api/device/onfit/identification$").Single().Body)["cardInformation"]);
                 }
@@ -200,9 +200,9 @@ namespace JallaBex.Tests
 
                     // The bed turns on, then dirty: each change is reported; a dirty bed is reset.
                     status = 3;
-                    VendingDeviceTest.WaitUntil(() => backend.Received("^/rest-api/device/tmax/manager/status$").Count >= 2);
+                    TestSupport.WaitUntil(() => backend.Received("^/rest-api/device/tmax/manager/status$").Count >= 2);
                     status = 4;
-                    VendingDeviceTest.WaitUntil(() => backend.Received("^/rest-api/device/tmax/manager/status$").Count >= 3);
+                    TestSupport.WaitUntil(() => backend.Received("^/rest-api/device/tmax/manager/status$").Count >= 3);
                     var states = backend.Received("^/rest-api/device/tmax/manager/status$").Select(r => (int)JObject.Parse(r.Body)["status"][0]["status"]);
                     Assert.Equal(new[] { 0, 3, 4 }, states);
                     Assert.True(new TMax.Manager.ResetDirtyCommand(manager, 10, 0, new Dictionary<string, object> { ["address"] = 1L }).Execute());

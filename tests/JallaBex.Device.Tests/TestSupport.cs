@@ -98,6 +98,26 @@ namespace JallaBex.Tests
             backend.Start();
             return backend;
         }
+
+        /// <summary>
+        /// The bodies of the requests whose path matches, once at least count have arrived (or after 5 s).
+        /// </summary>
+        public static JObject[] Bodies(Backend backend, string pathPattern, int count)
+        {
+            WaitUntil(() => backend.Received(pathPattern).Count >= count, 5);
+            return backend.Received(pathPattern).Select(r => JObject.Parse(r.Body)).ToArray();
+        }
+
+        /// <summary>
+        /// Whether the condition holds within the given seconds.
+        /// </summary>
+        public static bool WaitUntil(Func<bool> condition, int seconds = 10)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition() && DateTime.UtcNow < end)
+                Thread.Sleep(50);
+            return condition();
+        }
     }
     /// <summary>
     /// A device's loopback peer: accepts the device's connection, answers each chunk the device

@@ -30,13 +30,6 @@ namespace JallaBex.Tests
         private static Backend StartBackend() => TestSupport.StartBackend(JObject.Parse(
             "{\"acceptedCards\":[\"12345678\"],\"credits\":{\"12345678\":4.0},\"products\":{\"12\":{\"name\":\"Cappuccino\",\"price\":2.5}}}"));
 
-        internal static void WaitUntil(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(10);
-            while (!condition() && DateTime.UtcNow < end)
-                Thread.Sleep(50);
-        }
-
         /// <summary>
         /// STX command data ETX, the XOR of command..ETX as two hex digits, ETB.
         /// </summary>
@@ -135,9 +128,9 @@ namespace JallaBex.Tests
                 ami.Open();
                 try
                 {
-                    WaitUntil(() => display.Any(line => line.StartsWith("X1")));
+                    TestSupport.WaitUntil(() => display.Any(line => line.StartsWith("X1")));
                     Assert.True(new StartVendingCommand(ami, 1, 0, "12345678").Execute());
-                    WaitUntil(() => backend.Received("^/rest-api/device/ami/usage$").Any());
+                    TestSupport.WaitUntil(() => backend.Received("^/rest-api/device/ami/usage$").Any());
 
                     Assert.Equal("12", (string)JObject.Parse(backend.Received("^/rest-api/device/ami/selection$").Single().Body)["productId"]);
                     Assert.Equal("12", (string)JObject.Parse(backend.Received("^/rest-api/device/ami/usage$").Single().Body)["productId"]);
@@ -174,7 +167,7 @@ namespace JallaBex.Tests
 
                     // Waiter 05 drew the machine's product 011, which is product 12 on the back end.
                     record = "05011001";
-                    WaitUntil(() => backend.Received("^/rest-api/device/wmf/usage$").Any());
+                    TestSupport.WaitUntil(() => backend.Received("^/rest-api/device/wmf/usage$").Any());
                     record = null;
 
                     var usage = JObject.Parse(backend.Received("^/rest-api/device/wmf/usage$").Single().Body);
