@@ -13,28 +13,23 @@ namespace JallaBex.Tests
 {
     public class DeviceManagerTest
     {
-        private static JObject DeviceDto(long id, string model, string connection, string configurations)
-        {
-            return JObject.Parse($"{{\"databaseId\":{id},\"name\":\"{model}\",\"model\":\"{model}\",\"connectionType\":\"{connection}\",\"modifiedDate\":\"2026-12-01T10:00:00Z\",\"configurations\":{configurations}}}");
-        }
-
         [Fact]
         public void FactoryBuildsTheClassOfEachModel()
         {
             var rows = new[]
             {
-                (DeviceDto(1, "HoneywellMS7120", "COM", "{\"COM-Port\":\"/dev/ttyNONE1\"}"), typeof(Honeywell.MS7120)),
-                (DeviceDto(2, "Elatec", "LAN", "{\"IP\":\"127.0.0.1\",\"Port\":10001,\"Protocol\":\"Simple\"}"), typeof(Elatec.Simple)),
-                (DeviceDto(3, "Elatec", "LAN", "{\"IP\":\"127.0.0.1\",\"Port\":10001}"), typeof(Elatec.Standard)),
-                (DeviceDto(4, "GenericHttpRelay", "LAN", "{}"), typeof(HttpRelayDevice)),
-                (DeviceDto(5, "GenericSerialRelay", "COM", "{\"COM-Port\":\"/dev/ttyNONE2\",\"Type\":\"RTS\"}"), typeof(SerialRelayDevice.RTS)),
-                (DeviceDto(6, "RogerPRT64MF", "LAN", "{\"IP\":\"127.0.0.1\",\"Port\":10002}"), typeof(Roger.MF)),
-                (DeviceDto(7, "RogerPRT64EM", "LAN", "{\"IP\":\"127.0.0.1\",\"Port\":10002}"), typeof(Roger.EM)),
-                (DeviceDto(8, "LORRIVEXAccess", "LAN", "{\"IP\":\"127.0.0.1\"}"), typeof(LORRIVEX.DirectConnect.Access)),
-                (DeviceDto(9, "LORRIVEXWriter5300", "COM", "{\"COM-Port\":\"COM9\"}"), typeof(LORRIVEX.DirectConnect.Writer)),
-                (DeviceDto(10, "GigatekDT105", "COM", "{\"COM-Port\":\"/dev/ttyNONE3\"}"), typeof(Gigatek.DT105)),
-                (DeviceDto(11, "LORRIVEXRelaxx", "LAN", "{\"IP\":\"127.0.0.1\"}"), typeof(LORRIVEX.Relaxx)),
-                (DeviceDto(12, "DDM882", "LAN", "{\"IP\":\"127.0.0.1\"}"), (Type)null)
+                (TestSupport.DeviceDto(1, "HoneywellMS7120", "COM", "{\"COM-Port\":\"/dev/ttyNONE1\"}"), typeof(Honeywell.MS7120)),
+                (TestSupport.DeviceDto(2, "Elatec", "LAN", "{\"IP\":\"127.0.0.1\",\"Port\":10001,\"Protocol\":\"Simple\"}"), typeof(Elatec.Simple)),
+                (TestSupport.DeviceDto(3, "Elatec", "LAN", "{\"IP\":\"127.0.0.1\",\"Port\":10001}"), typeof(Elatec.Standard)),
+                (TestSupport.DeviceDto(4, "GenericHttpRelay", "LAN", "{}"), typeof(HttpRelayDevice)),
+                (TestSupport.DeviceDto(5, "GenericSerialRelay", "COM", "{\"COM-Port\":\"/dev/ttyNONE2\",\"Type\":\"RTS\"}"), typeof(SerialRelayDevice.RTS)),
+                (TestSupport.DeviceDto(6, "RogerPRT64MF", "LAN", "{\"IP\":\"127.0.0.1\",\"Port\":10002}"), typeof(Roger.MF)),
+                (TestSupport.DeviceDto(7, "RogerPRT64EM", "LAN", "{\"IP\":\"127.0.0.1\",\"Port\":10002}"), typeof(Roger.EM)),
+                (TestSupport.DeviceDto(8, "LORRIVEXAccess", "LAN", "{\"IP\":\"127.0.0.1\"}"), typeof(LORRIVEX.DirectConnect.Access)),
+                (TestSupport.DeviceDto(9, "LORRIVEXWriter5300", "COM", "{\"COM-Port\":\"COM9\"}"), typeof(LORRIVEX.DirectConnect.Writer)),
+                (TestSupport.DeviceDto(10, "GigatekDT105", "COM", "{\"COM-Port\":\"/dev/ttyNONE3\"}"), typeof(Gigatek.DT105)),
+                (TestSupport.DeviceDto(11, "LORRIVEXRelaxx", "LAN", "{\"IP\":\"127.0.0.1\"}"), typeof(LORRIVEX.Relaxx)),
+                (TestSupport.DeviceDto(12, "DDM882", "LAN", "{\"IP\":\"127.0.0.1\"}"), (Type)null)
             };
             var state = new JObject { ["devices"] = new JArray(rows.Select(r => r.Item1)) };
 
@@ -60,7 +55,7 @@ namespace JallaBex.Tests
         [Fact]
         public void CommandsReachTheirDevicesAndAreDeleted()
         {
-            var state = new JObject { ["devices"] = new JArray(DeviceDto(3, "GenericHttpRelay", "LAN", "{}")) };
+            var state = new JObject { ["devices"] = new JArray(TestSupport.DeviceDto(3, "GenericHttpRelay", "LAN", "{}")) };
 
             using (var backend = TestSupport.StartBackend(state))
             {

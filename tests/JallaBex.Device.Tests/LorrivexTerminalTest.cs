@@ -20,11 +20,6 @@ namespace JallaBex.Tests
     /// </summary>
     public class LorrivexTerminalTest
     {
-        private static JObject Device(long id, string model, string connection, string configurations)
-        {
-            return JObject.Parse($"{{\"databaseId\":{id},\"name\":\"{model}\",\"model\":\"{model}\",\"connectionType\":\"{connection}\",\"language\":\"de\",\"country\":\"AT\",\"modifiedDate\":\"2026-12-01T10:00:00Z\",\"configurations\":{configurations}}}");
-        }
-
         /// <summary>
         /// The state every terminal job starts from: card 1234 accepted with 5.00 credit, products 3
         /// (1.50) and 4 (9.00), and a time rate of 5.00 for 10 minutes plus 0.50 a minute for device 21.
@@ -95,7 +90,7 @@ namespace JallaBex.Tests
         [Fact]
         public void TimeSelectionShowsTheBackEndsPriceAndTheStartIsBilled()
         {
-            Run(State(Device(21, "LORRIVEXTime6800", "LAN", "{\"IP\":\"127.0.0.1\",\"Modus\":1}")), (backend, adapter) =>
+            Run(State(TestSupport.DeviceDto(21, "LORRIVEXTime6800", "LAN", "{\"IP\":\"127.0.0.1\",\"Modus\":1}")), (backend, adapter) =>
             {
                 var accepted = adapter.CardRead("21", "1234", parameters: new JObject { ["Duration"] = 720 });
                 var refused = adapter.CardRead("21", "999", parameters: new JObject { ["Duration"] = 720 });
@@ -116,7 +111,7 @@ namespace JallaBex.Tests
         [Fact]
         public void TimeAxxIsInitializedWithTheBackEndsDurationAndAdmitsByIdentification()
         {
-            var state = State(Device(22, "LORRIVEXTimeAxx", "LAN", "{\"IP\":\"127.0.0.1\"}"));
+            var state = State(TestSupport.DeviceDto(22, "LORRIVEXTimeAxx", "LAN", "{\"IP\":\"127.0.0.1\"}"));
             state["benefits"][0]["deviceId"] = 22;
             Run(state, (backend, adapter) =>
             {
@@ -138,9 +133,9 @@ namespace JallaBex.Tests
         [Fact]
         public void UpdateBenefitsAndInitializeDeviceConfigureTheTerminals()
         {
-            var state = State(Device(21, "LORRIVEXTime6100", "LAN", "{\"IP\":\"127.0.0.1\"}"),
-                Device(23, "LORRIVEXTime6802", "LAN", "{\"IP\":\"127.0.0.1\"}"),
-                Device(41, "LORRIVEXVending6150", "LAN", "{\"IP\":\"127.0.0.1\"}"));
+            var state = State(TestSupport.DeviceDto(21, "LORRIVEXTime6100", "LAN", "{\"IP\":\"127.0.0.1\"}"),
+                TestSupport.DeviceDto(23, "LORRIVEXTime6802", "LAN", "{\"IP\":\"127.0.0.1\"}"),
+                TestSupport.DeviceDto(41, "LORRIVEXVending6150", "LAN", "{\"IP\":\"127.0.0.1\"}"));
             ((JArray)state["benefits"]).Add(JObject.Parse("{\"deviceId\":23,\"baseSeconds\":300,\"basePrice\":2.5,\"intervals\":2,\"intervalSeconds\":30,\"intervalPrice\":0.25}"));
             Run(state, (backend, adapter) =>
             {
@@ -163,7 +158,7 @@ namespace JallaBex.Tests
         [Fact]
         public void VendingIdentifiesSellsAndRevalues()
         {
-            Run(State(Device(41, "LORRIVEXVending6150", "LAN", "{\"IP\":\"127.0.0.1\"}")), (backend, adapter) =>
+            Run(State(TestSupport.DeviceDto(41, "LORRIVEXVending6150", "LAN", "{\"IP\":\"127.0.0.1\"}")), (backend, adapter) =>
             {
                 var identified = adapter.CardRead("41", "1234");
                 var sold = adapter.Send("FL_ProductVendingRequest", "41", new JObject { ["CardUID"] = "1234", ["ProductId"] = 3 });
@@ -188,7 +183,7 @@ namespace JallaBex.Tests
         [Fact]
         public void TruggeVendingIsDecidedOnTheProductAndBilled()
         {
-            Run(State(Device(51, "LORRIVEXVending6100Trugge", "LAN", "{\"IP\":\"127.0.0.1\"}")), (backend, adapter) =>
+            Run(State(TestSupport.DeviceDto(51, "LORRIVEXVending6100Trugge", "LAN", "{\"IP\":\"127.0.0.1\"}")), (backend, adapter) =>
             {
                 var allowed = adapter.CardRead("51", "1234", parameters: new JObject { ["CurrentProductKey"] = 3, ["RequestedAmountKey"] = 1 });
                 var refused = adapter.CardRead("51", "1234", parameters: new JObject { ["CurrentProductKey"] = 4, ["RequestedAmountKey"] = 1 });
@@ -211,7 +206,7 @@ namespace JallaBex.Tests
         [Fact]
         public void WriterIdentifiesTheCardAndReadsWritesAndResetsItsLocker()
         {
-            Run(State(Device(31, "LORRIVEXWriter5300", "COM", "{\"COM-Port\":\"COM9\"}")), (backend, adapter) =>
+            Run(State(TestSupport.DeviceDto(31, "LORRIVEXWriter5300", "COM", "{\"COM-Port\":\"COM9\"}")), (backend, adapter) =>
             {
                 adapter.Detect("31", "999");
                 adapter.WaitFor(m => (string)m["Caption"] == "CR_SetOutputsRequest", TimeSpan.FromSeconds(10));
@@ -239,7 +234,7 @@ namespace JallaBex.Tests
         [Fact]
         public void NetWriterIdentifiesTheCardAndReadsWritesAndResetsItsLockers()
         {
-            Run(State(Device(32, "LORRIVEXNetWriter", "LAN", "{\"IP\":\"127.0.0.1\"}")), (backend, adapter) =>
+            Run(State(TestSupport.DeviceDto(32, "LORRIVEXNetWriter", "LAN", "{\"IP\":\"127.0.0.1\"}")), (backend, adapter) =>
             {
                 adapter.Detect("32", "000004D2", lockerSegments: JArray.Parse("[{\"SegmentId\":1,\"LockerNumber\":17,\"IsLocked\":true,\"ValidFrom\":\"2026-01-01T08:00:00\",\"ValidTo\":\"2026-01-01T14:00:00\"}," +
                     "{\"SegmentId\":2,\"LockerNumber\":18,\"IsLocked\":false,\"ValidFrom\":\"2025-01-01T08:00:00\",\"ValidTo\":\"2025-01-01T14:00:00\"}]"));
@@ -263,7 +258,7 @@ namespace JallaBex.Tests
         [Fact]
         public void ReadMasterKeyReportsTheTerminalsSiteKey()
         {
-            Run(State(Device(5, "LORRIVEXAccess", "LAN", "{\"IP\":\"127.0.0.1\"}")), (backend, adapter) =>
+            Run(State(TestSupport.DeviceDto(5, "LORRIVEXAccess", "LAN", "{\"IP\":\"127.0.0.1\"}")), (backend, adapter) =>
             {
                 Command(backend, DeviceManagerCommandType.ReadMasterKey, 5);
 
@@ -282,7 +277,7 @@ namespace JallaBex.Tests
             using (var server = new RelaxxServer(TestSupport.FreePort(), "LORRIVEX", "Staff", "Members"))
             {
                 server.Tags.Add(JObject.Parse("{\"RecordId\":\"9f1c2f4e-0000-4000-8000-0000000000a9\",\"CardUID\":\"L-900\",\"MemberNumber\":\"LockerCard\"}"));
-                state["devices"] = new JArray(Device(6, "LORRIVEXRelaxx", "LAN", $"{{\"IP\":\"127.0.0.1\",\"Port\":{server.Port},\"GroupName\":\"Members\"}}"));
+                state["devices"] = new JArray(TestSupport.DeviceDto(6, "LORRIVEXRelaxx", "LAN", $"{{\"IP\":\"127.0.0.1\",\"Port\":{server.Port},\"GroupName\":\"Members\"}}"));
                 server.Start();
                 Run(state, (backend, adapter) =>
                 {

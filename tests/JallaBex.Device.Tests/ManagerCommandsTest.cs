@@ -25,8 +25,6 @@ namespace JallaBex.Tests
     /// </summary>
     public class ManagerCommandsTest
     {
-        private static JObject Relay(long id) => JObject.Parse($"{{\"databaseId\":{id},\"name\":\"relay\",\"model\":\"GenericHttpRelay\",\"connectionType\":\"LAN\",\"modifiedDate\":\"2026-12-01T10:00:00Z\",\"configurations\":{{}}}}");
-
         /// <summary>
         /// Logged in with label and password, or (storedCredentials false) with the token alone.
         /// </summary>
@@ -56,7 +54,7 @@ namespace JallaBex.Tests
         [Fact]
         public void UpdateDeviceStatusSendsTheStatusOfEachDevice()
         {
-            using (var backend = TestSupport.StartBackend(new JObject { ["devices"] = new JArray(Relay(2), Relay(3)) }))
+            using (var backend = TestSupport.StartBackend(new JObject { ["devices"] = new JArray(TestSupport.DeviceDto(2, "GenericHttpRelay", "LAN", "{}"), TestSupport.DeviceDto(3, "GenericHttpRelay", "LAN", "{}")) }))
             {
                 var (deviceManager, _) = Start(backend);
                 Assert.True(TestSupport.WaitUntil(() => backend.Received("^/rest-api/device/[23]/status$").Count == 2, 15));
@@ -170,7 +168,7 @@ namespace JallaBex.Tests
         [Fact]
         public void BadCredentialsDropTheDevicesOrStopTheManager()
         {
-            using (var backend = TestSupport.StartBackend(new JObject { ["devices"] = new JArray(Relay(2)) }))
+            using (var backend = TestSupport.StartBackend(new JObject { ["devices"] = new JArray(TestSupport.DeviceDto(2, "GenericHttpRelay", "LAN", "{}")) }))
             using (var revoke = new WebClient { BaseAddress = backend.Url })
             {
                 // Stored label and password: the devices are dropped and loaded again once the

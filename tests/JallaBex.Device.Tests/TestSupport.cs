@@ -86,6 +86,14 @@ namespace JallaBex.Tests
         }
 
         /// <summary>
+        /// One device of the back end's device list, as DeviceManager loads it.
+        /// </summary>
+        public static JObject DeviceDto(long id, string model, string connection, string configurations)
+        {
+            return JObject.Parse($"{{\"databaseId\":{id},\"name\":\"{model}\",\"model\":\"{model}\",\"connectionType\":\"{connection}\",\"language\":\"de\",\"country\":\"AT\",\"modifiedDate\":\"2026-12-01T10:00:00Z\",\"configurations\":{configurations}}}");
+        }
+
+        /// <summary>
         /// A started back-end stand-in that accepts the label "dm-1" with password "secret".
         /// </summary>
         public static Backend StartBackend(JObject state = null)
