@@ -184,11 +184,6 @@ namespace JallaBex.Updater
 				return;
 			}
 
-			// Immediate mode is treated like forceApply, so every component is applied even when
-			// its own ShouldExecute says it is current.
-			if (currentBundle.UpdateMode == UpdateMode.Immediate)
-				forceApply = true;
-
 			// Update .NET Framework
 			if (currentBundle.Framework != null && currentBundle.Framework.ShouldExecute())
 				Plan(currentBundle.Framework, currentBundle.UpdateMode, forceApply);

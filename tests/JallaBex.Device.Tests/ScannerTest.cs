@@ -80,12 +80,13 @@ namespace JallaBex.Tests
         [Fact]
         public void MagellanScannerAnswersIdentificationAndStripsTheLabelId()
         {
-            // The last label has no label id: it is refused, not cut by an id such as "\0\0".
+            // "FF" (EAN-8) is cut whole, not as "F" (EAN-13). The last label has no label id: it is
+            // refused, not cut by an id such as "\0\0".
             var identifications = Scan((service, settings, eventBroker, client) => new Datalogic.Magellan1500(service, settings, eventBroker, client, 13, "magellan", 5000, false),
-                chunk => chunk == "\x69" ? "\x01\x02MMGL1500\x03\x02S42\x03\x02" + "A1.0\x03\x04" : null, new[] { "#00012345678\rQRP0012345\r12345678\r" }, out var information);
+                chunk => chunk == "\x69" ? "\x01\x02MMGL1500\x03\x02S42\x03\x02" + "A1.0\x03\x04" : null, new[] { "#00012345678\rQRP0012345\rFF12345670\r12345678\r" }, out var information);
 
             Assert.Equal("Datalogic Magellan 1500i (Application 1.0; Model No. MGL1500; Serial No. 42)", information);
-            Assert.Equal(new[] { "12345678", "P0012345" }, CardInformation(identifications));
+            Assert.Equal(new[] { "12345678", "P0012345", "12345670" }, CardInformation(identifications));
         }
     }
 }

@@ -22,6 +22,7 @@ namespace JallaBex.Device.IO
         [JsonContract("AuthenticationRequest")]
         public class AuthenticationRequest : BaseClientRequest
         {
+            [JsonIgnore]
             public string Password { get { return GetParameter<string>("Password"); } set { SetParameter("Password", value); } }
         }
 

@@ -372,8 +372,8 @@ namespace JallaBex.Device.Manager
             private static Encoding encoding = Encoding.ASCII;
 
             /// <summary>
-            /// The list order comes from EnumUtils.GetValues. ProcessDecoded picks the first Id
-            /// that prefixes the data, so this order decides which label type wins.
+            /// The list order comes from EnumUtils.GetValues. ProcessDecoded picks the longest Id
+            /// that prefixes the data; among equal Ids this order decides which label type wins.
             /// </summary>
             private static readonly List<LabelType> LabelTypes = EnumUtils.GetValues<LabelType>().ToList();
 
@@ -498,12 +498,10 @@ namespace JallaBex.Device.Manager
 
             private void ProcessDecoded(string decoded, byte[] content)
             {
-                // The first match in declaration order wins, and several label types share an Id
-                // or are prefixes of one another. For example "F" (EAN13) is tried before "FF"
-                // (EAN8), so a frame starting with "FF" resolves to EAN13 and leaves one "F" in
-                // the data. "A" resolves to Code32 before UPCA, and "P" to EAN128 before PDF417,
-                // which changes whether the Code2D branch is taken.
-                var labelType = LabelTypes.FirstOrDefault(t => decoded.StartsWith(t.Id, StringComparison.Ordinal));
+                // The longest matching Id wins, so "FF" (EAN8) is not taken as "F" (EAN13). Several
+                // label types share an Id: "A" resolves to Code32 before UPCA, and "P" to EAN128
+                // before PDF417, which changes whether the Code2D branch is taken.
+                var labelType = LabelTypes.Where(t => decoded.StartsWith(t.Id, StringComparison.Ordinal)).OrderByDescending(t => t.Id.Length).FirstOrDefault();
                 if (labelType == null)
                 {
                     throw new Exception("Invalid label type!");

@@ -42,7 +42,7 @@ public class UpdateLoggingConfigurationCommand : LoggingConfigurationCommand {
             // Single throws unless the file has exactly one root level element. In that case the
             // whole update fails and nothing is saved.
             SetLevel(document.Root.XPathSelectElements("./root/level").Single(), configuration.RootLevel);
-            foreach (var element in document.Root.XPathSelectElements("./logger")) {
+            foreach (var element in document.Root.XPathSelectElements("./logger").ToList()) {
                 RemoveLogger(hierarchy, element);
             }
 

@@ -6,7 +6,6 @@ namespace JallaBex.Logging
 	using log4net.Appender;
 	using log4net.Core;
 	using JallaBex.API;
-	using JallaBex.Support;
 	using System;
 	using System.IO;
 	using System.Linq;
@@ -54,10 +53,9 @@ namespace JallaBex.Logging
 
 			try
 			{
-				// The sending task is started off the logging thread and not awaited; its failures go
-				// to the error handler like errors while starting it.
-				System.Threading.Tasks.Task.Run(() => service.SendAsync(logEvents))
-					.HandleExceptions(ex => ErrorHandler.Error("Error occurred while sending events.", ex));
+				// The sending task is started and not awaited, so failures inside it never reach
+				// this catch; only errors while starting do.
+				service.SendAsync(logEvents);
 			}
 			catch (Exception ex)
 			{

@@ -395,10 +395,10 @@ namespace JallaBex.Device.Manager.Service
         /// Handles the exception.
         /// </summary>
         /// <param name="exception">The exception.</param>
-        private static async void HandleException(Exception exception)
+        private static void HandleException(Exception exception)
         {
             // write error to disk
-            await Task.Run(() => exception.WriteCrashReport());
+            exception.WriteCrashReport();
 
             // exit application
             logger.Error("Unhandled exception", exception);
