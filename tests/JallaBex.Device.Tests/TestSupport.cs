@@ -86,6 +86,30 @@ namespace JallaBex.Tests
         }
 
         /// <summary>
+        /// The device manager as the service starts it: the factory builds the devices of the
+        /// back-end stand-in's device list and opens them. Returns once all are open (or after 10 s).
+        /// </summary>
+        public static DeviceManager StartDeviceManager(Backend backend)
+        {
+            var deviceManager = CreateDeviceManager(backend.Url);
+            deviceManager.Start();
+            var count = ((JArray)backend.State["devices"]).Count;
+            WaitUntil(() => { lock (deviceManager.Devices) return deviceManager.Devices.Count >= count && deviceManager.Devices.All(d => d.IsOpen); });
+            return deviceManager;
+        }
+
+        /// <summary>
+        /// Mono does not implement ServiceController, so the monitor of the DirectConnect adapter's
+        /// Windows service cannot be created (its constructor reads the service status): the shared
+        /// client gets an inert one, which Connect then keeps.
+        /// </summary>
+        public static void GiveDirectConnectClientInertServiceMonitor()
+        {
+            typeof(LORRIVEX.DirectConnect.Client).GetField("serviceMonitor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(LORRIVEX.DirectConnect.Client.Instance, System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(JallaBex.Service.ServiceMonitor)));
+        }
+
+        /// <summary>
         /// One device of the back end's device list, as DeviceManager loads it.
         /// </summary>
         public static JObject DeviceDto(long id, string model, string connection, string configurations)
