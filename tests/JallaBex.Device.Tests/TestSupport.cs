@@ -198,7 +198,9 @@ namespace JallaBex.Tests
             return reply == null ? null : Latin1.GetString(reply);
         });
 
-        public TcpClient Client => new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        public TcpClient Client => new TcpClient("127.0.0.1", Port);
 
         public void Send(string text)
         {
