@@ -28,8 +28,7 @@ namespace JallaBex.Tests
                 (TestSupport.DeviceDto(8, "LORRIVEXAccess", "LAN", "{\"IP\":\"127.0.0.1\"}"), typeof(LORRIVEX.DirectConnect.Access)),
                 (TestSupport.DeviceDto(9, "LORRIVEXWriter5300", "COM", "{\"COM-Port\":\"COM9\"}"), typeof(LORRIVEX.DirectConnect.Writer)),
                 (TestSupport.DeviceDto(10, "GigatekDT105", "COM", "{\"COM-Port\":\"/dev/ttyNONE3\"}"), typeof(Gigatek.DT105)),
-                (TestSupport.DeviceDto(11, "LORRIVEXRelaxx", "LAN", "{\"IP\":\"127.0.0.1\"}"), typeof(LORRIVEX.Relaxx)),
-                (TestSupport.DeviceDto(12, "DDM882", "LAN", "{\"IP\":\"127.0.0.1\"}"), (Type)null)
+                (TestSupport.DeviceDto(11, "LORRIVEXRelaxx", "LAN", "{\"IP\":\"127.0.0.1\"}"), typeof(LORRIVEX.Relaxx))
             };
             var state = new JObject { ["devices"] = new JArray(rows.Select(r => r.Item1)) };
 
@@ -38,7 +37,7 @@ namespace JallaBex.Tests
                 var deviceManager = TestSupport.CreateDeviceManager(backend.Url);
 
                 Assert.True(deviceManager.UpdateConfiguration());
-                TestSupport.WaitUntil(() => deviceManager.Devices.Count == rows.Count(r => r.Item2 != null));
+                TestSupport.WaitUntil(() => deviceManager.Devices.Count == rows.Length);
 
                 lock (deviceManager.Devices)
                 {

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.Serialization;
 using System.Threading;
 using JallaBex.API;
 using JallaBex.Device.API;
@@ -16,7 +14,8 @@ namespace JallaBex.Tests
     /// <summary>
     /// One job per LORRIVEX terminal, the device built, opened and commanded by DeviceManager from the
     /// back-end stand-in's device list, against the DirectConnect adapter stand-in (127.0.0.1:8238,
-    /// the address DirectConnect.Client always dials) or the Relaxx server stand-in.
+    /// the address DirectConnect.Client always dials) or the Relaxx server stand-in. The G7 terminals
+    /// are missing here: their WebSocketClient cannot be created under Mono.
     /// </summary>
     public class LorrivexTerminalTest
     {
@@ -35,10 +34,9 @@ namespace JallaBex.Tests
 
         /// <summary>
         /// Runs a job against the device manager as the service starts it, logged in to the back-end
-        /// stand-in with the given state, once all its devices are open. Mono does not implement
-        /// ServiceController, so the monitor of the adapter's Windows service cannot be created (its
-        /// constructor reads the service status): as in LorrivexTest, the shared DirectConnect client
-        /// gets an inert one before it connects; everything else runs as the service runs it.
+        /// stand-in with the given state, once all its devices are open. The shared DirectConnect
+        /// client gets an inert service monitor before it connects (Mono has no ServiceController);
+        /// everything else runs as the service runs it.
         /// </summary>
         private static void Run(JObject state, Action<Backend, DirectConnectAdapter> job, DirectConnectAdapter adapter = null)
         {
@@ -46,14 +44,10 @@ namespace JallaBex.Tests
             using (adapter = adapter ?? new DirectConnectAdapter())
             {
                 adapter.Start();
-                var deviceManager = TestSupport.CreateDeviceManager(backend.Url);
-                typeof(LORRIVEX.DirectConnect.Client).GetField("serviceMonitor", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .SetValue(LORRIVEX.DirectConnect.Client.Instance, FormatterServices.GetUninitializedObject(typeof(JallaBex.Service.ServiceMonitor)));
-                deviceManager.Start();
+                TestSupport.GiveDirectConnectClientInertServiceMonitor();
+                var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
-                    var count = ((JArray)state["devices"]).Count;
-                    TestSupport.WaitUntil(() => { lock (deviceManager.Devices) return deviceManager.Devices.Count == count && deviceManager.Devices.All(d => d.IsOpen); });
                     job(backend, adapter);
                 }
                 finally
@@ -253,6 +247,27 @@ namespace JallaBex.Tests
         }
 
         /// <summary>
+        /// An Access terminal's card read gets the back end's decision: card 1234 is let in with the
+        /// back end's text, card 999 is refused with code 1; both numbers reach the back end.
+        /// </summary>
+        [Fact]
+        public void AccessCardReadGetsTheBackEndsDecision()
+        {
+            Run(State(TestSupport.DeviceDto(5, "LORRIVEXAccess", "LAN", "{\"IP\":\"127.0.0.1\"}")), (backend, adapter) =>
+            {
+                var accepted = adapter.CardRead("5", "1234");
+                var refused = adapter.CardRead("5", "999");
+
+                Assert.True((bool)accepted["Parameters"]["IsAuthorized"]);
+                Assert.Equal("Welcome;", (string)accepted["Parameters"]["Texts"]);
+                Assert.False((bool)refused["Parameters"]["IsAuthorized"]);
+                Assert.Equal(1, (int)refused["Parameters"]["RejectionCode"]);
+                var posted = backend.Received("^/rest-api/device/lorrivex/access/identification$");
+                Assert.Equal(new[] { "1234", "999" }, posted.Select(r => (string)JObject.Parse(r.Body)["cardInformation"]));
+            });
+        }
+
+        /// <summary>
         /// ReadMasterKey reads the site key from a FL terminal's configuration and reports it.
         /// </summary>
         [Fact]
@@ -286,6 +301,35 @@ namespace JallaBex.Tests
                     var members = (string)server.Groups.Single(g => (string)g["Name"] == "Members")["RecordId"];
                     Assert.Equal(new[] { "L-100", "L-200" }, server.Tags.Select(t => (string)t["CardUID"]).OrderBy(c => c));
                     Assert.All(server.Tags, t => Assert.Equal(members, (string)t["AuthorizationGroupRecordId"]));
+                });
+            }
+        }
+
+        /// <summary>
+        /// Check-in writes every card of the member to the locker server in the configured group;
+        /// check-out removes them again.
+        /// </summary>
+        [Fact]
+        public void RelaxxCheckinAndCheckoutWriteAndRemoveTheMembersCards()
+        {
+            using (var server = new RelaxxServer(TestSupport.FreePort(), "LORRIVEX", "Staff", "Members"))
+            {
+                var state = State(TestSupport.DeviceDto(6, "LORRIVEXRelaxx", "LAN", $"{{\"IP\":\"127.0.0.1\",\"Port\":{server.Port},\"GroupName\":\"Members\"}}"));
+                state["relaxxAuthorizations"] = JArray.Parse("[" +
+                    "{\"recordId\":\"9f1c2f4e-0000-4000-8000-000000000001\",\"firstName\":\"Ann\",\"lastName\":\"Lee\",\"cardNumber\":\"1234\",\"customerNumber\":\"M-1\"}," +
+                    "{\"recordId\":\"9f1c2f4e-0000-4000-8000-000000000002\",\"firstName\":\"Ann\",\"lastName\":\"Lee\",\"cardNumber\":\"5678\",\"customerNumber\":\"M-1\"}]");
+                server.Start();
+                Run(state, (backend, adapter) =>
+                {
+                    Command(backend, DeviceManagerCommandType.EventCheckin, 6, "{\"cardNumber\":\"1234\"}");
+
+                    var members = (string)server.Groups.Single(g => (string)g["Name"] == "Members")["RecordId"];
+                    Assert.Equal(new[] { "1234", "5678" }, server.Tags.Select(t => (string)t["CardUID"]).OrderBy(c => c));
+                    Assert.All(server.Tags, t => Assert.Equal(members, (string)t["AuthorizationGroupRecordId"]));
+                    Assert.All(server.Tags, t => Assert.Equal("M-1", (string)t["MemberNumber"]));
+
+                    Command(backend, DeviceManagerCommandType.EventCheckout, 6, "{\"cardNumber\":\"5678\"}");
+                    Assert.Empty(server.Tags);
                 });
             }
         }

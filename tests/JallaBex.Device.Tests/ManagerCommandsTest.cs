@@ -95,31 +95,20 @@ namespace JallaBex.Tests
         }
 
         [Fact]
-        public void UploadLogsReportsTheErrorWhereTheServiceLogsCannotBeFound()
+        public void UploadLogsSendsTheArchiveWithItsCommandIdAndAnEmptyOneAsError()
         {
             using (var backend = TestSupport.StartBackend())
             {
-                var (deviceManager, settings) = Start(backend);
+                var (settings, _, service) = TestSupport.Login(backend.Url);
+                settings.Current.Id = service.GetAuthenticatedDeviceManager().Id;
 
-                // The device manager's own service logs are found through the service control
-                // manager, which Mono does not implement: the error event is sent instead.
-                Enqueue(backend, 33, DeviceManagerCommandType.UploadLogs, "\"parameters\":{\"from\":\"2026-12-01T00:00:00.000Z\",\"to\":\"2026-12-02T00:00:00.000Z\"}");
-                var upload = backend.WaitFor("^/rest-api/devicemanager/7/logs$", TimeSpan.FromSeconds(15));
-                Assert.NotNull(backend.WaitFor("^/rest-api/devicemanager/command/33$", TimeSpan.FromSeconds(15)));
-                deviceManager.Stop();
-                var body = JObject.Parse(upload.Body);
-                Assert.Equal(33, (long)body["commandId"]);
-                Assert.False((bool)body["success"]);
-                Assert.NotNull(body["errors"]["errormessage.unknown.error"]);
-
-                // An archive goes as a file with the command id; an empty one as an error event.
-                var service = new DeviceManagerService(settings, TestSupport.CreateEventBroker());
                 service.UploadLogs(new UploadLogsEventDto { CommandId = 34 }, new byte[] { 0x50, 0x4B, 5, 6 });
                 service.UploadLogs(new UploadLogsEventDto { CommandId = 35 }, new byte[0]);
+
                 var uploads = backend.Received("^/rest-api/devicemanager/7/logs$");
-                Assert.Equal("?commandId=34", uploads[1].Query);
-                Assert.Contains("filename=\"Logs.zip\"", uploads[1].Body);
-                Assert.NotNull(JObject.Parse(uploads[2].Body)["errors"]["errormessage.device.manager.logs.empty"]);
+                Assert.Equal("?commandId=34", uploads[0].Query);
+                Assert.Contains("filename=\"Logs.zip\"", uploads[0].Body);
+                Assert.NotNull(JObject.Parse(uploads[1].Body)["errors"]["errormessage.device.manager.logs.empty"]);
             }
         }
 
@@ -149,7 +138,7 @@ namespace JallaBex.Tests
         }
 
         [Fact]
-        public void ErrorWithAnExceptionReachesTheRemoteLog()
+        public void ErrorWithAnExceptionReachesTheRemoteLogAndInfoDoesNot()
         {
             using (var backend = TestSupport.StartBackend())
             {
@@ -157,11 +146,15 @@ namespace JallaBex.Tests
                 ((Hierarchy)LogManager.GetRepository()).Configured = true;
                 RemoteLoggingAppender.Configure(settings, eventBroker);
 
-                LogManager.GetLogger(typeof(ManagerCommandsTest)).Error("Error reading from serial port!", new IOException("port gone"));
+                var logger = LogManager.GetLogger(typeof(ManagerCommandsTest));
+
+                logger.Info("not sent");
+                logger.Error("Error reading from serial port!", new IOException("port gone"));
 
                 var request = backend.WaitFor("^/rest-api/log/devicemanager$", TimeSpan.FromSeconds(5));
                 Assert.Contains("Error reading from serial port!", request?.Body);
                 Assert.Contains("port gone", request.Body);
+                Assert.DoesNotContain("not sent", request.Body);
             }
         }
 

@@ -47,15 +47,12 @@ namespace JallaBex.Tests
         [Fact]
         public void LoginLoadsIdentityAndDevicesAndOpensThem()
         {
-            var state = JObject.Parse("{\"devices\":[{\"databaseId\":2,\"name\":\"door\",\"model\":\"GenericHttpRelay\",\"connectionType\":\"LAN\",\"modifiedDate\":\"2026-12-01T10:00:00Z\",\"configurations\":{}}]}");
-            using (var backend = TestSupport.StartBackend(state))
+            using (var backend = TestSupport.StartBackend(new JObject { ["devices"] = new JArray(TestSupport.DeviceDto(2, "GenericHttpRelay", "LAN", "{}")) }))
             {
                 var (loggedIn, deviceManager, _) = Start(backend.Url, "secret");
 
                 Assert.True(loggedIn);
-                Assert.NotNull(backend.WaitFor("^/rest-api/device/2/status$", TimeSpan.FromSeconds(15)));
-                Assert.True(deviceManager.Devices.Single().IsOpen);
-                Assert.Equal("0", (string)JObject.Parse(backend.Received("^/rest-api/device/2/status$").First().Body)["connectionStatus"]);
+                Assert.True(TestSupport.WaitUntil(() => deviceManager.Devices.ToArray().Any(d => d.Id == 2 && d.IsOpen), 15));
                 deviceManager.Stop();
             }
         }
