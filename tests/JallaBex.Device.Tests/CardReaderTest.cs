@@ -18,8 +18,8 @@ namespace JallaBex.Tests
 {
     /// <summary>
     /// The card reader protocols that ReaderTest does not cover (Roger's framing and check, Promag's
-    /// hex UID, FEIG's CRC, the pcProx handshake), each device built with the arguments
-    /// DeviceManager's factory passes and joined to a loopback peer that answers as the reader.
+    /// hex UID, FEIG's CRC, the pcProx handshake), each device built and opened by DeviceManager from
+    /// the back-end stand-in's device list over LAN to a loopback peer that answers as the reader.
     /// </summary>
     public class CardReaderTest
     {
@@ -28,7 +28,7 @@ namespace JallaBex.Tests
         /// </summary>
         private static string[] Cards(Backend backend, int count) => TestSupport.Bodies(backend, "/identification$", count).Select(body => (string)body["cardInformation"]).ToArray();
 
-        private static Backend StartBackend() => TestSupport.StartBackend(JObject.Parse("{\"acceptedCards\":[\"12345678\"]}"));
+        private static Backend StartBackend(JObject device) => TestSupport.StartBackend(new JObject { ["acceptedCards"] = new JArray("12345678"), ["devices"] = new JArray(device) });
 
         private static byte Xor(IEnumerable<byte> bytes) => bytes.Aggregate((byte)0, (x, b) => (byte)(x ^ b));
 
@@ -52,7 +52,6 @@ namespace JallaBex.Tests
         {
             // A3 (read card or PIN) gives a refused card under a wrong check first, then the granted one.
             var reads = new Queue<string>(new[] { "!R0000000005397FB1", "R0000000000BC614E" });
-            using (var backend = StartBackend())
             using (var peer = Peer.OfBytes(request =>
             {
                 if ((Xor(request.Take(request.Length - 1)) | 0x20) != request.Last())
@@ -62,10 +61,9 @@ namespace JallaBex.Tests
                 var frame = Peer.Latin1.GetBytes("\x01s" + Peer.Latin1.GetString(request, 2, 4) + "\x02" + data.TrimStart('!') + "\x03");
                 return frame.Concat(new[] { (byte)((Xor(frame) | 0x20) ^ (data.StartsWith("!") ? 1 : 0)) }).ToArray();
             }))
+            using (var backend = StartBackend(TestSupport.DeviceDto(9, "RogerPRT64MF", "LAN", $"{{\"IP\":\"127.0.0.1\",\"Port\":{peer.Port},\"Address\":1,\"RelaisTime\":2000}}")))
             {
-                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
-                var reader = new Roger.MF(service, settings, eventBroker, peer.Client, 9, "roger", 5000, 1, 2000, false, false);
-                reader.Open();
+                var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
                     Assert.Equal(new[] { "12345678" }, Cards(backend, 1));
@@ -74,7 +72,7 @@ namespace JallaBex.Tests
                 }
                 finally
                 {
-                    reader.Close();
+                    deviceManager.Stop();
                 }
             }
         }
@@ -82,12 +80,10 @@ namespace JallaBex.Tests
         [Fact]
         public void PromagReaderTakesTheHexUidLittleEndianAndDropsAFrameWithoutStx()
         {
-            using (var backend = StartBackend())
             using (var peer = new Peer(_ => null))
+            using (var backend = StartBackend(TestSupport.DeviceDto(10, "PromagMF7", "LAN", $"{{\"IP\":\"127.0.0.1\",\"Port\":{peer.Port}}}")))
             {
-                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
-                var reader = new Promag.MF7(service, settings, eventBroker, peer.Client, 10, "mf7", 5000, false);
-                reader.Open();
+                var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
                     peer.Send("B17F3905\r\n\x03");
@@ -98,7 +94,7 @@ namespace JallaBex.Tests
                 }
                 finally
                 {
-                    reader.Close();
+                    deviceManager.Stop();
                 }
             }
         }
@@ -108,7 +104,6 @@ namespace JallaBex.Tests
         {
             // Inventory answers: a refused card under a wrong CRC, then the granted card, then none.
             var inventories = new Queue<byte[]>(new[] { new byte[] { 1, 4, 0, 0, 0, 0, 0xB1, 0x7F, 0x39, 0x05 }, new byte[] { 1, 4, 0, 0, 0, 0, 0x4E, 0x61, 0xBC, 0x00 } });
-            using (var backend = StartBackend())
             using (var peer = Peer.OfBytes(request =>
             {
                 if (!Crc(request.Take(request.Length - 2)).SequenceEqual(request.Skip(request.Length - 2)))
@@ -132,10 +127,9 @@ namespace JallaBex.Tests
                 crc[0] ^= (byte)(spoil ? 0xFF : 0);
                 return frame.Concat(crc).ToArray();
             }))
+            using (var backend = StartBackend(TestSupport.DeviceDto(11, "FeigCPR", "LAN", $"{{\"IP\":\"127.0.0.1\",\"Port\":{peer.Port},\"RelaisTime\":2000}}")))
             {
-                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
-                var reader = new FEIG.CPR(service, settings, eventBroker, peer.Client, 11, "cpr", 5000, 0xFF, 2000u, 5500u, false);
-                reader.Open();
+                var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
                     Assert.Equal(new[] { "12345678" }, Cards(backend, 1));
@@ -144,7 +138,7 @@ namespace JallaBex.Tests
                 }
                 finally
                 {
-                    reader.Close();
+                    deviceManager.Stop();
                 }
             }
         }
@@ -154,7 +148,6 @@ namespace JallaBex.Tests
         {
             var echo = true;
             var prompt = true;
-            using (var backend = StartBackend())
             using (var peer = Peer.OfBytes(request => Peer.Latin1.GetBytes(string.Concat(Peer.Latin1.GetString(request).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Select(command =>
             {
                 var reply = echo ? command + "\r\n" : "";
@@ -168,10 +161,9 @@ namespace JallaBex.Tests
                     prompt = bool.Parse(command.Split('=')[1]);
                 return reply + (prompt ? "RF IDeas>\r\n" : "");
             })))))
+            using (var backend = StartBackend(TestSupport.DeviceDto(12, "RFIDeasPcProx", "LAN", $"{{\"IP\":\"127.0.0.1\",\"Port\":{peer.Port},\"ShouldBeep\":true}}")))
             {
-                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
-                var reader = new RFIDeas.pcProx(service, settings, eventBroker, peer.Client, 12, "pcprox", 5000, true);
-                reader.Open();
+                var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
                     Assert.False(echo || prompt);
@@ -183,7 +175,7 @@ namespace JallaBex.Tests
                 }
                 finally
                 {
-                    reader.Close();
+                    deviceManager.Stop();
                 }
             }
         }

@@ -17,14 +17,15 @@ using TcpClient = JallaBex.Device.IO.TcpClient;
 namespace JallaBex.Tests
 {
     /// <summary>
-    /// One read per reader protocol group, each device built as DeviceManager builds it and joined
-    /// to a loopback peer that speaks the reader's side (a serial-only class gets a TcpClient).
+    /// One read per reader protocol group against a loopback peer that speaks the reader's side. A
+    /// reader the factory can open over LAN is built and opened by DeviceManager from the back-end
+    /// stand-in's device list; a serial-only class is built by hand with a TcpClient.
     /// </summary>
     public class ReaderTest
     {
         private static JObject[] Identifications(Backend backend, int count) => TestSupport.Bodies(backend, "/identification$", count);
 
-        private static Backend StartBackend() => TestSupport.StartBackend(JObject.Parse("{\"acceptedCards\":[\"12345678\",\"P0012345\"]}"));
+        private static Backend StartBackend(params JObject[] devices) => TestSupport.StartBackend(new JObject { ["acceptedCards"] = new JArray("12345678", "P0012345"), ["devices"] = new JArray(devices) });
 
         [Fact]
         public void TextLineScannerReportsDigitsAsCardNumberAndOtherTextAsQrCode()
@@ -56,15 +57,13 @@ namespace JallaBex.Tests
         public void PolledReaderTurnsTheTagUidIntoADecimalCardNumberAndBlinksGreen()
         {
             var polls = 0;
-            using (var backend = StartBackend())
             using (var peer = new Peer(line =>
                 line.StartsWith("0500") ? (Interlocked.Increment(ref polls) == 1 ? "000101000400BC614E\r" : "0000\r")
                 : line.StartsWith("0004") ? "000454574E33\r"
                 : "00\r"))
+            using (var backend = StartBackend(TestSupport.DeviceDto(6, "Elatec", "LAN", $"{{\"IP\":\"127.0.0.1\",\"Port\":{peer.Port},\"Protocol\":\"Simple\"}}")))
             {
-                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
-                var reader = new Elatec.Simple(service, settings, eventBroker, peer.Client, 6, "twn3", 5000, Elatec.Simple.Format.ASCII, false, false, false);
-                reader.Open();
+                var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
                     Assert.Equal("12345678", (string)Identifications(backend, 1).Single()["cardInformation"]);
@@ -73,7 +72,7 @@ namespace JallaBex.Tests
                 }
                 finally
                 {
-                    reader.Close();
+                    deviceManager.Stop();
                 }
             }
         }
@@ -105,12 +104,10 @@ namespace JallaBex.Tests
         [Fact]
         public void MagstripeReaderTakesTheConfiguredTrackAndAcceptsWithOk()
         {
-            using (var backend = StartBackend())
             using (var peer = new Peer(chunk => chunk == "\x16ver\r\n" ? "\x02" + "0,UCE v1.2#45\r\n" : null))
+            using (var backend = StartBackend(TestSupport.DeviceDto(8, "TeratronikUCardEasy", "LAN", $"{{\"IP\":\"127.0.0.1\",\"Port\":{peer.Port},\"Track\":2}}")))
             {
-                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
-                var reader = new Teratronik.UCardEasy(service, settings, eventBroker, peer.Client, 8, "magstripe", 5000, 2, true);
-                reader.Open();
+                var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
                     // Track 1 failed (status 20), track 2 read: status 99, data, then the XOR over the data.
@@ -123,7 +120,7 @@ namespace JallaBex.Tests
                 }
                 finally
                 {
-                    reader.Close();
+                    deviceManager.Stop();
                 }
             }
         }

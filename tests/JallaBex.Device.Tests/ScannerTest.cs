@@ -17,8 +17,9 @@ namespace JallaBex.Tests
 {
     /// <summary>
     /// The scanner rules ReaderTest leaves out: Newland's AIM identifier and the Zebra and
-    /// Datalogic symbology prefixes. Each scanner is built as DeviceManager builds it (a TcpClient
-    /// in place of its serial port) and joined to a loopback peer that answers its queries.
+    /// Datalogic symbology prefixes. DeviceManager's factory opens these scanners only on a serial
+    /// port, so each is built with its arguments and a TcpClient in place of the port, joined to a
+    /// loopback peer that answers its queries.
     /// </summary>
     public class ScannerTest
     {
