@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -8,7 +7,6 @@ using System.Threading;
 using System.Xml.Linq;
 using JallaBex.API;
 using JallaBex.Device.API;
-using JallaBex.Device.Manager;
 using JallaBex.StandIn;
 using JallaBex.Support;
 using Newtonsoft.Json;
@@ -29,16 +27,8 @@ namespace JallaBex.Tests
         {
             var state = JObject.Parse(more);
             state["acceptedCards"] = new JArray("12345678");
-            state["devices"] = new JArray(JObject.Parse($"{{\"databaseId\":30,\"name\":\"{model}\",\"model\":\"{model}\",\"connectionType\":\"LAN\",\"modifiedDate\":\"2026-12-01T10:00:00Z\",\"configurations\":{configurations}}}"));
+            state["devices"] = new JArray(TestSupport.DeviceDto(30, model, "LAN", configurations));
             return state;
-        }
-
-        private static DeviceManager Start(Backend backend)
-        {
-            var deviceManager = TestSupport.CreateDeviceManager(backend.Url);
-            deviceManager.Start();
-            TestSupport.WaitUntil(() => deviceManager.Devices.ToArray().Any(d => d.IsOpen));
-            return deviceManager;
         }
 
         [Fact]
@@ -48,7 +38,7 @@ namespace JallaBex.Tests
             cdi.Start();
             using (var backend = TestSupport.StartBackend(State("PSTecControl", "{\"IP\":\"127.0.0.1\",\"Port\":10001}")))
             {
-                var deviceManager = Start(backend);
+                var deviceManager = TestSupport.StartDeviceManager(backend);
                 using (var socket = cdi.AcceptSocket())
                 using (var stream = new NetworkStream(socket))
                 {
@@ -87,7 +77,7 @@ namespace JallaBex.Tests
             using (var tap = new UdpClient(new IPEndPoint(IPAddress.Loopback, txPort)) { Client = { ReceiveTimeout = 10000 } })
             using (var backend = TestSupport.StartBackend(State("TruggeIQ", $"{{\"IP\":\"127.0.0.1\",\"RX-Port\":{rxPort},\"TX-Port\":{txPort}}}", "{\"truggeTaps\":[{\"tap\":2,\"price\":3.5}]}")))
             {
-                var deviceManager = Start(backend);
+                var deviceManager = TestSupport.StartDeviceManager(backend);
                 IPEndPoint from = null;
                 Action<string> send = xml => tap.Send(Encoding.UTF8.GetBytes(xml), Encoding.UTF8.GetByteCount(xml), new IPEndPoint(IPAddress.Loopback, rxPort));
                 Func<XElement> next = () => XElement.Parse(Encoding.UTF8.GetString(tap.Receive(ref from)));
@@ -116,7 +106,7 @@ namespace JallaBex.Tests
             var appliances = "{\"appliances\":[{\"deviceId\":30,\"id\":1,\"name\":\"Sun1\",\"baseDuration\":6,\"basePrice\":7.5,\"intervalCount\":4,\"intervalDuration\":2,\"intervalPrice\":1.0,\"purchasingType\":3}]}";
             using (var backend = TestSupport.StartBackend(State("IDTronicInfo6000", $"{{\"IP\":\"127.0.0.1\",\"ServerPort\":{port},\"PreActiveTime\":60,\"PostActiveTime\":120}}", appliances)))
             {
-                var deviceManager = Start(backend);
+                var deviceManager = TestSupport.StartDeviceManager(backend);
                 using (var terminal = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 10000 })
                 {
                     var stream = terminal.GetStream();

@@ -17,8 +17,9 @@ using TcpClient = JallaBex.Device.IO.TcpClient;
 namespace JallaBex.Tests
 {
     /// <summary>
-    /// The cash drawer and the relay board, each built as DeviceManager builds it and joined to a
-    /// loopback peer that speaks the device's side (the serial-only drawer gets a TcpClient).
+    /// The cash drawer and the relay board, the board built by DeviceManager from the back end's
+    /// device list (the serial-only drawer directly, with a TcpClient: CI has no pty), each joined
+    /// to a loopback peer that speaks the device's side.
     /// </summary>
     public class OtherDeviceTest
     {
@@ -63,7 +64,6 @@ namespace JallaBex.Tests
             // EREL112: "V" answers 8 bytes of firmware, "R" the relay bit mask, "D<n>"/"O<n>"
             // switch relay mask n on/off. The board starts with relay 2 on.
             var relays = 0b10;
-            using (var backend = TestSupport.StartBackend(JObject.Parse("{\"benefitUsages\":[{\"deviceId\":4}]}")))
             using (var peer = new Peer(command =>
             {
                 if (command == "V") return "1.02\0\0\0\0";
@@ -72,12 +72,14 @@ namespace JallaBex.Tests
                 relays = command[0] == 'D' ? relays | mask : relays & ~mask;
                 return "\x06";
             }))
+            using (var backend = TestSupport.StartBackend(new JObject { ["benefitUsages"] = JArray.Parse("[{\"deviceId\":4}]"),
+                ["devices"] = new JArray(TestSupport.DeviceDto(4, "EREL", "LAN", $"{{\"IP\":\"127.0.0.1\",\"Port\":{peer.Port},\"RequestTimeout\":3000}}")) }))
             {
-                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
-                var board = new EREL(service, settings, eventBroker, peer.Client, 4, "relays", 3000);
-                board.Open();
+                var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
+                    IBenefitUsageDevice board;
+                    lock (deviceManager.Devices) board = (IBenefitUsageDevice)deviceManager.Devices.Single();
                     // Opening starts the poll: one open usage switches from relay 2 to relay 1.
                     Assert.Equal(new[] { "V", "R", "O2", "D1" }, Enumerable.Range(0, 4).Select(_ => peer.Next()));
                     Assert.Equal(0b01, relays);
@@ -91,7 +93,7 @@ namespace JallaBex.Tests
                 }
                 finally
                 {
-                    board.Close();
+                    deviceManager.Stop();
                 }
             }
         }

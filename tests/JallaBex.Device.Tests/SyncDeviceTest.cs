@@ -17,8 +17,9 @@ namespace JallaBex.Tests
 {
     /// <summary>
     /// The devices that sync with the back end or run sessions: the Onfit access unit, SimonsVoss
-    /// SmartXChange and the T-Max manager, each built as DeviceManager builds it against a peer
-    /// that does the unit's side (the serial-only T-Max gets a TcpClient).
+    /// SmartXChange and the T-Max manager, each built by DeviceManager from the back end's device
+    /// list (the serial-only T-Max directly, with a TcpClient: CI has no pty) against a peer that
+    /// does the unit's side.
     /// </summary>
     public class SyncDeviceTest
     {
@@ -39,6 +40,7 @@ namespace JallaBex.Tests
                 ""members"":[{""name"":""Anna Berg"",""cardNumber"":""3283263748"",""customerNumber"":""1001"",""benefitId"":5},
                              {""name"":""Tom Roth"",""cardNumber"":""1144201745"",""customerNumber"":""1002"",""benefitId"":6}],
                 ""timeProfiles"":[{""name"":""Fitness"",""benefitId"":5,""availabilities"":[{""dayOfWeek"":1,""startTime"":""07:00:00"",""endTime"":""21:00:00""}]}]}");
+            state["devices"] = new JArray(TestSupport.DeviceDto(31, "OnfitAccessUnit", "LAN", "{\"IP\":\"127.0.0.1\",\"Username\":\"admin\",\"Password\":\"pw\",\"RelaisTime\":1000}"));
             var config = "<Config Version=\"17\"><Profiles><Profile At=\"0\"><Name/><Schedule/></Profile><Profile At=\"1\"><Name/><Schedule/></Profile></Profiles><Directory/></Config>";
             var events = new BlockingCollection<string>();
             ToPeer.Port = TestSupport.FreePort();
@@ -78,13 +80,11 @@ namespace JallaBex.Tests
                     catch (ObjectDisposedException) { }
                 }) { IsBackground = true }.Start();
 
-                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
-#pragma warning disable 618
-                var device = new Onfit.AccessUnit(service, settings, eventBroker, 31, "unit", 5000, "127.0.0.1", "admin", "pw", Onfit.AccessUnit.Mode.Sync, null, 1000);
-#pragma warning restore 618
-                device.Open();
+                var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
+                    Onfit.AccessUnit device;
+                    lock (deviceManager.Devices) device = (Onfit.AccessUnit)deviceManager.Devices.Single();
                     Assert.True(new SyncOnfitDeviceCommand(device, 1, 0).Execute());
 
                     // Only the accepted member is written, with the card's UID (little-endian hex)
@@ -104,7 +104,7 @@ namespace JallaBex.Tests
                 }
                 finally
                 {
-                    device.Close();
+                    deviceManager.Stop();
                 }
             }
         }
@@ -121,14 +121,16 @@ namespace JallaBex.Tests
                 + "Access;Entrance;7;1;Berg;Anna;1A2B;Granted;2026-11-30 08:15:00Z\r\n"
                 + "Access;Entrance;7;2;Roth;Tom;1A2C;Granted;2026-12-01 09:30:00Z\r\n");
 
-            using (var backend = TestSupport.StartBackend(JObject.Parse("{\"acceptedCards\":[\"3283263748\"]}")))
+            var paths = new JObject { ["PathPersons"] = File("persons.csv"), ["PathPermissions"] = File("permissions.csv"), ["PathAccessLog"] = File("log.csv"),
+                                      ["PathPermissionGranted"] = File("granted.csv"), ["PathPermissionDenied"] = File("denied.csv") };
+            using (var backend = TestSupport.StartBackend(new JObject { ["acceptedCards"] = new JArray("3283263748"),
+                ["devices"] = new JArray(TestSupport.DeviceDto(36, "SmartXChange", "LAN", paths.ToString())) }))
             {
-                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
-                var device = new SimonsVoss.SmartXChange(service, settings, eventBroker, 36, "sxc", 5000,
-                                                         File("persons.csv"), File("permissions.csv"), File("log.csv"), File("granted.csv"), File("denied.csv"));
-                device.Open();
+                var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
+                    SimonsVoss.SmartXChange device;
+                    lock (deviceManager.Devices) device = (SimonsVoss.SmartXChange)deviceManager.Devices.Single();
                     Assert.True(new SmartXChangeUploadCommand(device, 1, 0, new DateTime(2026, 12, 1, 0, 0, 0, DateTimeKind.Utc)).Execute());
                     var upload = backend.Received("^/rest-api/device/simonsvoss/smartxchange/upload$").Single().Body;
                     Assert.Contains("Roth;Tom;1A2C;Granted;2026-12-01 09:30:00Z", upload);
@@ -140,7 +142,7 @@ namespace JallaBex.Tests
                 }
                 finally
                 {
-                    device.Close();
+                    deviceManager.Stop();
                     Directory.Delete(folder, true);
                 }
             }

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -15,20 +13,23 @@ using JallaBex.StandIn;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using TcpClient = JallaBex.Device.IO.TcpClient;
-using UdpClient = JallaBex.Device.IO.UdpClient;
 
 namespace JallaBex.Tests
 {
     /// <summary>
-    /// A sale on each vending machine family, each device built as DeviceManager builds it and
-    /// joined to a loopback peer that speaks the machine's side (serial-only classes get a
-    /// TcpClient). The back-end stand-in knows card 12345678 with a credit of 4.00 and product 12
-    /// at 2.50.
+    /// A sale on each vending machine family, each device built by DeviceManager from the back
+    /// end's device list (the serial-only WMF directly, with a TcpClient: CI has no pty) and joined
+    /// to a loopback peer that speaks the machine's side. The back-end stand-in knows card 12345678
+    /// with a credit of 4.00 and product 12 at 2.50.
     /// </summary>
     public class VendingDeviceTest
     {
-        private static Backend StartBackend() => TestSupport.StartBackend(JObject.Parse(
-            "{\"acceptedCards\":[\"12345678\"],\"credits\":{\"12345678\":4.0},\"products\":{\"12\":{\"name\":\"Cappuccino\",\"price\":2.5}}}"));
+        private static Backend StartBackend(params JObject[] devices)
+        {
+            var state = JObject.Parse("{\"acceptedCards\":[\"12345678\"],\"credits\":{\"12345678\":4.0},\"products\":{\"12\":{\"name\":\"Cappuccino\",\"price\":2.5}}}");
+            state["devices"] = new JArray(devices);
+            return TestSupport.StartBackend(state);
+        }
 
         /// <summary>
         /// STX command data ETX, the XOR of command..ETX as two hex digits, ETB.
@@ -42,14 +43,14 @@ namespace JallaBex.Tests
         [Fact]
         public void CoffeeMachineAsksForTheCardsProductAndDebitsItOnce()
         {
-            using (var backend = StartBackend())
             using (var peer = new Peer(_ => null))
+            using (var backend = StartBackend(TestSupport.DeviceDto(32, "FrankeSpectra", "LAN", $"{{\"IP\":\"127.0.0.1\",\"Port\":{peer.Port},\"RequestTimeout\":3000}}")))
             {
-                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
-                var machine = new Franke.Spectra(service, settings, eventBroker, peer.Client, 32, "coffee", 3000, false, null);
-                machine.Open();
+                var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
+                    IVendingDevice machine;
+                    lock (deviceManager.Devices) machine = (IVendingDevice)deviceManager.Devices.Single();
                     // Identification: ACK, then interface 1 (CSI), system 99, version 000, features 0, level 1.
                     peer.Send(Frame("X"));
                     Assert.Equal("\x06" + Frame("X19900001"), peer.Next("\x17"));
@@ -78,7 +79,7 @@ namespace JallaBex.Tests
                 }
                 finally
                 {
-                    machine.Close();
+                    deviceManager.Stop();
                 }
             }
         }
@@ -86,12 +87,14 @@ namespace JallaBex.Tests
         [Fact]
         public void PaymentTerminalGrantsTheProductShowsTextsAndReportsTheSale()
         {
-            var rxPort = TestSupport.FreePort();
+            int rxPort = TestSupport.FreePort(), txPort = TestSupport.FreePort();
             var display = new ConcurrentQueue<string>();
-            using (var backend = StartBackend())
-            using (var terminal = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            // A vending AMI for product 12, without display texts of its own.
+            var dto = TestSupport.DeviceDto(33, "AMI", "LAN", $"{{\"IP\":\"127.0.0.1\",\"RX-Port\":{rxPort},\"TX-Port\":{txPort},\"RequestTimeout\":3000}}");
+            dto.Merge(JObject.Parse("{\"task\":\"Vending\",\"productVariantAssignments\":[{\"shelf\":\"12\"}],\"displayTexts\":[]}"));
+            using (var backend = StartBackend(dto))
+            using (var terminal = new UdpClient(new IPEndPoint(IPAddress.Loopback, txPort)))
             {
-                var txPort = ((IPEndPoint)terminal.Client.LocalEndPoint).Port;
                 string record = null;
                 new Thread(() =>
                 {
@@ -120,14 +123,11 @@ namespace JallaBex.Tests
                     catch (SocketException) { }
                 }) { IsBackground = true }.Start();
 
-                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
-                var client = new UdpClient("127.0.0.1", txPort);
-                client.AddReceiver(rxPort);
-                var ami = new AUG.AMI(service, settings, eventBroker, client, 33, "ami", DeviceTask.Vending, new CultureInfo("de"), new RegionInfo("AT"),
-                                      new List<DeviceDisplayTextDto>(), 3000, 0, "12", null, null, null);
-                ami.Open();
+                var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
+                    AUG.AMI ami;
+                    lock (deviceManager.Devices) ami = (AUG.AMI)deviceManager.Devices.Single();
                     TestSupport.WaitUntil(() => display.Any(line => line.StartsWith("X1")));
                     Assert.True(new StartVendingCommand(ami, 1, 0, "12345678").Execute());
                     TestSupport.WaitUntil(() => backend.Received("^/rest-api/device/ami/usage$").Any());
@@ -144,7 +144,7 @@ namespace JallaBex.Tests
                 }
                 finally
                 {
-                    ami.Close();
+                    deviceManager.Stop();
                 }
             }
         }
