@@ -129,6 +129,13 @@ namespace JallaBex.Device.IO
             {
                 try
                 {
+                    // Mono's Environment.Exit waits forever for a thread blocked in the native serial
+                    // read, so the thread waits for data here and reads only what has arrived.
+                    if (port.BytesToRead == 0)
+                    {
+                        Thread.Sleep(10);
+                        continue;
+                    }
                     var count = port.BaseStream.Read(buffer, 0, buffer.Length);
                     if (count > 0)
                     {
