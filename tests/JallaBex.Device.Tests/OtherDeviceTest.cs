@@ -78,8 +78,7 @@ namespace JallaBex.Tests
                 var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
-                    IBenefitUsageDevice board;
-                    lock (deviceManager.Devices) board = (IBenefitUsageDevice)deviceManager.Devices.Single();
+                    var board = TestSupport.SingleDevice<IBenefitUsageDevice>(deviceManager);
                     // Opening starts the poll: one open usage switches from relay 2 to relay 1.
                     Assert.Equal(new[] { "V", "R", "O2", "D1" }, Enumerable.Range(0, 4).Select(_ => peer.Next()));
                     Assert.Equal(0b01, relays);

@@ -83,8 +83,7 @@ namespace JallaBex.Tests
                 var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
-                    Onfit.AccessUnit device;
-                    lock (deviceManager.Devices) device = (Onfit.AccessUnit)deviceManager.Devices.Single();
+                    var device = TestSupport.SingleDevice<Onfit.AccessUnit>(deviceManager);
                     Assert.True(new SyncOnfitDeviceCommand(device, 1, 0).Execute());
 
                     // Only the accepted member is written, with the card's UID (little-endian hex)
@@ -129,8 +128,7 @@ namespace JallaBex.Tests
                 var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
-                    SimonsVoss.SmartXChange device;
-                    lock (deviceManager.Devices) device = (SimonsVoss.SmartXChange)deviceManager.Devices.Single();
+                    var device = TestSupport.SingleDevice<SimonsVoss.SmartXChange>(deviceManager);
                     Assert.True(new SmartXChangeUploadCommand(device, 1, 0, new DateTime(2026, 12, 1, 0, 0, 0, DateTimeKind.Utc)).Execute());
                     var upload = backend.Received("^/rest-api/device/simonsvoss/smartxchange/upload$").Single().Body;
                     Assert.Contains("Roth;Tom;1A2C;Granted;2026-12-01 09:30:00Z", upload);

@@ -99,6 +99,14 @@ namespace JallaBex.Tests
         }
 
         /// <summary>
+        /// The device manager's only device, read under the lock its threads take.
+        /// </summary>
+        public static T SingleDevice<T>(DeviceManager deviceManager)
+        {
+            lock (deviceManager.Devices) return (T)deviceManager.Devices.Single();
+        }
+
+        /// <summary>
         /// Mono does not implement ServiceController, so the monitor of the DirectConnect adapter's
         /// Windows service cannot be created (its constructor reads the service status): the shared
         /// client gets an inert one, which Connect then keeps.

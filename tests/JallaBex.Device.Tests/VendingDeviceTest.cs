@@ -49,8 +49,7 @@ namespace JallaBex.Tests
                 var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
-                    IVendingDevice machine;
-                    lock (deviceManager.Devices) machine = (IVendingDevice)deviceManager.Devices.Single();
+                    var machine = TestSupport.SingleDevice<IVendingDevice>(deviceManager);
                     // Identification: ACK, then interface 1 (CSI), system 99, version 000, features 0, level 1.
                     peer.Send(Frame("X"));
                     Assert.Equal("\x06" + Frame("X19900001"), peer.Next("\x17"));
@@ -126,8 +125,7 @@ namespace JallaBex.Tests
                 var deviceManager = TestSupport.StartDeviceManager(backend);
                 try
                 {
-                    AUG.AMI ami;
-                    lock (deviceManager.Devices) ami = (AUG.AMI)deviceManager.Devices.Single();
+                    var ami = TestSupport.SingleDevice<AUG.AMI>(deviceManager);
                     TestSupport.WaitUntil(() => display.Any(line => line.StartsWith("X1")));
                     Assert.True(new StartVendingCommand(ami, 1, 0, "12345678").Execute());
                     TestSupport.WaitUntil(() => backend.Received("^/rest-api/device/ami/usage$").Any());
