@@ -138,6 +138,21 @@ namespace JallaBex.Tests
         }
 
         [Fact]
+        public void DeletingTheServersFirstCommandLeavesAQueuedLocalOne()
+        {
+            using (var backend = TestSupport.StartBackend())
+            {
+                var (settings, eventBroker) = Login(backend);
+                var service = new DeviceManagerService(settings, eventBroker);
+                service.EnqueueCommand(new DeviceManagerCommandDto { Type = DeviceManagerCommandType.ActivateRelay });
+
+                service.DeleteCommand(1, 0);
+
+                Assert.Single(backend.Received("^/rest-api/devicemanager/command/1$"));
+            }
+        }
+
+        [Fact]
         public void ErrorWithAnExceptionReachesTheRemoteLogAndInfoDoesNot()
         {
             using (var backend = TestSupport.StartBackend())

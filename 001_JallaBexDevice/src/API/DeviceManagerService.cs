@@ -55,9 +55,9 @@ namespace JallaBex.Device.API
         {
             lock (lockCommands)
             {
-                // Local ids come from a counter starting at 1 and sit in the same id space
-                // DeleteCommand checks before calling the server.
-                command.Id = Interlocked.Increment(ref commandId);
+                // Local ids come from a counter counting down from -1, so they stay apart from
+                // the server's positive ids that DeleteCommand checks before calling the server.
+                command.Id = Interlocked.Decrement(ref commandId);
 
                 logger.VerboseFormat("Adding internal command (id={0}, type={1})", command.Id, command.Type);
                 internalCommands.Add(command);
