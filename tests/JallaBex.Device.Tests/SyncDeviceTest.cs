@@ -41,7 +41,8 @@ namespace JallaBex.Tests
                              {""name"":""Tom Roth"",""cardNumber"":""1144201745"",""customerNumber"":""1002"",""benefitId"":6}],
                 ""timeProfiles"":[{""name"":""Fitness"",""benefitId"":5,""availabilities"":[{""dayOfWeek"":1,""startTime"":""07:00:00"",""endTime"":""21:00:00""}]}]}");
             state["devices"] = new JArray(TestSupport.DeviceDto(31, "OnfitAccessUnit", "LAN", "{\"IP\":\"127.0.0.1\",\"Username\":\"admin\",\"Password\":\"pw\",\"RelaisTime\":1000}"));
-            var config = "<Config Version=\"17\"><Profiles><Profile At=\"0\"><Name/><Schedule/></Profile><Profile At=\"1\"><Name/><Schedule/></Profile></Profiles><Directory/></Config>";
+            var config = "<Config Version=\"17\"><Profiles><Profile At=\"0\"><Name/><Schedule/></Profile><Profile At=\"1\"><Name/><Schedule/></Profile></Profiles>"
+                + "<Directory><User At=\"0\"><Name>Old One</Name></User><User At=\"1\"><Name>Old Two</Name></User><User At=\"2\"><Name>Old Three</Name></User></Directory></Config>";
             var events = new BlockingCollection<string>();
             ToPeer.Port = TestSupport.FreePort();
             WebRequest.RegisterPrefix("https://127.0.0.1/api/", new ToPeer());
@@ -92,6 +93,8 @@ namespace JallaBex.Tests
                     Assert.Contains("<Card At=\"0\">04A1B2C3</Card>", config);
                     Assert.Contains("Anna Berg", config);
                     Assert.DoesNotContain("Tom Roth", config);
+                    // The unit's first user is reused for her; every other one it had is removed.
+                    Assert.DoesNotContain("Old", config);
                     Assert.Contains("D=1@07:00-21:00", config);
 
                     // A card the unit refused is only logged; a valid one is reported as decimal.

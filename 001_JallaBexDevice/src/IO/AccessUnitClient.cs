@@ -277,8 +277,10 @@ namespace JallaBex.Device.IO
                 }
             }
 
+            var surplus = new List<XElement>();
             while (enumerator.MoveNext())
-                enumerator.Current.Remove();
+                surplus.Add(enumerator.Current);
+            surplus.ForEach(e => e.Remove());
         }
 
         private void ProcessCards(IEnumerator<XElement> enumerator, XElement predecessor, int? profileIndex, out XElement elementCard, out XElement elementNumber, int configVersion)
@@ -287,6 +289,7 @@ namespace JallaBex.Device.IO
 
             // get preferred card
             elementCard = null;
+            var surplus = new List<XElement>();
             for (int i = 0; enumerator.MoveNext(); i++)
             {
                 var item = enumerator.Current;
@@ -299,9 +302,10 @@ namespace JallaBex.Device.IO
                 else
                 {
                     // remove additional elements
-                    item.Remove();
+                    surplus.Add(item);
                 }
             }
+            surplus.ForEach(e => e.Remove());
 
             // create new card if none found
             if (elementCard == null)
@@ -354,6 +358,7 @@ namespace JallaBex.Device.IO
 
             // try to retrieve the key!
             elementResult = null;
+            var surplus = new List<XElement>();
             for (int i = 0; enumerator.MoveNext(); i++)
             {
                 var item = enumerator.Current;
@@ -366,9 +371,10 @@ namespace JallaBex.Device.IO
                 else
                 {
                     // remove additional elements!
-                    item.Remove();
+                    surplus.Add(item);
                 }
             }
+            surplus.ForEach(e => e.Remove());
 
             // create new MobileKey if none found
             if (elementResult == null)
@@ -535,12 +541,15 @@ namespace JallaBex.Device.IO
                 elementAction?.SetValue(0);
             }
 
+            var surplus = new List<XElement>();
             while (enumerator.MoveNext())
-                enumerator.Current.Remove();
+                surplus.Add(enumerator.Current);
+            surplus.ForEach(e => e.Remove());
         }
 
         private void ProcessUsers(IEnumerator<XElement> enumerator, IEnumerator<OnfitUserDto> listUsers, Dictionary<long, int> profileMapping, XElement predecessor, int configVersion)
         {
+            var unusedUsers = new List<XElement>();
             while (true)
             {
                 XElement elementUser = null;
@@ -592,7 +601,7 @@ namespace JallaBex.Device.IO
 
                         // grab xml element
                         elementUser = enumerator.Current;
-                        elementUser.Remove();
+                        unusedUsers.Add(elementUser);
 
                         continue;
                     }
@@ -679,6 +688,8 @@ namespace JallaBex.Device.IO
                     elementAccess.Element("VirtualCard")?.Remove();
                 }
             }
+
+            unusedUsers.ForEach(e => e.Remove());
         }
 
         private string ToHexString(string cardNumber)
