@@ -188,7 +188,7 @@ namespace JallaBex.Device.IO.Barcodes
 
             /// <summary>
             /// The enum order differs from the modifier order: '1' maps to NumericOnly while
-            /// ASCIIFirst is '2' and ASCIISecond is '4'.
+            /// ASCIISecond is '2' and ASCIIFirst is '4'.
             /// </summary>
             internal Telepen(char modifier) : base(CODE_CHARACTER, modifier, CodeType.Code1D)
             {
@@ -196,8 +196,8 @@ namespace JallaBex.Device.IO.Barcodes
                 {
                     case '0': this.CodeEncoding = Encoding.ASCIIOnly; break;
                     case '1': this.CodeEncoding = Encoding.NumericOnly; break;
-                    case '2': this.CodeEncoding = Encoding.ASCIIFirst; break;
-                    case '4': this.CodeEncoding = Encoding.ASCIISecond; break;
+                    case '2': this.CodeEncoding = Encoding.ASCIISecond; break;
+                    case '4': this.CodeEncoding = Encoding.ASCIIFirst; break;
                     default: throw InvalidModifier(modifier);
                 }
             }
