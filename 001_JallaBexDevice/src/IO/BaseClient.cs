@@ -80,6 +80,7 @@ namespace JallaBex.Device.IO {
 
             private readonly object lockConnection = new object();
             private readonly object lockWrite = new object();
+            private readonly object lockClients = new object();
 
             /// <summary>
             /// Write waits on this after every send, for up to ReadTimeout. Process should set it
@@ -137,12 +138,16 @@ namespace JallaBex.Device.IO {
             /// </summary>
             private void Connect(Client client) {
                 lock(lockConnection) {
+                    if(clients.Any(c => c.Address == client.Address))
+                        throw new Exception(string.Format("Client with address 0x{0:X2} already exists on this bus!", client.Address));
+
                     if(!connection.IsConnected) {
                         connection.DataReceived += Connection_DataReceived;
                         connection.Connect();
                     }
 
-                    clients.Add(client);
+                    lock(lockClients)
+                        clients.Add(client);
                     logger.DebugFormat("Client connected! (address=0x{0:X2})", client.Address);
                 }
             }
@@ -153,7 +158,8 @@ namespace JallaBex.Device.IO {
             /// </summary>
             private void Disconnect(Client client) {
                 lock(lockConnection) {
-                    clients.Remove(client);
+                    lock(lockClients)
+                        clients.Remove(client);
                     logger.DebugFormat("Client disconnected! (address=0x{0:X2})", client.Address);
 
                     if(connection.IsConnected && clients.Count == 0) {
@@ -168,7 +174,9 @@ namespace JallaBex.Device.IO {
             /// Delivery goes through TaskUtils.ProcessAsync instead of calling the client directly.
             /// </summary>
             protected void OnDataReceived(byte address, byte[] data) {
-                var client = clients.SingleOrDefault(c => c.Address == address);
+                Client client;
+                lock(lockClients)
+                    client = clients.SingleOrDefault(c => c.Address == address);
 
                 if(client == null)
                     throw new Exception(string.Format("Client with address 0x{0:X2} not found on this bus!", address));
