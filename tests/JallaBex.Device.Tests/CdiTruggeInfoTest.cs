@@ -56,6 +56,9 @@ namespace JallaBex.Tests
 
                     var added = next();
                     var granted = access("4E61BC00");
+                    // A stray byte is dropped with the message it spoils, not kept before the next.
+                    socket.Send(new[] { (byte)'x' });
+                    Thread.Sleep(300);
                     var refused = access("01");
 
                     Assert.Equal("CDI_Shared.DataObjects.AddDeviceRequest", (string)added["CommandTypeName"]);

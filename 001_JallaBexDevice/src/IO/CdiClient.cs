@@ -104,6 +104,7 @@ namespace JallaBex.Device.IO {
                 }
             }
             catch(Exception e) {
+                buffer.Clear();
                 logger.Error("Error processing raw data!", e);
                 OnCommunicationError(e);
             }
