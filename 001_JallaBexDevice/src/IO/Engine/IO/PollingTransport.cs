@@ -157,11 +157,15 @@ namespace JallaBex.Device.IO.Engine.IO {
       return Task.Factory.StartNew(() => {
         while (!pollingToken.IsCancellationRequested) {
           try {
-            // Any failure in a poll is swallowed so the loop keeps polling until cancellation.
+            // A failure in a poll ends the loop, and ShutdownPolling raises the error event.
             Poll(-1);
           }
           catch (Exception ) {
             // Something bad happened...
+            if (pollingToken.IsCancellationRequested) {
+              break;
+            }
+            throw;
           }
         }
       }, pollingToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
