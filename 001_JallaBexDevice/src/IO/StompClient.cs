@@ -143,7 +143,7 @@ namespace JallaBex.Device.IO
         /// <summary>
         /// Frame layout: command line, one "key:value" line per header, a blank line, the optional
         /// body, then NUL. AppendLine uses Environment.NewLine, so a SEND to /q with body "hi"
-        /// becomes SEND, destination:/q, content-length:2, a blank line, hi, then NUL, each line
+        /// becomes SEND, destination:/q, content-length:2, a blank line, hi directly followed by NUL, each other line
         /// ending in Environment.NewLine.
         /// </summary>
         private void Send(Packet packet)
@@ -158,7 +158,7 @@ namespace JallaBex.Device.IO
             result.AppendLine();
 
             if (!string.IsNullOrEmpty(packet.Body))
-                result.AppendLine(packet.Body);
+                result.Append(packet.Body);
 
             // The NUL ends the frame; AppendLine adds a line break after it.
             result.AppendLine("\x00");
