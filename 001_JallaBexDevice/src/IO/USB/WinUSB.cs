@@ -519,6 +519,8 @@ namespace JallaBex.Device.IO.USB
                 {
                     // Any failure part-way through frees whatever native handles were already
                     // obtained, then rethrows the original exception unchanged.
+                    this.pipeIn = null;
+                    this.pipeOut = null;
                     Release();
                     throw;
                 }
