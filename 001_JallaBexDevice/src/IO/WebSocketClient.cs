@@ -153,7 +153,7 @@ namespace JallaBex.Device.IO {
                 // A non-success HTTP status makes GetResponseAsync fault, so the WebException's
                 // response is unwrapped and the status check in ValidateResponse can report it.
                 // Single throws if the fault holds no WebException or more than one.
-                Task<WebResponse> task = request.GetResponseAsync().ContinueWith(t => t.IsFaulted ? t.Exception.InnerExceptions.OfType<WebException>().Single().Response : t.Result);
+                Task<WebResponse> task = request.GetResponseAsync().ContinueWith(t => t.IsFaulted ? (t.Exception.InnerExceptions.OfType<WebException>().Single().Response ?? t.GetAwaiter().GetResult()) : t.Result);
                 // Disconnect cancels the token only when a socket is open, so a timed-out request
                 // is not aborted here.
                 if(!task.Wait(OpenTimeout)) {
@@ -240,12 +240,13 @@ namespace JallaBex.Device.IO {
         }
 
         /// <summary>
-        /// Gathers fragments until EndOfMessage and decodes each one as UTF-8 separately. The first
+        /// Gathers fragments until EndOfMessage and decodes them as one UTF-8 stream. The first
         /// fragment waits up to the given timeout; each later one waits ReadTimeout. Returns null
         /// when a Close frame arrives, after disconnecting.
         /// </summary>
         protected string Receive(int timeout) {
             StringBuilder textBuilder = new StringBuilder();
+            Decoder decoder = encoding.GetDecoder();
             WebSocketReceiveResult result;
 
             do {
@@ -265,7 +266,9 @@ namespace JallaBex.Device.IO {
                 var temp = buffer.Take(count).ToArray();
                 OnDataReceived(temp);
 
-                textBuilder.Append(encoding.GetString(temp, 0, count));
+                char[] chars = new char[decoder.GetCharCount(temp, 0, count, result.EndOfMessage)];
+                decoder.GetChars(temp, 0, count, chars, 0, result.EndOfMessage);
+                textBuilder.Append(chars);
             } while(!result.EndOfMessage);
 
             string text = textBuilder.ToString();
