@@ -366,6 +366,10 @@ namespace JallaBex.API
 
         protected override bool CheckCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
+            if ((sslPolicyErrors & (SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateNotAvailable)) != 0)
+            {
+                return false;
+            }
             bool isValid = true;
             if (chain.Build(new X509Certificate2(certificate)))
             {
