@@ -166,6 +166,10 @@ namespace JallaBex.Tests
                 logger.Info("not sent");
                 logger.Error("Error reading from serial port!", new IOException("port gone"));
 
+                // Buffered until the hour changes, the buffer is full or, as here, the appender is
+                // replaced by the next Configure.
+                Assert.Null(backend.WaitFor("^/rest-api/log/devicemanager$", TimeSpan.FromSeconds(1)));
+                RemoteLoggingAppender.Configure(settings, eventBroker);
                 var request = backend.WaitFor("^/rest-api/log/devicemanager$", TimeSpan.FromSeconds(5));
                 Assert.Contains("Error reading from serial port!", request?.Body);
                 Assert.Contains("port gone", request.Body);

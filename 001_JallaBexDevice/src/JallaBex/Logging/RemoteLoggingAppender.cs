@@ -40,6 +40,7 @@ namespace JallaBex.Logging
 			// Only warnings and above are buffered, with up to 100 events, and HourlyEvaluator
 			// decides when the buffer is sent.
 			remote = new RemoteLoggingAppender(settingsService, eventBroker) { Threshold = Level.Warn, Evaluator = new HourlyEvaluator(), BufferSize = 100 };
+			remote.ActivateOptions();
 			root.AddAppender(remote);
 		}
 
