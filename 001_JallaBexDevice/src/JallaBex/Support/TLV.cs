@@ -59,10 +59,11 @@ namespace JallaBex.Support
 
             public Object(Tag tag, params Object[] children)
             {
-                // A constructed object needs at least one child.
-                if (children == null || children.Length == 0)
+                // A constructed object needs a children array, though an empty array is allowed and
+                // encodes with length 0.
+                if (children == null)
                 {
-                    throw new ArgumentException("The parameter 'children' must not be null or empty.", nameof(children));
+                    throw new ArgumentException("The parameter 'children' must not be null.", nameof(children));
                 }
 
                 if (!tag.IsConstructed)
