@@ -549,7 +549,7 @@ namespace JallaBex.Device.Manager
                         {
                             // Locker states are only gathered for media that carry segments.
                             // Wiegand is excluded.
-                            identification.LockerStates = GetLockerStates(notification.Segments.OfType<LockerSegment>().ToList());
+                            identification.LockerStates = GetLockerStates(notification.Segments?.OfType<LockerSegment>().ToList());
                         }
 
                         identification.CardInformation = ConvertCardNumber(notification.CardNumber);
