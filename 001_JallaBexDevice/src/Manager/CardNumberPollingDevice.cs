@@ -112,9 +112,11 @@ namespace JallaBex.Device.Manager
                     {
                         return;
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
-                        // Ignorieren
+                        // Logged, and followed by the Delay pause before a retry.
+                        logger.Error("Error during polling!", e);
+                        Thread.Sleep(Delay);
                     }
                 } while (!pollingToken.IsCancellationRequested);
             }, pollingToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
