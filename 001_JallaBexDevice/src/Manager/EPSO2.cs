@@ -54,7 +54,8 @@ namespace JallaBex.Device.Manager
 			public void ActivateRelay(ActivateRelayCommand command)
 			{
 				var output = command.TryGetValue("relayName", Output.One);
-				SwitchOutput(output);
+				lock (lockPolling)
+					SwitchOutput(output);
 			}
 
 			public void ReadRelayInfo(ReadRelayInfoCommand command)
