@@ -2638,7 +2638,10 @@ namespace JallaBex.Device.Manager
 
                 if (hasOutputs)
                 {
-                    this.SetOutputs(success, 0);
+                    lock (this.lockPolling)
+                    {
+                        this.SetOutputs(success, 0);
+                    }
                 }
             }
 
