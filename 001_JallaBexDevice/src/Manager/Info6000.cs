@@ -1158,9 +1158,9 @@ namespace JallaBex.Device.Manager
                 // callers waiting on the result do not block for the read timeout.
                 if (mn is ISocketClient)
                 {
-                    lastCommand.Handle.Set();
+                    request.Handle.Set();
                 }
-                return lastCommand;
+                return request;
             }
             private System.Timers.Timer CreateCardLostTimer()
             {
