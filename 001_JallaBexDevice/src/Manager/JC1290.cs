@@ -470,12 +470,28 @@ namespace JallaBex.Device.Manager
 
             private byte[] Read(short address, int length)
             {
-                return Send(new Packet(COMMAND_READ, address, length, null)).WaitForResult(client.ReadTimeout);
+                var packet = new Packet(COMMAND_READ, address, length, null);
+                try
+                {
+                    return Send(packet).WaitForResult(client.ReadTimeout);
+                }
+                finally
+                {
+                    listRequests.Remove(packet);
+                }
             }
 
             private void Write(short address, params byte[] data)
             {
-                Send(new Packet(COMMAND_WRITE, address, data.Length, data)).WaitForResult(client.WriteTimeout);
+                var packet = new Packet(COMMAND_WRITE, address, data.Length, data);
+                try
+                {
+                    Send(packet).WaitForResult(client.WriteTimeout);
+                }
+                finally
+                {
+                    listRequests.Remove(packet);
+                }
             }
 
             private ResultWaitHandle<byte[]> Send(Packet packet)
