@@ -176,11 +176,13 @@ namespace JallaBex.Device.Manager
                     if (logger.IsVerboseEnabled())
                         logger.Error("Error starting session!", exception);
                     eventDto.AddError(exception.Code);
+                    controller = null;
                 }
                 catch (Exception exception)
                 {
                     logger.Error("Error starting session!", exception);
                     eventDto.AddError("errormessage.device.unknown.error");
+                    controller = null;
                 }
 
                 // The usage event is sent even after failure, carrying the errors so the server
