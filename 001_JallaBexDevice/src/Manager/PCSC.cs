@@ -71,6 +71,9 @@ namespace JallaBex.Device.Manager {
             private IntPtr hContext = IntPtr.Zero;
             private uint protocol;
             private const int STATUS_TIMEOUT = 250;
+            // Largest response APDU: 65536 data bytes of an extended-length response plus the
+            // two status bytes.
+            private const int MAX_RESPONSE_LENGTH = 65538;
             private CancellationTokenSource TokenSource;
 
             #endregion
@@ -401,30 +404,18 @@ namespace JallaBex.Device.Manager {
                     logger.Verbose("Sending protocol request...");
                     logger.Verbose(">> " + request.ToHexString(string.Empty, " "));
                 }
-                uint bufferSize;
-                // The first transmit passes no response buffer and only learns the response
-                // length. The command is then sent a second time with a buffer of that size, so
-                // the card receives it twice.
+                // The command is transmitted once, with a response buffer large enough for any
+                // response, so the card receives it only once.
+                var responseBuffer = new byte[MAX_RESPONSE_LENGTH];
+                uint bufferSize = (uint)responseBuffer.Length;
                 var resultCode = SCardTransmit(
                     hCard,
                     ref ioSendRequest,
                     request,
                     (uint)request.Length,
                     IntPtr.Zero,
-                    null,
-                    out bufferSize);
-                if (resultCode != SCARD_S_SUCCESS) {
-                    throw new Win32Exception($"SCardTransmit failed! (result=0x{resultCode:X8})");
-                }
-                var responseBuffer = new byte[bufferSize];
-                resultCode = SCardTransmit(
-                    hCard,
-                    ref ioSendRequest,
-                    request,
-                    (uint)request.Length,
-                    IntPtr.Zero,
                     responseBuffer,
-                    out bufferSize);
+                    ref bufferSize);
                 if (resultCode != SCARD_S_SUCCESS) {
                     throw new Win32Exception($"SCardTransmit failed! (result=0x{resultCode:X8})");
                 }
@@ -906,7 +897,7 @@ namespace JallaBex.Device.Manager {
                 uint cbSendLength,
                 IntPtr pioRecvPci,
                 [Out] byte[] pbRecvBuffer,
-                out uint pcbRecvLength);
+                ref uint pcbRecvLength);
 
             /// <summary>
             /// Establish a communication context between application and resource manager.
