@@ -62,10 +62,16 @@ namespace JallaBex.Device.Manager
 
             protected override void Close(bool reconnect)
             {
-                UnregisterReceiver();
-                this.client.Disconnect();
+                try
+                {
+                    UnregisterReceiver();
+                }
+                finally
+                {
+                    this.client.Disconnect();
 
-                base.Close(reconnect);
+                    base.Close(reconnect);
+                }
             }
 
             [Obsolete("Undocumented internal Pelnorex API")]
