@@ -52,9 +52,8 @@ namespace JallaBex.Device.Manager
 					throw new InvalidOperationException("Device is closed!");
 				}
 
-				// Errors other than cancellation are swallowed so a single failed poll does not
-				// end the loop; any error is followed by an immediate retry without the Delay
-				// pause.
+				// Errors other than cancellation are logged so a single failed poll does not
+				// end the loop; any error is followed by the Delay pause before a retry.
 				while (!pollingToken.IsCancellationRequested)
 				{
 					try
@@ -66,7 +65,11 @@ namespace JallaBex.Device.Manager
 					{
 						return;
 					}
-					catch (Exception) { }
+					catch (Exception e)
+					{
+						logger.Error("Error during polling!", e);
+						System.Threading.Thread.Sleep(Delay);
+					}
 				}
 			}, pollingToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 
@@ -113,7 +116,7 @@ namespace JallaBex.Device.Manager
 
 		/// <summary>
 		/// Must run once the polling task ends; it releases anyone waiting on the StopPolling
-		/// handle and disposes it.
+		/// handle.
 		/// </summary>
 		protected virtual void ShutdownPolling(Task task)
 		{
@@ -125,7 +128,6 @@ namespace JallaBex.Device.Manager
 			if (handleShutdown != null)
 			{
 				handleShutdown.Set();
-				handleShutdown.Dispose();
 				handleShutdown = null;
 			}
 		}
