@@ -74,6 +74,10 @@ namespace JallaBex.Tests
             bootstrapper.OnPlanComplete(new PlanCompleteEventArgs(unchecked((int)0x80070005)));
             Assert.Equal(InstallationState.Failed, bootstrapper.Model.State);
             Assert.Single(engine.Applies);
+            // The window quits the engine in a full run; a silent run has none and quits here.
+            Assert.Empty(engine.Quits);
+            Create(engine, Display.None).OnPlanComplete(new PlanCompleteEventArgs(unchecked((int)0x80070005)));
+            Assert.Equal(new[] { unchecked((int)0x80070005) }, engine.Quits);
 
             engine = new RecordingEngine { ApplyThrows = true };
             bootstrapper = Create(engine, Display.Full);

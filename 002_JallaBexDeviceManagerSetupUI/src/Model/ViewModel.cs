@@ -359,11 +359,22 @@ namespace JallaBex.Device.Manager.Setup.UI.Model
                 catch
                 {
                     this.State = InstallationState.Failed;
+                    this.QuitIfUnattended(ERROR_INSTALL_FAILURE);
                 }
             }
             else
             {
                 this.State = InstallationState.Failed;
+                this.ResultCode = e.Status;
+                this.QuitIfUnattended(e.Status);
+            }
+        }
+
+        private void QuitIfUnattended(int exitCode)
+        {
+            if (this.bootstrapper.Command.Display == Display.Passive || this.bootstrapper.Command.Display == Display.None)
+            {
+                this.bootstrapper.Engine.Quit(exitCode);
             }
         }
 
