@@ -104,6 +104,7 @@ namespace JallaBex.UI.Controls
       var offset = pager.GetOffset((int)e.NewValue);
       // Offset is negative so the strip moves back; with widths 200 and 300 ahead of index 2,
       // Offset becomes -500.
+      pager.BeginAnimation(OffsetProperty, null);
       pager.Offset = -offset;
     }
 
@@ -196,8 +197,8 @@ namespace JallaBex.UI.Controls
 
     public void Show(int index)
     {
-      // Range is checked against all children, including collapsed ones.
-      Argument.VerifyRange(nameof(index), index, 0, Children.Count - 1, "Index out of range.");
+      // Range is checked against visible children only.
+      Argument.VerifyRange(nameof(index), index, 0, Children.Cast<UIElement>().Count(c => c.Visibility != Visibility.Collapsed) - 1, "Index out of range.");
       // Show moves by a relative step from the current index, so the same animation path as
       // Previous and Next is used.
       int offsetIndex = index - SelectedIndex;
