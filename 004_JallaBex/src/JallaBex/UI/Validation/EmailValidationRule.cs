@@ -11,11 +11,11 @@ namespace JallaBex.UI.Validation
     /// </summary>
     public class EmailValidationRule : BindableValidationRule
     {
-        private readonly Regex matcher = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)$");
+        private readonly Regex matcher = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)$");
 
         public override ValidationResult Validate(object value, CultureInfo cultureInfo)
         {
-            if (matcher.IsMatch(value as string))
+            if (matcher.IsMatch(value as string ?? string.Empty))
             {
                 return new ValidationResult(true, null);
             }
