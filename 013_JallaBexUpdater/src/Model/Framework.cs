@@ -51,7 +51,7 @@ namespace JallaBex.Updater.Model
                         // Reinstalls only when the required release number is higher than the
                         // installed one.
                         int release = (int)rootKey.GetValue("Release");
-                        return this.Release.Value > release;
+                        return this.Release.HasValue && this.Release.Value > release;
                     }
                 }
             }
