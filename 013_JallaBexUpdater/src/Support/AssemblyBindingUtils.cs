@@ -35,9 +35,13 @@ namespace JallaBex.Updater.Support
 
                 string assemblyName = (string)assemblyIdentity.Attribute("name");
                 string assemblyOldVersion = (string)bindingRedirect.Attribute("oldVersion");
+                string[] oldVersionRange = (assemblyOldVersion ?? string.Empty).Split('-');
 
                 Version assemblyVersion;
-                if (string.IsNullOrEmpty(assemblyName) || string.IsNullOrEmpty(assemblyOldVersion) || !Version.TryParse(assemblyOldVersion, out assemblyVersion))
+                Version assemblyHighVersion = null;
+                if (string.IsNullOrEmpty(assemblyName) || string.IsNullOrEmpty(assemblyOldVersion) || oldVersionRange.Length > 2
+                    || !Version.TryParse(oldVersionRange[0].Trim(), out assemblyVersion)
+                    || !Version.TryParse(oldVersionRange[oldVersionRange.Length - 1].Trim(), out assemblyHighVersion))
                 {
                     dependentAssembly.Remove();
                     continue;
@@ -47,7 +51,7 @@ namespace JallaBex.Updater.Support
                 // are dropped when nothing resolves or when the resolved version already equals
                 // oldVersion.
                 Version assemblyNewVersion = AppDomain.CurrentDomain.ResolveAssemblyVersion(assemblyName);
-                if (assemblyNewVersion == null || assemblyNewVersion == assemblyVersion)
+                if (assemblyNewVersion == null || (assemblyNewVersion == assemblyVersion && assemblyNewVersion == assemblyHighVersion))
                 {
                     dependentAssembly.Remove();
                     continue;
