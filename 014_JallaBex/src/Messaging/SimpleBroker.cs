@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.ServiceModel;
 using log4net;
 
@@ -22,11 +23,12 @@ namespace JallaBex.Messaging
 			var topic = GetTopic(topicName);
 
 			// Sequential access because some subscribers may remove itself from the topic on closing
-			for (var i = 0; i < topic.Subscriptions.Count; i++)
+			var subscriptions = topic.Subscriptions.ToArray();
+			for (var i = 0; i < subscriptions.Length; i++)
 			{
 				try
 				{
-					var subscription = topic.Subscriptions[i];
+					var subscription = subscriptions[i];
 					subscription.Notify(topic.Name, extras);
 				}
 				catch (CommunicationObjectAbortedException)
