@@ -128,6 +128,12 @@ namespace JallaBex.Service
 					// Get the extended details of the service
 					var serviceStatus = service.QueryServiceStatus();
 
+					// A zero exit code means the start did not complete within the timeout.
+					if (serviceStatus.Win32ExitCode == ERROR_SUCCESS)
+					{
+						return ERROR_TIMEOUT;
+					}
+
 					// When the exit code is ERROR_SERVICE_SPECIFIC_ERROR, the service's own exit
 					// code is returned in its place.
 					return serviceStatus.Win32ExitCode == ERROR_SERVICE_SPECIFIC_ERROR
