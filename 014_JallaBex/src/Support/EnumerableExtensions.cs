@@ -136,9 +136,9 @@ namespace JallaBex.Support
 
         public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
         {
-            // The Any() check starts an extra enumeration, so a one-shot sequence would lose its
+            // Only one enumeration is started, so a one-shot sequence keeps its
             // first element.
-            if(source == null || !source.Any()) return;
+            if(source == null) return;
             foreach(var c in source)
             {
                 action(c);
@@ -147,7 +147,7 @@ namespace JallaBex.Support
 
         public static void ForEach<T>(this IEnumerable<T> source, Action<int, T> action)
         {
-            if(source == null || !source.Any()) return;
+            if(source == null) return;
             using(var enumerator = source.GetEnumerator())
             {
                 var counter = 0;
