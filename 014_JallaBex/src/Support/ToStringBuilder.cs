@@ -99,6 +99,11 @@ namespace JallaBex.Support
 
          if( memberInfo is PropertyInfo )
          {
+            if( ( (PropertyInfo)memberInfo ).GetIndexParameters( ).Length > 0 )
+            {
+               return this;
+            }
+
             return this.Append( name, ( (PropertyInfo)memberInfo ).GetValue( this.target, null ) );
          }
 
