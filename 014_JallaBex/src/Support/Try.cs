@@ -295,20 +295,31 @@ namespace JallaBex.Support
 
 			private readonly TaskCompletionSource<TResult> taskCompletion;
 
-			private readonly Task<TResult> task;
+			private readonly Task<TResult> source;
+
+			private int started;
+
+			// All members below observe the wrapping task, not the source task passed in. The
+			// continuation on the source task is registered once, on first access.
+			private Task<TResult> task
+			{
+				get
+				{
+					if (System.Threading.Interlocked.Exchange(ref started, 1) == 0)
+						source.ContinueWith(HandleTask);
+
+					return taskCompletion.Task;
+				}
+			}
 
 			private readonly IList<ITaskExceptionHandler> exceptionHandler = new List<ITaskExceptionHandler>();
 
 			internal TaskHandler(Task<TResult> task)
 			{
 				taskCompletion = new TaskCompletionSource<TResult>();
-				// Handlers are added after this continuation is registered. If the source task has
-				// already finished, the continuation may run before any Handle call and find no
-				// handlers.
-				task.ContinueWith(HandleTask);
-
-				// All members below observe the wrapping task, not the source task passed in.
-				this.task = taskCompletion.Task;
+				// The continuation is registered when the wrapping task is first observed, so
+				// Handle calls made before that are seen even if the source task has finished.
+				this.source = task;
 			}
 
 			#endregion
