@@ -617,8 +617,9 @@ namespace LORRIVEX.Comms.DeviceScanner
                 _networkDeviceParameters = new LORRIVEXDeviceParameters();
             
             doc = new XmlDocument();
+            bool isEmpty = reader.IsEmptyElement;
             // Reading the subtree into a DOM consumes the element's content, so only the end tag
-            // is left for ReadEndElement.
+            // is left for ReadEndElement. An empty element has no end tag and is skipped instead.
             doc.Load(reader.ReadSubtree());
             
             a = doc.DocumentElement.Attributes["description"];
@@ -633,7 +634,10 @@ namespace LORRIVEX.Comms.DeviceScanner
             // written out. Pending user changes are therefore never saved or restored.
             _networkDeviceParameters.ReadXML(doc);
             
-            reader.ReadEndElement();
+            if (isEmpty)
+                reader.Read();
+            else
+                reader.ReadEndElement();
         }
 
         /// <summary>
