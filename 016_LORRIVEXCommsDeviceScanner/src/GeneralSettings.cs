@@ -220,6 +220,10 @@ namespace LORRIVEX.Comms.DeviceScanner
                 {
                     retVal = new GeneralSettings();
                 }
+                catch (InvalidOperationException)
+                {
+                    retVal = new GeneralSettings();
+                }
             }
             else
             {
