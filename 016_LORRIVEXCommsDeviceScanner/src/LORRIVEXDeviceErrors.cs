@@ -207,6 +207,9 @@ namespace LORRIVEX.Comms.DeviceScanner
 				case ErrorCodeParameterGroupIncomplete:
 					result = String.Format("Parameter '{0}' can not be set without other parameters", parameter);
 					break;
+                case 0:
+                    result = string.Format("Parameter '{0}' was set successfully", parameter);
+                    break;
                 default:
                     result = string.Format("Device returned error code {0} when trying to set parameter '{1}'", errorCode, parameter);
                     break;
