@@ -308,6 +308,10 @@ namespace LORRIVEX.Comms.DeviceScanner
                 {
                     OnScanFailed(ex);
                 }
+                else if (_singleRun)
+                {
+                    throw;
+                }
             }
         }
 
