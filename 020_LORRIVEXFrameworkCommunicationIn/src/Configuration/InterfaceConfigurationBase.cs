@@ -197,9 +197,9 @@ namespace LORRIVEX.Framework.CommunicationInterfaces.Services.Configuration
                 // raised for CommandProtocol.
                 Enum.TryParse<CommandProtocol>(settings.GetStringSetting("commandprotocol", this.CommandProtocol.ToString()), out this._commandProtocol);
                 // The current serializer's name is the fallback, so Serializer must already be set
-                // before Load; a name with no match in AvailableSerializers leaves Serializer
-                // null, which Save then dereferences.
-                this.Serializer = AvailableSerializers.FirstOrDefault(x => x.Name == settings.GetStringSetting("serializer", Serializer.Name));
+                // before Load; a name with no match in AvailableSerializers keeps the current
+                // Serializer.
+                this.Serializer = AvailableSerializers.FirstOrDefault(x => x.Name == settings.GetStringSetting("serializer", Serializer.Name)) ?? this.Serializer;
                 // Setting each property above raises change notifications, so the modified flag is
                 // cleared only once all stored values are applied.
                 this.IsModified = false;
