@@ -538,10 +538,13 @@ namespace LORRIVEX.Framework.CommunicationInterfaces.Services.Interfaces
                 {
                     // A response whose RequestId has no entry, because it timed out or was never
                     // requested here, is dropped without error.
-                    if (_synchronizationMatrix.ContainsKey(command.RequestId))
+                    lock (_synchronizationMatrixLock)
                     {
-                        _synchronizationMatrix[command.RequestId].Response = command;
-                        _synchronizationMatrix[command.RequestId].Set();
+                        if (_synchronizationMatrix.ContainsKey(command.RequestId))
+                        {
+                            _synchronizationMatrix[command.RequestId].Response = command;
+                            _synchronizationMatrix[command.RequestId].Set();
+                        }
                     }
                 }
                 else
@@ -709,12 +712,12 @@ namespace LORRIVEX.Framework.CommunicationInterfaces.Services.Interfaces
                     }
                     catch (CommunicationInterfaceCommandNotSupportedException ex)
                     {
-                        Guid requestId = Guid.Empty;
+                        Guid requestId = command != null ? command.Id : Guid.Empty;
                         var response = new CommandNotSupportedResponse();
                         response.CommandName = ex.CommandName;
                         response.RequestId = requestId;
                         response.Id = Guid.NewGuid();
-                        SendCommand(response);
+                        SendCommand(response, item.Item1);
                     }
                 }
             }
