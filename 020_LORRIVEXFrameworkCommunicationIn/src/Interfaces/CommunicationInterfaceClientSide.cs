@@ -75,9 +75,10 @@ namespace LORRIVEX.Framework.CommunicationInterfaces.Services.Interfaces
                 //stop communication handler,
                 //once handler is stopped it will disconnects client also
                 _client.Disconnect();
-                // Raised directly so base bookkeeping runs on a deliberate stop; this also starts
-                // the reconnect timer.
+                // Raised directly so base bookkeeping runs on a deliberate stop; the reconnect
+                // timer it starts is stopped again right after.
                 OnClientDisconnected(_client);
+                _timer.Stop();
             }
         }
 
