@@ -11,8 +11,8 @@ namespace LORRIVEX.Framework.CommunicationInterfaces.Services.Interfaces
     public class CommunicationInterfaceServerSide : CommunicationInterfaceBase
     {
         /// <summary>
-        /// Created and subscribed once; a later Start after Stop does not call StartListen again
-        /// because _server is no longer null.
+        /// Created and subscribed on Start; released on Stop so a later Start creates and starts
+        /// a new listener.
         /// </summary>
         private TcpComListener _server;
 
@@ -52,6 +52,8 @@ namespace LORRIVEX.Framework.CommunicationInterfaces.Services.Interfaces
             {
                 //stops listening
                 _server.StopListen();
+                _server.ClientConnected -= OnClientConnect;
+                _server = null;
             }
         }
 
