@@ -346,6 +346,14 @@ namespace JallaBex.Device.Manager
 					{
 						listRequests.Add(request);
 					}
+					// A request whose wait times out is removed, so it cannot take a later reply.
+					request.Handle.WaitFailed += () =>
+					{
+						lock (listRequests)
+						{
+							listRequests.Remove(request);
+						}
+					};
 
 					mn.Write(buffer);
 
