@@ -102,7 +102,7 @@ namespace JallaBex.Device.IO {
         /// Socket_DataReceived copies the first EndReceive bytes out of this array, so BeginReceive
         /// must receive into it.
         /// </summary>
-        protected readonly byte[] ms = new byte[1024];
+        protected readonly byte[] receiveBuffer = new byte[1024];
 
         protected abstract IAsyncResult BeginReceive();
         protected abstract int EndReceive(IAsyncResult result);
@@ -126,8 +126,8 @@ namespace JallaBex.Device.IO {
                 if(dataSize > 0) {
                     try {
                         var data = new byte[dataSize];
-                        // Copied out because the next receive reuses ms.
-                        Array.Copy(ms, data, dataSize);
+                        // Copied out because the next receive reuses receiveBuffer.
+                        Array.Copy(receiveBuffer, data, dataSize);
 
                         OnDataReceived(data);
                     }

@@ -77,7 +77,7 @@ namespace JallaBex.Device.IO
 
         protected override IAsyncResult BeginReceive()
         {
-            return socket.BeginReceive(ms, 0, ms.Length, SocketFlags.None, Socket_DataReceived, socket);
+            return socket.BeginReceive(receiveBuffer, 0, receiveBuffer.Length, SocketFlags.None, Socket_DataReceived, socket);
         }
 
         protected override int EndReceive(IAsyncResult result)

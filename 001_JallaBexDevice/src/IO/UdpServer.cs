@@ -140,7 +140,7 @@ namespace JallaBex.Device.IO
 
         protected override IAsyncResult BeginReceive()
         {
-            return socket.BeginReceiveFrom(ms, 0, ms.Length, SocketFlags.None, ref remoteEndpoint, Socket_DataReceived, null);
+            return socket.BeginReceiveFrom(receiveBuffer, 0, receiveBuffer.Length, SocketFlags.None, ref remoteEndpoint, Socket_DataReceived, null);
         }
 
         protected override int EndReceive(IAsyncResult result)
