@@ -291,9 +291,9 @@ namespace JallaBex.Device.IO.Segment
           var tmp = new byte[pageSize];
           // Pages get consecutive addresses starting at the block address, wrapping at byte
           // overflow.
-          var blockAddress2 = (byte)(blockAddress + i);
+          var pageAddress = (byte)(blockAddress + i);
           Array.Copy(data, i * pageSize, tmp, 0, pageSize);
-          pages[i] = new Page(blockAddress2, tmp);
+          pages[i] = new Page(pageAddress, tmp);
         }
 
         return pages;
