@@ -151,7 +151,7 @@ namespace JallaBex.Device.IO
 
         public override bool CanHandle(int type)
         {
-            return (type == WM_DEVICECHANGE || type == 11);
+            return (type == WM_DEVICECHANGE || type == SERVICE_CONTROL_DEVICEEVENT);
         }
 
         public override void HandleMessage(int type, IntPtr data)
