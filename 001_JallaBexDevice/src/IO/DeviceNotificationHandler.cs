@@ -212,11 +212,11 @@ namespace JallaBex.Device.IO
 
         private void Register(IntPtr handle, int flags)
         {
-            IntPtr intPtr = Marshal.AllocHGlobal(notificationFilter.dbcc_size);
-            Marshal.StructureToPtr(notificationFilter, intPtr, true);
+            IntPtr filterBuffer = Marshal.AllocHGlobal(notificationFilter.dbcc_size);
+            Marshal.StructureToPtr(notificationFilter, filterBuffer, true);
             // The constructor's flags are combined with the handle-kind flag. Zero is returned on
             // failure, and Unregister then does nothing.
-            notificationHandle = RegisterDeviceNotification(handle, intPtr, notificationFlags | flags);
+            notificationHandle = RegisterDeviceNotification(handle, filterBuffer, notificationFlags | flags);
         }
 
         public override void Unregister()
