@@ -90,7 +90,7 @@ namespace JallaBex.Device.IO.USB
         /// Returns false only when the preparsed data could not be obtained; the caller then reads
         /// the last Win32 error. The preparsed data is freed even if HidP_GetCaps throws.
         /// </summary>
-        private static bool GetDeviceCapabilities(SafeFileHandle handle, ref HIDP_CAPS request)
+        private static bool GetDeviceCapabilities(SafeFileHandle handle, ref HIDP_CAPS capabilities)
         {
             var preparsedData = IntPtr.Zero;
 
@@ -98,7 +98,7 @@ namespace JallaBex.Device.IO.USB
             {
                 if (HidD_GetPreparsedData(handle, ref preparsedData))
                 {
-                    HidP_GetCaps(preparsedData, out request);
+                    HidP_GetCaps(preparsedData, out capabilities);
                     return true;
                 }
 
