@@ -335,11 +335,11 @@ namespace JallaBex.Device.Manager
       private static string FormatCurrency(decimal value, CultureInfo language, System.Globalization.RegionInfo region)
       {
         NumberFormatInfo numberFormat = language.NumberFormat;
-        string str = string.Format((IFormatProvider) numberFormat, "{0:0.00}", (object) value);
+        string amount = string.Format((IFormatProvider) numberFormat, "{0:0.00}", (object) value);
         // With 0.00 formatting, a value of 2.5 becomes "2.50" and is placed before or after the
         // region's ISO currency code. Even CurrencyPositivePattern values (0 and 2) put the symbol
         // first, giving for example "EUR 2.50"; odd ones (1 and 3) put it last, giving "2.50 EUR".
-        return string.Format(numberFormat.CurrencyPositivePattern % 2 == 0 ? "{1} {0}" : "{0} {1}", (object) str, (object) region.ISOCurrencySymbol);
+        return string.Format(numberFormat.CurrencyPositivePattern % 2 == 0 ? "{1} {0}" : "{0} {1}", (object) amount, (object) region.ISOCurrencySymbol);
       }
 
       public string FormatError(string text)
@@ -399,15 +399,15 @@ namespace JallaBex.Device.Manager
         this.Send(AUG.AMI.CreateClearScreen()).WaitForSuccess(this.mn.ReadTimeout);
         // The display gets umlauts and sharp s rewritten as a base letter plus a colon, so "Größe"
         // is sent as "Gro:s:e". Text is then split on newlines into lines.
-        string[] strArray = text.Replace("Ä", "A:").Replace("ä", "a:").Replace("Ö", "O:").Replace("ö", "o:").Replace("Ü", "U:").Replace("ü", "u:").Replace("ß", "s:").Split('\n');
+        string[] lines = text.Replace("Ä", "A:").Replace("ä", "a:").Replace("Ö", "O:").Replace("ö", "o:").Replace("Ü", "U:").Replace("ü", "u:").Replace("ß", "s:").Split('\n');
         // Only the first four lines are written, numbered 1 to 4. Any extra lines are dropped
         // without notice.
-        for (int index = 0; index < Math.Min(strArray.Length, 4); ++index)
+        for (int index = 0; index < Math.Min(lines.Length, 4); ++index)
         {
           // Empty lines are skipped, so a blank line in the template leaves that row clear after
           // the screen clear above.
-          if (!string.IsNullOrEmpty(strArray[index]))
-            this.Send(AUG.AMI.CreateWriteLine(index + 1, strArray[index])).WaitForSuccess(this.mn.ReadTimeout);
+          if (!string.IsNullOrEmpty(lines[index]))
+            this.Send(AUG.AMI.CreateWriteLine(index + 1, lines[index])).WaitForSuccess(this.mn.ReadTimeout);
         }
       }
 
@@ -478,8 +478,8 @@ namespace JallaBex.Device.Manager
         // Appends the count as its decimal digits. For example, user "12", product "5", count 1
         // and no mode give "w0120051".
         stringBuilder.Append(count);
-        string s = stringBuilder.ToString();
-        return new WMF.EProtokoll.Device.Packet(WMF.EProtokoll.Device.encoding.GetBytes(s));
+        string message = stringBuilder.ToString();
+        return new WMF.EProtokoll.Device.Packet(WMF.EProtokoll.Device.encoding.GetBytes(message));
       }
 
       private static WMF.EProtokoll.Device.Packet CreateWriteLine(int number, string text)
@@ -521,10 +521,10 @@ namespace JallaBex.Device.Manager
 
         public TemplateModel ToModel(CultureInfo language, System.Globalization.RegionInfo region)
         {
-          TemplateModel ps = new TemplateModel();
+          TemplateModel model = new TemplateModel();
           // A missing available cash amount is shown as 0.00 in the currency.
-          ps.Add("customer.consumptionCredit", (object) AUG.AMI.FormatCurrency(this.AvailableMoney.GetValueOrDefault(), language, region));
-          return ps;
+          model.Add("customer.consumptionCredit", (object) AUG.AMI.FormatCurrency(this.AvailableMoney.GetValueOrDefault(), language, region));
+          return model;
         }
       }
 
@@ -563,12 +563,12 @@ namespace JallaBex.Device.Manager
             ProductName = this.ProductName,
             Price = this.Price.HasValue ? AUG.AMI.FormatCurrency(this.Price.Value, language, region) : (string) null
           };
-          TemplateModel ps = new TemplateModel();
-          ps.Add("customer.consumptionCredit", (object) AUG.AMI.FormatCurrency(this.AvailableMoney.GetValueOrDefault(), language, region));
-          ps.Add("productVariant.name", (object) productVariant.Name);
-          ps.Add("productVariant.fullName", (object) productVariant.FullName);
-          ps.Add("productVariant.price", (object) productVariant.Price);
-          return ps;
+          TemplateModel model = new TemplateModel();
+          model.Add("customer.consumptionCredit", (object) AUG.AMI.FormatCurrency(this.AvailableMoney.GetValueOrDefault(), language, region));
+          model.Add("productVariant.name", (object) productVariant.Name);
+          model.Add("productVariant.fullName", (object) productVariant.FullName);
+          model.Add("productVariant.price", (object) productVariant.Price);
+          return model;
         }
       }
 
