@@ -34,15 +34,15 @@ namespace JallaBex.Device.Manager
                     int index;
                     while ((index = buffer.IndexOf(FRAME_END, encoding, out data, false)) != -1)
                     {
-                        var raw = index + FRAME_END.Length;
-                        var bytes = buffer.GetRange(0, raw).ToArray();
+                        var frameLength = index + FRAME_END.Length;
+                        var bytes = buffer.GetRange(0, frameLength).ToArray();
                         if (logger.IsVerboseEnabled())
                             logger.Verbose($"<< {bytes.ToHexString()}");
                         
                         // The frame is removed before it is handled, so a frame that throws is not
                         // processed again. However, the catch below ends the loop, and later
                         // frames wait for the next call.
-                        buffer.RemoveRange(0, raw);
+                        buffer.RemoveRange(0, frameLength);
 
                         // QR codes are checked before numbers, so a QR payload made only of digits
                         // is still reported as a QR code.
