@@ -210,7 +210,7 @@ namespace JallaBex.Device.Manager
         #region Update status methods
         protected void UpdateStatus(ConnectionStatus status)
         {
-            DeviceDto status2 = new DeviceDto
+            DeviceDto deviceDto = new DeviceDto
             {
                 Id = Id,
                 Status = status
@@ -224,8 +224,8 @@ namespace JallaBex.Device.Manager
                 request.AddHeader("Device-Information", deviceInformation);
             }
 
-            request.AddUrlSegment("deviceId", status2.Id.ToString());
-            request.AddBody(status2);
+            request.AddUrlSegment("deviceId", deviceDto.Id.ToString());
+            request.AddBody(deviceDto);
 
             try
             {
