@@ -607,11 +607,11 @@ namespace JallaBex.Device.Manager {
                             // Duplicate reload commands in one response collapse into one: the
                             // first is kept and the rest are deleted on the server. Every one is
                             // taken out of the list, so the loop below never sees them again.
-                            var reconnectCommand = GetUniqueCommandByType(response.Commands, DeviceManagerCommandType.ReloadConfiguration, true);
-                            if (reconnectCommand != null) {
+                            var reloadCommand = GetUniqueCommandByType(response.Commands, DeviceManagerCommandType.ReloadConfiguration, true);
+                            if (reloadCommand != null) {
                                 // Reload runs before all other commands, so the remaining commands
                                 // of the same response already see the rebuilt device list.
-                                ExecuteCommand(reconnectCommand, ref init);
+                                ExecuteCommand(reloadCommand, ref init);
                             }
                             foreach (var command in response.Commands) {
                                 ExecuteCommand(command);
