@@ -173,12 +173,12 @@ namespace JallaBex.Device.Manager
                 byte[] reply = SendAndWait(new Request(new DumpFirmwareVersionCommand()));
                 string fullname = encoding.GetString(reply);
 
-                string[] sz = fullname.Split(' ');
+                string[] parts = fullname.Split(' ');
                 // The reply is split on spaces; when it has at least six parts the fourth and
                 // sixth are used as model and firmware, otherwise the whole text is shown.
-                if (sz.Length >= 6)
+                if (parts.Length >= 6)
                 {
-                    UpdateDeviceInformation($"Gigatek {sz[3]} (Firmware {sz[5]})");
+                    UpdateDeviceInformation($"Gigatek {parts[3]} (Firmware {parts[5]})");
                 }
                 else
                 {
