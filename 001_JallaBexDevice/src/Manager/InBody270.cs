@@ -267,13 +267,13 @@ namespace JallaBex.Device.Manager
             var numberFormat = new NumberFormatInfo { NumberDecimalSeparator = decimalSeparator };
 
             // Any gender other than F is sent as male.
-            var g = measureResponse.Gender == Gender.Female ? gender_female : gender_male;
-            var h = string.Format(numberFormat, "{0:0.0#}", measureResponse.Height);
-            var a = string.Format(numberFormat, "{0:0.0#}", measureResponse.Age);
+            var gender = measureResponse.Gender == Gender.Female ? gender_female : gender_male;
+            var height = string.Format(numberFormat, "{0:0.0#}", measureResponse.Height);
+            var age = string.Format(numberFormat, "{0:0.0#}", measureResponse.Age);
 
             // The length checks in CreatePersonalDataRequest throw if the formatted values are too
             // long, e.g. a height of 1000 formats to "1000.0", six characters.
-            SchedulePacket(CreatePersonalDataRequest(sessionResult.SessionId, g, h, a));
+            SchedulePacket(CreatePersonalDataRequest(sessionResult.SessionId, gender, height, age));
           }
           else
           {
