@@ -1203,14 +1203,14 @@ namespace JallaBex.Device.Manager
             {
                 if (mn is ISocketClient)
                 {
-                    var transpConf = Burg.Model.Parse(DeviceDataCarrierType.Hitag1S, version: new Version("1.1"));
+                    var model = Burg.Model.Parse(DeviceDataCarrierType.Hitag1S, version: new Version("1.1"));
                     var result = cardData.Split('|').SelectMany(block => HexConverter.ToByteArray(block)).ToArray();
                     // The joined blocks must fill the Berlin v1.1 model exactly. For example, a
                     // short or truncated frame throws here and does not yield a partial segment.
-                    if (result.Length != transpConf.TotalSize)
+                    if (result.Length != model.TotalSize)
                     {
                         throw new InvalidOperationException(
-                            $"Invalid length for {transpConf.Name} model v{transpConf.Version} (expected={transpConf.TotalSize}, actual={result.Length})");
+                            $"Invalid length for {model.Name} model v{model.Version} (expected={model.TotalSize}, actual={result.Length})");
                     }
                     return result;
                 }
