@@ -109,7 +109,7 @@ namespace JallaBex.Device.Manager
 
 			private const byte FLAG_LRC_SENTINEL = 0x04;
 
-			private const byte FLAG_LEFT_TO_WRITE = 0x02;
+			private const byte FLAG_LEFT_TO_RIGHT = 0x02;
 
 			private const byte FLAG_RIGHT_TO_LEFT = 0x01;
 			/// <summary>
@@ -198,12 +198,12 @@ namespace JallaBex.Device.Manager
                 {
                     get
                     {
-                        return GetFlag(FLAG_LEFT_TO_WRITE);
+                        return GetFlag(FLAG_LEFT_TO_RIGHT);
                     }
 
                     set
                     {
-                        SetFlag(FLAG_LEFT_TO_WRITE, value);
+                        SetFlag(FLAG_LEFT_TO_RIGHT, value);
                     }
                 }
 
