@@ -258,7 +258,7 @@ namespace JallaBex.Device.Manager
 			{
 				byte checksum = 0x00;
 				for (int i = 0; i < length; i++)
-					checksum ^= (byte)buffer[startIndex + i];
+					checksum ^= buffer[startIndex + i];
 
 				// Setting bit 5 keeps the checksum at 0x20 or above, so it can never equal SOH,
 				// STX, ETX or ACK.
