@@ -100,7 +100,7 @@ namespace JallaBex.Device.Manager
                                 if (isAuthorized)
                                     this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingCredit, Resources.Strings.AmiVendingCredit, model), this.vendingIdleTimeout);
                                 else
-                                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingNotAllowed, Resources.Strings.AmiVendingNotAllowed, model), TimeSpan.FromMilliseconds(8000.0));
+                                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingNotAllowed, Resources.Strings.AmiVendingNotAllowed, model), TimeSpan.FromMilliseconds(messageDisplayTime));
                             }), (BaseRestClient<List<ErrorResponse>>.ErrorCallback)(errors =>
                             {
                                 IEnumerable<string> messages = errors.Select<ErrorResponse, string>((Func<ErrorResponse, string>)(err => err.Message));
@@ -125,7 +125,7 @@ namespace JallaBex.Device.Manager
                     isAuthorized = response.IsAuthorized;
                     TemplateModel model = response.ToModel(this.language, this.region);
                                 if (!isAuthorized)
-                                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingNotAllowed, Resources.Strings.AmiVendingNotAllowed, model), TimeSpan.FromMilliseconds(8000.0));
+                                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingNotAllowed, Resources.Strings.AmiVendingNotAllowed, model), TimeSpan.FromMilliseconds(messageDisplayTime));
                                 else if (response.Price.HasValue && response.Price.Value > 0.0M)
                                     this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingConfirmation, Resources.Strings.AmiVendingConfirmation, model), this.vendingIdleTimeout, NullableExtensions.HasValue<SaleConfirmationType>(this.saleConfirmationType, SaleConfirmationType.DeviceButton));
                                 else
@@ -144,7 +144,7 @@ namespace JallaBex.Device.Manager
                     }
                     catch
                     {
-                        this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.ErrorUnknown, Resources.Strings.AmiErrorUnknown), TimeSpan.FromMilliseconds(8000.0));
+                        this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.ErrorUnknown, Resources.Strings.AmiErrorUnknown), TimeSpan.FromMilliseconds(messageDisplayTime));
                         this.Logout();
                         throw;
                     }
@@ -268,7 +268,7 @@ namespace JallaBex.Device.Manager
                     this.ShowText(displayText, this.vendingIdleTimeout, NullableExtensions.HasValue<SaleConfirmationType>(this.saleConfirmationType, SaleConfirmationType.DeviceButton));
                 }
                 else
-                    this.ShowText(displayText, TimeSpan.FromMilliseconds(8000.0));
+                    this.ShowText(displayText, TimeSpan.FromMilliseconds(messageDisplayTime));
 			}
 
       protected override void OnVendingEnded(Match match)
@@ -277,10 +277,10 @@ namespace JallaBex.Device.Manager
         string productId = AUG.AMI.GetProductId(match).TrimStart('0');
                 // User id 9 in the end message marks a failed vend, the same value as
                 // USER_ID_VEND_FAILED. The card is logged out without reporting usage.
-                if (userId == (byte)9)
+                if (userId == USER_ID_VEND_FAILED)
                 {
                     this.logger.DebugFormat("Vending ended for card '{0}' and product '{1}' with status: 'Error'", (object)this.cardNumber, (object)productId);
-                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingFailed, Resources.Strings.AmiVendingFailed), TimeSpan.FromMilliseconds(8000.0));
+                    this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingFailed, Resources.Strings.AmiVendingFailed), TimeSpan.FromMilliseconds(messageDisplayTime));
                     this.Logout();
                 }
                 else
@@ -303,7 +303,7 @@ namespace JallaBex.Device.Manager
                         // display keeps what it had until the logout below.
                         if (this.deviceTask != DeviceTask.CheckEntrance)
                             return;
-                        this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingSuccess, Resources.Strings.AmiVendingSuccess), TimeSpan.FromMilliseconds(8000.0));
+                        this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.VendingSuccess, Resources.Strings.AmiVendingSuccess), TimeSpan.FromMilliseconds(messageDisplayTime));
                     }), (BaseRestClient<List<ErrorResponse>>.ErrorCallback)(errors =>
                     {
                         IEnumerable<string> messages = errors.Select<ErrorResponse, string>((Func<ErrorResponse, string>)(err => err.Message));
@@ -327,7 +327,7 @@ namespace JallaBex.Device.Manager
         catch (Exception ex)
         {
           this.logger.Error((object) "Error processing message!", ex);
-          this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.ErrorUnknown, Resources.Strings.AmiErrorUnknown), TimeSpan.FromMilliseconds(8000.0));
+          this.ShowText(this.displayTextRenderer.GetDisplayText(DeviceDisplayTextKey.ErrorUnknown, Resources.Strings.AmiErrorUnknown), TimeSpan.FromMilliseconds(messageDisplayTime));
           this.Logout();
         }
       }
@@ -391,7 +391,7 @@ namespace JallaBex.Device.Manager
 
       private void ShowError(string text)
       {
-        this.ShowText(this.FormatError(text), TimeSpan.FromMilliseconds(8000.0));
+        this.ShowText(this.FormatError(text), TimeSpan.FromMilliseconds(messageDisplayTime));
       }
 
       private void ShowText(string text)
@@ -402,7 +402,7 @@ namespace JallaBex.Device.Manager
         string[] lines = text.Replace("Ä", "A:").Replace("ä", "a:").Replace("Ö", "O:").Replace("ö", "o:").Replace("Ü", "U:").Replace("ü", "u:").Replace("ß", "s:").Split('\n');
         // Only the first four lines are written, numbered 1 to 4. Any extra lines are dropped
         // without notice.
-        for (int index = 0; index < Math.Min(lines.Length, 4); ++index)
+        for (int index = 0; index < Math.Min(lines.Length, MAX_TEXT_LINES); ++index)
         {
           // Empty lines are skipped, so a blank line in the template leaves that row clear after
           // the screen clear above.
@@ -490,7 +490,7 @@ namespace JallaBex.Device.Manager
           throw new ArgumentOutOfRangeException(nameof (number));
         // 88 is the COMMAND_TEXT value. The line number is sent as ASCII digits, followed by the
         // text.
-        List<byte> byteList = new List<byte>() { (byte) 88 };
+        List<byte> byteList = new List<byte>() { COMMAND_TEXT };
         byteList.AddRange((IEnumerable<byte>) WMF.EProtokoll.Device.encoding.GetBytes(number.ToString()));
         if (!string.IsNullOrEmpty(text))
           byteList.AddRange((IEnumerable<byte>) WMF.EProtokoll.Device.encoding.GetBytes(text));
