@@ -109,7 +109,7 @@ namespace JallaBex.Device.Manager
                             })).Wait();
                             if (!isAuthorized)
                                 this.Logout();
-                            else if (this.userId != (byte)0)
+                            else if (this.userId != USER_ID_NO_USER)
                                 this.Send(this.CreateLogin(this.userId)).WaitForSuccess(this.mn.ReadTimeout);
                         }
                         else
@@ -263,7 +263,7 @@ namespace JallaBex.Device.Manager
                 if (isAuthorized && this.saleConfirmationType.HasValue)
                 {
                     this.Send(this.CreateCredit(this.selectedProduct)).WaitForSuccess(this.mn.ReadTimeout);
-                    if (this.userId != (byte)0)
+                    if (this.userId != USER_ID_NO_USER)
                         this.Send(this.CreateLogin(this.userId)).WaitForSuccess(this.mn.ReadTimeout);
                     this.ShowText(displayText, this.vendingIdleTimeout, NullableExtensions.HasValue<SaleConfirmationType>(this.saleConfirmationType, SaleConfirmationType.DeviceButton));
                 }
@@ -357,7 +357,7 @@ namespace JallaBex.Device.Manager
                 // Only messages starting with 'w' are credit requests. A 'w' message that does not
                 // match the pattern throws and does not fall through to the debit check. This
                 // indexing throws if the message is empty.
-                if (message[0] != 'w')
+                if (message[0] != MESSAGE_CREDIT_REQUEST)
                 {
                     result = (Match)null;
                     return false;
@@ -470,7 +470,7 @@ namespace JallaBex.Device.Manager
         if (count > (byte) 2)
           throw new ArgumentException("Invalid count!");
         StringBuilder stringBuilder = new StringBuilder();
-        stringBuilder.Append('w');
+        stringBuilder.Append(MESSAGE_CREDIT_REQUEST);
         if (mode.HasValue)
           stringBuilder.Append(mode.Value);
         stringBuilder.Append(userId.PadLeft(3, '0'));
