@@ -3274,7 +3274,7 @@ namespace JallaBex.Device.Manager
                 do
                 {
                     response = SendAndWait(command);
-                    if (response.State == 15)
+                    if (response.State == STATE_BUSY)
                     {
                         if (logger.IsVerboseEnabled())
                         {
@@ -3282,7 +3282,7 @@ namespace JallaBex.Device.Manager
                         }
                     }
                 }
-                while (response.State == 15);
+                while (response.State == STATE_BUSY);
                 return response;
             }
 
