@@ -499,7 +499,7 @@ namespace JallaBex.Device.Manager
                 var dataLength = packet.Data != null ? packet.Data.Length : 0;
                 // Five header bytes followed by the payload. For example, writing a 2-byte suffix
                 // gives 7 bytes.
-                var bytes = new byte[5 + dataLength];
+                var bytes = new byte[HEADER_SIZE + dataLength];
                 bytes[0] = 0x1B;        // start
                 bytes[1] = packet.Command;
                 bytes[2] = (byte)((packet.Address >> 8) & 0xFF);
@@ -507,7 +507,7 @@ namespace JallaBex.Device.Manager
                 bytes[4] = (byte)packet.Length;
                 if (dataLength > 0)
                 {
-                    Array.Copy(packet.Data, 0, bytes, 5, dataLength);
+                    Array.Copy(packet.Data, 0, bytes, HEADER_SIZE, dataLength);
                 }
 
                 try
@@ -589,7 +589,7 @@ namespace JallaBex.Device.Manager
 
                 var data = Read(CreateAddress(0x3A, (byte)(address + 1)), prefixLength);
                 // Skips the 5-byte reply header.
-                return encoding.GetString(data, 5, data.Length - 5);
+                return encoding.GetString(data, HEADER_SIZE, data.Length - HEADER_SIZE);
             }
 
             private void WritePrefix(int trackNumber, string prefix)
@@ -615,7 +615,7 @@ namespace JallaBex.Device.Manager
                 }
 
                 var data = Read(CreateAddress(0x3A, (byte)(address + 1)), suffixLength);
-                return encoding.GetString(data, 5, data.Length - 5);
+                return encoding.GetString(data, HEADER_SIZE, data.Length - HEADER_SIZE);
             }
 
             private void WriteSuffix(int trackNumber, string suffix)
