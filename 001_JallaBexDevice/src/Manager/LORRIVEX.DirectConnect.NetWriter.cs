@@ -116,11 +116,11 @@ namespace JallaBex.Device.Manager
                     // shared object.
                     if (lockerSegments.Any(segment => segment.BatteryStatus != 0))
                     {
-                        var result1 = lockerSegments.First(segment => segment.BatteryStatus != 0);
+                        var batteryWarningSegment = lockerSegments.First(segment => segment.BatteryStatus != 0);
 
                         // The cast keeps only the low 16 bits of LockerNumber.
-                        result.BatteryWarningForLockerNumber = (ushort)result1.LockerNumber;
-                        result1.BatteryStatus = 0;
+                        result.BatteryWarningForLockerNumber = (ushort)batteryWarningSegment.LockerNumber;
+                        batteryWarningSegment.BatteryStatus = 0;
                     }
 
                     var segments = new List<LockerInfoSegmentDto>();
