@@ -566,19 +566,19 @@ namespace JallaBex.Device.Manager
 
                     public T Execute<T>(Func<G7.Client, T> function)
                     {
-                        var obj = new G7.Client(typeof(G7), address, password);
+                        var client = new G7.Client(typeof(G7), address, password);
 
                         try
                         {
-                            obj.Connect();
-                            obj.Authenticate();
+                            client.Connect();
+                            client.Authenticate();
 
-                            return function(obj);
+                            return function(client);
                         }
                         finally
                         {
-                            if (obj.IsConnected)
-                                obj.Disconnect();
+                            if (client.IsConnected)
+                                client.Disconnect();
                         }
                     }
                 }
