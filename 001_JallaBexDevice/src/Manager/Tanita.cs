@@ -586,7 +586,7 @@ namespace JallaBex.Device.Manager
 
                 // Pairs up fields, e.g. [k0,v0,k1,v1] gives {k0:v0, k1:v1}. An odd trailing field
                 // is dropped, and a repeated key throws.
-                var idxed = Enumerable.Range(0, data.Length / 2).ToDictionary(
+                var results = Enumerable.Range(0, data.Length / 2).ToDictionary(
                     i => data[i * 2],
                     i => data[i * 2 + 1]
                 );
@@ -596,7 +596,7 @@ namespace JallaBex.Device.Manager
                     DeviceId = deviceId,
                     CommandId = commandId,
                     SessionId = sessionId,
-                    Results = idxed
+                    Results = results
                 };
 
                 RestRequest request = CreateRequest("/rest-api/device/tanita/result", Method.POST);
@@ -675,21 +675,21 @@ namespace JallaBex.Device.Manager
 
                 var type = typeof(T);
 
-                var nullable = Nullable.GetUnderlyingType(type);
-                var hasValue = nullable != null;
-                if (hasValue)
+                var underlyingType = Nullable.GetUnderlyingType(type);
+                var isNullable = underlyingType != null;
+                if (isNullable)
                 {
-                    type = nullable;
+                    type = underlyingType;
                 }
 
-                var value2 = Convert.ChangeType(value, type);
+                var convertedValue = Convert.ChangeType(value, type);
 
-                if (hasValue && Object.Equals(value2, ReflectionExtensions.GetDefaultValue(type)))
+                if (isNullable && Object.Equals(convertedValue, ReflectionExtensions.GetDefaultValue(type)))
                 {
                     return default(T);
                 }
 
-                return (T)value2;
+                return (T)convertedValue;
             }
 
             private bool IsPersonalDataComplete()
