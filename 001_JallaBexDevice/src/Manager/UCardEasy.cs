@@ -72,11 +72,11 @@ namespace JallaBex.Device.Manager
 
 				public Response(string data)
 				{
-					string[] array = data.Split(',');
-					this.Status = byte.Parse(array[0]);
+					string[] parts = data.Split(',');
+					this.Status = byte.Parse(parts[0]);
 					// Only the text before the second comma is kept; for "0,abc,def" Content is
 					// "abc".
-					this.Content = ((array.Length <= 1) ? null : array[1]);
+					this.Content = ((parts.Length <= 1) ? null : parts[1]);
 				}
 			}
 
@@ -160,19 +160,19 @@ namespace JallaBex.Device.Manager
 				global::System.Text.RegularExpressions.Match match = JallaBex.Device.Manager.Teratronik.UCardEasy.PATTERN_GET_VERSION.Match(response.Content);
 				if (match.Success)
 				{
-					string arg = match.Groups[1].Value;
-					string text = match.Groups[2].Value;
-					if (global::System.Linq.Enumerable.Contains(text, '.'))
+					string deviceName = match.Groups[1].Value;
+					string version = match.Groups[2].Value;
+					if (global::System.Linq.Enumerable.Contains(version, '.'))
 					{
 						// Version.Parse normalises dotted numbers, so "01.2" becomes "1.2"; a
 						// version without a dot is kept exactly as received.
-						text = global::System.Version.Parse(text).ToString();
+						version = global::System.Version.Parse(version).ToString();
 					}
 					if (!string.IsNullOrEmpty(match.Groups[3].Value))
 					{
-						text = text + " Build " + match.Groups[3].Value;
+						version = version + " Build " + match.Groups[3].Value;
 					}
-					base.UpdateDeviceInformation(arg + " (Firmware " + text + ")");
+					base.UpdateDeviceInformation(deviceName + " (Firmware " + version + ")");
 					return;
 				}
 				if (global::log4net.LogExtensions.IsVerboseEnabled(base.logger))
@@ -188,50 +188,50 @@ namespace JallaBex.Device.Manager
 			{
 				try
 				{
-					int num;
+					int frameEndIndex;
 					// Each pass consumes one frame ending in CRLF; the leading byte (frame start)
 					// is skipped by starting at index 1.
-					while ((num = global::JallaBex.Support.ByteExtensions.IndexOf(this.buffer, "\r\n", JallaBex.Device.Manager.Teratronik.UCardEasy.encoding)) != -1)
+					while ((frameEndIndex = global::JallaBex.Support.ByteExtensions.IndexOf(this.buffer, "\r\n", JallaBex.Device.Manager.Teratronik.UCardEasy.encoding)) != -1)
 					{
-						int num2 = 1;
-						int num3 = num - num2;
-						int num4 = num + "\r\n".Length;
+						int contentStart = 1;
+						int contentLength = frameEndIndex - contentStart;
+						int frameLength = frameEndIndex + "\r\n".Length;
 						if (global::log4net.LogExtensions.IsVerboseEnabled(base.logger))
 						{
-							global::log4net.LogExtensions.Verbose(base.logger, "<< " + global::JallaBex.Support.ByteExtensions.ToHexString(this.buffer.GetRange(0, num4), string.Empty, " "));
+							global::log4net.LogExtensions.Verbose(base.logger, "<< " + global::JallaBex.Support.ByteExtensions.ToHexString(this.buffer.GetRange(0, frameLength), string.Empty, " "));
 						}
-						byte[] array;
+						byte[] content;
 						try
 						{
 							// A frame holding nothing after the start byte is discarded; the
 							// finally block still removes it so the loop cannot spin on it.
-							if (num3 <= 0)
+							if (contentLength <= 0)
 							{
 								continue;
 							}
-							array = this.buffer.GetRange(num2, num3).ToArray();
+							content = this.buffer.GetRange(contentStart, contentLength).ToArray();
 						}
 						finally
 						{
-							this.buffer.RemoveRange(0, num4);
+							this.buffer.RemoveRange(0, frameLength);
 						}
 						// Frames containing field separators are card reads; all others are
 						// treated as replies to the pending command.
-						if (global::System.Linq.Enumerable.Contains(array, FIELD_SEPARATOR))
+						if (global::System.Linq.Enumerable.Contains(content, FIELD_SEPARATOR))
 						{
-							byte[][] array2 = global::System.Linq.Enumerable.ToArray(global::JallaBex.Support.ByteExtensions.Split(array, 28));
+							byte[][] fields = global::System.Linq.Enumerable.ToArray(global::JallaBex.Support.ByteExtensions.Split(content, 28));
 							// A frame with fewer fields than trackNumber throws, and the exception
 							// is reported through HandleException.
-							this.ProcessTrack(array2[this.trackNumber - 1]);
+							this.ProcessTrack(fields[this.trackNumber - 1]);
 						}
 						else if (this.lastRequest != null)
 						{
 							try
 							{
-								byte[] array3 = new byte[array.Length];
-								global::System.Array.Copy(array, array3, array3.Length);
-								Teratronik.UCardEasy.Response result2 = new Teratronik.UCardEasy.Response(JallaBex.Device.Manager.Teratronik.UCardEasy.encoding.GetString(array3));
-								this.lastRequest.Handle.Set(result2);
+								byte[] responseBytes = new byte[content.Length];
+								global::System.Array.Copy(content, responseBytes, responseBytes.Length);
+								Teratronik.UCardEasy.Response response = new Teratronik.UCardEasy.Response(JallaBex.Device.Manager.Teratronik.UCardEasy.encoding.GetString(responseBytes));
+								this.lastRequest.Handle.Set(response);
 							}
 							finally
 							{
@@ -250,51 +250,51 @@ namespace JallaBex.Device.Manager
 			{
 				// The first two characters are the read status; 99 means success, and codes such
 				// as 20, 21, 23 or 24 are answered with "err".
-				int num = int.Parse(JallaBex.Device.Manager.Teratronik.UCardEasy.encoding.GetString(data, 0, 2));
-				if (num == 99)
+				int status = int.Parse(JallaBex.Device.Manager.Teratronik.UCardEasy.encoding.GetString(data, 0, 2));
+				if (status == 99)
 				{
 					this.ProcessData(global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.Skip(data, 2)));
 				}
 				else
 				{
-					base.logger.WarnFormat("Error reading track (status={0})!", num);
+					base.logger.WarnFormat("Error reading track (status={0})!", status);
 					this.Send("err");
 				}
 			}
 
 			private void ProcessData(byte[] data)
 			{
-				string text = JallaBex.Device.Manager.Teratronik.UCardEasy.encoding.GetString(data);
-				int num = text.IndexOf(this.START_SENTINELS[this.trackNumber - 1]);
+				string trackText = JallaBex.Device.Manager.Teratronik.UCardEasy.encoding.GetString(data);
+				int startIndex = trackText.IndexOf(this.START_SENTINELS[this.trackNumber - 1]);
 				// The end sentinel is searched only after the start sentinel, so a '?' earlier in
 				// the data is ignored.
-				int num2 = (num == -1) ? -1 : text.IndexOf(this.END_SENTINEL, num);
-				if (num == -1 || num2 == -1)
+				int endIndex = (startIndex == -1) ? -1 : trackText.IndexOf(this.END_SENTINEL, startIndex);
+				if (startIndex == -1 || endIndex == -1)
 				{
 					return;
 				}
-				int num3 = num2 + 1;
+				int checksumIndex = endIndex + 1;
 				// XOR over the span from the start sentinel through the end sentinel; the byte
 				// after the end sentinel is the expected checksum, e.g. bytes 0x3B,0x31,0x3F give
 				// 0x35.
-				byte b = JallaBex.Device.Manager.Teratronik.UCardEasy.CalculateChecksum(data, num, num3 - num);
+				byte calculatedChecksum = JallaBex.Device.Manager.Teratronik.UCardEasy.CalculateChecksum(data, startIndex, checksumIndex - startIndex);
 				// If the data ends exactly at the end sentinel, this index is out of range and
 				// throws.
-				byte b2 = data[num3];
-				if (b != b2)
+				byte receivedChecksum = data[checksumIndex];
+				if (calculatedChecksum != receivedChecksum)
 				{
-					string text2 = "Checksum verification failed!";
+					string message = "Checksum verification failed!";
 					// With checking disabled a mismatch is only logged and the card number is
 					// still used.
 					if (this.verifyChecksum)
 					{
-						throw new global::System.Exception(text2);
+						throw new global::System.Exception(message);
 					}
-					base.logger.Warn(text2);
+					base.logger.Warn(message);
 				}
 				// Skips the start sentinel so the card number excludes both sentinels.
-				num++;
-				string cardNumber = text.Substring(num, num2 - num);
+				startIndex++;
+				string cardNumber = trackText.Substring(startIndex, endIndex - startIndex);
 				if (base.OnCardNumberDetected(cardNumber))
 				{
 					this.Send("ok");
@@ -309,12 +309,12 @@ namespace JallaBex.Device.Manager
 			{
 				Teratronik.UCardEasy.Request request = new Teratronik.UCardEasy.Request(command);
 				byte[] bytes = JallaBex.Device.Manager.Teratronik.UCardEasy.encoding.GetBytes(command + "\r\n");
-				byte[] array = new byte[bytes.Length + 1];
+				byte[] frame = new byte[bytes.Length + 1];
 				// Byte 22 marks the start of a command; the command text follows and CRLF ends it.
-				array[0] = 22;
+				frame[0] = 22;
 				if (bytes != null && bytes.Length != 0)
 				{
-					global::System.Array.Copy(bytes, 0, array, 1, bytes.Length);
+					global::System.Array.Copy(bytes, 0, frame, 1, bytes.Length);
 				}
 				try
 				{
@@ -323,9 +323,9 @@ namespace JallaBex.Device.Manager
 					this.lastRequest = request;
 					if (global::log4net.LogExtensions.IsVerboseEnabled(base.logger))
 					{
-						global::log4net.LogExtensions.Verbose(base.logger, ">> " + global::JallaBex.Support.ByteExtensions.ToHexString(array, string.Empty, " "));
+						global::log4net.LogExtensions.Verbose(base.logger, ">> " + global::JallaBex.Support.ByteExtensions.ToHexString(frame, string.Empty, " "));
 					}
-					base.mn.Write(array);
+					base.mn.Write(frame);
 					return request;
 				}
 				catch
@@ -337,12 +337,12 @@ namespace JallaBex.Device.Manager
 
 			private static byte CalculateChecksum(byte[] buffer, int startIndex, int length)
 			{
-				byte b = 0;
+				byte checksum = 0;
 				for (int i = 0; i < length; i++)
 				{
-					b ^= buffer[startIndex + i];
+					checksum ^= buffer[startIndex + i];
 				}
-				return b;
+				return checksum;
 			}
 		}
 	}
