@@ -120,25 +120,25 @@ namespace JallaBex.Device.Manager
 				{
 					using (global::System.IO.StreamWriter streamWriter = new global::System.IO.StreamWriter(memoryStream, JallaBex.Device.Manager.SimonsVoss.SmartXChange.encoding))
 					{
-						string text = reader.ReadLine();
-						if (text == null)
+						string line = reader.ReadLine();
+						if (line == null)
 						{
 							// An empty file yields zero bytes, not even a header line.
 							return new byte[0];
 						}
 						// The first line is treated as the header and is always kept, whatever its
 						// content.
-						streamWriter.WriteLine(text);
-						while ((text = reader.ReadLine()) != null)
+						streamWriter.WriteLine(line);
+						while ((line = reader.ReadLine()) != null)
 						{
-							string[] array = text.Split(';');
-							global::System.DateTime d;
+							string[] columns = line.Split(';');
+							global::System.DateTime timestamp;
 							// Column nine holds a UTC timestamp such as "2020-01-31 08:15:00Z".
 							// Rows that do not parse are dropped, and a row with fewer than nine
 							// columns throws IndexOutOfRangeException.
-							if (global::System.DateTime.TryParseExact(array[8], "yyyy-MM-dd HH:mm:ss'Z'", global::System.Globalization.CultureInfo.InvariantCulture, global::System.Globalization.DateTimeStyles.AssumeUniversal, out d) && d > lastUpload)
+							if (global::System.DateTime.TryParseExact(columns[8], "yyyy-MM-dd HH:mm:ss'Z'", global::System.Globalization.CultureInfo.InvariantCulture, global::System.Globalization.DateTimeStyles.AssumeUniversal, out timestamp) && timestamp > lastUpload)
 							{
-								streamWriter.WriteLine(text);
+								streamWriter.WriteLine(line);
 							}
 						}
 						// The writer must be flushed before the stream is read, otherwise buffered
