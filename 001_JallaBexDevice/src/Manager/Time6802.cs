@@ -35,14 +35,14 @@ namespace JallaBex.Device.Manager {
 								EventBroker eventBroker,
 								long id,
 								string name,
-								TimeSpan? preActiveTimeInSeconds,
-								TimeSpan? postActiveTimeInSeconds,
+								TimeSpan? preActiveTime,
+								TimeSpan? postActiveTime,
 								int requestTimeout,
 								string address,
 								uint port1,
 								uint port2,
 								bool useOnlinePrice)
-					: base(deviceManagerService, settingsService, eventBroker, id, name, preActiveTimeInSeconds, postActiveTimeInSeconds, requestTimeout, useOnlinePrice) {
+					: base(deviceManagerService, settingsService, eventBroker, id, name, preActiveTime, postActiveTime, requestTimeout, useOnlinePrice) {
 
 					// The connection ids are built from the numeric id plus a sunbed suffix, for
 					// example "42 (Sunbed 1)".
