@@ -326,7 +326,7 @@ namespace JallaBex.Device.Manager
 
 						// This replaces the group's whole Segments list with one item per locker
 						// segment, so non-locker segments are never sent.
-						configurationGroup.Parameters["Segments"] = segmentConfigurations.Select(config => (ConfigurationItem)CreateLockerCheckin(config)).ToList();
+						configurationGroup.Parameters["Segments"] = segmentConfigurations.Select(config => CreateLockerCheckin(config)).ToList();
 						return client.Configure(configurationGroup);
 					}
 

@@ -303,15 +303,15 @@ namespace JallaBex.Device.Manager
 
                 public Request(Command command) : this(command, null) { }
 
-                public Request(Command command, Byte[] content) : base((Opcode)command.Opcode, SOURCE_HOST, 0x00, content) { }
+                public Request(Command command, Byte[] content) : base(command.Opcode, SOURCE_HOST, 0x00, content) { }
 
                 public Byte[] ToByteArray()
                 {
                     var buffer = new List<Byte>
                     {
                         (Byte)Opcode,
-                        (Byte)Source,
-                        (Byte)Status
+                        Source,
+                        Status
                     };
 
                     if (Data != null && Data.Length > 0)
