@@ -161,15 +161,11 @@ namespace JallaBex.Device.Manager {
 			}
 
 			private String GetFirmwareVersion() {
-				String command = COMMAND_READ_FIRMWARE_VERSION;
-				String result = Send(new Packet(command)).WaitForResult(this.mn.ReadTimeout);
-				return result;
+				return Send(new Packet(COMMAND_READ_FIRMWARE_VERSION)).WaitForResult(this.mn.ReadTimeout);
 			}
 
 			private String GetPartNumber() {
-				String command = COMMAND_READ_PART_NUMBER;
-				String result = Send(new Packet(command)).WaitForResult(this.mn.ReadTimeout);
-				return result;
+				return Send(new Packet(COMMAND_READ_PART_NUMBER)).WaitForResult(this.mn.ReadTimeout);
 			}
 
 			private T Get<T>(String variable) {
