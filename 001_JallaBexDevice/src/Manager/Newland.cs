@@ -389,8 +389,8 @@ namespace JallaBex.Device.Manager
 			/// <summary>
 			/// Every header is this prefix followed by one storage-type byte, six bytes in all.
 			/// </summary>
-			private static readonly byte[] PREFIX = new byte[] { 0x01, 0x30, 0x30, 0x30, 0x30 }; // 0x01 SOH : Start of Header | 0000
-			private static readonly byte[] SUFFIX = new byte[] { 0x3B, 0x03 };
+			private static readonly byte[] PREFIX = new byte[] { SOH, 0x30, 0x30, 0x30, 0x30 }; // 0x01 SOH : Start of Header | 0000
+			private static readonly byte[] SUFFIX = new byte[] { 0x3B, ETX };
 
 			public readonly byte[] Header;
 			public readonly byte[] Body;

@@ -38,11 +38,11 @@ namespace JallaBex.Device.Manager
 					Teratronik.UCardEasy.Response response = this.WaitForResult();
 					// Status 0 means success and 1 means the command failed; any other value is
 					// reported as unhandled.
-					if (response.Status == 1)
+					if (response.Status == RESPONSE_ERROR)
 					{
 						throw new global::System.Exception("Command '" + this.Command + "' failed!");
 					}
-					if (response.Status != 0)
+					if (response.Status != RESPONSE_SUCCESS)
 					{
 						throw new global::System.Exception("Unhandled state: " + response.Status);
 					}
@@ -52,11 +52,11 @@ namespace JallaBex.Device.Manager
 				public Teratronik.UCardEasy.Response WaitForSuccess(int timeout)
 				{
 					Teratronik.UCardEasy.Response response = this.WaitForResult(timeout);
-					if (response.Status == 1)
+					if (response.Status == RESPONSE_ERROR)
 					{
 						throw new global::System.Exception("Command '" + this.Command + "' failed!");
 					}
-					if (response.Status != 0)
+					if (response.Status != RESPONSE_SUCCESS)
 					{
 						throw new global::System.Exception("Unhandled state: " + response.Status);
 					}
@@ -219,7 +219,7 @@ namespace JallaBex.Device.Manager
 						// treated as replies to the pending command.
 						if (global::System.Linq.Enumerable.Contains(content, FIELD_SEPARATOR))
 						{
-							byte[][] fields = global::System.Linq.Enumerable.ToArray(global::JallaBex.Support.ByteExtensions.Split(content, 28));
+							byte[][] fields = global::System.Linq.Enumerable.ToArray(global::JallaBex.Support.ByteExtensions.Split(content, FIELD_SEPARATOR));
 							// A frame with fewer fields than trackNumber throws, and the exception
 							// is reported through HandleException.
 							this.ProcessTrack(fields[this.trackNumber - 1]);
@@ -251,7 +251,7 @@ namespace JallaBex.Device.Manager
 				// The first two characters are the read status; 99 means success, and codes such
 				// as 20, 21, 23 or 24 are answered with "err".
 				int status = int.Parse(JallaBex.Device.Manager.Teratronik.UCardEasy.encoding.GetString(data, 0, 2));
-				if (status == 99)
+				if (status == STATUS_SUCCESS)
 				{
 					this.ProcessData(global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.Skip(data, 2)));
 				}
@@ -311,7 +311,7 @@ namespace JallaBex.Device.Manager
 				byte[] bytes = JallaBex.Device.Manager.Teratronik.UCardEasy.encoding.GetBytes(command + "\r\n");
 				byte[] frame = new byte[bytes.Length + 1];
 				// Byte 22 marks the start of a command; the command text follows and CRLF ends it.
-				frame[0] = 22;
+				frame[0] = COMMAND_START;
 				if (bytes != null && bytes.Length != 0)
 				{
 					global::System.Array.Copy(bytes, 0, frame, 1, bytes.Length);
