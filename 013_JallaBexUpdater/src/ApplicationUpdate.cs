@@ -32,10 +32,10 @@ namespace JallaBex.Updater
                         var types = GetTypes(assembly);
                         var typeInterface = types.SingleOrDefault(type => type.FullName.EndsWith(".Updater.IUpdateScript")) ?? typeof(IUpdateScript);
                         var script = Activator.CreateInstance(types.Single(type => (typeInterface.IsAssignableFrom(type) && !type.IsAbstract)));
-                        var types2 = GetTypes(typeInterface.Assembly);
-                        var typePackageEntry = types2.Single(type => type.FullName.EndsWith(".Updater.Model.PackageEntry"));
-                        var typeApplication = types2.Single(type => type.FullName.EndsWith(".Updater.Model.Application"));
-                        var typeVersion = types2.Single(type => type.FullName.EndsWith(".Updater.Model.Version"));
+                        var interfaceTypes = GetTypes(typeInterface.Assembly);
+                        var typePackageEntry = interfaceTypes.Single(type => type.FullName.EndsWith(".Updater.Model.PackageEntry"));
+                        var typeApplication = interfaceTypes.Single(type => type.FullName.EndsWith(".Updater.Model.Application"));
+                        var typeVersion = interfaceTypes.Single(type => type.FullName.EndsWith(".Updater.Model.Version"));
                         var array = Array.CreateInstance(typePackageEntry, entries.Count);
 
                         for (int i = 0; i < entries.Count; i++)
@@ -49,12 +49,12 @@ namespace JallaBex.Updater
 
                         CopyProperties(application.Version, applicationVersion);
 
-                        var application2 = Activator.CreateInstance(typeApplication);
+                        var scriptApplication = Activator.CreateInstance(typeApplication);
 
-                        typeApplication.GetProperty("Name").SetValue(application2, application.Name);
-                        typeApplication.GetProperty("Location").SetValue(application2, application.Location);
-                        typeApplication.GetProperty("Url").SetValue(application2, application.Url);
-                        typeApplication.GetProperty("Version").SetValue(application2, applicationVersion);
+                        typeApplication.GetProperty("Name").SetValue(scriptApplication, application.Name);
+                        typeApplication.GetProperty("Location").SetValue(scriptApplication, application.Location);
+                        typeApplication.GetProperty("Url").SetValue(scriptApplication, application.Url);
+                        typeApplication.GetProperty("Version").SetValue(scriptApplication, applicationVersion);
 
                         var bundleVersion = Activator.CreateInstance(typeVersion);
 
@@ -62,7 +62,7 @@ namespace JallaBex.Updater
 
                         using (var transaction = CreateTransaction())
                         {
-                            typeInterface.GetMethod("Upgrade", new[] { typeApplication, typeVersion, typeVersion }).Invoke(script, new[] { application2, applicationVersion, bundleVersion });
+                            typeInterface.GetMethod("Upgrade", new[] { typeApplication, typeVersion, typeVersion }).Invoke(script, new[] { scriptApplication, applicationVersion, bundleVersion });
 
                             transaction.Complete();
                         }
