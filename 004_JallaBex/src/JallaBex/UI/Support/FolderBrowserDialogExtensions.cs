@@ -62,7 +62,7 @@ namespace JallaBex.UI.Support
             Thread thread = new Thread(() =>
             {
                 IntPtr hwndDlg;
-                IntPtr hwndCombo;
+                IntPtr hwndTree;
                 while (true)
                 {
                     // Polls every 200 ms until both the dialog and its tree view exist, with no
@@ -71,14 +71,14 @@ namespace JallaBex.UI.Support
                     hwndDlg = GetDialogWindow(IntPtr.Zero, mainThread);
                     if (hwndDlg != IntPtr.Zero)
                     {
-                        hwndCombo = FindWindowEx(hwndDlg, IntPtr.Zero, "SysTreeView32", null);
-                        if (hwndCombo != IntPtr.Zero) break;
+                        hwndTree = FindWindowEx(hwndDlg, IntPtr.Zero, "SysTreeView32", null);
+                        if (hwndTree != IntPtr.Zero) break;
                     }
                 }
                 // TVGN_CARET returns the selected item, which TVM_ENSUREVISIBLE then scrolls into
                 // view.
-                IntPtr hitem = SendMessage(hwndCombo, TVM_GETNEXTITEM, (IntPtr) TVGN_CARET, IntPtr.Zero);
-                SendMessage(hwndCombo, TVM_ENSUREVISIBLE, IntPtr.Zero, hitem);
+                IntPtr hitem = SendMessage(hwndTree, TVM_GETNEXTITEM, (IntPtr) TVGN_CARET, IntPtr.Zero);
+                SendMessage(hwndTree, TVM_ENSUREVISIBLE, IntPtr.Zero, hitem);
             });
             // Background, so this thread never keeps the process running.
             thread.IsBackground = true;
