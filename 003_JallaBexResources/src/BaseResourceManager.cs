@@ -62,9 +62,9 @@ namespace JallaBex.Resources
 
                         // A culture counts only if its folder holds a satellite assembly named
                         // after the calling assembly.
-                        var resourceDirectory = directoryInfo.GetFiles($"{assemblyName}.resources.dll");
+                        var satelliteAssemblies = directoryInfo.GetFiles($"{assemblyName}.resources.dll");
 
-                        if (resourceDirectory.Length > 0)
+                        if (satelliteAssemblies.Length > 0)
                         {
                             supportedCultures.Add(culture);
                         }
