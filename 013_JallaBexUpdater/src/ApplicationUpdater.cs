@@ -967,8 +967,8 @@ namespace JallaBex.Updater
 				// means the mutex was acquired, so a Dispose during the wait skips the action
 				// without running it. An AbandonedMutexException from a crashed holder propagates
 				// to the caller.
-				int handle = WaitHandle.WaitAny(new WaitHandle[] {mutex, handleClose});
-				if (handle == 0)
+				int signaledIndex = WaitHandle.WaitAny(new WaitHandle[] {mutex, handleClose});
+				if (signaledIndex == 0)
 				{
 					try
 					{
