@@ -348,14 +348,14 @@ namespace JallaBex.Updater
 						// next ShouldExecute compares against the new version.
 						this.application.Version = bundle.Version;
 
-						// update version number in Windows Control Panel (see WPF-1604)
+						// update version number in Windows Control Panel
 						TrySetDisplayVersion(bundle.Version);
 
 						logger.Trace("Application update successful!");
 					}
 					catch (Exception e)
 					{
-						// prevent an endless restart loop when update cannot be installed (see WPF-1381)
+						// prevent an endless restart loop when update cannot be installed
 						if (!IsRecoverable(e))
 							SetFailed(bundle.Version);
 
@@ -942,7 +942,7 @@ namespace JallaBex.Updater
 			{
 				var xdoc = XDocument.Load(stream);
 
-				// patch namespace due to malformed IIS mapping (see SAPW-1784)
+				// patch namespace due to malformed IIS mapping
 				var xmlns = xdoc.Root.Attribute("xmlns");
 				const string patchedNamespace = "http://schemas.devicemanager.com/updater";
 				const string originalNamespace = "http://schemas.datacontract.org/2004/07/MagicLine.Updater.Model";
