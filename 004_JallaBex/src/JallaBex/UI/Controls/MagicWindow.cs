@@ -387,12 +387,12 @@ namespace JallaBex.UI.Controls
       IntPtr hMenu = GetSystemMenu(hWnd, false);
       // Menu items are enabled from the current state and style flags, matching the drawn caption
       // buttons.
-      EnableMenuItem(hMenu, SC_MOVE, (WindowState == WindowState.Maximized) ? (UInt32)MF_GRAYED : (UInt32)MF_ENABLED);
-      EnableMenuItem(hMenu, SC_SIZE, (this.canResize && (WindowState != WindowState.Maximized)) ? (UInt32)MF_ENABLED : (UInt32)MF_GRAYED);
-      EnableMenuItem(hMenu, SC_RESTORE, (this.canMaximize && (WindowState == WindowState.Maximized)) ? (UInt32)MF_ENABLED : (UInt32)MF_GRAYED);
-      EnableMenuItem(hMenu, SC_MAXIMIZE, (this.canMaximize && (WindowState != WindowState.Maximized)) ? (UInt32)MF_ENABLED : (UInt32)MF_GRAYED);
-      EnableMenuItem(hMenu, SC_MINIMIZE, (this.canMinimize) ? (UInt32)MF_ENABLED : (UInt32)MF_GRAYED);
-      EnableMenuItem(hMenu, SC_CLOSE, (this.canClose) ? (UInt32)MF_ENABLED : (UInt32)MF_GRAYED);
+      EnableMenuItem(hMenu, SC_MOVE, (WindowState == WindowState.Maximized) ? MF_GRAYED : MF_ENABLED);
+      EnableMenuItem(hMenu, SC_SIZE, (this.canResize && (WindowState != WindowState.Maximized)) ? MF_ENABLED : MF_GRAYED);
+      EnableMenuItem(hMenu, SC_RESTORE, (this.canMaximize && (WindowState == WindowState.Maximized)) ? MF_ENABLED : MF_GRAYED);
+      EnableMenuItem(hMenu, SC_MAXIMIZE, (this.canMaximize && (WindowState != WindowState.Maximized)) ? MF_ENABLED : MF_GRAYED);
+      EnableMenuItem(hMenu, SC_MINIMIZE, (this.canMinimize) ? MF_ENABLED : MF_GRAYED);
+      EnableMenuItem(hMenu, SC_CLOSE, (this.canClose) ? MF_ENABLED : MF_GRAYED);
 
       // Get mouse position relative to monitor
       var pointAbsolute = PointToScreen(relativePosition);
