@@ -75,8 +75,7 @@ namespace JallaBex.Device.Manager.Setup.UI
                 bundle.PerMachine = perMachine.Value;
             }
 
-            Package[] lisPackage = ParsePackages(nodeRoot);
-            bundle.Packages = lisPackage;
+            bundle.Packages = ParsePackages(nodeRoot);
 
             return bundle;
         }

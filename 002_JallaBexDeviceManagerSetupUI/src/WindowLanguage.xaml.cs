@@ -42,8 +42,7 @@ namespace JallaBex.Device.Manager.Setup.UI
         private void ButtonNext_Click(Object sender, RoutedEventArgs e)
         {
             // Apply language transform.
-            CultureInfo currentCutlure = CultureInfo.CurrentCulture;
-            Bootstrapper.Engine.SetVariableString("DeviceManagerTransforms", ":" + currentCutlure.LCID.ToString(), false);
+            Bootstrapper.Engine.SetVariableString("DeviceManagerTransforms", ":" + CultureInfo.CurrentCulture.LCID.ToString(), false);
 
             // Show device manager setup window.
             Closed -= Window_Closed;
