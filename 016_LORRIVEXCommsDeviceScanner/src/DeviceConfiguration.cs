@@ -610,8 +610,8 @@ namespace LORRIVEX.Comms.DeviceScanner
         /// <param name="reader"></param>
         public void ReadXml(XmlReader reader) {
             XmlDocument doc = null;
-            XmlAttribute a = null;
-			XmlAttribute b = null;
+            XmlAttribute descriptionAttribute = null;
+			XmlAttribute lastScanTimeAttribute = null;
             
             if (_networkDeviceParameters == null) 
                 _networkDeviceParameters = new LORRIVEXDeviceParameters();
@@ -622,13 +622,13 @@ namespace LORRIVEX.Comms.DeviceScanner
             // is left for ReadEndElement. An empty element has no end tag and is skipped instead.
             doc.Load(reader.ReadSubtree());
             
-            a = doc.DocumentElement.Attributes["description"];
-            if (a != null)
-                Description = a.Value;
+            descriptionAttribute = doc.DocumentElement.Attributes["description"];
+            if (descriptionAttribute != null)
+                Description = descriptionAttribute.Value;
 			
-			b = doc.DocumentElement.Attributes["last-scan-time"];
-            if (b != null)
-                _networkDeviceParameters.LastScanTime = DateTime.Parse(b.Value);
+			lastScanTimeAttribute = doc.DocumentElement.Attributes["last-scan-time"];
+            if (lastScanTimeAttribute != null)
+                _networkDeviceParameters.LastScanTime = DateTime.Parse(lastScanTimeAttribute.Value);
             
             // Loaded values always go into the network set, because only the network set is
             // written out. Pending user changes are therefore never saved or restored.
