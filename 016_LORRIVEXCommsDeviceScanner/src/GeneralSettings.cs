@@ -168,11 +168,11 @@ namespace LORRIVEX.Comms.DeviceScanner
 
             NetworkInterfaces = networkInterfaceList;
 
-            var fastestNetworkInterface = NetworkInterfaces.FirstOrDefault();
+            var firstNetworkInterface = NetworkInterfaces.FirstOrDefault();
 
-            if (fastestNetworkInterface != null && fastestNetworkInterface.NetworkInterface != null)
+            if (firstNetworkInterface != null && firstNetworkInterface.NetworkInterface != null)
             {
-                _interfaceName = fastestNetworkInterface.NetworkInterface.Name;
+                _interfaceName = firstNetworkInterface.NetworkInterface.Name;
             }
         }
 
@@ -234,7 +234,7 @@ namespace LORRIVEX.Comms.DeviceScanner
 
         public void Save(String filePath)
         {
-            TextWriter reader = null;
+            TextWriter writer = null;
             XmlSerializerNamespaces namespaces = null;
             FileInfo fileInfo = null;
             fileInfo = new FileInfo(filePath);
@@ -242,14 +242,14 @@ namespace LORRIVEX.Comms.DeviceScanner
             {
                 Directory.CreateDirectory(fileInfo.DirectoryName);
             }
-            using (reader = new StreamWriter(filePath))
+            using (writer = new StreamWriter(filePath))
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(GeneralSettings));
                 namespaces = new XmlSerializerNamespaces();
                 // The empty prefix writes the namespace as the default, matching the XmlRoot
                 // attribute.
                 namespaces.Add("", "http://vendor.example/LORRIVEX.Comms.DeviceScanner.GeneralSettings");
-                serializer.Serialize(reader, this, namespaces);
+                serializer.Serialize(writer, this, namespaces);
             }
         }
 
