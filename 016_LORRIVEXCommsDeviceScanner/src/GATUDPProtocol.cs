@@ -436,13 +436,13 @@ namespace LORRIVEX.Comms.DeviceScanner
             {
                 try
                 {
-                    Byte[] bytes1 = settings.IPAddress.GetAddressBytes();
-                    Byte[] bytes2 = IPAddress.Parse(settings.SubnetMask).GetAddressBytes();
-                    for (Int32 i = 0; i < bytes1.Length; i++)
+                    Byte[] addressBytes = settings.IPAddress.GetAddressBytes();
+                    Byte[] maskBytes = IPAddress.Parse(settings.SubnetMask).GetAddressBytes();
+                    for (Int32 i = 0; i < addressBytes.Length; i++)
                     {
-                        bytes1[i] = (Byte)(bytes1[i] | ~bytes2[i]);
+                        addressBytes[i] = (Byte)(addressBytes[i] | ~maskBytes[i]);
                     }
-                    retVal = new IPEndPoint(new IPAddress(bytes1), LORRIVEX_UDP_SERVER_PORT);
+                    retVal = new IPEndPoint(new IPAddress(addressBytes), LORRIVEX_UDP_SERVER_PORT);
                 }
                 catch (Exception ex)
                 {
@@ -453,13 +453,13 @@ namespace LORRIVEX.Comms.DeviceScanner
         }
         public static IPEndPoint GetBroadcastIPEndPoint(IPAddress address, IPAddress subNetMask)
         {
-            Byte[] bytes1 = address.GetAddressBytes();
-            Byte[] bytes2 = subNetMask.GetAddressBytes();
-            for (Int32 i = 0; i < bytes1.Length; i++)
+            Byte[] addressBytes = address.GetAddressBytes();
+            Byte[] maskBytes = subNetMask.GetAddressBytes();
+            for (Int32 i = 0; i < addressBytes.Length; i++)
             {
-                bytes1[i] = (Byte)(bytes1[i] | ~bytes2[i]);
+                addressBytes[i] = (Byte)(addressBytes[i] | ~maskBytes[i]);
             }
-            return new IPEndPoint(new IPAddress(bytes1), LORRIVEX_UDP_SERVER_PORT);
+            return new IPEndPoint(new IPAddress(addressBytes), LORRIVEX_UDP_SERVER_PORT);
         }
         public static void SplitRestrictedParameter(ref string value, out string[] parameterList)
         {
