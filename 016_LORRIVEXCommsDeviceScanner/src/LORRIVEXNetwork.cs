@@ -68,21 +68,21 @@ namespace LORRIVEX.Comms.DeviceScanner
 
             _foundDevices.Clear();
 
-            Thread th1 = new Thread(new ThreadStart(ProcessDatagrams));
-            Thread th2 = new Thread(new ThreadStart(GettingsDatagrams));
-            th1.IsBackground = true;
-            th2.IsBackground = true;
+            Thread processorThread = new Thread(new ThreadStart(ProcessDatagrams));
+            Thread receiverThread = new Thread(new ThreadStart(GettingsDatagrams));
+            processorThread.IsBackground = true;
+            receiverThread.IsBackground = true;
             // The receiver starts before the processor. ProcessDatagrams also keeps running while
             // the queue is non-empty, so early replies are not lost either way.
-            th2.Start();
-            th1.Start();
+            receiverThread.Start();
+            processorThread.Start();
 
             // Ownership of _foundDevices passes back to the caller only after this wait, because
             // ProcessDatagrams adds to it without the lock.
             _event.WaitOne();
-            th1.Abort();
-            th2.Abort();
-            th1 = null;
+            processorThread.Abort();
+            receiverThread.Abort();
+            processorThread = null;
 
             return;
         }
