@@ -675,7 +675,7 @@ namespace LORRIVEX.Comms.DeviceScanner
                     {
                         // Progress is the share of devices processed so far. For example, device 3
                         // of 4 gives 75.
-                        progress = Convert.ToInt32((double)(i / (double)networkDevices.Count) * 100);
+                        progress = Convert.ToInt32((i / (double)networkDevices.Count) * 100);
                         OnScanDeviceProcessed(progress, string.Format("Processing found network devices {0} of {1}", i, networkDevices.Count));
                         if (device.IPAddress == address || device.EffectiveIPAddress == address)
                         {
