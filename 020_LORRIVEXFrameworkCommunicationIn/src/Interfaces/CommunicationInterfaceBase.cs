@@ -741,8 +741,8 @@ namespace LORRIVEX.Framework.CommunicationInterfaces.Services.Interfaces
 
                 // Compression is switched off on the command and the serializer so the log holds
                 // readable text. The finally block restores both even if serialization throws.
-                var prevCommandCasheStatus = command.CompressContent;
-                var prevSerializeCasheStatus = Configuration.Serializer.CompressDuringSerialize;
+                var previousCompressContent = command.CompressContent;
+                var previousCompressDuringSerialize = Configuration.Serializer.CompressDuringSerialize;
                 try
                 {
                     command.CompressContent = false;
@@ -752,8 +752,8 @@ namespace LORRIVEX.Framework.CommunicationInterfaces.Services.Interfaces
                 }
                 finally
                 {
-                    command.CompressContent = prevCommandCasheStatus;
-                    Configuration.Serializer.CompressDuringSerialize = prevSerializeCasheStatus;
+                    command.CompressContent = previousCompressContent;
+                    Configuration.Serializer.CompressDuringSerialize = previousCompressDuringSerialize;
                 }
             }
         }

@@ -103,9 +103,9 @@ namespace LORRIVEX.Framework.CommunicationInterfaces.Services.Interfaces
             OnClientConnected(clientHandler);
         }
 
-        private void clientHandler_Disconnected(CommunicationHandler obj)
+        private void clientHandler_Disconnected(CommunicationHandler client)
         {
-            StopClient(obj);
+            StopClient(client);
         }
     }
 }
