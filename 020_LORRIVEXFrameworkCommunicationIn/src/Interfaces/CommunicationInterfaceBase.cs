@@ -789,8 +789,7 @@ namespace LORRIVEX.Framework.CommunicationInterfaces.Services.Interfaces
         {
             lock(_synchronizationMatrixLock)
             {
-                RequestContext dummy = new RequestContext(timeout);
-                _synchronizationMatrix.Add(commandId, dummy);
+                _synchronizationMatrix.Add(commandId, new RequestContext(timeout));
             }
         }
 
