@@ -110,7 +110,7 @@ namespace JallaBex.Device.Manager
                             if (!isAuthorized)
                                 this.Logout();
                             else if (this.userId != USER_ID_NO_USER)
-                                this.Send(this.CreateLogin(this.userId)).WaitForSuccess(this.mn.ReadTimeout);
+                                this.Send(this.CreateLogin(this.userId)).WaitForSuccess(this.client.ReadTimeout);
                         }
                         else
                         {
@@ -139,7 +139,7 @@ namespace JallaBex.Device.Manager
                             if (!isAuthorized)
                                 this.Logout();
                             else
-                                this.Send(this.CreateCredit(this.selectedProduct)).WaitForSuccess(this.mn.ReadTimeout);
+                                this.Send(this.CreateCredit(this.selectedProduct)).WaitForSuccess(this.client.ReadTimeout);
                         }
                     }
                     catch
@@ -163,7 +163,7 @@ namespace JallaBex.Device.Manager
         // half-closed connection.
         this.StopPolling()?.WaitOne();
         this.Reset();
-        if (this.mn.IsConnected)
+        if (this.client.IsConnected)
         {
           // The offline text is best effort. Failures are swallowed so base.Close always runs.
           try
@@ -213,7 +213,7 @@ namespace JallaBex.Device.Manager
                 // later through CreateCredit, and only if the backend authorizes the sale.
                 if (this.saleConfirmationType.HasValue)
                 {
-                    this.Send(AUG.AMI.CreateCreditResponse(productId, userId, count, mode, false)).WaitForSuccess(this.mn.ReadTimeout);
+                    this.Send(AUG.AMI.CreateCreditResponse(productId, userId, count, mode, false)).WaitForSuccess(this.client.ReadTimeout);
                     this.Send(this.CreateClearCredit()).WaitForSuccess(2000);
                 }
                 // This check comes after the early reply above, so a request with a count other
@@ -256,15 +256,15 @@ namespace JallaBex.Device.Manager
                 // Without confirmation, the device gets exactly one answer, and its count is zero
                 // when the sale is refused.
                 if (!this.saleConfirmationType.HasValue)
-                    this.Send(AUG.AMI.CreateCreditResponse(productId, userId, count, mode, isAuthorized)).WaitForSuccess(this.mn.ReadTimeout);
+                    this.Send(AUG.AMI.CreateCreditResponse(productId, userId, count, mode, isAuthorized)).WaitForSuccess(this.client.ReadTimeout);
                 // Refused sales, and sales without confirmation, show their text for the fixed 8
                 // s. The confirmation flow uses the idle timeout and may ask the device to
                 // confirm.
                 if (isAuthorized && this.saleConfirmationType.HasValue)
                 {
-                    this.Send(this.CreateCredit(this.selectedProduct)).WaitForSuccess(this.mn.ReadTimeout);
+                    this.Send(this.CreateCredit(this.selectedProduct)).WaitForSuccess(this.client.ReadTimeout);
                     if (this.userId != USER_ID_NO_USER)
-                        this.Send(this.CreateLogin(this.userId)).WaitForSuccess(this.mn.ReadTimeout);
+                        this.Send(this.CreateLogin(this.userId)).WaitForSuccess(this.client.ReadTimeout);
                     this.ShowText(displayText, this.vendingIdleTimeout, NullableExtensions.HasValue<SaleConfirmationType>(this.saleConfirmationType, SaleConfirmationType.DeviceButton));
                 }
                 else
@@ -396,7 +396,7 @@ namespace JallaBex.Device.Manager
 
       private void ShowText(string text)
       {
-        this.Send(AUG.AMI.CreateClearScreen()).WaitForSuccess(this.mn.ReadTimeout);
+        this.Send(AUG.AMI.CreateClearScreen()).WaitForSuccess(this.client.ReadTimeout);
         // The display gets umlauts and sharp s rewritten as a base letter plus a colon, so "Größe"
         // is sent as "Gro:s:e". Text is then split on newlines into lines.
         string[] lines = text.Replace("Ä", "A:").Replace("ä", "a:").Replace("Ö", "O:").Replace("ö", "o:").Replace("Ü", "U:").Replace("ü", "u:").Replace("ß", "s:").Split('\n');
@@ -407,7 +407,7 @@ namespace JallaBex.Device.Manager
           // Empty lines are skipped, so a blank line in the template leaves that row clear after
           // the screen clear above.
           if (!string.IsNullOrEmpty(lines[index]))
-            this.Send(AUG.AMI.CreateWriteLine(index + 1, lines[index])).WaitForSuccess(this.mn.ReadTimeout);
+            this.Send(AUG.AMI.CreateWriteLine(index + 1, lines[index])).WaitForSuccess(this.client.ReadTimeout);
         }
       }
 
@@ -441,7 +441,7 @@ namespace JallaBex.Device.Manager
       {
         // Waits 300 ms before the repeat request. This runs on every poll.
         Thread.Sleep(300);
-        byte[] bytes = this.Send(request).WaitForResult(this.mn.ReadTimeout);
+        byte[] bytes = this.Send(request).WaitForResult(this.client.ReadTimeout);
         return WMF.EProtokoll.Device.encoding.GetString(bytes) == message;
       }
 

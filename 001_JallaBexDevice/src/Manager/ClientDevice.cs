@@ -16,12 +16,7 @@ namespace JallaBex.Device.Manager
     public abstract class ClientDevice : Device
     {
         protected readonly List<byte> buffer;
-        protected readonly BaseClient mn;
-
-        /// <summary>
-        /// The link under the name that most device classes use.
-        /// </summary>
-        protected BaseClient client => mn;
+        protected readonly BaseClient client;
 
         private readonly Timer idleTimer;
         private Thread asyncProcessingThread;
@@ -35,7 +30,7 @@ namespace JallaBex.Device.Manager
         {
             this.buffer = new List<byte>();
 
-            this.mn = client;
+            this.client = client;
 
             if (IdleTimeout != Timeout.InfiniteTimeSpan)
             {
@@ -69,16 +64,16 @@ namespace JallaBex.Device.Manager
         {
             // Connecting, the processing thread and the data handler are set up only when the
             // client is not yet connected, so each happens once.
-            if (!mn.IsConnected)
+            if (!client.IsConnected)
             {
-                mn.Connect();
+                client.Connect();
 
                 if (UseAsyncProcessing)
                 {
                     StartAsyncProcessing();
                 }
 
-                mn.DataReceived += Client_DataReceived;
+                client.DataReceived += Client_DataReceived;
             }
 
             try
@@ -121,8 +116,8 @@ namespace JallaBex.Device.Manager
                 idleTimer.Stop();
             }
 
-            mn.DataReceived -= Client_DataReceived;
-            mn.Disconnect();
+            client.DataReceived -= Client_DataReceived;
+            client.Disconnect();
 
             if (UseAsyncProcessing)
             {
@@ -194,7 +189,7 @@ namespace JallaBex.Device.Manager
             {
                 try
                 {
-                    int timeout = mn.ReadTimeout;
+                    int timeout = client.ReadTimeout;
                     // A negative read timeout, such as infinite, falls back to 1000 ms for the
                     // join.
                     if (timeout < 0)

@@ -236,8 +236,8 @@ namespace JallaBex.Device.Manager
 					// registered to receive it.
 					lastPacket = packet;
 
-					mn.Write(bytes);
-					return packet.WaitForResult(mn.ReadTimeout);
+					client.Write(bytes);
+					return packet.WaitForResult(client.ReadTimeout);
 				}
 				catch
 				{

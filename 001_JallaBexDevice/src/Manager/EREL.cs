@@ -138,8 +138,8 @@ namespace JallaBex.Device.Manager
                 // The handle is registered before writing, so a fast reply cannot reach Process
                 // before anyone waits for it.
                 handleResult = handle;
-                mn.Write(bytes);
-                return handle.WaitForResult(mn.ReadTimeout);
+                client.Write(bytes);
+                return handle.WaitForResult(client.ReadTimeout);
             }
             catch
             {

@@ -235,7 +235,7 @@ namespace JallaBex.Device.Manager
                     semaphorePolling.Wait();
 
                     // switch off status led if connected
-                    if (mn.IsConnected)
+                    if (client.IsConnected)
                     {
                         SendAndWait(CreateLedOff(statusLED));
                     }
@@ -600,9 +600,9 @@ namespace JallaBex.Device.Manager
                     lastCommand = packet;
 
                     // send and wait for result
-                    mn.Write(buffer);
+                    client.Write(buffer);
                     // Blocks until Process sets the handle or the read timeout runs out.
-                    return packet.Handle.WaitForResult(mn.ReadTimeout);
+                    return packet.Handle.WaitForResult(client.ReadTimeout);
                 }
                 catch
                 {

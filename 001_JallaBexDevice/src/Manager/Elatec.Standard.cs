@@ -104,7 +104,7 @@ namespace JallaBex.Device.Manager
                     logger.Verbose($">> {data.ToHexString(string.Empty, " ")}");
                 }
 
-                mn.Write(data);
+                client.Write(data);
             }
 
             /// <summary>

@@ -277,10 +277,10 @@ namespace JallaBex.Device.Manager
                     lastRequest = request;
 
                     // send request
-                    mn.Write(data);
+                    client.Write(data);
 
                     // wait for result
-                    return request.WaitForResult(mn.ReadTimeout);
+                    return request.WaitForResult(client.ReadTimeout);
                 }
                 catch
                 {

@@ -112,7 +112,7 @@ namespace JallaBex.Device.Manager
             protected override void InitializeDeviceInformation()
             {
                 var revision = new Request.Command(Revision.Information);
-                var response = Send(new Request(StorageType.Permanent, revision)).WaitForSuccess(mn.ReadTimeout);
+                var response = Send(new Request(StorageType.Permanent, revision)).WaitForSuccess(client.ReadTimeout);
                 // The revision reply is CR LF separated lines of "Key: Value".
                 var lines = encoding.GetString(response.Get(Revision.Information)).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -259,7 +259,7 @@ namespace JallaBex.Device.Manager
                             listRequests.Remove(request);
                         }
                     };
-                    mn.Write(bytes);
+                    client.Write(bytes);
                     return request;
                 }
                 catch

@@ -387,7 +387,7 @@ namespace JallaBex.Device.Manager
           logger.Verbose(">> " + request.ToHexString(string.Empty, " "));
         }
 
-        mn.Write(request);
+        client.Write(request);
       }
 
       private static Packet CreateStateRequest()

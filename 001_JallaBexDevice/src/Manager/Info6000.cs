@@ -433,7 +433,7 @@ namespace JallaBex.Device.Manager
                 {
                     logger.Verbose(">> " + data.ToHexString(string.Empty, " "));
                 }
-                this.mn.Write(data);
+                this.client.Write(data);
             }
             private static ApplianceResponseDto CreateEmptyAppliance(Int32 id)
             {
@@ -604,7 +604,7 @@ namespace JallaBex.Device.Manager
             }
             public void WriteLockerInfo(LockerInfoCommand command)
             {
-                if (mn is ISerialClient)
+                if (client is ISerialClient)
                 {
                     // Only segments marked for writing locker validity are written. With none
                     // configured, the command is ignored without any signal on the reader.
@@ -673,7 +673,7 @@ namespace JallaBex.Device.Manager
             }
             public void ResetLockerInfo(LockerInfoCommand command)
             {
-                if (mn is ISerialClient)
+                if (client is ISerialClient)
                 {
                     var segmentConfigurations = transponderConfiguration?.Segments
                         .Where(config => config.WriteLockerValidity)
@@ -747,7 +747,7 @@ namespace JallaBex.Device.Manager
                             {
                                 case DeviceDataCarrierSegmentType.LockerSegmentBurg:
                                     Burg.LockerSegment lockerSegment;
-                                    if (mn is ISocketClient)
+                                    if (client is ISocketClient)
                                     {
                                         lockerSegment = new Burg.LockerSegment(
                                             DeviceDataCarrierType.Hitag1S,
@@ -815,7 +815,7 @@ namespace JallaBex.Device.Manager
                                 // message, so they are read from the last identification and not
                                 // from the card. A serial reader reads them from the card through
                                 // ReadPage, because it passes itself to Parse.
-                                if (mn is ISocketClient)
+                                if (client is ISocketClient)
                                 {
                                     lockerSegment = new Burg.LockerSegment(
                                         DeviceDataCarrierType.Hitag1S,
@@ -891,7 +891,7 @@ namespace JallaBex.Device.Manager
             }
             public Byte[] ReadPage(Byte address)
             {
-                var result = Send(CreateReadCommand(address)).WaitForSuccess(mn.ReadTimeout);
+                var result = Send(CreateReadCommand(address)).WaitForSuccess(client.ReadTimeout);
                 // The first character of the reply names the transponder type. The hex after it is
                 // the page content.
                 switch (result[0])
@@ -908,20 +908,20 @@ namespace JallaBex.Device.Manager
             {
                 // Any reply that does not start with "W" counts as a failed write. This covers
                 // both the error statuses and a timeout.
-                if (!Send(CreateWriteCommand(address, data)).WaitForResult(mn.ReadTimeout).StartsWith("W"))
+                if (!Send(CreateWriteCommand(address, data)).WaitForResult(client.ReadTimeout).StartsWith("W"))
                 {
                     throw new Exception($"Error writing data to address 0x{address:X2}!");
                 }
             }
             protected override void InitializeDeviceInformation()
             {
-                if (mn is SerialClient)
+                if (client is SerialClient)
                 {
                     // Only serial readers are asked for their firmware version. Execute pauses
                     // continuous reading so the version reply is not taken for a card.
                     Execute(() =>
                     {
-                        var version = Send(COMMAND_VERSION).WaitForResult(mn.ReadTimeout);
+                        var version = Send(COMMAND_VERSION).WaitForResult(client.ReadTimeout);
                         UpdateDeviceInformation($"IDTronic EVO-LF USB (Firmware {version})");
                     });
                 }
@@ -931,7 +931,7 @@ namespace JallaBex.Device.Manager
                 base.Start(reconnect);
                 // Continuous reading is only started for serial readers. Socket readers report
                 // cards without being asked.
-                if (mn is ISerialClient)
+                if (client is ISerialClient)
                 {
                     StartContinuousReading();
                 }
@@ -954,7 +954,7 @@ namespace JallaBex.Device.Manager
                     // first "\r\n", or takes the whole buffer when there is none. The finally
                     // block always drops what was consumed, even when the message is rejected, so
                     // a bad message cannot block the buffer.
-                    if (mn is ISocketClient)
+                    if (client is ISocketClient)
                     {
                         try
                         { 
@@ -1028,7 +1028,7 @@ namespace JallaBex.Device.Manager
             {
                 try
                 {
-                    if (mn is ISocketClient)
+                    if (client is ISocketClient)
                     {
                         var cardNumber = IDTronic.ConvertCardNumber(message.Substring(0, 8), leadingZeros, false);
                         // Any card data follows the first ';' as hex blocks separated by '|'.
@@ -1103,7 +1103,7 @@ namespace JallaBex.Device.Manager
             /// </summary>
             private void Execute(Action action)
             {
-                if (mn is ISerialClient)
+                if (client is ISerialClient)
                 {
                     lock (lockContinuousReading)
                     {
@@ -1147,7 +1147,7 @@ namespace JallaBex.Device.Manager
                     // can already find its Packet. It is cleared again if the write fails, so no
                     // later frame gets routed to a dead request.
                     lastCommand = request;
-                    mn.Write(requestData);
+                    client.Write(requestData);
                 }
                 catch
                 {
@@ -1156,7 +1156,7 @@ namespace JallaBex.Device.Manager
                 }
                 // A socket reader sends no reply to commands. The handle is released at once, so
                 // callers waiting on the result do not block for the read timeout.
-                if (mn is ISocketClient)
+                if (client is ISocketClient)
                 {
                     request.Handle.Set();
                 }
@@ -1201,7 +1201,7 @@ namespace JallaBex.Device.Manager
             }
             private Byte[] ConvertCardData(String cardData)
             {
-                if (mn is ISocketClient)
+                if (client is ISocketClient)
                 {
                     var model = Burg.Model.Parse(DeviceDataCarrierType.Hitag1S, version: new Version("1.1"));
                     var result = cardData.Split('|').SelectMany(block => HexConverter.ToByteArray(block)).ToArray();
@@ -1220,24 +1220,24 @@ namespace JallaBex.Device.Manager
             {
                 // Reset is what restarts continuous reading here. A first reply equal to the stop
                 // status comes from the startup message, so the reset is sent a second time.
-                if (Send(COMMAND_RESET).WaitForResult(mn.ReadTimeout) == STATUS_STOPPED)
+                if (Send(COMMAND_RESET).WaitForResult(client.ReadTimeout) == STATUS_STOPPED)
                 {
                     // EVO-LF has startup message, same response as "if stopped"
-                    Send(COMMAND_RESET).WaitForResult(mn.ReadTimeout);
+                    Send(COMMAND_RESET).WaitForResult(client.ReadTimeout);
                 }
             }
             private void StopContinuousReading()
             {
                 // This only logs when the reply differs, so the action in Execute still runs even
                 // if the reader has not confirmed the stop.
-                if (Send(COMMAND_STOP_CONTINUOUS_READ).WaitForResult(mn.ReadTimeout) != STATUS_STOPPED)
+                if (Send(COMMAND_STOP_CONTINUOUS_READ).WaitForResult(client.ReadTimeout) != STATUS_STOPPED)
                 {
                     logger.Warn("Unable to stop continuous read!");
                 }
             }
             private void SetOutputs(Boolean isAuthorized, UInt16 relaisTime)
             {
-                if (mn is ISocketClient)
+                if (client is ISocketClient)
                 {
                     UInt16 buzzerTime = 0;
                     if (shouldBeep)
@@ -1249,12 +1249,12 @@ namespace JallaBex.Device.Manager
                     if (isAuthorized)
                     {
                         var command = CreateOutputs(Color.Green, 5, buzzerTime, relaisTime);
-                        Send(command).WaitForResult(mn.ReadTimeout);
+                        Send(command).WaitForResult(client.ReadTimeout);
                     }
                     else
                     {
                         var command = CreateOutputs(Color.Red, 25, buzzerTime, 0);
-                        Send(command).WaitForResult(mn.ReadTimeout);
+                        Send(command).WaitForResult(client.ReadTimeout);
                     }
                 }
                 else
@@ -1264,15 +1264,15 @@ namespace JallaBex.Device.Manager
                     // inside the Execute lock when it is called from there.
                     if (isAuthorized)
                     {
-                        Send(COMMAND_LED_GREEN).WaitForSuccess(mn.ReadTimeout);
+                        Send(COMMAND_LED_GREEN).WaitForSuccess(client.ReadTimeout);
                         Thread.Sleep(500);
                     }
                     else
                     {
-                        Send(COMMAND_LED_RED).WaitForSuccess(mn.ReadTimeout);
+                        Send(COMMAND_LED_RED).WaitForSuccess(client.ReadTimeout);
                         Thread.Sleep(2500);
                     }
-                    Send(COMMAND_LED_NONE).WaitForSuccess(mn.ReadTimeout);
+                    Send(COMMAND_LED_NONE).WaitForSuccess(client.ReadTimeout);
                 }
             }
             /// <summary>

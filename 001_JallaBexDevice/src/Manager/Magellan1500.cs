@@ -554,8 +554,8 @@ namespace JallaBex.Device.Manager
                     // Process finds it. On a timeout or write failure the handle is cleared so
                     // that a late reply is not delivered to a finished request.
                     handleResult = handle;
-                    mn.Write(request);
-                    return handle.WaitForResult(mn.ReadTimeout);
+                    client.Write(request);
+                    return handle.WaitForResult(client.ReadTimeout);
                 }
                 catch
                 {

@@ -234,7 +234,7 @@ namespace JallaBex.Device.Manager
 			{
 				Request.Command command = new Request.Command(ProductInformation.ProductName, ProductInformation.FirmwareVersion, ProductInformation.HardwareVersion, ProductInformation.ProductSerialNumber);
 
-				Response response = Send(new Request(StorageType.Permanent, command)).WaitForSuccess(mn.ReadTimeout);
+				Response response = Send(new Request(StorageType.Permanent, command)).WaitForSuccess(client.ReadTimeout);
 				string product = encoding.GetString(response.Get(ProductInformation.ProductName)).Split(':').Last().Trim();
 				string firmware = encoding.GetString(response.Get(ProductInformation.FirmwareVersion)).Split(':').Last().Trim();
 				string hardware = encoding.GetString(response.Get(ProductInformation.HardwareVersion)).Split(':').Last().Trim();
@@ -355,7 +355,7 @@ namespace JallaBex.Device.Manager
 						}
 					};
 
-					mn.Write(buffer);
+					client.Write(buffer);
 
 					return request;
 				}

@@ -150,7 +150,7 @@ namespace JallaBex.Device.Manager {
 					// lastCommand is set before writing so that a reply arriving at once is
 					// matched to this packet.
 					this.lastCommand = packet;
-					this.mn.Write(bytes);
+					this.client.Write(bytes);
 				} catch {
 					// Clearing lastCommand on a write error keeps later lines from being taken as
 					// a reply to a command that was never sent.
@@ -161,15 +161,15 @@ namespace JallaBex.Device.Manager {
 			}
 
 			private String GetFirmwareVersion() {
-				return Send(new Packet(COMMAND_READ_FIRMWARE_VERSION)).WaitForResult(this.mn.ReadTimeout);
+				return Send(new Packet(COMMAND_READ_FIRMWARE_VERSION)).WaitForResult(this.client.ReadTimeout);
 			}
 
 			private String GetPartNumber() {
-				return Send(new Packet(COMMAND_READ_PART_NUMBER)).WaitForResult(this.mn.ReadTimeout);
+				return Send(new Packet(COMMAND_READ_PART_NUMBER)).WaitForResult(this.client.ReadTimeout);
 			}
 
 			private T Get<T>(String variable) {
-				String result = Send(new Packet(variable + "?")).WaitForResult(this.mn.ReadTimeout);
+				String result = Send(new Packet(variable + "?")).WaitForResult(this.client.ReadTimeout);
 				// Braces around the reply are stripped before conversion. A null reply or text
 				// that cannot be converted throws here.
 				return (T)Convert.ChangeType(result.Trim('{', '}'), typeof(T));
@@ -189,7 +189,7 @@ namespace JallaBex.Device.Manager {
 				// With echo and prompt both off the device sends no reply line. Nothing is awaited
 				// then, and lastCommand is cleared so the next line counts as a card number.
 				if (isEchoEnabled || isPromptEnabled) {
-					handle.WaitForResult(this.mn.ReadTimeout);
+					handle.WaitForResult(this.client.ReadTimeout);
 				} else {
 					this.lastCommand = null;
 				}

@@ -28,7 +28,7 @@ namespace JallaBex.Device.Manager
 		/// </summary>
 		public void ActivateRelay(ActivateRelayCommand command)
 		{
-			ActivateRelay((SerialClient)mn, relaisTime);
+			ActivateRelay((SerialClient)client, relaisTime);
 		}
 
 		public void ReadRelayInfo(ReadRelayInfoCommand command)

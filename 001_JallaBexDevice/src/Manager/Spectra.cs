@@ -44,7 +44,7 @@ namespace JallaBex.Device.Manager
 
             public void StartVending(string cardNumber)
             {
-                if (!mn.IsConnected)
+                if (!client.IsConnected)
                     throw new InvalidOperationException("Not connected");
 
                 // The card and its timer are replaced together under the lock, so a new card
@@ -532,7 +532,7 @@ namespace JallaBex.Device.Manager
                 if (logger.IsVerboseEnabled())
                     logger.Verbose($">> {data.ToHexString(string.Empty, " ")}");
 
-                mn.Write(data);
+                client.Write(data);
             }
 
             private void AbortVending()
@@ -698,7 +698,7 @@ namespace JallaBex.Device.Manager
                 // The time the machine should wait is given in whole seconds, request timeout plus
                 // write timeout, rounded down: 5000 + 2000 ms gives 7; a sum of 256 s or more
                 // wraps when cast to a byte.
-                data[2] = (byte)((RequestTimeout + mn.WriteTimeout) / 1000);
+                data[2] = (byte)((RequestTimeout + client.WriteTimeout) / 1000);
                 data[3] = 0x80;
 
                 return new Packet(COMMAND_STATUS, data);

@@ -629,7 +629,7 @@ namespace JallaBex.Device.Manager
                     logger.Verbose(">> " + osCommand.ToHexString(string.Empty, " "));
                 }
 
-                mn.Write(osCommand);
+                client.Write(osCommand);
             }
 
             private static String GetStateName(String state)

@@ -405,7 +405,7 @@ namespace JallaBex.Device.Manager {
                     if (logger.IsVerboseEnabled()) {
                         logger.Verbose(">> " + xml);
                     }
-                    mn.Write(encoding.GetBytes(xml));
+                    client.Write(encoding.GetBytes(xml));
                 }
             }
 

@@ -156,7 +156,7 @@ namespace JallaBex.Device.Manager
 
 			protected override void InitializeDeviceInformation()
 			{
-				Teratronik.UCardEasy.Response response = this.Send("ver").WaitForSuccess(base.mn.ReadTimeout);
+				Teratronik.UCardEasy.Response response = this.Send("ver").WaitForSuccess(base.client.ReadTimeout);
 				global::System.Text.RegularExpressions.Match match = JallaBex.Device.Manager.Teratronik.UCardEasy.PATTERN_GET_VERSION.Match(response.Content);
 				if (match.Success)
 				{
@@ -325,7 +325,7 @@ namespace JallaBex.Device.Manager
 					{
 						global::log4net.LogExtensions.Verbose(base.logger, ">> " + global::JallaBex.Support.ByteExtensions.ToHexString(frame, string.Empty, " "));
 					}
-					base.mn.Write(frame);
+					base.client.Write(frame);
 					return request;
 				}
 				catch

@@ -127,7 +127,7 @@ namespace JallaBex.Device.Manager
                         {
                             if (userId != USER_ID_NO_USER)
                             {
-                                Send(packet: CreateLogin(userId), verifyChecksum: verifyChecksum).WaitForResult(mn.ReadTimeout);
+                                Send(packet: CreateLogin(userId), verifyChecksum: verifyChecksum).WaitForResult(client.ReadTimeout);
                             }
 
                             StartVendingTimeout(vendingIdleTimeout);
@@ -141,10 +141,10 @@ namespace JallaBex.Device.Manager
                             {
                                 if (userId != USER_ID_NO_USER)
                                 {
-                                    Send(packet: CreateLogin(userId), verifyChecksum: verifyChecksum).WaitForResult(mn.ReadTimeout);
+                                    Send(packet: CreateLogin(userId), verifyChecksum: verifyChecksum).WaitForResult(client.ReadTimeout);
                                 }
 
-                                Send(packet: CreateClearCredit(), verifyChecksum: verifyChecksum).WaitForResult(mn.ReadTimeout);
+                                Send(packet: CreateClearCredit(), verifyChecksum: verifyChecksum).WaitForResult(client.ReadTimeout);
 
                                 StartVendingTimeout(vendingIdleTimeout);
                             }
@@ -155,15 +155,15 @@ namespace JallaBex.Device.Manager
                                 // credit is only granted after the user is logged in.
                                 if (userId == USER_ID_NO_USER)
                                 {
-                                    Send(packet: CreateCredit(selectedProduct), verifyChecksum: verifyChecksum).WaitForResult(mn.ReadTimeout);
+                                    Send(packet: CreateCredit(selectedProduct), verifyChecksum: verifyChecksum).WaitForResult(client.ReadTimeout);
 
                                     StartVendingTimeout(productDrawTimeout);
                                 }
                                 else
                                 {
-                                    Send(packet: CreateLogin(userId), verifyChecksum: verifyChecksum).WaitForResult(mn.ReadTimeout);
-                                    Send(packet: CreateClearCredit(), verifyChecksum: verifyChecksum).WaitForResult(mn.ReadTimeout);
-                                    Send(packet: CreateCredit(selectedProduct, userId), verifyChecksum: verifyChecksum).WaitForResult(mn.ReadTimeout);
+                                    Send(packet: CreateLogin(userId), verifyChecksum: verifyChecksum).WaitForResult(client.ReadTimeout);
+                                    Send(packet: CreateClearCredit(), verifyChecksum: verifyChecksum).WaitForResult(client.ReadTimeout);
+                                    Send(packet: CreateCredit(selectedProduct, userId), verifyChecksum: verifyChecksum).WaitForResult(client.ReadTimeout);
 
                                     StartVendingTimeout(productDrawTimeout);
                                 }
@@ -304,7 +304,7 @@ namespace JallaBex.Device.Manager
                             // The reply goes out even when denied, with count 0, so the machine
                             // does not wait for an answer.
                             Send(packet: CreateCreditResponse(productId, userId, count, isAuthorized)).
-                                WaitForResult(out responseMessage, mn.ReadTimeout);
+                                WaitForResult(out responseMessage, client.ReadTimeout);
 
                             if (isAuthorized)
                             {
@@ -441,7 +441,7 @@ namespace JallaBex.Device.Manager
                         {
                             byte[] response = Send(
                                 packet: CreatePoll()
-                            ).WaitForResult(mn.ReadTimeout);
+                            ).WaitForResult(client.ReadTimeout);
 
                             ProcessPolling(encoding.GetString(response));
                         }
@@ -574,7 +574,7 @@ namespace JallaBex.Device.Manager
                         // Set before writing so a fast reply finds its packet. Cleared on a write
                         // failure so no reply is matched to an unsent packet.
                         lastPacket = packet;
-                        mn.Write(buffer);
+                        client.Write(buffer);
                     }
                     catch
                     {
@@ -685,7 +685,7 @@ namespace JallaBex.Device.Manager
 
                     if (userId != USER_ID_NO_USER)
                     {
-                        Send(packet: CreateLogout(userId), verifyChecksum: verifyChecksum).WaitForSuccess(mn.ReadTimeout);
+                        Send(packet: CreateLogout(userId), verifyChecksum: verifyChecksum).WaitForSuccess(client.ReadTimeout);
                     }
                 }
 

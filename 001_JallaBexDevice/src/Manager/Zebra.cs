@@ -468,7 +468,7 @@ namespace JallaBex.Device.Manager
                     mode = Mode.SSI;
                     // mode must be SSI before this call because Send refuses to write in any other
                     // mode.
-                    Send(new Request(Command.FLUSH_QUEUE)).WaitForResult(mn.ReadTimeout);
+                    Send(new Request(Command.FLUSH_QUEUE)).WaitForResult(client.ReadTimeout);
 
                     // change frame end
                     FRAME_END = "\r";
@@ -630,7 +630,7 @@ namespace JallaBex.Device.Manager
                 }
 
                 // write buffer
-                mn.Write(buffer);
+                client.Write(buffer);
             }
 
             /// <summary>
@@ -733,7 +733,7 @@ namespace JallaBex.Device.Manager
             protected String GetSoftwareRevision()
             {
                 var response = Send(new Request(Command.REVISION_REQUEST))
-                    .WaitForSuccess(mn.ReadTimeout);
+                    .WaitForSuccess(client.ReadTimeout);
 
                 var input = encoding.GetString(response.Data);
 
