@@ -682,7 +682,7 @@ namespace LORRIVEX.Comms.DeviceScanner
             _networkDeviceParameters.SetNewParameters(fromNetwork, errors);
             
             if (s != null)
-                LastKnownAddress = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(s), 8216);
+                LastKnownAddress = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(s), GATUDPProtocol.LORRIVEX_UDP_SERVER_PORT);
             else
                 LastKnownAddress = null;
         }
