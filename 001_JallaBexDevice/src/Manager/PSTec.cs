@@ -21,12 +21,12 @@ namespace JallaBex.Device.Manager {
 		/// Represents an PSTec control.
 		/// </summary>
 		public class Control : CdiDevice, IRelayDevice {
+			private readonly ushort relaisTime;
+
 			/// <summary>
 			/// Product id approved by the last sale request; an ActionStartedNotification then
 			/// reports it as the end of a vend. Null when no vend is pending.
 			/// </summary>
-			private readonly ushort relaisTime;
-
 			private string selectedProduct;
 
 			/// <summary>
