@@ -151,12 +151,18 @@ namespace JallaBex.Tests
         public void DebitMachineLogsTheWaiterInAndReportsTheDispensedProduct()
         {
             string record = null;
+            var logouts = new ConcurrentQueue<DateTime>();
             using (var backend = StartBackend())
-            using (var peer = new Peer(packet => packet == "E" ? record ?? "00000000" : packet == "R" ? null : "R"))
+            using (var peer = new Peer(packet =>
+            {
+                if (packet.Contains("B005"))
+                    logouts.Enqueue(DateTime.UtcNow);
+                return packet == "E" ? record ?? "00000000" : packet == "R" ? null : "R";
+            }))
             {
                 var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
                 var machine = new WMF.EProtokoll.Device(service, settings, eventBroker, peer.Client, 34, "wmf", DeviceTask.Vending, 3000,
-                                                        WMF.EProtokoll.Protocol.Internal, null, WMF.EProtokoll.Mode.Debit, false, "12", 5, null, null);
+                                                        WMF.EProtokoll.Protocol.Internal, null, WMF.EProtokoll.Mode.Debit, false, "12", 5, TimeSpan.FromSeconds(3), null);
                 machine.Open();
                 try
                 {
@@ -172,6 +178,16 @@ namespace JallaBex.Tests
                     Assert.Equal("12", (string)usage["productId"]);
                     Assert.Equal(1, (int)usage["count"]);
                     Assert.True(peer.Saw("B005"));
+
+                    // A session started while the previous one's idle timeout runs is logged out
+                    // after its own full timeout, not by the earlier one.
+                    Assert.True(new StartVendingCommand(machine, 2, 0, "12345678").Execute());
+                    Thread.Sleep(1500);
+                    var second = DateTime.UtcNow;
+                    var count = logouts.Count;
+                    Assert.True(new StartVendingCommand(machine, 3, 0, "12345678").Execute());
+                    Assert.True(TestSupport.WaitUntil(() => logouts.Count > count));
+                    Assert.True(logouts.Last() - second > TimeSpan.FromSeconds(2.4));
                 }
                 finally
                 {

@@ -703,20 +703,35 @@ namespace JallaBex.Device.Manager
                     }
                 }
 
-                private void AbortVending()
+                /// <summary>
+                /// Runs under the polling lock, so the logout packet never replaces a poll's
+                /// pending packet. A token cancelled while this waited for the lock keeps the
+                /// session.
+                /// </summary>
+                private void AbortVending(CancellationToken token)
                 {
-                    Logout();
+                    lock (lockPolling)
+                    {
+                        if (!token.IsCancellationRequested)
+                        {
+                            Logout();
+                        }
+                    }
                 }
 
                 private void StartVendingTimeout(TimeSpan timeout)
                 {
+                    // A timeout still running from an earlier session is cancelled, so it cannot
+                    // log out the new one.
+                    StopVendingTimeout();
+
                     vendingTimeoutTokenSource = new CancellationTokenSource();
 
                     var token = vendingTimeoutTokenSource.Token;
 
                     // Cancelling the token skips the abort, so a message that arrives in time
                     // keeps the session.
-                    Task.Delay(timeout, token).ContinueWith(task => AbortVending(), token);
+                    Task.Delay(timeout, token).ContinueWith(task => AbortVending(token), token);
                 }
 
                 private void StopVendingTimeout()
