@@ -63,8 +63,10 @@ namespace JallaBex.Tests
                     Assert.StartsWith("\x06\x02S1", peer.Next("\x17"));
                     peer.Send(Frame("I0120"));
                     Assert.Equal("\x06" + Frame("I1"), peer.Next("\x17"));
-                    peer.Send(Frame("S"));
-                    peer.Next("\x17");
+                    // The debit follows its check with no status request between; a repeated
+                    // debit inquiry gets the same answer and is not debited again.
+                    peer.Send(Frame("I0121"));
+                    Assert.Equal("\x06" + Frame("I1"), peer.Next("\x17"));
                     peer.Send(Frame("I0121"));
                     Assert.Equal("\x06" + Frame("I1"), peer.Next("\x17"));
 

@@ -25,6 +25,7 @@ namespace JallaBex.Device.Manager
             private readonly byte level = 0x01;
             private volatile Packet lastCommand;
             private volatile Packet lastInquiry;
+            private byte[] lastInquiryContent;
             private byte vendingState = VEND_STATE_DISABLED;
             private CancellationTokenSource vendingTimeoutTokenSource;
             private readonly TimeSpan idleTimeout;
@@ -426,9 +427,10 @@ namespace JallaBex.Device.Manager
                     StopVendingTimeout();
 
                     // A cached answer is repeated unchanged, so a repeated inquiry never causes a
-                    // second check or a second debit with the backend; the cache is cleared by the
-                    // next vend or status request, or on close.
-                    if (lastInquiry == null)
+                    // second check or a second debit with the backend; another inquiry (a debit
+                    // after its check, another product) is answered anew. The cache is cleared by
+                    // the next vend or status request, or on close.
+                    if (lastInquiry == null || !content.SequenceEqual(lastInquiryContent))
                     {
                         if (cardNumber == null || vendingState == VEND_STATE_DISABLED)
                         {
@@ -494,6 +496,7 @@ namespace JallaBex.Device.Manager
                         byte status = isAuthorized ? STATUS_READY : STATUS_NO_ACTION;
 
                         lastInquiry = CreateInquiryResponse(status);
+                        lastInquiryContent = content;
                     }
 
                     Send(lastInquiry);
