@@ -179,5 +179,23 @@ namespace JallaBex.Tests
                 }
             }
         }
+
+        [Fact]
+        public void PcProxWhoseLinkBrokeStillCloses()
+        {
+            using (var peer = new Peer(command => command.Contains("?") ? "{False}\r\n" : command.Contains("=") ? null : "4.12\r\n"))
+            using (var backend = TestSupport.StartBackend())
+            {
+                var (settings, eventBroker, service) = TestSupport.Login(backend.Url);
+                var client = peer.Client;
+                var reader = new RFIDeas.pcProx(service, settings, eventBroker, client, 12, "pcProx", 3000, false);
+                reader.Open();
+                client.Disconnect();
+
+                // The LED-off command cannot go out, yet the reader is closed, so a reconnect opens it again.
+                reader.Close();
+                Assert.False(reader.IsOpen);
+            }
+        }
     }
 }

@@ -47,8 +47,11 @@ namespace JallaBex.Device.Manager {
 			/// <inheritdoc />
 			protected override void Close(Boolean reconnect) {
 				// The LED is switched off before the base close, while the connection can still
-				// carry the command.
-				SetOutputLED(OUTPUT_LED_OFF);
+				// carry the command. That is best effort: a broken connection must not keep the
+				// base close from running.
+				try {
+					SetOutputLED(OUTPUT_LED_OFF);
+				} catch { }
 				base.Close(reconnect);
 			}
 
