@@ -58,7 +58,8 @@ namespace LORRIVEX.Comms.DeviceScanner
         /// <summary>
         /// Runs one broadcast scan and blocks the caller until ProcessDatagrams signals _event,
         /// which it does in its finally block, so a failed scan still returns. Both worker threads
-        /// are aborted afterwards. FoundDevices holds the results only after this returns.
+        /// are aborted afterwards. A failed broadcast or receive ends the scan and is thrown here,
+        /// on the caller's thread. FoundDevices holds the results only after this returns.
         /// </summary>
         public void GetDevices()
         {
@@ -68,8 +69,20 @@ namespace LORRIVEX.Comms.DeviceScanner
 
             _foundDevices.Clear();
 
+            Exception receiveError = null;
             Thread processorThread = new Thread(new ThreadStart(ProcessDatagrams));
-            Thread receiverThread = new Thread(new ThreadStart(GettingsDatagrams));
+            Thread receiverThread = new Thread(() =>
+            {
+                try
+                {
+                    GettingsDatagrams();
+                }
+                catch (Exception ex) when (!(ex is ThreadAbortException))
+                {
+                    receiveError = ex;
+                    _keepOnScanning = false;
+                }
+            });
             processorThread.IsBackground = true;
             receiverThread.IsBackground = true;
             // The receiver starts before the processor. ProcessDatagrams also keeps running while
@@ -83,6 +96,11 @@ namespace LORRIVEX.Comms.DeviceScanner
             processorThread.Abort();
             receiverThread.Abort();
             processorThread = null;
+
+            if (receiveError != null)
+            {
+                throw receiveError;
+            }
 
             return;
         }

@@ -36,7 +36,7 @@ namespace LORRIVEX.Scanner.Example
             {
                 Console.WriteLine("Scanning from {0} ...", address);
                 if (Type.GetType("Mono.Runtime") != null)
-                    Console.WriteLine("(On Mono the scan stops the program: Socket.ReceiveMessageFrom is not implemented there. --mac MAC starts at the read step.)");
+                    Console.WriteLine("(On Mono the scan fails and finds nothing: Socket.ReceiveMessageFrom is not implemented there. --mac MAC starts at the read step.)");
                 DeviceConfiguration[] found = new LORRIVEXNetworkScanner().Scan(settings) ?? new DeviceConfiguration[0];
                 Console.WriteLine("Found {0} device(s)", found.Length);
                 foreach (var d in found)

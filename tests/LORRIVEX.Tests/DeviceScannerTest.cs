@@ -43,6 +43,22 @@ namespace LORRIVEX.Tests
             Assert.False(device.IsModified);
         }
 
+        [Fact]
+        public void ScanWhoseBroadcastFailsEndsWithoutResult()
+        {
+            // An address this machine does not hold (TEST-NET-1): the broadcast socket cannot be
+            // bound, and the scan ends with no result instead of ending the process.
+            var settings = new GeneralSettings
+            {
+                UseAllNetworkInterfaces = false,
+                UseAdvancedInterfaceSettings = true,
+                IPAddress = IPAddress.Parse("192.0.2.1"),
+                SubnetMask = "255.255.255.255",
+            };
+
+            Assert.Null(new LORRIVEXNetworkScanner().Scan(settings));
+        }
+
         // The device answers the SET datagram with the given codes, from port 8216 of 127.0.0.1.
         private static string Write(DeviceConfiguration device, string codes, out bool success)
         {
