@@ -188,8 +188,9 @@ namespace JallaBex.Device.Manager
             }
 
             /// <summary>
-            /// Sends the head command and blocks until Process pulses after removing a reply. The
-            /// head stays queued, so a command with no reply is sent again after each wait ends.
+            /// Sends the head command and blocks until Process pulses after removing a reply, or
+            /// for the read timeout at most. The head stays queued, so a command with no reply is
+            /// sent again after each wait ends, and a stop is seen between waits.
             /// </summary>
             protected override void Poll(CancellationToken cancellationToken)
             {
@@ -198,7 +199,7 @@ namespace JallaBex.Device.Manager
                     lock (this.queueCommands)
                     {
                         this.Send(this.queueCommands.Peek());
-                        Monitor.Wait(this.queueCommands);
+                        Monitor.Wait(this.queueCommands, client.ReadTimeout);
                     }
                 }
             }
@@ -311,6 +312,20 @@ namespace JallaBex.Device.Manager
                                 this.queueCommands.Dequeue();
                                 numDequeued++;
                             }
+                        }
+                        catch (Exception ex)
+                        {
+                            // A frame whose handler throws (a wrong session id, an empty frame)
+                            // still answers the head command, and ends the session on the standby
+                            // path like an unhandled message.
+                            this.logger.Error("Error while processing response!", ex);
+                            if (this.queueCommands.Count > 0)
+                            {
+                                this.queueCommands.Dequeue();
+                                numDequeued++;
+                            }
+                            this.sessionResult?.AddError("errormessage.device.unknown.error");
+                            this.queueCommands.Enqueue(COMMAND_STANDBY);
                         }
                         finally
                         {
