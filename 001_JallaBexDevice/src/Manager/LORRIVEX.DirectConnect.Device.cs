@@ -36,8 +36,10 @@ namespace JallaBex.Device.Manager
 
                 /// <summary>
                 /// Connection, authentication and initialization of the shared client run under a
-                /// lock, so devices opening in parallel bring it up only once. The device must be
-                /// added before it is started and before receivers are registered.
+                /// lock, so devices opening in parallel bring it up only once. The device is added
+                /// under the same lock, so a device closing meanwhile sees it and keeps the
+                /// connection. It must be added before it is started and before receivers are
+                /// registered.
                 /// </summary>
                 protected sealed override void Open(bool reconnect)
                 {
@@ -57,9 +59,9 @@ namespace JallaBex.Device.Manager
                         {
                             client.Initialize();
                         }
-                    }
 
-                    AddDevice();
+                        AddDevice();
+                    }
 
                     StartDevice();
 
