@@ -144,12 +144,12 @@ namespace JallaBex.Device.Manager.Client
     }
 
     /// <summary>
-    /// Callers return at the await, so the log entry and the dialog follow later. The continuation
-    /// resumes on the caller's synchronization context when one exists.
+    /// The crash report and the log entry are written before the handler returns, since the
+    /// runtime ends the process once an unhandled exception's handlers have run.
     /// </summary>
-    private static async void HandleException(Exception exception)
+    private static void HandleException(Exception exception)
     {
-      await Task.Run(() => exception.WriteCrashReport());
+      exception.WriteCrashReport();
       logger.Error("Unhandled exception", exception);
 
       // There is no context when the exception came from a non-UI thread. In that case no dialog
