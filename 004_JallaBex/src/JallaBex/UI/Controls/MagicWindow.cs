@@ -142,7 +142,7 @@ namespace JallaBex.UI.Controls
 
     static MagicWindow()
     {
-      CloseButtonProperty = DependencyProperty.Register("CloseButton", typeof(CloseButtonStyle), typeof(MagicWindow), new PropertyMetadata(CloseButtonStyle.Enabled));
+      CloseButtonProperty = DependencyProperty.Register("CloseButton", typeof(CloseButtonStyle), typeof(MagicWindow), new PropertyMetadata(CloseButtonStyle.Enabled, (d, e) => ((MagicWindow)d).UpdateButtons()));
       StatusContentProperty = DependencyProperty.Register("StatusContent", typeof(object), typeof(MagicWindow), new PropertyMetadata(null));
 
       DefaultStyleKeyProperty.OverrideMetadata(typeof(MagicWindow), new FrameworkPropertyMetadata(typeof(MagicWindow)));
@@ -157,7 +157,6 @@ namespace JallaBex.UI.Controls
       set
       {
         SetValue(CloseButtonProperty, value);
-        UpdateButtons();
       }
     }
 
@@ -412,13 +411,16 @@ namespace JallaBex.UI.Controls
     }
 
     /// <summary>
-    /// Needs a window handle; before one exists FromHwnd returns null and AddHook throws.
+    /// Before the window has a handle there is nothing to update: FromHwnd returns null, and
+    /// OnApplyTemplate calls this again once the window is shown.
     /// </summary>
     private void UpdateButtons()
     {
       // Update style
       IntPtr hWnd = new WindowInteropHelper(this).Handle;
       HwndSource source = HwndSource.FromHwnd(hWnd);
+      if (source == null)
+        return;
       // A hook is added on every call, so each call adds another WndProc hook.
       source.AddHook(new HwndSourceHook(WndProc));
       int lStyle = GetWindowLong(hWnd, GWL_STYLE);
